@@ -1,0 +1,16 @@
+namespace Obrabex.Common.Diagnostics
+{
+#if XAMARIN
+    using Xamarin;
+#endif
+    public struct SyslogEvent
+    {
+        public string Header;
+        public string Msg;
+
+        public override string ToString()
+        {
+            return this.Header + " " + this.Msg;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrabex.Mobile.Common.Contracts
+{
+  public interface IKeyStorageProvider
+  {
+    IKeyStorage GetKeyStorage();
+  }
+}

@@ -1,0 +1,40 @@
+/*
+ * Mail attachment whose content is already in memory. Both content methods hand back the very
+ * array given to the constructor, the async one as an already-finished task, so callers share that
+ * array and can change it.
+ */
+using Obrabex.Mobile.Common.Contracts;
+using System.Threading.Tasks;
+
+namespace Obrabex.Mobile.Common.Models
+{
+    public class ByteArrayAttachment : IMailAttachment
+    {
+        private byte[] _content;
+
+        public ByteArrayAttachment(string id, string file, long? size, byte[] content, bool inline = false)
+        {
+            Id = id;
+            Filename = file;
+            Inline = inline;
+            Size = size;
+            _content = content;
+        }
+
+        public string Id { get; }
+        public string Filename { get; }
+        public long? Size { get; }
+
+        public byte[] GetContent()
+        {
+            return _content;
+        }
+
+        public Task<byte[]> GetContentAsync()
+        {
+            return Task.FromResult(_content);
+        }
+
+        public bool Inline { get; }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Net.Mail;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography;
+
+namespace Obrabex.Mobile.Common.Models
+{
+  [Flags]
+  public enum MessageRestrictions
+  {
+    None = 0,
+    NoExtract = 1 << 0,
+    NoPrint = 1 << 1,
+  }
+
+  public enum MessageType
+  {
+    Unknown = 0,
+    External = 1,
+    Received = 2,
+    Sent = 3,
+    Copy = 4,
+    Draft = 5
+  }    
+
+  public enum SendType
+  {
+    New,
+    Reply,
+    ReplyAll,
+    Forward
+  }
+}

@@ -1,0 +1,8 @@
+namespace Obrabex.Mobile.Mail.Common.Contracts
+{
+    public interface IDurableRequest : IDurableRequestToken
+    {
+        object Data { get; }
+        T DataAs<T>();
+    }
+}

@@ -1,0 +1,15 @@
+using Obrabex.Mobile.Mail.Common.Hints;
+
+namespace Obrabex.Mobile.Mail.Common.Contracts
+{
+    public interface IMAMProvider
+    {
+        bool IsMAMSupported { get; }
+        bool IsEnrolled { get; }
+        string EnrolledAccount { get; }
+        OpenContainerStartupHint SignInSuccessCallbackHint { get; }
+        void LoginAndEnrollAccount(string identity, OpenContainerStartupHint hint = null);
+        void Logout(string identity);
+        string GetConfigValue(string key);
+    }
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+using Obrabex.Mobile.Common.Contracts;
+
+namespace Obrabex.Mobile.Mail.Common.Models
+{
+    public class FolderSearchResult
+    {
+        public bool HasMoreResults { get; set; }
+
+        public IEnumerable<IMailMessage> Messages { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Obrabex.Mobile.Mail.Common.Models
+{
+    public class FulfillmentRequest
+    {
+        public string Distributor { get; set; }
+
+        public string Receipt { get; set; }
+    }
+}

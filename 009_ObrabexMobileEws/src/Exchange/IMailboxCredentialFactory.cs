@@ -1,0 +1,7 @@
+namespace Obrabex.Mobile.Ews.Exchange
+{
+    public interface IMailboxCredentialFactory
+    {
+        IEwsCredentialProvider GetCredentialsProvider();
+    }
+}

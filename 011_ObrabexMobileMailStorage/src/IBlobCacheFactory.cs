@@ -1,0 +1,10 @@
+namespace Obrabex.Mobile.Mail.Storage
+{
+	using Akavache;
+
+	public interface IBlobCacheFactory
+	{
+		IBlobCache GetCache();
+		void ResetCache();
+	}
+}

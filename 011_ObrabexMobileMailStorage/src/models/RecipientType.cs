@@ -1,0 +1,9 @@
+namespace Obrabex.Mobile.Mail.Storage.models
+{
+	public enum RecipientType
+	{
+		To = 0,
+		Cc = 1,
+		Bcc = 2
+	}
+}

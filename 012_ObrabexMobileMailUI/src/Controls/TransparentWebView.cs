@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace Obrabex.Mobile.Mail.UI.Controls
+{
+    public class TransparentWebView : WebView
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrabex.Sdx.Container
+{
+	public interface IEnvelopeProgressUpdate
+	{
+		bool ShouldCancel(long bytesRead);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Obrabex.Sdx.Container
+{
+	public interface IProgressUpdate
+	{
+		bool ShouldCancel(ProgressInfo progressInfo);
+	}
+}
