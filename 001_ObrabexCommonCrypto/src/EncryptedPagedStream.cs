@@ -316,7 +316,7 @@ namespace Obrabex.Common.Crypto
 				try { _firstPageOffset = _baseStream.Position; if (_assumeReadMagic != null) _firstPageOffset -= 8; }
 				catch { _firstPageOffset = 0; }
 				_baseStreamOffset = _firstPageOffset;
-				if (mode == CryptoStreamMode.Read)
+				if (_initMode == CryptoStreamMode.Read)
 				{
 					byte[] buffer = new byte[IvSize];
 

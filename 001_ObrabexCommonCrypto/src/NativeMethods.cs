@@ -78,6 +78,8 @@ namespace Obrabex.Common.Crypto
 
         internal const int BCRYPT_ALG_HANDLE_HMAC_FLAG = 8;
 
+        internal const int NTE_BAD_DATA = unchecked((int)0x80090005);
+
         [DllImport("BCrypt.dll", PreserveSig = false)]
         public static extern void BCryptEnumAlgorithms(
             [In] uint dwAlgOperations,

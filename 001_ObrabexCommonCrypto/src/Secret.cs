@@ -58,6 +58,14 @@ namespace Obrabex.Common.Crypto
     }
 
     /// <summary>
+    /// Constructs a new unprotected secret object from the supplied raw data.
+    /// </summary>
+    public static Secret FromByteArray(byte[] data)
+    {
+      return FromByteArray(data, SecretProtection.none);
+    }
+
+    /// <summary>
     /// Constructs a new secret object from the supplied raw data of with a specific
     /// protected level. The secret is only constructed from the part of the data identified
     /// by offset and count.

@@ -417,6 +417,17 @@ namespace Obrabex.Common.Crypto
     }
 
     /// <summary>
+    /// The 16 bytes of the block, in memory order
+    /// </summary>
+    public byte[] ToArray()
+    {
+      byte[] result = new byte[16];
+      BitConverter.TryWriteBytes(new Span<byte>(result, 0, 8), u0);
+      BitConverter.TryWriteBytes(new Span<byte>(result, 8, 8), u1);
+      return result;
+    }
+
+    /// <summary>
     /// XOR one block with another
     /// </summary>
     public unsafe void Xor(Block* other)

@@ -26,7 +26,16 @@ namespace Obrabex.Common.Crypto
     userPersistent,
     machinePersistent,
     aesEncrypt,
-    aesKeyWrap
+    aesKeyWrap,
+
+    // Spellings used by callers in other parts
+    None = none,
+    Auto = userPersistent,
+    AesKw256 = aesKeyWrap,
+    DPAPICurrentMachine = machinePersistent,
+    WAX128Bit = aesKeyWrap,
+    Base64 = none,
+    UTF8 = none
   }
 
   public enum PasswordHashAlgorithm : int

@@ -90,6 +90,37 @@ namespace Obrabex.Common.Diagnostics
 			_overrideUpload = overrideUpload;
 		}
 
+		private static readonly System.Net.Http.HttpClient s_http = new System.Net.Http.HttpClient();
+
+		/// <summary>
+		/// Posts a cache file (one JSON event a line), gzipped, to the listener URL, or hands it to
+		/// the upload callback when one is set. A 4xx answer will not pass on a retry.
+		/// </summary>
+		protected override void Upload(Stream x)
+		{
+			init();
+			if (_overrideUpload != null)
+			{
+				_overrideUpload(x);
+				return;
+			}
+
+			MemoryStream body = new MemoryStream();
+			using (GZipStream gz = new GZipStream(body, CompressionLevel.Optimal, true))
+				x.CopyTo(gz);
+
+			using (var content = new System.Net.Http.ByteArrayContent(body.GetBuffer(), 0, (int)body.Length))
+			{
+				content.Headers.ContentEncoding.Add("gzip");
+				using (var response = s_http.PostAsync(_listener, content).GetAwaiter().GetResult())
+				{
+					if ((int)response.StatusCode >= 400 && (int)response.StatusCode < 500)
+						throw new FatalUploadException("Logz.io listener refused the events: " + response.StatusCode, null);
+					response.EnsureSuccessStatusCode();
+				}
+			}
+		}
+
 		protected override string[] GetSupportedAttributes()
 		{
 			HashSet<string> hs = new HashSet<string>(base.GetSupportedAttributes() ?? System.Array.Empty<string>());

@@ -494,7 +494,7 @@ namespace Obrabex.Common.Diagnostics
 
             if (isEnabled(ReadableTraceOutputOptions.RequestId))
             {
-                string reqId = LogicalFlow.LastOrDefault()?.Name ?? "";
+                string reqId = LogicalFlow.LastOrDefault<LogicalFlowRequest>()?.Name ?? "";
                 sb.Append("RID=" + reqId.PadRight(16) + "\t");
             }
 

@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+
+namespace Obrabex.Common.Crypto
+{
+    /// <summary>
+    /// Passes everything on to the wrapped stream but leaves it open when disposed, so a reader or
+    /// writer over it can be disposed without closing the stream.
+    /// </summary>
+    public class StreamLeaveOpen : Stream
+    {
+        readonly Stream _stream;
+
+        public StreamLeaveOpen(Stream stream)
+        {
+            _stream = stream ?? throw new ArgumentNullException(nameof(stream));
+        }
+
+        public override bool CanRead => _stream.CanRead;
+        public override bool CanSeek => _stream.CanSeek;
+        public override bool CanWrite => _stream.CanWrite;
+        public override long Length => _stream.Length;
+
+        public override long Position
+        {
+            get => _stream.Position;
+            set => _stream.Position = value;
+        }
+
+        public override void Flush() => _stream.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => _stream.Read(buffer, offset, count);
+        public override long Seek(long offset, SeekOrigin origin) => _stream.Seek(offset, origin);
+        public override void SetLength(long value) => _stream.SetLength(value);
+        public override void Write(byte[] buffer, int offset, int count) => _stream.Write(buffer, offset, count);
+    }
+}

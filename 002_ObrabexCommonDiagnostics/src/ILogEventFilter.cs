@@ -1,0 +1,9 @@
+namespace Obrabex.Common.Diagnostics
+{
+    public interface ILogEventFilter
+    {
+        bool IsMatch(LogEvent le);
+
+        bool IsDefault { get; }
+    }
+}

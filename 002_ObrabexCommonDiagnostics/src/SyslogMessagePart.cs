@@ -1,0 +1,8 @@
+namespace Obrabex.Common.Diagnostics
+{
+    public enum SyslogMessagePart
+    {
+        Header,
+        Msg,
+    }
+}
