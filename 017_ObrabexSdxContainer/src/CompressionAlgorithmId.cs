@@ -11,5 +11,9 @@ namespace Obrabex.Sdx.Container
         None = 0,
         GZip = 1,
         LZMA = 2,
+        Deflate = 3,
+        Flate = Deflate,
+        Brotli = 4,
+        SnappyCompression = 5,
     }
 }

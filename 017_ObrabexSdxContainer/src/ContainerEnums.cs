@@ -34,6 +34,7 @@ namespace Obrabex.Sdx.Container
         /// are not read or checked for validity.
         /// </summary>
         UnencryptedHeaderOnly = 0x01,
+        HeaderOnly = UnencryptedHeaderOnly,
     }
 
     /// <summary>
@@ -62,6 +63,13 @@ namespace Obrabex.Sdx.Container
         /// Force nodes, and stream to be written in alfabetical order.
         /// </summary>
         ConsistentOrder = 0x10,
+        /// <summary>
+        /// The spellings the mobile client writes with: HeaderOnly for the package it sends (merged,
+        /// so that the directory hash and sizes can be read afterwards), IgnoreMacs for the file
+        /// list it uploads (no stream data).
+        /// </summary>
+        HeaderOnly = MergeTransaction,
+        IgnoreMacs = NoData,
     }
 
     /// <summary>
@@ -104,7 +112,15 @@ namespace Obrabex.Sdx.Container
         Aes256CBC = 3,
         PKCS7Padding = 16,
         AlgorithmMask = 0x0F,
-        PaddingMask = 0x30
+        PaddingMask = 0x30,
+        /// <summary>
+        /// The spellings policy code (DEM) uses. WithKeyred is a bit outside both masks, so the
+        /// cipher code does not read it.
+        /// </summary>
+        PlainText = None,
+        Aes128_1key = Aes128CBC | PKCS7Padding,
+        Aes256_2key = Aes256CBC | PKCS7Padding,
+        WithKeyred = 0x40
     }
 
     /// <summary>
@@ -127,6 +143,10 @@ namespace Obrabex.Sdx.Container
         /// be correctly saved. Usually this flag applies to key customization and similar elements.
         /// </summary>
         SaveWithNoData = 4,
+        /// <summary>
+        /// Metadata kept in the plain header; like every extension without Encrypted.
+        /// </summary>
+        UnencryptedMetadata = 8,
     };
 
     /// <summary>
@@ -141,5 +161,10 @@ namespace Obrabex.Sdx.Container
         Sha1 = 1,
         Sha256 = 2,
         Md5 = 3,
+        /// <summary>
+        /// Named by policy code for directory hashes; CalculateDirectoryHash computes Sha256 only.
+        /// </summary>
+        Sha512 = 4,
+        SHA256 = Sha256,
     }
 }

@@ -55,6 +55,15 @@ namespace Obrabex.Sdx.Container
 			if (algorithmId == CompressionAlgorithmId.LZMA)
 				return new LZMAStream(parentStream, compressionMode, leaveOpen);
 
+			if (algorithmId == CompressionAlgorithmId.Deflate)
+				return new DeflateStream(parentStream, compressionMode, leaveOpen);
+
+			if (algorithmId == CompressionAlgorithmId.Brotli)
+				return new BrotliStream(parentStream, compressionMode, leaveOpen);
+
+			if (algorithmId == CompressionAlgorithmId.SnappyCompression)
+				return new Snappier.SnappyStream(parentStream, compressionMode, leaveOpen);
+
 			return null;
 		}
 

@@ -34,7 +34,7 @@ namespace Obrabex.Sdx.Container
         IDirectoryNode Root { get; }
 		void UpdateExisting(Stream containerStream);
 		void Write(Stream containerStream, Stream outputStream, ContainerWriteOptions writeOptions);
-		void Read(Stream input, ContainerReadOptions options);
+		void Read(Stream input, ContainerReadOptions options = ContainerReadOptions.None);
 		void Clear();
 		void UndoChanges();
 

@@ -20,7 +20,7 @@ namespace Obrabex.Sdx.Container
 		DateTime LastAccessTimeUtc { get; set; }
 		byte[] Extra { get; set; }
 		IEnumerable<IStreamInfo> Streams { get; }
-		IStreamInfo FindStream(string streamName);
+		IStreamInfo FindStream(string streamName = null);
 		IStreamInfo AddStream(string streamName, object sourceHint, AlgorithmId algorithm, uint extra = 0);
 		void DeleteAllStreams();
 		void DeleteStream(string streamName);

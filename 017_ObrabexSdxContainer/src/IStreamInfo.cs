@@ -15,6 +15,6 @@ namespace Obrabex.Sdx.Container
 		uint Extra { get; set; }
 		object SourceHint { get; }
 
-		Stream Open(Stream containerStream, bool leaveOpen);
+		Stream Open(Stream containerStream, bool leaveOpen = true);
 	}
 }

@@ -52,12 +52,11 @@ namespace Obrabex.Sdx.Container.Details
             header.MustUnderstand = (byte)(mustUnderstand ? 1 : 0);
             
             long margins = 0;
-            if (size != -1)
+            if (size != -1 && contentsAlgId.IsHashingEnabled)
             {
-                margins = AlgorithmId.EstimateEncryptedSize(_headerEncryption, 16) // signature
-                    - 16; // the signature is a part of SizeOf field
+                margins = AlgorithmId.EstimateEncryptedSize(_headerEncryption, contentsAlgId.HashSize); // integrity footer, as updateChunkSize counts it
             }
-            header.SizeOf = size == -1 ? size : size + margins + AlgorithmId.EstimateEncryptedSize(_headerEncryption, contentsAlgId.HashSize);
+            header.SizeOf = size == -1 ? size : size + margins;
             header.Algorithm = contentsAlgId;
             header.Type = type;
             _currentChunkHeader = header;
@@ -137,7 +136,7 @@ namespace Obrabex.Sdx.Container.Details
 
             long dataEnd = _parentStream.Position;
             _currentChunkHeader.SizeOf = dataEnd - _currentChunkHeaderOffset.Value - AlgorithmId.EstimateEncryptedSize(_headerEncryption, 16);
-            if (_currentChunkHeader.Algorithm.HashingId != HashingId.None)
+            if (_currentChunkHeader.Algorithm.HashingId != HashAlgorithmId.None)
                 _currentChunkHeader.SizeOf += AlgorithmId.EstimateEncryptedSize(_headerEncryption, _currentChunkHeader.Algorithm.HashSize);
             _parentStream.Position = _currentChunkHeaderOffset.Value;
 

@@ -132,7 +132,7 @@ namespace Obrabex.Sdx.Container.Details
 
         void init()
         {
-            if (_hash == null && _algInfo.HashingId != HashingId.None)
+            if (_hash == null && _algInfo.HashingId != HashAlgorithmId.None)
                 _hash = _algInfo.CreateHash();
 
             if (_compression == null && _algInfo.CompressionId != CompressionAlgorithmId.None)
@@ -141,6 +141,9 @@ namespace Obrabex.Sdx.Container.Details
                 {
                     case CompressionAlgorithmId.Deflate:
                     case CompressionAlgorithmId.GZip:
+                    case CompressionAlgorithmId.LZMA:
+                    case CompressionAlgorithmId.Brotli:
+                    case CompressionAlgorithmId.SnappyCompression:
                         _compression = ContainerFactory.CreateCompressionStream(_algInfo.CompressionId, _parentStream, _mode, true);
                         if (_compression == null)
                             throw new UnsupportedContainerFormatException("Unexpected compression algorithm");

@@ -572,7 +572,7 @@ namespace Obrabex.Sdx.Container.Details
                                                         {
                                                             var ms = new MemoryStream();
                                                             InputDataProperties idp = ReadProcessedStream(decrypt, ms, null, th.Algorithm, null, null, _environment.MaxMemoryBuffer);
-                                                            container.ValidateHash(idp.Hash);
+                                                            decrypt.ValidateHash(idp.Hash);
                                                             if (_extensionHandler.ProcessExtension(this, th_result, (short)(ushort)((ushort)th.Type - 256), (byte)cth.Algorithm.EncryptionId != 0, ms.ToArray()))
                                                             {
                                                                 break;
@@ -730,7 +730,7 @@ namespace Obrabex.Sdx.Container.Details
                 }
                 if (t != null)
                 {
-                    writer.WriteChunkHeader(ChunkType.Transaction, -1, true, new AlgorithmId { HashingId = _directoryAlgorithm.HashingId });
+                    writer.WriteChunkHeader(ChunkType.FileData, -1, true, new AlgorithmId { HashingId = _directoryAlgorithm.HashingId });
                     t.WriteData(containerStream, writer, cancelTrigger, writeOptions);
                     writer.WriteChunkFooter(null);
                     writer.WriteChunkHeader(ChunkType.RootDirectory, -1, true, _directoryAlgorithm);

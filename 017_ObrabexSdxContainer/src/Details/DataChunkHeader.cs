@@ -25,7 +25,7 @@ namespace Obrabex.Sdx.Container.Details
             result.Magic = Streams.Util.ReadUInt16(input);
             result.Type = (ChunkType)Streams.Util.ReadUInt16(input);
             result.MustUnderstand = Streams.Util.ReadByte(input);
-            result.Algorithm = Details.AlgorithmId.Read(input);
+            result.Algorithm = AlgorithmId.Read(input);
             result.SizeOf = Streams.Util.ReadInt64(input);
 
             return result;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 
 using Obrabex.Sdx.Container.Details;
+using Obrabex.Sdx.Container.Streams;
 
 namespace Obrabex.Sdx.Container.Details
 {
@@ -22,7 +23,7 @@ namespace Obrabex.Sdx.Container.Details
         internal FileNode(Container container, Stream input, byte[] tempBuf) :
             base(container, input, tempBuf)
         {
-            var lengthUncompressed = Streams.Util.ReadInt64(input, tempBuf);
+            var lengthUncompressed = Util.ReadInt64(input, tempBuf);
             if (lengthUncompressed == -1)
                 _lengthUncompressed = null;
             else
@@ -65,7 +66,7 @@ namespace Obrabex.Sdx.Container.Details
         {
             WriteDirectoryEntryHeader(output, ChunkType.File, s_extraSize, options);
             
-            Streams.Util.Write(output, _lengthUncompressed != null ? _lengthUncompressed.Value : -1);
+            Util.Write(output, _lengthUncompressed != null ? _lengthUncompressed.Value : -1);
         }
 
         public override string ToString()

@@ -21,7 +21,7 @@ namespace Obrabex.Sdx.Container.Details
 
             result.StreamOffset = Streams.Util.DecodeLong(tempBuf, 0, 6);
             result.StreamLength = Streams.Util.DecodeLong(tempBuf, 6, 6);
-            result.Algorithm = Details.AlgorithmId.Decode(tempBuf, 12);
+            result.Algorithm = AlgorithmId.Decode(tempBuf, 12);
             result.NameLength = tempBuf[15];
 
             return result;

@@ -21,7 +21,7 @@ namespace Obrabex.Sdx.Container.Details
 
             result.CreationTimeUtc = Streams.Util.ReadFiletime(input);
             result.ExtraDataLength = Streams.Util.ReadInt32(input);
-            result.PlainTextHeaderAlgorithm = Details.AlgorithmId.Read(input);
+            result.PlainTextHeaderAlgorithm = AlgorithmId.Read(input);
 
             return result;
         }
