@@ -77,6 +77,9 @@ namespace Obrabex.Mobile.Mail.Common
         public static void FailedValidatingOwaCredentials(this ILogger logger, Exception ex, string user, string owaServer) =>
             logger.LogWarning(CoreLoggingEventCodes.FailedValidatingOwaCredentials, ex, "Failed validating user OWA credentials. User:[{0}]. OwaServer:[{1}].", user, owaServer);
 
+        public static void FailedLogin(this ILogger logger, Exception ex) =>
+            logger.LogWarning(CoreLoggingEventCodes.FailedLogin, ex, "Failed to log in to the mailbox.");
+
         public static void FailedChangingMessageClassification(this ILogger logger, Exception ex) =>
           logger.LogError(CoreLoggingEventCodes.FailedChangingMessageClassification, ex, "Failed loading classifications from ESI.");
         public static void ChangeClassificationFailedNoConnectivity(this ILogger logger) =>

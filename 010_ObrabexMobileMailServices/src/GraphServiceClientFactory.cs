@@ -1,5 +1,5 @@
 using Obrabex.Mobile.Common.Contracts;
-using Obrabex.Mobile.Mail.Common.Constants;
+using static Obrabex.Mobile.Mail.Common.Constants;
 using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Extensions;
 using Microsoft.Graph;

@@ -15,7 +15,7 @@ using System.Windows.Input;
 using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Exceptions;
 using Obrabex.Mobile.Mail.Common;
-using Obrabex.Mobile.Mail.Common.Constants;
+using static Obrabex.Mobile.Mail.Common.Constants;
 using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Extensions;
 using Obrabex.Mobile.Mail.Common.Messaging;

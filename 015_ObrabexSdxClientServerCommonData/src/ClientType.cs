@@ -8,6 +8,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData
         WsFed = 3,
         Saml2 = 4,
         AdfsUsernameMixed = 5,
+        Disabled = None,
+        SecureAccessSSO = Saml2,
+        PowerUnifiedSSO = WsFed,
     }
 
     public enum ClientType
@@ -33,5 +36,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData
         ApiService = 17,
         CPAdmin = 18,
         OfficeJs = 19,
+        MobileGeneric = Unknown,
+        MobileiPhone = iOS,
+        MobileAndroid = Android,
+        MobileWin = WindowsPhone,
     }
 }

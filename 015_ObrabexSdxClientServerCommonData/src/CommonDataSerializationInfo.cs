@@ -34,6 +34,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 
         Any = 0x1000,
         PromptIfDenied = 0x2000,
+        Prompt = PromptIfDenied,
+        DefaultCredentials = IntegratedWindowsAuthentication,
     }
 
     [Flags]

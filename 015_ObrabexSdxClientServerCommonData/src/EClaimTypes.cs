@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
 using System.Xml.Serialization;
-using Obrabex.Cryptography;
-using Obrabex.Sdx.Logging;
 
 namespace Obrabex.Sdx.ClientServer.CommonData
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Obrabex.Sdx.ClientServer.CommonData.ClientPolicies;
-using Obrabex.Sdx.Logging;
 
 
 namespace Obrabex.Sdx.ClientServer.CommonData

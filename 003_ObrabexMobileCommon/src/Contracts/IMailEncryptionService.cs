@@ -15,7 +15,7 @@ namespace Obrabex.Mobile.Common.Contracts
     /// <summary>
     /// Syncronises any dependant resources
     /// </summary>
-    Task Synchronize(bool force);
+    Task Synchronize(bool force = false);
 
     /// <summary>
     /// Decrypt a message.

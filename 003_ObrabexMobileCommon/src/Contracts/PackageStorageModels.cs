@@ -22,7 +22,18 @@ namespace Obrabex.Mobile.Common.Contracts
     /// <summary>settings</summary>
     Settings,
     /// <summary>Logs</summary>
-    Logs
+    Logs,
+    /// <summary>app data</summary>
+    Data,
+    /// <summary>files picked for upload</summary>
+    Upload,
+    /// <summary>temporary preview files</summary>
+    TempPreview,
+    Infos = Container,
+    Attachments = Attachment,
+    Caches = Cache,
+    Temporary = Temp,
+    Thumbnails = UserThumbnail
   }
 }
 
@@ -34,6 +45,9 @@ namespace Obrabex.Mobile.Common.Contracts
     /// <summary>normal file open</summary>
     Open,
     /// <summary>create if doesn't exist</summary>
-    Create
+    Create,
+    None = Open,
+    Read = Open,
+    Write = Create
   }
 }

@@ -12,13 +12,13 @@ namespace Obrabex.Mobile.Common.Models
     {
         private byte[] _content;
 
-        public ByteArrayAttachment(string id, string file, long? size, byte[] content, bool inline = false)
+        public ByteArrayAttachment(string contentId, string fileName, long? size, byte[] contents, bool isInline = false)
         {
-            Id = id;
-            Filename = file;
-            Inline = inline;
+            Id = contentId;
+            Filename = fileName;
+            Inline = isInline;
             Size = size;
-            _content = content;
+            _content = contents;
         }
 
         public string Id { get; }

@@ -23,7 +23,9 @@ namespace Obrabex.Mobile.Common.Models
     /// <summary>
     /// Unknown
     /// </summary>
-    Unknown = 3
+    Unknown = 3,
+    NotEnabled = Disabled,
+    Explicit = EnabledThenDisabled
   }
 
   public enum BioAuthStatus
@@ -56,7 +58,20 @@ namespace Obrabex.Mobile.Common.Models
     /// <summary>
     /// Bio Auth Sensor failure lockout
     /// </summary>
-    TooManyAttempts = 5
+    TooManyAttempts = 5,
+
+    /// <summary>
+    /// No device passcode is set up.
+    /// </summary>
+    PasscodeNotSetError = 6,
+
+    Value = Success,
+    Fail = Failed,
+    AuthenticationFailed = Failed,
+    Cancel = Cancelled,
+    UserCancled = Cancelled,
+    RetrievingFailed = BioDataChanged,
+    LockedOut = TooManyAttempts
   }
 
   public enum BioAuthenticationResultStatus
@@ -111,7 +126,33 @@ namespace Obrabex.Mobile.Common.Models
     /// <remarks>
     /// The error specified by this value is sent by Touch ID devices only.
     /// </remarks>
-    Denied = 8
+    Denied = 8,
+
+    /// <summary>
+    /// No device passcode is set up.
+    /// </summary>
+    PasscodeNotSetError = 9,
+
+    /// <summary>
+    /// The scan made while saving the credentials failed.
+    /// </summary>
+    ImplicitScanFailed = 10,
+
+    /// <summary>
+    /// The scan made while saving failed because the secure store was not set up.
+    /// </summary>
+    ImplicitScanFailedSecureStoreNotInitialized = 11,
+
+    /// <summary>
+    /// Biometric verification is needed again.
+    /// </summary>
+    NeedsReauthentication = 12,
+
+    Success = Succeeded,
+    Fail = Failed,
+    UserCancel = Canceled,
+    Cancelled = Canceled,
+    LockedOut = TooManyAttempts
   }
 
   public enum CredentialType
@@ -129,7 +170,35 @@ namespace Obrabex.Mobile.Common.Models
     /// <summary>
     /// Keychain touch settings (iOS Only).
     /// </summary>
-    Bio
+    Bio,
+
+    ExchangeCredentials = Exchange,
+    MailCredentials = Exchange,
+    OutlookCredentials = Exchange,
+    Credential = Exchange,
+    Secret = Exchange,
+    Sender = Exchange,
+    Smtp = Exchange,
+
+    /// <summary>
+    /// The ESI user and server; the password field holds the refresh token.
+    /// </summary>
+    Esi = ESI,
+    EsiCredentials = ESI,
+    RefreshToken = ESI,
+    EsiToken = ESI,
+    Token = ESI,
+    Encrypted = ESI,
+    SessionToken = ESI,
+    Obrabex = ESI,
+    ObrabexIdentity = ESI,
+    ObrabexMail = ESI,
+    Oidc = ESI,
+    Unknown = ESI,
+
+    BioProtected = Bio,
+    Biometric = Bio,
+    UserCredentials = Bio
   }
   [Flags]
   public enum RegistrationInformationRequired
@@ -158,7 +227,12 @@ namespace Obrabex.Mobile.Common.Models
     /// <summary>
     ///  The user's ESI server didn't check if the account already exists
     /// </summary>
-    AccountExistenceNotChecked = 1 << 4
+    AccountExistenceNotChecked = 1 << 4,
+
+    /// <summary>
+    /// The user must choose a password
+    /// </summary>
+    Password = 1 << 5
   }
   public enum AccountRegistrationResult
   {
@@ -170,7 +244,8 @@ namespace Obrabex.Mobile.Common.Models
     /// <summary>
     /// Account registration attempt was successful. Activation is required.
     /// </summary>
-    ActivationRequired = 1
+    ActivationRequired = 1,
+    NeedActivation = ActivationRequired
   }
 
   public enum BioAvailability

@@ -15,7 +15,7 @@ namespace Obrabex.Mobile.Common.Models
             return new Credentials(email?.Trim(), password, server?.Trim());
         }
 
-        public Credentials(string email, string password, string server)
+        public Credentials(string email, string password = null, string server = null)
         {
             Email = email;
             Password = password;

@@ -11,6 +11,8 @@ namespace Obrabex.Mobile.Common.Models
     None = 0,
     NoExtract = 1 << 0,
     NoPrint = 1 << 1,
+    DoNotExtract = NoExtract,
+    DoNotPrint = NoPrint,
   }
 
   public enum MessageType
@@ -20,7 +22,18 @@ namespace Obrabex.Mobile.Common.Models
     Received = 2,
     Sent = 3,
     Copy = 4,
-    Draft = 5
+    Draft = 5,
+    Drafts = Draft,
+    New_Draft = Draft,
+    SentMail = Sent,
+    Outbox = 6,
+    Package = 7,
+    Protected = Package,
+    Encrypted = Package,
+    Internal = 8,
+    Reader = Internal,
+    Unread = 9,
+    Original = 10
   }    
 
   public enum SendType
@@ -28,6 +41,8 @@ namespace Obrabex.Mobile.Common.Models
     New,
     Reply,
     ReplyAll,
-    Forward
+    Forward,
+    Plaintext,
+    External
   }
 }

@@ -9,6 +9,11 @@ namespace Obrabex.Mobile.Common.Models
     Error = 2,
     Warning = 3,
     Update = 4,
-    Information = 4
+    Information = 4,
+    None = Unknown,
+    Opened = Success,
+    Failed = Error,
+    Revoked = Warning,
+    Updated = Update
   }
 }

@@ -11,6 +11,7 @@ namespace Obrabex.Mobile.Mail.Common.Contracts
         string SyncState { get; set; }
         CachedMessage Get(string mailId);
         bool Contains(string id);
+        void Remove(string id);
         Task Add(IMailMessage mail, CachedState loadedState);
         void Update(IEnumerable<IMailMessage> messages, CachedState loadedState);
         void Sync(IEnumerable<CacheSync> syncItems);

@@ -8,8 +8,8 @@ namespace Obrabex.Mobile.Mail.Common.Contracts
         bool IsEnrolled { get; }
         string EnrolledAccount { get; }
         OpenContainerStartupHint SignInSuccessCallbackHint { get; }
-        void LoginAndEnrollAccount(string identity, OpenContainerStartupHint hint = null);
-        void Logout(string identity);
+        void LoginAndEnrollAccount(string identity = null, OpenContainerStartupHint hint = null);
+        void Logout(string identity = null);
         string GetConfigValue(string key);
     }
 }

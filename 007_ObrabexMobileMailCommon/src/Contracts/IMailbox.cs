@@ -12,7 +12,7 @@ namespace Obrabex.Mobile.Mail.Common.Contracts
         bool CanSearchMessages { get; }
         event EventHandler SentMessageAdded;
 
-        Task<IEnumerable<IMailboxFolder>> GetRootFolders(bool force);
+        Task<IEnumerable<IMailboxFolder>> GetRootFolders(bool ignoreCache = false);
         Task<IEnumerable<IMailboxFolder>> GetFolders(bool force);
         Task<IMailboxFolder> GetFolder(string folderId);
         Task SendMessage(ISentMailMessage sentMessage);

@@ -260,7 +260,7 @@ namespace Obrabex.Mobile.Mail.Common.Extensions
                 return root;
             }
 
-            var subFolders = await root.GetSubFolders(forceCacheRefresh: false);
+            var subFolders = await root.GetSubFolders(ignoreCache: false);
             foreach (var sub in subFolders)
             {
                 var subSearchResult = await sub.FindFolderRecursive(func);

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
+using System.Linq;
+using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Obrabex.Common.Crypto;
 using Obrabex.Sdx.Container;
+using IContainer = Obrabex.Sdx.Container.IContainer;
 
 
 namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
@@ -316,7 +318,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
     #region DataExchangeMechanism and its dependent types
 
     [Serializable]
-    [XmlType(Namespace = "http://sdx.vendor.example/namespace/clientpolicies/1")]
+    [XmlType(Namespace = Namespaces.ClientPolV1)]
     public class DataExchangeMechanism : GeneratedByServerPolicies
     {
         [XmlAttribute]
@@ -425,12 +427,12 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 
         public DataExchangeMechanism DeepCopy()
         {
-            var formatter = new BinaryFormatter();
+            var formatter = new DataContractSerializer(typeof(DataExchangeMechanism), GetType().Assembly.GetTypes().Where(t => typeof(DEMConfiguration).IsAssignableFrom(t)));
             using (var memStream = new MemoryStream())
             {
-                formatter.Serialize(memStream, this);
+                formatter.WriteObject(memStream, this);
                 memStream.Position = 0;
-                return (DataExchangeMechanism)formatter.Deserialize(memStream);
+                return (DataExchangeMechanism)formatter.ReadObject(memStream);
             }
         }
 
@@ -471,7 +473,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         [Obsolete("Use GetEncryptionAlgorithm instead")]
         public SectorEncryptionAlgorithm GetSectorEncryptionAlgorithm()
         {
-            return GetEncryptionAlgorithm();
+            return (SectorEncryptionAlgorithm)GetEncryptionAlgorithm();
         }
 
         public EncryptionAlgorithm GetEncryptionAlgorithm()

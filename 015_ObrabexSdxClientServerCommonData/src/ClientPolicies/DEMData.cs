@@ -12,7 +12,11 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         Sha1 = 0x0001,
         Sha256 = 0x0002,
         Sha512 = 0x0004,
-        Md5 = 0x0008
+        Md5 = 0x0008,
+        SHA1 = Sha1,
+        SHA256 = Sha256,
+        SHA512 = Sha512,
+        MD5 = Md5
     }
 
     [XmlType(Namespace = Namespaces.ClientPolV1)]
@@ -40,7 +44,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         /// See also ClientType web access.
         WebAccess,
         Gateway,
-        RbpGateway
+        RbpGateway,
+        SDX = Client
     }
 
     [XmlType(Namespace = Namespaces.ClientPolV1)]
@@ -87,7 +92,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         /// </summary>
         EmailBody,
         Workspace,
-        Transfer
+        Transfer,
+        None = Unknown,
+        Plaintext = EmailPlainText
     }
 
     /// <summary>
@@ -179,7 +186,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         /// It was not, however, combined with timeout as there are customers using this option in email policies
         /// who would rather the email discovery not fail.
         /// </remarks>
-        RbpFail = 0x00002000
+        RbpFail = 0x00002000,
+        Mobile = EmailClient
     }
 
     [Flags]
@@ -205,6 +213,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         /// <summary>
         /// Sdx Engine, DemOpenDocument, etc utilize this
         /// </summary>
-        Packager
+        Packager,
+        Mobile = EmailClient
     }
 }

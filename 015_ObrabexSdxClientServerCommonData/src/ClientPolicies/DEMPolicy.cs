@@ -9,6 +9,7 @@ using System.Threading;
 using System.Text.RegularExpressions;
 using Obrabex.Sdx.ClientServer.CommonData.Eval;
 using Obrabex.Sdx.Container;
+using IContainer = Obrabex.Sdx.Container.IContainer;
 
 namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 {

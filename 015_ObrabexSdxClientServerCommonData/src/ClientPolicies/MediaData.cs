@@ -24,7 +24,10 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
     {
         MailboxFullInbox,
         Mailbox,
-        Reader
+        Reader,
+        All = MailboxFullInbox,
+        SecureBrowser = Mailbox,
+        MobileDataOnly = Reader
     }
 
     [XmlRoot(Namespace = Namespaces.ClientPolV1)]

@@ -1,4 +1,3 @@
-using Obrabex.Sdx.ClientServer.CommonData.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;

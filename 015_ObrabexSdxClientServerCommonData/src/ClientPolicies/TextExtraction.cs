@@ -8,19 +8,6 @@ using Obrabex.Sdx.Container;
 
 namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 {
-    /// <summary>
-    /// Options that control how text extraction proceeds and which formats are supported
-    /// </summary>
-    [Flags]
-    public enum ExtractTextOptions
-    {
-        None = 0,
-        KeepMetaData = 0x001,
-        MimeTextHasSubject = 0x100,
-        TextIfPlainText = 0x1000,
-        RedactOleThumbnails = 0x2000,
-    }
-
     public interface ITextExtractionResult
     {
         string Text { get; }

@@ -32,24 +32,4 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
         End,
         All
     }
-
-    [Flags]
-    public enum NormalizationKind
-    {
-        None = 0,
-        ToLower = 'L',
-        ToUpper = 'U',
-        RemoveWhitespace = 'S',
-        RemovePunctuation = 'P',
-        LeaveAlpha = 'A',
-        LeaveDigits = 'D',
-        LeaveAlphanumeric = 'N',
-        LeaveRange = '[',
-        RemoveRange = '^',
-        RemoveDiacritics = 'R',
-        Trim = 'T',
-        ApplyToCaptures = 'C',
-        Replace = '(',
-        RegexReplace = '{',
-    }
 }

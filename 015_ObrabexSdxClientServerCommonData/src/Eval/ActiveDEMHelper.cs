@@ -1,6 +1,5 @@
 using Obrabex.Sdx.ClientServer.CommonData.ClientPolicies;
 using Obrabex.Sdx.ClientServer.CommonData.Search;
-using Obrabex.Sdx.ClientServer.CommonData.Serialization;
 using Obrabex.Sdx.Container;
 using System;
 using System.Collections.Generic;
@@ -181,7 +180,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
             foreach (DEMRule rule in ExpandRules(conditions.TemplateExpander, rules)) {
                 ruleNum++;
                 var prevState = clone(backup);
-                bool? evaluationResult;
+                bool evaluationResult;
                 if (!dc.Evaluate(rule, backup, cancel, out evaluationResult)) {
                     di = buildDemInfo(dc, backup, conditions, isSupportedOverride, cancel);
                     di.StopRuleId = rule.Id ?? $"#{ruleNum}{(string.IsNullOrEmpty(rule.RuleDescription)? "" : " // "+rule.RuleDescription)}";

@@ -4,6 +4,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
 {
 	public class ExpressionSerializationFormat : IDisposable
 	{
+		public const string Namespace = Namespaces.QueryV1;
+
 		static bool s_defaultLegacy = true;
 
 		[ThreadStatic]

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Obrabex.Mobile.Mail.Common.Contracts
+{
+    public interface IReviewService
+    {
+        Task RequestReview();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+using Obrabex.Mobile.Mail.Common.Models;
+
+namespace Obrabex.Mobile.Mail.Common.Contracts
+{
+    public interface ISalesforceConnectorService
+    {
+        Task<bool> PostReceipt(string receipt, string distributor);
+        Task<SubscriptionStatus> GetSubscriptionStatus();
+    }
+}

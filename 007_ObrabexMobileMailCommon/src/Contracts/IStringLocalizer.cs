@@ -1,0 +1,7 @@
+namespace Obrabex.Mobile.Mail.Common.Contracts
+{
+    public interface IStringLocalizer
+    {
+        string Localize(string text);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Obrabex.Mobile.Mail.Common.Messaging
+{
+    public enum MailItemEventType
+    {
+        Read,
+        Unread
+    }
+}

@@ -1,0 +1,9 @@
+namespace Obrabex.Mobile.Mail.Common.Models
+{
+    public enum BackgroundSyncResultStatus
+    {
+        Success,
+        Failed,
+        InternalFail
+    }
+}

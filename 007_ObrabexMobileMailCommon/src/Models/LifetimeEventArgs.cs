@@ -1,0 +1,8 @@
+using System;
+
+namespace Obrabex.Mobile.Mail.Common.Models
+{
+    public class LifetimeEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrabex.Mobile.Mail.Common.Models
+{
+    public class MailboxOperationData
+    {
+        public string ItemId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrabex.Mobile.Mail.Common.Models
+{
+    public class MarkAsOperationData : MailboxOperationData
+    {
+        public bool MarkAsRead { get; set; }
+    }
+}

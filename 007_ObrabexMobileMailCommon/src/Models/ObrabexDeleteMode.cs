@@ -1,0 +1,9 @@
+namespace Obrabex.Mobile.Mail.Common.Models
+{
+    public enum ObrabexDeleteMode
+    {
+        HardDelete,
+        SoftDelete,
+        MoveToDeletedItems
+    }
+}

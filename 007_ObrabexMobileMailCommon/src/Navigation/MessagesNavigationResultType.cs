@@ -1,0 +1,9 @@
+namespace Obrabex.Mobile.Mail.Common.Navigation
+{
+    public enum MessagesNavigationResultType
+    {
+        SingleMoveMessage,
+        MultipleMoveMessages,
+        DeleteMessage
+    }
+}

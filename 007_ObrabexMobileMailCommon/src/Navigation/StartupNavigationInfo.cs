@@ -1,0 +1,6 @@
+namespace Obrabex.Mobile.Mail.Common.Navigation
+{
+    public class StartupNavigationInfo
+    {
+    }
+}
