@@ -16,6 +16,8 @@ using System.Security.Cryptography.X509Certificates;
 using Obrabex.Sdx.ClientServer.CommonData.Search;
 
 using CPFaultDetail = Obrabex.Sdx.ClientServer.CSLib.cp.v1.CPFaultDetails;
+using ClientPolicies = Obrabex.Sdx.ClientServer.CommonData.ClientPolicies;
+using DEMPolicy = Obrabex.Sdx.ClientServer.CommonData.ClientPolicies.DEMPolicy;
 using Obrabex.Sdx.ClientServer.CSLib.Internal;
 using Obrabex.Sdx.ClientServer.CSLib.Interfaces;
 using System.ServiceModel.Channels;
@@ -382,7 +384,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib
 			return callService<IAccountAsync, ServiceInfo>(proxy => ((IAccount)proxy).GetService(serviceType, serviceParameters, via));
 		}
         
-		public Task<SynchronisationUpdate> SynchronizeAsync(SynchronisationVersion previousVersion, string[] activePolicyIds)
+		public Task<SynchronisationUpdate> SynchronizeAsync(SynchronisationVersion previousVersion, string[] activePolicyIds = null)
 		{
 			return callServiceAsync<IAccountAsync, SynchronisationUpdate>((proxy, context) =>
 				apm2tap(iar => proxy.BeginSynchronize(previousVersion, activePolicyIds, iar, context), proxy.EndSynchronize)

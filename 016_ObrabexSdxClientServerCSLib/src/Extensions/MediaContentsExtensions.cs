@@ -10,12 +10,12 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Extensions
 {
     public static class MediaContentsExtensions
     {
-        public static void CalculateHashes(this MediaContents @this, Stream stream, DEMHashAlgorithms algorithms, Action<long> progress)
+        public static void CalculateHashes(this MediaContents @this, Stream stream, DEMHashAlgorithms algorithms, Action<long> progress = null)
         {
             CalculateHashesAndUploadParts (@this, stream, algorithms, null, progress);
         }
 
-        public static void CalculateHashes(this MediaContents @this, string addbccAddress, Stream stream, DEMHashAlgorithms algorithms, Action<long> progress)
+        public static void CalculateHashes(this MediaContents @this, string addbccAddress, Stream stream, DEMHashAlgorithms algorithms, Action<long> progress = null)
         {
             if (!string.IsNullOrEmpty (addbccAddress) && System.Text.RegularExpressions.Regex.Match (addbccAddress, "[-'\\w\\._%&={}+#]+@[\\w.-]+\\.[\\w-]{2,}").Success) {
                 string addbccAddressLower = addbccAddress.ToLowerInvariant ();

@@ -44,4 +44,25 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Internal
         IAsyncResult BeginPing(AsyncCallback callback, object asyncState);
         string EndPing(IAsyncResult result);
     }
+
+    // ReSharper disable once InconsistentNaming
+    [ServiceContractAttribute(Namespace = "http://sdx.obrabex.com/namespace/cp/1", Name = "IMedia")]
+    [XmlSerializerFormatAttribute]
+    internal interface IMediaAsync : IMedia
+    {
+    }
+
+    // ReSharper disable once InconsistentNaming
+    [ServiceContractAttribute(Namespace = "http://sdx.obrabex.com/namespace/cp/1", Name = "ITokenExchange")]
+    [XmlSerializerFormatAttribute]
+    internal interface ITokenExchangeAsync : ITokenExchange
+    {
+    }
+
+    // ReSharper disable once InconsistentNaming
+    [ServiceContractAttribute(Namespace = "http://sdx.obrabex.com/namespace/cp/1", Name = "IAccountRegistration")]
+    [XmlSerializerFormatAttribute]
+    internal interface IAccountRegistrationAsync : IAccountRegistration
+    {
+    }
 }

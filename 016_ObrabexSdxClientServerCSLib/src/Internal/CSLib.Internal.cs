@@ -2,7 +2,7 @@
  * Hooks into every client call to the service. An endpoint behaviour registers a message inspector
  * that works in two steps. Before each request, it takes per-call data from an OpContextProvider
  * found on the current OperationContext and writes a client info header, a security token header,
- * the SOAP content type and an optional cookie. After each reply, it stores the server time from a
+ * and an optional cookie. After each reply, it stores the server time from a
  * ServerInfo header back into that same provider. Platform-dependent steps go through a WcfQuirks
  * instance. For Mono, a ClientBase subclass and a matching ChannelFactory route channel creation
  * to one registered per-contract client and invoke operations by name.
@@ -94,7 +94,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Internal {
 			// Add the 'Security' header to the outgoing request.
 			request.Headers.Add(new SecurityHeader { Token = p.Token });
 
-			// Set the expected content-type from the CP WCF Web service.
+			// The HTTP request property carries the cookie.
 			System.ServiceModel.Channels.HttpRequestMessageProperty m;
 			// An HTTP request property already on the message is reused, so headers set earlier on
 			// it are kept. Otherwise, a new property is attached under the same key.
@@ -104,10 +104,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Internal {
 				m = new System.ServiceModel.Channels.HttpRequestMessageProperty();
 				request.Properties[System.ServiceModel.Channels.HttpRequestMessageProperty.Name] = m;
 			}
-			// The indexer replaces any Content-Type already present. For example, an Action of
-			// urn:a/Get gives application/soap+xml; charset=utf-8; action="urn:a/Get", the SOAP
-			// 1.2 form that carries the action as a media type parameter.
-			m.Headers[HttpRequestHeader.ContentType] = $"application/soap+xml; charset=utf-8; action=\"{request.Headers.Action}\"";
+			// WCF writes the content type itself: application/soap+xml; charset=utf-8; action="..."
 
 			// Set the cookie
 			if (p.Cookie != null) {

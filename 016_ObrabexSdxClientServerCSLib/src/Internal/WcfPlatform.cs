@@ -14,5 +14,6 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Internal
         Mono = 0x04,
         Windows = 0x10,
         Jit = 0x20,
+        WindowsNotBlocking = 0x40,
     }
 }

@@ -43,6 +43,12 @@ namespace Obrabex.Sdx.ClientServer.CSLib.cp.v1
         PendingAccessRequests = 0x00000010,
 
         /// <summary>
+        /// Alias for pendingaccessrequests
+        /// </summary>
+        [EnumMember]
+        AccessRequests = 0x00000010,
+
+        /// <summary>
         /// The &lt;contents&gt; element but additionally with all the aggregated message statistics should be included in the returned information.
         /// </summary>
         [EnumMember]
@@ -83,6 +89,12 @@ namespace Obrabex.Sdx.ClientServer.CSLib.cp.v1
         /// </summary>
         [EnumMember]
         Default = 0x00000001,
+
+        /// <summary>
+        /// Alias for default: the properties and the medialabel element
+        /// </summary>
+        [EnumMember]
+        Properties = 0x00000001,
 
         /// <summary>
         /// Alias for accessdeniedevents,otherevents
@@ -146,6 +158,12 @@ namespace Obrabex.Sdx.ClientServer.CSLib.cp.v1
         /// </summary>
         [EnumMember]
         NoResults = 0x01,
+
+        /// <summary>
+        /// Alias for noresults: only the count of the results
+        /// </summary>
+        [EnumMember]
+        NoCount = 0x01,
 
         /// <summary>
         /// Do not trim each result names and timestamps of the senders and recipients to remove domain sections of the
