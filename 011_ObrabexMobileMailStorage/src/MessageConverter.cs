@@ -40,7 +40,7 @@ namespace Obrabex.Mobile.Mail.Storage
         {
             var attachmentSerializer = new Newtonsoft.Json.JsonSerializer();
             attachmentSerializer.Converters.Add(new AttachmentConverter(_basePath, _toFolderPath));
-            var message = attachmentSerializer.Deserialize<Common.Models.MailMessage>(reader);
+            var message = attachmentSerializer.Deserialize<Obrabex.Mobile.Common.Models.MailMessage>(reader);
             return message;
         }
 

@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Obrabex.Mobile.Common;
 using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Exceptions;
+using Obrabex.Mobile.Common.Models;
+using Obrabex.Mobile.Mail.Storage.keys;
 using Obrabex.Mobile.Mail.Storage.models;
 
 namespace Obrabex.Mobile.Mail.Storage

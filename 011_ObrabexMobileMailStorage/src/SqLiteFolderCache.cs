@@ -44,6 +44,23 @@ namespace Obrabex.Mobile.Mail.Storage
             }
         }
 
+        public void Remove(string id)
+        {
+            Lock.WaitOne();
+            try
+            {
+                using (var context = CreateContext())
+                {
+                    Remove(context, id);
+                    context.InvokeWithRetries(c => c.SaveChanges(), 3);
+                }
+            }
+            finally
+            {
+                Lock.ReleaseMutex();
+            }
+        }
+
         public async Task Add(IMailMessage message, CachedState loadedState)
         {
             if (message == null)
