@@ -4,7 +4,6 @@ using Obrabex.Sdx.ClientServer.CommonData.ClientPolicies;
 using Obrabex.Sdx.ClientServer.CSLib.Extensions;
 using Obrabex.Mobile.Common.Contracts;
 using System.ServiceModel.Channels;
-using Obrabex.Sdx.ClientServer.WcfCSLib;
 using System;
 
 namespace Obrabex.Mobile.ESI

@@ -11,8 +11,8 @@ using Obrabex.Sdx.ClientServer.CommonData;
 using System.Security.Authentication;
 using Obrabex.Common.Crypto;
 using Obrabex.Sdx.ClientServer.CSLib.cp.v1;
-using Obrabex.Sdx.ClientServer.CommonData.CommonErrorSubCodes;
 using Obrabex.Sdx.ClientServer.CommonData.ClientPolicies;
+using SecurityQuestion = Obrabex.Sdx.ClientServer.CSLib.cp.v1.SecurityQuestion;
 
 namespace Obrabex.Mobile.ESI
 {
@@ -54,7 +54,7 @@ namespace Obrabex.Mobile.ESI
                 Logger.GettingAdditionalRegistrationInformation(upn);
                 using (var connection = CreateAnonymousConnection())
                 {
-                    return connection.Registration_GetAdditionalInfoRequirements(upn, null);
+                    return (RegistrationInformationRequired)Enum.Parse(typeof(RegistrationInformationRequired), connection.Registration_GetAdditionalInfoRequirements(upn, null).ToString());
                 }
             }
             catch (ConnectionPointException cpEx)
@@ -117,7 +117,7 @@ namespace Obrabex.Mobile.ESI
                         Text = info.Captcha.Answer
                     };
 
-                    return connection.Registration_CreateAccount(userInfo, questions.ToArray(), info.Password, null, captcha, true);
+                    return (AccountRegistrationResult)connection.Registration_CreateAccount(userInfo, questions.ToArray(), info.Password, null, captcha, true);
                 }
             }
             catch (ConnectionPointException ESIEx)

@@ -54,7 +54,7 @@ namespace Obrabex.Mobile.ESI
             return options;
         }
 
-        internal async Task Synchronize(bool force)
+        internal async Task Synchronize(bool force = false)
         {
             var deviceStorage = DeviceStorage;
 

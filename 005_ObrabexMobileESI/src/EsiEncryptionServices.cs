@@ -37,7 +37,7 @@ namespace Obrabex.Mobile.ESI
             IDeviceSettings deviceSettings,
             IEsiTokenService tokenService,
             ILogger logger,
-            IKeyStorageProvider keyStorageProvider) : base(deviceStorage, credentialStore, deviceSettings, tokenService, logger)
+            IKeyStorageProvider keyStorageProvider) : base(deviceStorage, credentialStore, deviceSettings, (ITokenCache)tokenService, logger)
         {
             _keyStorageProvider = keyStorageProvider;
         }

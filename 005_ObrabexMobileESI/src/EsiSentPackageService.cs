@@ -15,7 +15,7 @@ namespace Obrabex.Mobile.ESI
     public class EsiSentPackageService : EsiBaseService, ISentPackageService
     {
         public EsiSentPackageService(IDeviceStorage deviceStorage, ICredentialStore credentialStore, IDeviceSettings deviceSettings, IEsiTokenService tokenService, ILogger logger) 
-            : base(deviceStorage, credentialStore, deviceSettings, tokenService, logger)
+            : base(deviceStorage, credentialStore, deviceSettings, (ITokenCache)tokenService, logger)
         {
         }
 

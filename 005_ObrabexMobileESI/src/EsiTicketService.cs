@@ -12,7 +12,7 @@ namespace Obrabex.Mobile.ESI
     {
         public EsiTicketService(IDeviceSettings deviceSettings, ICredentialStore credentialStore, 
             IDeviceStorage deviceStorage, IEsiTokenService tokenService, ILogger logger) 
-            : base(deviceStorage, credentialStore, deviceSettings, tokenService, logger)
+            : base(deviceStorage, credentialStore, deviceSettings, (ITokenCache)tokenService, logger)
         { }
 
         public async Task<byte[]> GetTicket(string nonce, string serviceName, string returnUrl)

@@ -106,7 +106,7 @@ namespace Obrabex.Mobile.ESI
 
 			var source = Encoding.ASCII.GetBytes(sourcestring);
 
-			var md5 = Common.Crypto.CryptoFactory.CreateMD5();
+			var md5 = Obrabex.Common.Crypto.CryptoFactory.CreateMD5();
 
 			var destination = md5.ComputeHash(source);
 

@@ -70,7 +70,7 @@ namespace Obrabex.Mobile.Services
             }
             else if (body.PlainText != null)
             {
-                return PlainTextToHtml(body.PlainText);
+                return PlainTextToHtml(body.PlainText, false, false);
             }
 
             return null;

@@ -10,7 +10,7 @@ namespace Obrabex.Mobile.Common.Contracts
     void ShowAlert(string title, string message, AlertAction firstButtonAction);
     void ShowAlert(string title, string message, AlertAction firstButtonAction, AlertAction secondButtonAction);
     void ShowInputAlert(string title, string message, string dismissText, TextField field, Action<string> callback);
-    void ShowActionSheet(string title, string message, AlertAction[] actions);
+    void ShowActionSheet(string title, string message, params AlertAction[] actions);
     void DismissAlerts(Action completionHandler);
   }
 }
