@@ -52,7 +52,7 @@ namespace Obrabex.Mobile.Ews
         {
             switch (mailboxType)
             {
-                case Common.Contracts.MailboxType.Exchange:
+                case Common.Contracts.MailboxType.Reader:
                     return _readerMailbox.Value;
                 case Common.Contracts.MailboxType.Office365:
                     if (_deviceServices.Settings.GetMailboxMode() != MailboxMode.NoConnect)

@@ -5,6 +5,7 @@ using Obrabex.Mobile.Mail.Common.Models;
 using Microsoft.Exchange.WebServices.Data;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using EventType = Microsoft.Exchange.WebServices.Data.EventType;
 
 namespace Obrabex.Mobile.Ews.Exchange
 {
