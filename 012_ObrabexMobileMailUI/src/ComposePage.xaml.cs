@@ -4,6 +4,7 @@ using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Models;
 using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.UI.Localization;
+using Obrabex.Mobile.Mail.ViewModels;
 using Prism.Ioc;
 using Xamarin.Forms;
 
@@ -179,5 +180,8 @@ namespace Obrabex.Mobile.Mail.UI
 
         void Expander_OnClicked(object sender, EventArgs e) 
             => ExpandableToField.IsVisible = ! ExpandableToField.IsVisible;
+
+        void Recipient_TextChanged(object sender, TextChangedEventArgs e)
+            => ((RecipientCollectionViewModel)((BindableObject)sender).BindingContext).SearchText = e.NewTextValue;
     }
 }

@@ -11,7 +11,6 @@ using Xamarin.Forms.Xaml;
 namespace Obrabex.Mobile.Mail.UI
 {
 	[XamlCompilation(XamlCompilationOptions.Compile)]
-	[XamlFilePath("HelpPage.xaml")]
 	public partial class HelpPage : ContentPage
 	{
 		private double _width;

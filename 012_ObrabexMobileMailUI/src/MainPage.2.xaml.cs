@@ -1,4 +1,3 @@
-using FFImageLoading;
 using Prism.Navigation;
 using Obrabex.Mobile.Mail.Common;
 using Obrabex.Mobile.Mail.ViewModels;
@@ -9,7 +8,6 @@ using Xamarin.Forms.Xaml;
 using Obrabex.Mobile.Mail.UI.Controls;
 using Obrabex.Mobile.Mail.UI.Converters;
 using Obrabex.Mobile.Mail.UI.Localization;
-using Obrabex.Mobile.Mail.UI.Resources;
 using iOSSpecific = Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
 namespace Obrabex.Mobile.Mail.UI
@@ -21,27 +19,8 @@ namespace Obrabex.Mobile.Mail.UI
         private ImageButton DevToolsButton;
         private SfPullToRefresh PullToRefresh;
         private SfTreeView FolderList;
-
-        #endregion
-
-        #region Constructors
-
-        /// <summary>
-        /// Main page constructor
-        /// </summary>
-        public MainPage()
-        {
-            InitializeComponent();
-
-#if DEVTOOLS
-            if (Device.RuntimePlatform == Device.iOS)
-            {
-                // WareShare image caching seems to not work correctly on iOS 
-                // requires restart to clear them remove in production 
-                ImageService.Instance.Config.DownloadCache.RemoveOldEntries();
-            }
-#endif
-        }
+        private readonly ResourceDictionary DarkTheme = new Styles.DarkTheme();
+        private readonly ResourceDictionary LightTheme = new Styles.LightTheme();
 
         #endregion
 
@@ -248,6 +227,8 @@ namespace Obrabex.Mobile.Mail.UI
             detailPage.SetDynamicResource(VisualElement.BackgroundColorProperty, "BackgroundColor");
             Detail = detailPage;
         }
+
+        private object LoadFolderItemTemplate() => new al { parentValues = new object[] { Flyout } }.LoadDataTemplate();
 
         /// <summary>
         /// Places the element in the accessibility tree on iOS only

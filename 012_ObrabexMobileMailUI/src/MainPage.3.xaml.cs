@@ -11,6 +11,8 @@ namespace Obrabex.Mobile.Mail.UI
     {
         private sealed partial class al
         {
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 var grid = new Grid

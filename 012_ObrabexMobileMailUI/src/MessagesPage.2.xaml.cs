@@ -8,6 +8,8 @@ namespace Obrabex.Mobile.Mail.UI
     {
         private sealed partial class SwipeActionsTemplate
         {
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 var actionsGrid = new Grid();

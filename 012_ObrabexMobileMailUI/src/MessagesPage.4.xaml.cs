@@ -4,14 +4,8 @@ namespace Obrabex.Mobile.Mail.UI
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MessagesPage : MessagesContentPage
     {
-        public MessagesPage()
-        {
-            InitializeComponent();
-        }
-
         private DataTemplate CreateMessageTemplate()
         {
             return new DataTemplate(() =>

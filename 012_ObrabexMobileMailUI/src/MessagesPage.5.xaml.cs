@@ -5,16 +5,10 @@ using Xamarin.Forms.Xaml;
 
 namespace Obrabex.Mobile.Mail.UI
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     [SuppressMessage("Redundancy", "RCS1163:Unused parameter.", Justification = "XAML")]
     [SuppressMessage("Redundancy", "RCS1213:Remove unused member declaration.", Justification = "XAML")]
     public partial class MessagesPage : MessagesContentPage
     {
-        public MessagesPage()
-        {
-            InitializeComponent();
-        }
-
         private sealed class MessageItemTemplate
         {
             private readonly VisualElement owner;

@@ -7,13 +7,12 @@ namespace Obrabex.Mobile.Mail.UI
 {
 	// Learn more about making custom code visible in the Xamarin.Forms previewer
 	// by visiting https://aka.ms/xamarinforms-previewer
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class MessagesPage : Controls.MessagesContentPage
 	{
-		public MessagesPage()
-		{
-			InitializeComponent();
+		private SfPullToRefresh MessagesPullToRefresh => PullToRefresh;
 
+		private void AddRefreshTrigger()
+		{
 			var trigger = new DataTrigger(typeof(SfPullToRefresh))
 			{
 				Binding = new Binding

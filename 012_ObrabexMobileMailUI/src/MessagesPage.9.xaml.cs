@@ -5,12 +5,12 @@ using Xamarin.Forms.Xaml;
 
 namespace Obrabex.Mobile.Mail.UI
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("MessagesPage.xaml")]
     public partial class MessagesPage : MessagesContentPage
     {
         private sealed partial class MessageCellTemplate
         {
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 var item = new SelectableViewCell();

@@ -30,6 +30,18 @@ namespace Obrabex.Mobile.Mail.UI
         public MessagesPage()
         {
             InitializeComponent();
+            AddRefreshTrigger();
+            var cellTemplate = new DataTemplate(new MessageCellTemplate { parentValues = new object[] { this } }.LoadDataTemplate);
+            MessageList.ItemTemplate = new MailItemTemplateSelector
+            {
+                InboxTemplate = cellTemplate,
+                ReadTemplate = cellTemplate,
+                DraftTemplate = new DataTemplate(new MessageItemTemplate(this).LoadDataTemplate),
+                OutboxTemplate = CreateMessageTemplate(),
+                ExternalTemplate = new DataTemplate(LoadDataTemplate)
+            };
+            MessageList.RightSwipeTemplate = new DataTemplate(new SwipeActionsTemplate { parentValues = new object[] { this } }.LoadDataTemplate);
+            MessageList.LeftSwipeTemplate = CreateDeleteSwipeTemplate();
             Xamarin.Forms.NavigationPage.SetHasBackButton(this, true);
             Xamarin.Forms.NavigationPage.SetBackButtonTitle(this, string.Empty);
 

@@ -16,11 +16,8 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Log = NLog.Logger;
-
 namespace Obrabex.Mobile.Mail.UI
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ObrabexIdentityPage : ContentPage
     {
         private WebView browser;
@@ -38,11 +35,6 @@ namespace Obrabex.Mobile.Mail.UI
         private LoginEntry Password;
         private Button Continue;
         private Button Login;
-
-        public ObrabexIdentityPage()
-        {
-            InitializeComponent();
-        }
 
         private void InitializeComponent()
         {

@@ -1,6 +1,4 @@
-using Obrabex.Mobile.Common.API.Responses;
 using Obrabex.Mobile.Mail.Common;
-using Obrabex.Mobile.Mail.Common.State;
 using Obrabex.Mobile.Mail.UI.Behaviors;
 using Obrabex.Mobile.Mail.UI.Controls;
 using Obrabex.Mobile.Mail.UI.Converters;
@@ -11,15 +9,9 @@ using Xamarin.Forms.Xaml;
 
 namespace Obrabex.Mobile.Mail.UI
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class SentPackagesPage : ContentPage
 	{
 		private ListView MessageList;
-
-		public SentPackagesPage()
-		{
-			InitializeComponent();
-		}
 
 		private void InitializeComponent()
 		{
@@ -45,7 +37,7 @@ namespace Obrabex.Mobile.Mail.UI
 				PendingAccessRequestsColor = Color.FromRgba(216, 42, 100, 26)
 			});
 
-			var mailItemTemplate = new DataTemplate(LoadMailItemTemplate);
+			var mailItemTemplate = CreateSentPackageItemTemplate();
 			Resources.Add("MailItemTemplate", mailItemTemplate);
 
 			var rootLayout = new StackLayout

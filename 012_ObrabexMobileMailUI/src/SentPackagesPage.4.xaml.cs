@@ -1,18 +1,14 @@
 using Obrabex.Mobile.Mail.UI.Behaviors;
 using Obrabex.Mobile.Mail.UI.Controls;
 using Obrabex.Mobile.Mail.UI.Localization;
-using Obrabex.Mobile.Mail.UI.Traits;
 using Obrabex.Mobile.Mail.ViewModels;
-using Obrabex.Mobile.Mail.ViewModels.Mail;
 using Syncfusion.ListView.XForms;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 
 namespace Obrabex.Mobile.Mail.UI
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SentPackagesPage : ContentPage
     {
         #region Attributes
@@ -21,16 +17,10 @@ namespace Obrabex.Mobile.Mail.UI
                                                                                              , typeof(SentPackagesPage)
                                                                                              , default(bool));
 
-        #endregion
-
-        #region Constructors
-
-        public SentPackagesPage()
+        public bool ShowSearch
         {
-            SentFilesViewModel.UseHistoricBaseUrl = true;
-            InitializeComponent();
-            NavigationPage.SetHasBackButton(this, false);
-            BackgroundImageSource = ColorResources.MessagesBackgroundImageSource;
+            get => (bool)GetValue(ShowSearchProperty);
+            set => SetValue(ShowSearchProperty, value);
         }
 
         #endregion

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Obrabex.Mobile.Mail.UI
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : ContentPage, IInitialize
     {
         private void __InitComponentRuntime()

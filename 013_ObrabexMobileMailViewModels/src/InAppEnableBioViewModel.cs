@@ -13,6 +13,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
     using Obrabex.Mobile.Common.Models;
     using Obrabex.Mobile.Mail.Common.Contracts;
     using Obrabex.Mobile.Mail.Common.Messaging;
+    using Obrabex.Mobile.Mail.ViewModels.BaseViewModels;
     using Prism.Commands;
     using Prism.Events;
     using Prism.Navigation;

@@ -177,7 +177,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
 
             ResetView();
 
-            if (GetBioAuthEnabled(_deviceServices.Settings) == BioAuthState.Enabled &&
+            if (ObrabexExtensions.GetBioAuthEnabled(_deviceServices.Settings) == BioAuthState.Enabled &&
                 NavInfo?.AuthFlags.HasFlag(AuthFlags.TokenExpired) == true)
             {
                 // This delay is for Samsung devices which seem to require time for the biometrics popup / activity to resume.
@@ -586,7 +586,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
 
         private async Task ShowEnableBioPopupIfAvailable(string navigationPage, ISkipBioCheckNavigationInfo navigationInfo = null)
         {
-            var showEnableBioPopup = GetBioAuthEnabled(_deviceServices.Settings) == BioAuthState.NotEnabled && string.IsNullOrWhiteSpace(BrowserUrl);
+            var showEnableBioPopup = ObrabexExtensions.GetBioAuthEnabled(_deviceServices.Settings) == BioAuthState.NotEnabled && string.IsNullOrWhiteSpace(BrowserUrl);
 
             if (showEnableBioPopup)
             {

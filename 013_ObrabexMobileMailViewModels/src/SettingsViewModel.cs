@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Obrabex.Mobile.Common;
@@ -318,7 +319,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
         public async void OnDisappearing()
         {
             await _analyticsService.RaiseEvent("SettingsClosed",
-                new()
+                new Dictionary<string, string>
                 { {"SettingsActionPerformed", _actionPerformed
                         ? "Action Performed"
                         : "Viewed Only"}
@@ -671,7 +672,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
         private async Task RaiseSettingsActionAnalyticsEvent(string action)
         {
             await _analyticsService.RaiseEvent("SettingsAction",
-                new()
+                new Dictionary<string, string>
                 { {"SettingsAction", action}
                 }
             );

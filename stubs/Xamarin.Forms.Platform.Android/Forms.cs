@@ -2,7 +2,8 @@
 // here a headless platform: Init sets Device.PlatformServices, Device.Info and the system resources that
 // Xamarin.Forms needs before an Application or page can be made. LoadApplication lets the application's
 // pages appear and disappear as they come on show and go. Application.Properties are kept in
-// FilesDirectory. As on the device, the host runs the start on the main thread: it posts it to MainLoop
+// FilesDirectory (the activity's FilesDir once Init is given one). As on the device, the host runs the
+// start on the main thread: it posts it to MainLoop
 // and runs the loop (MainLoop.Post(() => { Forms.Init(null, null); Forms.LoadApplication(new App()); });
 // MainLoop.Run();), so that awaits in the application resume on the main thread.
 using System;
@@ -19,8 +20,10 @@ namespace Xamarin.Forms
         // Where Application.Properties are saved; the host points it at the application's files folder.
         public static string FilesDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "xamarin-forms-headless");
 
-        public static void Init(object activity, object bundle)
+        public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle)
         {
+            if (activity != null)
+                FilesDirectory = activity.FilesDir.Path;
             if (IsInitialized)
                 return;
             Device.PlatformServices = new HeadlessPlatformServices();

@@ -19,6 +19,8 @@ namespace Obrabex.Mobile.Mail.Services.DurableRequests
                 {
                     throw new ItemNotFoundException("Item was not found in EWS", serviceEx);
                 }
+
+                throw;
             }
         }
     }

@@ -1,6 +1,5 @@
 using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Models;
-using Obrabex.Mobile.Common.Utils;
 
 using Microsoft.Identity.Client;
 

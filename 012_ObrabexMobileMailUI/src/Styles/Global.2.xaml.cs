@@ -12,8 +12,6 @@ namespace Obrabex.Mobile.Mail.UI.Styles {
     using System.Reflection.Emit;
     
     
-    [Xamarin.Forms.Xaml.XamlFilePathAttribute("Styles\\Global.xaml")]
-    [Xamarin.Forms.Xaml.XamlCompilationAttribute(Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class Global : global::Xamarin.Forms.ResourceDictionary {
         private void __InitComponentRuntime() {
             // Passing the Global type lets the loader find the XAML that the assembly-level

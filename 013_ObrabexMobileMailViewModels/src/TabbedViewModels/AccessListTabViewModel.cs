@@ -1,5 +1,6 @@
 using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Models;
+using Obrabex.Mobile.Mail.Common;
 using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Extensions;
 using Obrabex.Mobile.Mail.ViewModels.BaseViewModels;

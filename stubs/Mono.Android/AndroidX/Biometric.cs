@@ -1,5 +1,6 @@
 // Stand-in for AndroidX.Biometric (Xamarin.AndroidX.Biometric): the stand-in device has a fingerprint
-// enrolled and every scan matches, so Authenticate reports success on the main thread, saying so on screen.
+// enrolled. A scan matches only when the setting OBRABEX_BIOMETRIC (an environment variable) is "match";
+// otherwise the user cancels the prompt. Authenticate reports on the main thread, saying so on screen.
 using System;
 using Android.Content;
 using Android.OS;
@@ -36,8 +37,15 @@ namespace AndroidX.Biometric
 
         public void Authenticate(PromptInfo info)
         {
-            Console.WriteLine($"[biometric] {info.Title}: fingerprint accepted");
-            _executor.Execute(new Runnable(() => _callback.OnAuthenticationSucceeded(new AuthenticationResult())));
+            if (Environment.GetEnvironmentVariable("OBRABEX_BIOMETRIC") == "match")
+            {
+                Console.WriteLine($"[biometric] {info.Title}: fingerprint accepted");
+                _executor.Execute(new Runnable(() => _callback.OnAuthenticationSucceeded(new AuthenticationResult())));
+                return;
+            }
+
+            Console.WriteLine($"[biometric] {info.Title}: cancelled");
+            _executor.Execute(new Runnable(() => _callback.OnAuthenticationError(ErrorUserCanceled, new Java.Lang.String("Authentication cancelled"))));
         }
 
         public void CancelAuthentication()

@@ -27,5 +27,8 @@ namespace Rg.Plugins.Popup.Pages
         }
 
         protected virtual bool OnBackgroundClicked() => CloseWhenBackgroundIsClicked;
+
+        // The back key closes the popup unless a page overrides this to keep it (the host pops it).
+        protected override bool OnBackButtonPressed() => false;
     }
 }

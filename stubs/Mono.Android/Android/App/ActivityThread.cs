@@ -46,6 +46,14 @@ namespace Android.App
             var application = new Application();
             application.AttachBaseContext(new ContextImpl());
             Application.Context = application;
+
+            // As in an app's process on a device, the home folder (Personal) is the files folder and the
+            // temporary folder is the cache folder.
+            Environment.SetEnvironmentVariable("HOME", application.FilesDir.Path);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", application.FilesDir.Path);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            Environment.SetEnvironmentVariable("TMPDIR", application.CacheDir.Path + "/");
         }
 
         internal static Java.Lang.Object GetSystemService(string name)

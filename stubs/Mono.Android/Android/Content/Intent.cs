@@ -29,6 +29,10 @@ namespace Android.Content
         public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string ExtraStream = "android.intent.extra.STREAM";
         public const string ExtraText = "android.intent.extra.TEXT";
+        public const string ExtraEmail = "android.intent.extra.EMAIL";
+        public const string ExtraCc = "android.intent.extra.CC";
+        public const string ExtraBcc = "android.intent.extra.BCC";
+        public const string ExtraSubject = "android.intent.extra.SUBJECT";
 
         readonly Dictionary<string, object> _extras = new Dictionary<string, object>();
 
@@ -72,6 +76,13 @@ namespace Android.Content
         public Intent SetData(Android.Net.Uri data)
         {
             Data = data;
+            return this;
+        }
+
+        public Intent SetDataAndType(Android.Net.Uri data, string type)
+        {
+            Data = data;
+            Type = type;
             return this;
         }
 

@@ -31,6 +31,12 @@ namespace Android.Views
 
         public int ScrollY { get; set; }
 
+        public float Elevation { get; set; }
+
+        public Android.Graphics.Color BackgroundColor { get; private set; }
+
+        public void SetBackgroundColor(Android.Graphics.Color color) => BackgroundColor = color;
+
         public bool HasFocus { get; private set; }
 
         public event EventHandler<TouchEventArgs> Touch;

@@ -59,6 +59,19 @@ namespace Android.Text.Method
 
 namespace Android.Graphics
 {
+    /// <summary>An ARGB colour.</summary>
+    public struct Color
+    {
+        public Color(int argb)
+        {
+            ToArgb = argb;
+        }
+
+        public int ToArgb { get; }
+
+        public static Color Transparent => new Color(0);
+    }
+
     public sealed class Bitmap : Java.Lang.Object
     {
     }
