@@ -194,7 +194,8 @@ namespace Obrabex.Mobile.ESI
         private ServiceConnection CreateAnonymousConnection()
         {
             var options = Utilities.GetDefaultServiceConnectionOptions(DeviceSettings.GetDeviceOS());
-            var server = DeviceSettings.GetCountryCode() == "US" ? "us1.esi.server.example": "switch.server.example";
+            var server = DeviceSettings.GetManagedConfigValue("SDX_ESI_SERVER").NullIfEmpty() ?? DeviceSettings.GetValueAsString("SDX_ESI_SERVER").NullIfEmpty()
+                ?? (DeviceSettings.GetCountryCode() == "US" ? "us1.esi.server.example": "switch.server.example");
             return new ServiceConnection(server, "anonymous@user", null, options);
         }
 

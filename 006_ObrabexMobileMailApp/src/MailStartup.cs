@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 using Obrabex.Mobile.Common;
 using Obrabex.Mobile.Common.Contracts;
-using Obrabex.Mobile.Common.Extensions;
+using static Obrabex.Mobile.Common.Extensions;
 using Obrabex.Mobile.Common.Models;
 using Obrabex.Mobile.Mail.Common;
 using Obrabex.Mobile.Mail.Common.Contracts;

@@ -1,11 +1,12 @@
 using System;
+using Obrabex.Mobile.Common.Exceptions;
 
 namespace Obrabex.Mobile.Mail.Common.Exceptions
 {
     /// <summary>
     /// The mailbox could not be reached or read.
     /// </summary>
-    public class MailboxException : Exception
+    public class MailboxException : MobileCoreException
     {
         public MailboxException(string message) : base(message)
         {

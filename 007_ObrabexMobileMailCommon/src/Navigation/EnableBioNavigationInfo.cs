@@ -13,7 +13,7 @@ namespace Obrabex.Mobile.Mail.Common.Navigation
 
         public string UserName { get; }
 
-        public string Password { get; }
+        public string Password { get; set; }
 
         public string Server { get; }
 

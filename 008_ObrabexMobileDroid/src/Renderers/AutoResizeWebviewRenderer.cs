@@ -11,6 +11,7 @@ using Obrabex.Mobile.Mail.UI.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(AutoResizeWebview), typeof(Obrabex.Mobile.Droid.Renderers.AutoResizeWebviewRenderer))]
 namespace Obrabex.Mobile.Droid.Renderers
 {
     public class AutoResizeWebviewRenderer : TransparentWebViewRenderer

@@ -6,6 +6,7 @@ using Android.Content;
 using Android.Views.InputMethods;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Editor), typeof(Obrabex.Mobile.Droid.Renderers.EditorRenderer))]
 namespace Obrabex.Mobile.Droid.Renderers
 {
     public class EditorRenderer : Xamarin.Forms.Platform.Android.EditorRenderer

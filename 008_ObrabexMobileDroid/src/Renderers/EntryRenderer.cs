@@ -7,6 +7,7 @@ using Xamarin.Forms.Platform.Android;
 using Android.Content;
 using Android.Graphics;
 
+[assembly: ExportRenderer(typeof(Entry), typeof(Obrabex.Mobile.Droid.Renderers.EntryRenderer))]
 namespace Obrabex.Mobile.Droid.Renderers
 {
     public class EntryRenderer : Xamarin.Forms.Platform.Android.EntryRenderer

@@ -19,6 +19,7 @@ using Xamarin.Forms.Platform.Android;
 using Exception = System.Exception;
 using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(ExtendedWebView), typeof(Obrabex.Mobile.Droid.Renderers.ExtendedWebViewRenderer))]
 namespace Obrabex.Mobile.Droid.Renderers
 {
     public class ExtendedWebViewRenderer : WebViewRenderer
@@ -284,6 +285,8 @@ namespace Obrabex.Mobile.Droid.Renderers
         class JavaScriptResult : Java.Lang.Object, IValueCallback
         {
             public Action<string> Callback;
+
+            public void OnReceiveValue(Java.Lang.Object value) => Callback?.Invoke(Newtonsoft.Json.JsonConvert.DeserializeObject<string>(value.ToString()));
         }
     }
 

@@ -23,6 +23,7 @@ using ImageButton = Android.Widget.ImageButton;
 using Object = Java.Lang.Object;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
+[assembly: ExportRenderer(typeof(MailFlyoutPage), typeof(Obrabex.Mobile.Droid.Renderers.ObrabexFlyoutRenderer))]
 namespace Obrabex.Mobile.Droid.Renderers
 {
     public class ObrabexFlyoutRenderer : FlyoutPageRenderer

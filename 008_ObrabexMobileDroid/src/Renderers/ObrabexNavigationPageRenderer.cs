@@ -8,6 +8,7 @@ using Android.Graphics;
 using Android.Widget;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.NavigationPage), typeof(Obrabex.Mobile.Droid.Renderers.ObrabexNavigationPageRenderer))]
 namespace Obrabex.Mobile.Droid.Renderers
 {
     public class ObrabexNavigationPageRenderer : NavigationPageRenderer

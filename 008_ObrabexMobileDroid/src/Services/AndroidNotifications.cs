@@ -12,7 +12,6 @@ using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.DeviceServices.Droid;
 using Obrabex.Mobile.Mail.Common;
 using Obrabex.Mobile.Mail.Common.Contracts;
-using Obrabex.Mobile.Mail.Storage.Contracts;
 using Obrabex.Mobile.Services;
 using Xamarin.Essentials;
 using Application = Xamarin.Forms.Application;
