@@ -25,7 +25,7 @@ namespace Obrabex.Mobile.Ews
                 case MailboxType.Office365:
                     return new O365CredentialProvider(_deviceServices, _logger);
                 default:
-                    return null;
+                    return new EwsCredentialProvider(_deviceServices, _logger);
             }
         }
     }

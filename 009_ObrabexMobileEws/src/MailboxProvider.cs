@@ -55,12 +55,12 @@ namespace Obrabex.Mobile.Ews
                 case Common.Contracts.MailboxType.Reader:
                     return _readerMailbox.Value;
                 case Common.Contracts.MailboxType.Office365:
-                    if (_deviceServices.Settings.GetMailboxMode() != MailboxMode.NoConnect)
+                    if (_deviceServices.Settings.GetMailboxMode() == MailboxMode.NoConnect)
                         return _o365HybridMailbox.Value;
 
                     return _o365Mailbox.Value;
                 case Common.Contracts.MailboxType.ExchangeOnPremOrGeneric:
-                    if (_deviceServices.Settings.GetMailboxMode() != MailboxMode.NoConnect)
+                    if (_deviceServices.Settings.GetMailboxMode() == MailboxMode.NoConnect)
                         return _exchangeHybridMailbox.Value;
 
                     return _exchangeMailbox.Value;

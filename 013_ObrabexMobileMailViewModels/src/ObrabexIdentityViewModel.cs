@@ -104,9 +104,9 @@ namespace Obrabex.Mobile.Mail.ViewModels
             Username = NavInfo.Credentials?.Email ?? _username;
             Password = NavInfo.Credentials?.Password ?? _password;
 
-            // if we do not have creds from nav info get them from
+            // if we do not have a server from nav info get it from
             // the managed configuration as this wont have done a login yet.
-            if (NavInfo.Credentials == null)
+            if (NavInfo.Credentials?.Server == null)
             {
                 var mobileEsiServer = string.Empty;
                 var mobileObrabexId = string.Empty;

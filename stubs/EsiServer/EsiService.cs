@@ -248,7 +248,7 @@ namespace EsiServer
 
         public void Activate(string activationCode, ActivationParameters optParams)
         {
-            var account = _state.Accounts.FirstOrDefault(a => !a.Active && a.ActivationCode != null && a.ActivationCode == activationCode?.Trim());
+            var account = _state.Accounts.FirstOrDefault(a => !a.Active && a.ActivationCode != null && a.ActivationCode == activationCode?.Replace("-", "").Trim());
             if (account == null)
                 throw new EsiFault(CPFaultCode.InvalidParameter, CPFaultSubCode.ActivationCodeInvalid, "The activation code is not valid.");
             account.Active = true;

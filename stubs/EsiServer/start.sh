@@ -5,11 +5,5 @@
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 export ESI_DATA_DIR="$(realpath -m "${ESI_DATA_DIR:-esi-data}")"
-dotnet build "$here/EsiServer.csproj" -o "$ESI_DATA_DIR/bin" >/dev/null
-ca="$(dotnet "$ESI_DATA_DIR/bin/EsiServer.dll" --export-ca)"
-if ! command -v update-ca-certificates >/dev/null; then
-  apt-get update && apt-get install -y ca-certificates
-fi
-cp "$ca" /usr/local/share/ca-certificates/esi-local-ca.crt
-update-ca-certificates >/dev/null
-exec dotnet "$ESI_DATA_DIR/bin/EsiServer.dll"
+"$here/trust-ca.sh"
+exec dotnet run --project "$here/EsiServer.csproj" -v q

@@ -285,11 +285,12 @@ namespace AndroidHost
             }
 
             var itemsSource = element.GetType().GetProperty("ItemsSource")?.GetValue(element) as IEnumerable;
-            if (itemsSource != null && !(element is Layout))
+            var tapItem = element.GetType().GetMethod("TapItem");
+            if (itemsSource != null && (!(element is Layout) || tapItem != null))
             {
                 var selected = element.GetType().GetProperty("SelectedItem");
                 DrawItems(element, depth, itemsSource.Cast<object>().Select(item => (item, TextOf(ItemView(element, item)) ?? item?.ToString(),
-                    selected?.CanWrite == true ? () => selected.SetValue(element, item) : (Action)null)));
+                    tapItem != null ? () => tapItem.Invoke(element, new[] { item }) : selected?.CanWrite == true ? () => selected.SetValue(element, item) : (Action)null)));
                 return;
             }
 

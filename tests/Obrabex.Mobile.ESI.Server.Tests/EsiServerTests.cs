@@ -123,7 +123,8 @@ namespace Obrabex.Mobile.ESI.Tests
 
             await Assert.ThrowsAsync<CredentialException>(() => app.SignIn(email, EsiServerFixture.Password));
             Assert.Throws<AccountException>(() => app.Accounts.ActivateAccount("00000000"));
-            app.Accounts.ActivateAccount(F.LogValue("Activation code for " + email));
+            // in the form the activation page sends it: groups of four joined by a dash
+            app.Accounts.ActivateAccount(F.LogValue("Activation code for " + email).Insert(4, "-"));
             await app.SignIn(email, EsiServerFixture.Password);
         }
     }

@@ -62,14 +62,15 @@ namespace Obrabex.Mobile.Ews.Tests
                 Operations = new ExchangeOperations(credentialFactory);
                 Requests = new DurableRequestStore(this);
                 var folderFactory = new MailboxFolderFactory(events, Device, Device.Logger, Operations, Requests, analytics);
-                Mailbox = new MailboxProvider(events, Device, Device.Logger, null, null, Requests, credentialFactory, analytics,
-                    folderFactory, new EwsPullNotifier(Operations, Device.Logger)).GetActiveMailbox();
+                Provider = new MailboxProvider(events, Device, Device.Logger, null, null, Requests, credentialFactory, analytics,
+                    folderFactory, new EwsPullNotifier(Operations, Device.Logger));
             }
 
             public TestDevice Device { get; }
             public IExchangeOperations Operations { get; }
             public IDurableRequestStore Requests { get; }
-            public IMailbox Mailbox { get; }
+            public MailboxProvider Provider { get; }
+            public IMailbox Mailbox => Provider.GetActiveMailbox();
 
             public IBlobCache GetCache() => new JsonFileBlobCache(_folder);
 
@@ -110,8 +111,10 @@ namespace Obrabex.Mobile.Ews.Tests
         public async Task CredentialsAreCheckedAgainstTheServersAccount(string password, string server, Type error)
         {
             var session = SignIn(Alice, "alice-pw");
+            // as the Exchange sign-in page checks them: before the mailbox type is set
+            await session.Device.Settings.SetValueAsString("SDX_MAILBOX_TYPE", null);
 
-            var exception = await Record.ExceptionAsync(() => session.Mailbox.ValidateCredentials(new Credentials(Alice, password, server)));
+            var exception = await Record.ExceptionAsync(() => session.Provider.GetMailbox(Obrabex.Mobile.Common.Contracts.MailboxType.Exchange).ValidateCredentials(new Credentials(Alice, password, server)));
 
             Assert.Equal(error, exception?.GetType());
         }

@@ -15,7 +15,7 @@ namespace Obrabex.Mobile.Ews.Tests
     {
         private readonly Dictionary<string, string> _settings = new Dictionary<string, string>
         {
-            { "SDX_MAILBOX_TYPE", "Exchange" }, { "SDX_MAILBOX_MODE", "NoConnect" }
+            { "SDX_MAILBOX_TYPE", "Exchange" }, { "SDX_MAILBOX_MODE", "Full" }
         };
 
         private readonly IMailboxCache _cache;
