@@ -11,7 +11,7 @@ namespace Obrabex.Sdx.Container.Details
     // algorithm hashes, the integrity footer hash(header || content hash), encrypted like the header.
     // SizeOf counts the content and the footer. While a chunk is current, Read returns its content
     // only, and ReadNextChunkHeader skips what is left of it.
-    internal class ChunkReader : StreamWrapper
+    internal class ChunkReader : ReadOnlyStreamWrapper
     {
         readonly EncryptionAlgorithmId _headerEncryption;
         readonly Secret _key;
@@ -155,22 +155,6 @@ namespace Obrabex.Sdx.Container.Details
                 _contentHasher.TransformBlock(buffer, offset, read, buffer, offset);
             _contentLeft -= read;
             return read;
-        }
-
-        public override int ReadByte()
-        {
-            var b = new byte[1];
-            return Read(b, 0, 1) == 1 ? b[0] : -1;
-        }
-
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            throw new NotSupportedException();
-        }
-
-        public override void WriteByte(byte value)
-        {
-            throw new NotSupportedException();
         }
 
         protected override void Dispose(bool disposing)

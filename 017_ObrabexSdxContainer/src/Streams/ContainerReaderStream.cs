@@ -12,7 +12,7 @@ using Obrabex.Sdx.Container.Details;
 
 namespace Obrabex.Sdx.Container.Streams
 {
-	internal class ContainerReaderStream : StreamWrapper
+	internal class ContainerReaderStream : ReadOnlyStreamWrapper
 	{
 		private readonly Secret _key;
 		private readonly long? _length;
@@ -48,22 +48,6 @@ namespace Obrabex.Sdx.Container.Streams
 			int read = _parentStream.Read(buffer, offset, count);
 			_position += read;
 			return read;
-		}
-
-		public override int ReadByte()
-		{
-			var b = new byte[1];
-			return Read(b, 0, 1) == 1 ? b[0] : -1;
-		}
-
-		public override void Write(byte[] buffer, int offset, int count)
-		{
-			throw new NotSupportedException();
-		}
-
-		public override void WriteByte(byte value)
-		{
-			throw new NotSupportedException();
 		}
 
 		protected override void Dispose(bool disposing)

@@ -9,7 +9,7 @@ using Obrabex.Sdx.Container.Details;
 
 namespace Obrabex.Sdx.Container.Streams
 {
-	internal class EnvelopeStream : StreamWrapper
+	internal class EnvelopeStream : ReadOnlyStreamWrapper
 	{
 		private readonly Secret _key;
 		private readonly EnvelopeReserved _envelope;
@@ -81,22 +81,6 @@ namespace Obrabex.Sdx.Container.Streams
 			Buffer.BlockCopy(_sector, inSector, buffer, offset, n);
 			_position += n;
 			return n;
-		}
-
-		public override int ReadByte()
-		{
-			var b = new byte[1];
-			return Read(b, 0, 1) == 1 ? b[0] : -1;
-		}
-
-		public override void Write(byte[] buffer, int offset, int count)
-		{
-			throw new NotSupportedException();
-		}
-
-		public override void WriteByte(byte value)
-		{
-			throw new NotSupportedException();
 		}
 
 		public override void SetLength(long value)

@@ -8,7 +8,7 @@ using System.IO;
 
 namespace Obrabex.Sdx.Container.Streams
 {
-	public class StreamPartReader : StreamWrapper
+	public class StreamPartReader : ReadOnlyStreamWrapper
 	{
 		private readonly long _length;
 		private long _position;
@@ -44,22 +44,6 @@ namespace Obrabex.Sdx.Container.Streams
 			int read = _parentStream.Read(buffer, offset, count);
 			_position += read;
 			return read;
-		}
-
-		public override int ReadByte()
-		{
-			var b = new byte[1];
-			return Read(b, 0, 1) == 1 ? b[0] : -1;
-		}
-
-		public override void Write(byte[] buffer, int offset, int count)
-		{
-			throw new NotSupportedException();
-		}
-
-		public override void WriteByte(byte value)
-		{
-			throw new NotSupportedException();
 		}
 	}
 }
