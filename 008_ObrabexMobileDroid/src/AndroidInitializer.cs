@@ -119,6 +119,7 @@ namespace Obrabex.Mobile.Droid
             containerRegistry.RegisterSingleton<IDeviceCrypto, AndroidDeviceCrypto>();
 
             containerRegistry.RegisterSingleton<IOutboxSyncService, OutboxSyncService>();
+            containerRegistry.RegisterSingleton<IBackgroundSyncService, BackgroundSyncService>();
             containerRegistry.RegisterSingleton<ISubscriptionService, SubscriptionService>();
             containerRegistry.RegisterSingleton<IAnalyticsService, AnalyticsService>();
             containerRegistry.RegisterSingleton<IResourceLoader, ResourceLoader>();

@@ -2,10 +2,12 @@
  * The app's main activity, started by SplashActivity. It takes the managed configuration and the
  * device's language, turns the intent it was started with into a start hint (a secure package file
  * or link to open, files shared into the app to attach) and loads the mail app with the Android
- * initializer. While the app runs, a new intent reaches the app as an event instead, and the
- * notification's "ViewMessage" opens the inbox. Leaving the screen marks the app invisible
- * (notifications are shown then) and starts an outbox sync.
+ * initializer and schedules the background sync job. While the app runs, a new intent reaches the app
+ * as an event instead, and the notification's "ViewMessage" opens the inbox. Leaving the screen marks
+ * the app invisible (notifications are shown then) and starts an outbox sync, as does a message queued
+ * in the outbox.
  */
+using System;
 using System.Linq;
 using Android.App;
 using Android.Content;
@@ -54,6 +56,9 @@ namespace Obrabex.Mobile.Droid
             var localize = new Localize();
             localize.SetLocale(localize.GetCurrentCultureInfo());
             LoadApplication(new App(new AndroidInitializer(), GetStartupHint(Intent)));
+            BackgroundSyncJobService.Schedule(this);
+            ContainerLocator.Container.Resolve<IEventAggregator>().GetEvent<MailboxConfiguredEvent>().Subscribe(SyncOutboxOnSend);
+            SyncOutboxOnSend();
         }
 
         protected override void OnResume()
@@ -68,6 +73,21 @@ namespace Obrabex.Mobile.Droid
             ContainerLocator.Container.Resolve<IAppSettings>().IsAppVisible = false;
             StartService(new Intent(this, typeof(AndroidOutboxSyncDispatcher)));
         }
+
+        /// <summary>
+        /// A message queued in the active mailbox's outbox starts an outbox sync at once.
+        /// </summary>
+        private void SyncOutboxOnSend()
+        {
+            var mailbox = ContainerLocator.Container.Resolve<IMailboxProvider>().GetActiveMailbox();
+            if (mailbox != null)
+            {
+                mailbox.SentMessageAdded -= OnSentMessageAdded;
+                mailbox.SentMessageAdded += OnSentMessageAdded;
+            }
+        }
+
+        private void OnSentMessageAdded(object sender, EventArgs e) => StartService(new Intent(this, typeof(AndroidOutboxSyncDispatcher)));
 
         protected override void OnNewIntent(Intent intent)
         {

@@ -5,6 +5,8 @@
  * SentPackagesFolderSelectedEvent for sent packages. Refresh reloads the tree from the server and
  * keeps the selection; a cache cleared for this tree (CachedClearedEvent with its Id) reloads it and
  * opens the selected folder again. The settings buttons publish OpenSettingsPageEvent with the Id.
+ * A node's sub folders load when the tree first expands it (LoadNodeCommand); the unread counts follow
+ * reads (MailItemEvent) and folder changes (FolderChangeEvent).
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +26,7 @@ using Obrabex.Mobile.Mail.ViewModels.Contracts;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
+using Syncfusion.TreeView.Engine;
 
 namespace Obrabex.Mobile.Mail.ViewModels
 {
@@ -42,8 +45,9 @@ namespace Obrabex.Mobile.Mail.ViewModels
             _mailboxProvider = mailboxProvider;
             _eventAggregator = eventAggregator;
             RefreshCommand = new DelegateCommand(async () => await Refresh());
-            NodeExpandedCommand = new DelegateCommand<NavigationMenuItem>(item => item.Folder.IsExpanded = true);
-            NodeCollapsedCommand = new DelegateCommand<NavigationMenuItem>(item => item.Folder.IsExpanded = false);
+            NodeExpandedCommand = new DelegateCommand<TreeViewNode>(node => ((NavigationMenuItem)node.Content).Folder.IsExpanded = true);
+            NodeCollapsedCommand = new DelegateCommand<TreeViewNode>(node => ((NavigationMenuItem)node.Content).Folder.IsExpanded = false);
+            LoadNodeCommand = new DelegateCommand<TreeViewNode>(async node => await LoadNode(node), node => ((NavigationMenuItem)node.Content).Folder.HasSubFolders);
             SettingsMenu = new DelegateCommand(() => OpenSettingsPage(false));
             DeveloperToolsPage = new DelegateCommand(() => OpenSettingsPage(true));
             _eventAggregator.GetEvent<CachedClearedEvent>().Subscribe(async id =>
@@ -53,6 +57,8 @@ namespace Obrabex.Mobile.Mail.ViewModels
                     await Reload(true);
                 }
             });
+            _eventAggregator.GetEvent<MailItemEvent>().Subscribe(_ => UpdateDisplayCounts(), ThreadOption.UIThread);
+            _eventAggregator.GetEvent<FolderChangeEvent>().Subscribe(_ => UpdateDisplayCounts(), ThreadOption.UIThread);
         }
 
         public event EventHandler CloseDraw;
@@ -110,6 +116,8 @@ namespace Obrabex.Mobile.Mail.ViewModels
         public ICommand NodeExpandedCommand { get; }
 
         public ICommand NodeCollapsedCommand { get; }
+
+        public ICommand LoadNodeCommand { get; }
 
         public ICommand SettingsMenu { get; }
 
@@ -191,6 +199,28 @@ namespace Obrabex.Mobile.Mail.ViewModels
             Inbox = items.FirstOrDefault(i => i.Type == MailboxFolderType.Inbox) ?? items.FirstOrDefault();
         }
 
+        // The tree asks for a node's sub folders when it is first expanded: from the cache, else from the server.
+        private async Task LoadNode(TreeViewNode node)
+        {
+            var item = (NavigationMenuItem)node.Content;
+            try
+            {
+                if (!item.SubMenuItems.Any())
+                {
+                    foreach (var subFolder in await item.Folder.GetSubFolders(true))
+                    {
+                        item.SubMenuItems.Add(await CreateMenuItem(subFolder, item.Depth + 1, false));
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.LogWarning(CoreLoggingEventCodes.SyncFailed, e, "Failed loading the sub folders.");
+            }
+
+            node.PopulateChildNodes(item.SubMenuItems);
+        }
+
         private static async Task<NavigationMenuItem> CreateMenuItem(IMailboxFolder folder, int depth, bool ignoreCache)
         {
             var item = new NavigationMenuItem(folder, folder.Id, depth);
@@ -203,6 +233,14 @@ namespace Obrabex.Mobile.Mail.ViewModels
             }
 
             return item;
+        }
+
+        private void UpdateDisplayCounts()
+        {
+            foreach (var item in AllItems(MenuItems))
+            {
+                item.UpdateDisplayCount();
+            }
         }
 
         private static IEnumerable<NavigationMenuItem> AllItems(IEnumerable<NavigationMenuItem> items)

@@ -84,7 +84,7 @@ namespace AndroidHost
             ActivityThread.AllFinished += () => finished = true;
             var screen = new Screen();
             var commands = ReadCommands();
-            Console.WriteLine("[os] commands: tap <text or n>, type <n> <text>, pick <n>, flyout, back, show, wait [seconds], quit");
+            Console.WriteLine("[os] commands: tap <text or n>, type <n> <text>, pick <n>, flyout, back, show, wait [seconds], jobs, quit");
             Console.WriteLine($"[os] starts {intent}");
             Application.Context.StartActivity(intent);
 
@@ -119,6 +119,10 @@ namespace AndroidHost
                         if (command == "wait")
                         {
                             waitUntil = TimeSpan.FromSeconds(double.TryParse(line.Trim().Split(' ', 2).ElementAtOrDefault(1), out var s) ? s : 1);
+                        }
+                        else if (command == "jobs")
+                        {
+                            ActivityThread.RunJobs();
                         }
                         else
                         {

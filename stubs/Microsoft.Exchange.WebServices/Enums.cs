@@ -30,7 +30,13 @@ namespace Microsoft.Exchange.WebServices.Data
     public enum MapiPropertyType
     {
         Binary,
-        Boolean
+        Boolean,
+        String
+    }
+
+    public enum DefaultExtendedPropertySet
+    {
+        InternetHeaders
     }
 
     public enum BodyType

@@ -1,5 +1,6 @@
 // Stand-in for the EWS managed API (Microsoft.Exchange.WebServices.Data): items (messages), their
-// addresses, headers, bodies and attachments, read from and written to the local store as MIME.
+// addresses, headers, bodies and attachments, read from and written to the local store as MIME (extended properties
+// of the InternetHeaders set as message headers).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -47,6 +48,12 @@ namespace Microsoft.Exchange.WebServices.Data
         public AttachmentCollection Attachments { get; private set; } = new AttachmentCollection();
 
         public ExtendedPropertyCollection ExtendedProperties { get; } = new ExtendedPropertyCollection();
+
+        public void SetExtendedProperty(ExtendedPropertyDefinition extendedPropertyDefinition, object value)
+        {
+            ExtendedProperties.Items.RemoveAll(p => p.PropertyDefinition == extendedPropertyDefinition);
+            ExtendedProperties.Items.Add(new ExtendedProperty(extendedPropertyDefinition, value));
+        }
 
         protected T Get<T>(PropertyDefinitionBase property) => Values.TryGetValue(property, out var value) && value is T t ? t : default;
 
@@ -144,6 +151,11 @@ namespace Microsoft.Exchange.WebServices.Data
             message.Bcc.AddRange(Get<EmailAddressCollection>(EmailMessageSchema.BccRecipients).Select(a => new MailboxAddress(a.Name, a.Address)));
             message.Subject = Subject ?? string.Empty;
             message.Date = DateTimeOffset.Now;
+
+            foreach (var header in ExtendedProperties.Where(p => p.PropertyDefinition.PropertySet == DefaultExtendedPropertySet.InternetHeaders))
+            {
+                message.Headers.Add(header.PropertyDefinition.Name, header.Value?.ToString() ?? string.Empty);
+            }
 
             var builder = new BodyBuilder();
 

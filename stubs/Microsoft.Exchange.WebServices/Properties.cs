@@ -75,13 +75,25 @@ namespace Microsoft.Exchange.WebServices.Data
             MapiType = mapiType;
         }
 
+        /// <summary>A named property; of the InternetHeaders set it is the message header of that name.</summary>
+        public ExtendedPropertyDefinition(DefaultExtendedPropertySet propertySet, string name, MapiPropertyType mapiType)
+        {
+            PropertySet = propertySet;
+            Name = name;
+            MapiType = mapiType;
+        }
+
         public int? Tag { get; }
+
+        public DefaultExtendedPropertySet? PropertySet { get; }
+
+        public string Name { get; }
 
         public MapiPropertyType MapiType { get; }
 
-        public override bool Equals(object obj) => obj is ExtendedPropertyDefinition other && other.Tag == Tag && other.MapiType == MapiType;
+        public override bool Equals(object obj) => obj is ExtendedPropertyDefinition other && other.Tag == Tag && other.PropertySet == PropertySet && other.Name == Name && other.MapiType == MapiType;
 
-        public override int GetHashCode() => (Tag ?? 0) * 31 + (int)MapiType;
+        public override int GetHashCode() => (Tag ?? Name?.GetHashCode() ?? 0) * 31 + (int)MapiType;
 
         public static bool operator ==(ExtendedPropertyDefinition a, ExtendedPropertyDefinition b) => a is null ? b is null : a.Equals(b);
 

@@ -1,7 +1,8 @@
 // Stand-in for Syncfusion's SfTreeView (Syncfusion.SfTreeView.XForms): builds TreeViewNodes from ItemsSource
 // (children from the ChildPropertyName property of each item), shows one view per visible node made from
 // ItemTemplate and indented by level, expands and collapses nodes (raising NodeExpanding/NodeCollapsed and running
-// ExpandCommand/CollapseCommand with the node), and raises ItemTapped and sets SelectedItem on a tap.
+// ExpandCommand/CollapseCommand with the node; a node without children that LoadOnDemandCommand can load is handed
+// to it, and its PopulateChildNodes shows them), and raises ItemTapped and sets SelectedItem on a tap.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -69,6 +70,8 @@ namespace Syncfusion.XForms.TreeView
             NodeExpanding?.Invoke(this, args);
             if (args.Cancel)
                 return;
+            if (node.ChildNodes.Count == 0 && LoadOnDemandCommand?.CanExecute(node) == true)
+                LoadOnDemandCommand.Execute(node);
             node.IsExpanded = true;
             if (ExpandCommand?.CanExecute(node) == true)
                 ExpandCommand.Execute(node);
@@ -89,6 +92,13 @@ namespace Syncfusion.XForms.TreeView
         {
             SelectedItem = node.Content;
             ItemTapped?.Invoke(this, new ItemTappedEventArgs(null, node.Content, -1));
+        }
+
+        internal void PopulateChildNodes(TreeViewNode node, IEnumerable childItems)
+        {
+            node.ChildNodes.Clear();
+            node.ChildNodes.AddRange(CreateNodes(childItems, node, node.Level + 1));
+            ShowNodes();
         }
 
         private static void OnItemsSourceChanged(BindableObject bindable, object oldValue, object newValue)
@@ -119,7 +129,7 @@ namespace Syncfusion.XForms.TreeView
         {
             foreach (var item in items)
             {
-                var node = new TreeViewNode { Content = item, Level = level, ParentNode = parent };
+                var node = new TreeViewNode { Content = item, Level = level, ParentNode = parent, TreeView = this };
                 var children = ChildPropertyName == null ? null : item?.GetType().GetProperty(ChildPropertyName)?.GetValue(item) as IEnumerable;
                 if (children != null)
                     node.ChildNodes.AddRange(CreateNodes(children, node, level + 1));

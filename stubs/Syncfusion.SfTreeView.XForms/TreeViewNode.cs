@@ -1,6 +1,8 @@
 // Stand-in for Syncfusion's TreeViewNode (Syncfusion.TreeView.Engine): one item of an SfTreeView with its
-// level, parent, children and expanded state.
+// level, parent, children and expanded state; PopulateChildNodes gives it the children that were loaded on demand.
+using System.Collections;
 using System.Collections.Generic;
+using Syncfusion.XForms.TreeView;
 using Xamarin.Forms;
 
 namespace Syncfusion.TreeView.Engine
@@ -12,6 +14,9 @@ namespace Syncfusion.TreeView.Engine
         public bool IsExpanded { get; set; }
         public TreeViewNode ParentNode { get; set; }
         public List<TreeViewNode> ChildNodes { get; } = new List<TreeViewNode>();
+        internal SfTreeView TreeView { get; set; }
+
+        public void PopulateChildNodes(IEnumerable childItems) => TreeView?.PopulateChildNodes(this, childItems);
     }
 
     public enum TreeNodePopulationMode

@@ -6,7 +6,8 @@ using Obrabex.Mobile.Mail.Common.Models;
 namespace Obrabex.Mobile.Mail.Common.Navigation
 {
     /// <summary>
-    /// A folder entry of the folder menu; Depth is its level in the folder tree.
+    /// A folder entry of the folder menu; Depth is its level in the folder tree. DisplayCount is the folder's
+    /// unread count as of the last UpdateDisplayCount.
     /// </summary>
     public class NavigationMenuItem : INotifyPropertyChanged
     {
@@ -37,6 +38,8 @@ namespace Obrabex.Mobile.Mail.Common.Navigation
         public MailboxFolderType Type => Folder?.Type ?? MailboxFolderType.Normal;
 
         public int DisplayCount => Folder?.UnreadCount ?? 0;
+
+        public void UpdateDisplayCount() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DisplayCount)));
 
         public ObservableCollection<NavigationMenuItem> SubMenuItems { get; } = new ObservableCollection<NavigationMenuItem>();
 

@@ -210,7 +210,8 @@ namespace Obrabex.Mobile.Ews.Exchange
         public Task MarkAsUnread(string messageId) => MarkAs(messageId, false);
 
         /// <summary>
-        /// Online the server is told at once; offline a durable request is queued. The cached message follows.
+        /// Online the server is told at once (and the folder's unread count taken from it); offline a durable
+        /// request is queued. The cached message follows.
         /// </summary>
         private async Task MarkAs(string messageId, bool read)
         {
@@ -236,6 +237,10 @@ namespace Obrabex.Mobile.Ews.Exchange
 
             var folder = await (await GetFolders(false)).FindFolderRecursive(x => x is IUpdatableMailboxFolder && x.ContainsMessage(messageId));
             (folder as IUpdatableMailboxFolder)?.FolderCache.Sync(new[] { new CacheSync(messageId, CacheSyncAction.ReadFlagChange) { IsRead = read } });
+            if (folder != null && _deviceServices.Settings.HasInternetConnectivity())
+            {
+                await UpdateUnreadCount(folder);
+            }
 
             EventAggregator.GetEvent<MailItemEvent>().Publish(new MailItemEventPayload(messageId, read ? MailItemEventType.Read : MailItemEventType.Unread));
         }
@@ -427,13 +432,14 @@ namespace Obrabex.Mobile.Ews.Exchange
 
         private async Task SyncFolder(IMailboxFolder folder)
         {
+            await UpdateUnreadCount(folder);
             if (folder.IsInitialized)
             {
                 await folder.Sync();
             }
-
-            Cache.UpdateUnreadCount(folder.Id, (await folder.UpdateUnreadCount(_exchangeOperations, Logger)).Value);
         }
+
+        private async Task UpdateUnreadCount(IMailboxFolder folder) => Cache.UpdateUnreadCount(folder.Id, (await folder.UpdateUnreadCount(_exchangeOperations, Logger)).Value);
 
         // Every folder, sub folders (as far as they are cached) included.
         private async Task<List<IMailboxFolder>> GetAllFolders()
@@ -457,6 +463,11 @@ namespace Obrabex.Mobile.Ews.Exchange
                     ? new MessageBody(BodyType.Text, message.MessageBody?.PlainText ?? string.Empty)
                     : new MessageBody(BodyType.HTML, message.MessageBody.Html)
             };
+
+            if (!string.IsNullOrEmpty(message.Classification?.Id))
+            {
+                email.SetExtendedProperty(ExtendedPropertyDefinitions.DraftClassificationHeader, message.Classification.Id);
+            }
 
             foreach (var recipient in message.To.EmptyIfNull())
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Obrabex.Mobile.Common.Contracts;
+using Obrabex.Mobile.Common.Models;
 using Obrabex.Mobile.Mail.Common;
 using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Messaging;
@@ -45,6 +46,7 @@ namespace Obrabex.Mobile.Ews.Exchange
             var messages = _outbox.GetAll().Skip(start).Take(count).Select(x =>
             {
                 x.Content.HasError = x.HasError;
+                x.Content.MessageType = MessageType.Outbox;
                 return x.Content;
             });
 

@@ -7,6 +7,8 @@ namespace Obrabex.Mobile.Mail.Storage.Services
 
 	using Common.Contracts;
 
+	using Microsoft.Data.Sqlite;
+
 	using Obrabex.Mobile.Common;
 	using Obrabex.Mobile.Common.Contracts;
 	using Obrabex.Mobile.Common.Models;
@@ -63,6 +65,7 @@ namespace Obrabex.Mobile.Mail.Storage.Services
 		public void DeleteCache(bool deleteOutbox)
 		{
 			MailboxFactory.Reset();
+			SqliteConnection.ClearAllPools();
 			if (Directory.Exists(GetPath(PathType.Keys)))
 			{
 				Directory.Delete(GetPath(PathType.Keys), true);

@@ -1,5 +1,5 @@
 // Stand-in for Java.Lang.Object (Mono.Android): the managed peer of a Java object. Handle is non-zero
-// until the peer is disposed, as on a device.
+// until the peer is disposed, as on a device. Java.Lang.Class names a class of the app.
 using System;
 
 namespace Java.Lang
@@ -19,6 +19,19 @@ namespace Java.Lang
         protected virtual void Dispose(bool disposing)
         {
         }
+    }
+
+    /// <summary>A class of the app, as a ComponentName names it.</summary>
+    public sealed class Class : Object
+    {
+        Class(Type type)
+        {
+            Type = type;
+        }
+
+        internal Type Type { get; }
+
+        public static Class FromType(Type type) => new Class(type);
     }
 
     public interface ICharSequence

@@ -1,11 +1,12 @@
 // Stand-in for the OS's side of Android.App (Mono.Android): the process's main thread, its activity stack,
-// services and system services. The launcher sets DataDir and Restrictions, then starts the first intent;
+// services, scheduled jobs and system services. The launcher sets DataDir and Restrictions, then starts the first intent;
 // every lifecycle step runs on the main looper in the device's order.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Android.App.Job;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
@@ -65,6 +66,7 @@ namespace Android.App
                     service = name switch
                     {
                         Context.InputMethodService => new InputMethodManager(),
+                        Context.JobSchedulerService => new JobScheduler(),
                         Context.NotificationService => new NotificationManager(),
                         Context.RestrictionsService => new RestrictionsManager(),
                         _ => null,
@@ -168,20 +170,37 @@ namespace Android.App
 
         internal static ComponentName StartService(Intent intent)
         {
-            var type = intent.ComponentType;
-            Service service;
+            GetService(intent.ComponentType).Start(intent);
+            return new ComponentName(Application.Context, intent.ComponentType);
+        }
+
+        /// <summary>Runs each job the app has scheduled, as the OS does when one is due: its JobService gets OnStartJob.</summary>
+        internal static void RunJobs()
+        {
+            foreach (var job in ((JobScheduler)GetSystemService(Context.JobSchedulerService)).AllPendingJobs)
+            {
+                Console.WriteLine($"[os] runs job {job.Id} of {job.Service.ClassName}");
+                var parameters = new JobParameters(job.Id);
+                if (!((JobService)GetService(job.Service.Type)).OnStartJob(parameters))
+                {
+                    parameters.Finish();
+                }
+            }
+        }
+
+        static Service GetService(Type type)
+        {
             lock (_services)
             {
-                if (!_services.TryGetValue(type, out service))
+                if (!_services.TryGetValue(type, out var service))
                 {
                     service = (Service)Activator.CreateInstance(type);
                     service.AttachBaseContext(new ContextImpl());
                     _services[type] = service;
                 }
-            }
 
-            service.Start(intent);
-            return new ComponentName(Application.Context, type);
+                return service;
+            }
         }
     }
 }

@@ -64,5 +64,7 @@ namespace Android.App
     public sealed class ServiceAttribute : Attribute
     {
         public bool Exported { get; set; }
+
+        public string Permission { get; set; }
     }
 }

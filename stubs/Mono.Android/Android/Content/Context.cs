@@ -10,6 +10,7 @@ namespace Android.Content
     public abstract class Context : Java.Lang.Object
     {
         public const string InputMethodService = "input_method";
+        public const string JobSchedulerService = "jobscheduler";
         public const string NotificationService = "notification";
         public const string RestrictionsService = "restrictions";
 
@@ -102,9 +103,16 @@ namespace Android.Content
         public ComponentName(Context context, Type cls)
         {
             ClassName = cls.FullName;
+            Type = cls;
+        }
+
+        public ComponentName(Context context, Java.Lang.Class cls) : this(context, cls.Type)
+        {
         }
 
         public string ClassName { get; }
+
+        internal Type Type { get; }
     }
 
     public class BroadcastReceiver : Java.Lang.Object
