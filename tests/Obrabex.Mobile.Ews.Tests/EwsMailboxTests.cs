@@ -189,11 +189,13 @@ namespace Obrabex.Mobile.Ews.Tests
             var id = Deliver("Read me");
             var session = SignIn(Alice, "alice-pw");
             var inbox = await session.Folder(MailboxFolderType.Inbox);
+            await inbox.GetMessages(0, 10);
 
             await session.Mailbox.MarkAsRead(new MailMessage { Id = id });
 
             Assert.True((await session.Operations.GetItem(id)).IsRead);
             Assert.True(Assert.Single((await inbox.GetMessages(0, 10)).Messages).Read);
+            Assert.Equal(0, inbox.UnreadCount);
         }
 
         [Fact]
@@ -261,6 +263,38 @@ namespace Obrabex.Mobile.Ews.Tests
             Assert.Equal(Alice, received.Sender.Address);
             var sent = await alice.Folder(MailboxFolderType.SentItems);
             Assert.Equal("Lunch?", Assert.Single((await sent.GetMessages(0, 10)).Messages).Subject);
+        }
+
+        [Fact]
+        public async Task MessageWaitingInTheOutboxIsListedAsAnOutboxMessage()
+        {
+            var alice = SignIn(Alice, "alice-pw");
+            await alice.Mailbox.SendMessage(new SentMailMessage(new MailMessage
+            {
+                Id = Guid.NewGuid().ToString("N"), Subject = "Queued", To = new[] { new MailRecipient(Bob, "Bob") }, MessageType = MessageType.Package
+            }));
+
+            var outbox = (await alice.Mailbox.GetRootFolders()).OfType<OutboxFolder>().Single();
+            var queued = Assert.Single((await outbox.GetMessages(0, 10)).Messages);
+            alice.Mailbox.CancelSend(queued.Id);
+
+            Assert.Equal(MessageType.Outbox, queued.MessageType);
+        }
+
+        [Fact]
+        public async Task DraftKeepsItsClassification()
+        {
+            var alice = SignIn(Alice, "alice-pw");
+            await alice.Mailbox.SaveToDrafts(new MailMessage
+            {
+                Id = Guid.NewGuid().ToString("N"), Subject = "Plan", MessageBody = new MessageBody("Draft", null),
+                Classification = new MessageClassification { Id = "Confidential" }
+            }, SendType.New);
+
+            var drafts = await alice.Folder(MailboxFolderType.Drafts);
+            var draft = Assert.Single((await drafts.GetMessages(0, 10)).Messages);
+
+            Assert.Equal("Confidential", (await drafts.GetMessageContent(draft.Id)).Classification?.Id);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Models;
 using Obrabex.Mobile.Mail.Common.Messaging;
 using Obrabex.Mobile.Mail.Common.Models;
@@ -66,6 +67,42 @@ namespace Obrabex.Mobile.Mail.Storage.Tests
             outbox.Remove("out1");
             Assert.Empty(outbox.GetAll());
             Assert.Equal(FolderChangeEventType.PermanentlyDeleted, changed.Type);
+        }
+
+        private class FolderDeviceCache : Services.DeviceCache
+        {
+            public FolderDeviceCache(string folder) : base(new TestLogger(), new TestCrypto(), new ThumbnailFolder(folder), () => folder)
+            {
+            }
+        }
+
+        // the thumbnails' folder is all that DeleteCache asks of the storage
+        private class ThumbnailFolder : IDeviceStorage
+        {
+            private readonly string _folder;
+
+            public ThumbnailFolder(string folder) => _folder = folder;
+
+            public string GetStorageLocation(StorageKey key) => Path.Combine(_folder, "thumbnails");
+            public Stream Open(StorageKey key, StorageOpenFlags flags) => throw new NotSupportedException();
+            public StorageInfo GetInfo(StorageKey key) => throw new NotSupportedException();
+            public void Delete(StorageKey key) => throw new NotSupportedException();
+            public void ClearStorage() => throw new NotSupportedException();
+            public void DeleteAllCookies() => throw new NotSupportedException();
+            public string GetAppStoreReceipt() => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public async Task ClearedCacheStartsAnew()
+        {
+            Directory.CreateDirectory(Folder);
+            var device = new FolderDeviceCache(Folder);
+            await device.GetMailboxCache(string.Empty).Save(new[] { new TestFolder("inbox", "Inbox") });
+
+            device.DeleteCache(false);
+
+            await device.GetMailboxCache(string.Empty).Save(new[] { new TestFolder("archive", "Archive") });
+            Assert.Equal("archive", Assert.Single(await device.GetMailboxCache(string.Empty).GetAllFolders()).Id);
         }
     }
 }
