@@ -1,11 +1,21 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Android.App;
+using Android.App.Job;
 using Android.Content;
 using Android.OS;
+using Obrabex.Mobile.Common.Contracts;
+using Obrabex.Mobile.Common.Models;
+using Obrabex.Mobile.Droid.Services;
+using Obrabex.Mobile.Mail.Common.Contracts;
+using Obrabex.Mobile.Mail.Common.Extensions;
 using Obrabex.Mobile.Mail.Common.Hints;
 using Obrabex.Mobile.Mail.Common.Messaging;
+using Obrabex.Mobile.Mail.Services;
 using Obrabex.Mobile.Mail.UI;
 using Prism.Events;
 using Prism.Ioc;
@@ -85,6 +95,38 @@ namespace Obrabex.Mobile.Droid.Tests
             Send(new Intent(Application.Context, typeof(MainActivity)).SetAction("ViewMessage"));
 
             Assert.True(opened);
+        }
+
+        [Fact]
+        public void TheBackgroundSyncIsTheAppsScheduledWork()
+        {
+            var job = Assert.Single(((JobScheduler)Application.Context.GetSystemService(Context.JobSchedulerService)).AllPendingJobs);
+
+            Assert.Equal(typeof(BackgroundSyncJobService).FullName, job.Service.ClassName);
+            Assert.IsType<BackgroundSyncService>(ContainerLocator.Container.Resolve<IBackgroundSyncService>());
+        }
+
+        [Fact]
+        public void AMessageQueuedInTheOutboxStartsAnOutboxSync()
+        {
+            var settings = ContainerLocator.Container.Resolve<IDeviceServices>().Settings;
+            Task.Run(() => settings.SetMailboxType(MailboxType.Exchange)).Wait();
+            Events.GetEvent<MailboxConfiguredEvent>().Publish();
+            var message = new MailMessage { Id = Guid.NewGuid().ToString("N"), Subject = "Hi", To = new[] { new MailRecipient("bob@example.com", "Bob") } };
+
+            Task.Run(() => ContainerLocator.Container.Resolve<IMailboxProvider>().GetActiveMailbox().SendMessage(new SentMailMessage(message))).Wait();
+
+            // no Exchange account is signed in: the sync tries once and counts the attempt
+            var outbox = ContainerLocator.Container.Resolve<IDeviceCache>().GetMailboxCache(string.Empty).GetOutbox();
+            var watch = Stopwatch.StartNew();
+            while (outbox.Get(message.Id)?.Attempt == 0 && watch.Elapsed.TotalSeconds < 20)
+            {
+                Thread.Sleep(50);
+            }
+
+            Assert.Equal(1, outbox.Get(message.Id)?.Attempt);
+            outbox.Remove(message.Id);
+            Task.Run(() => settings.SetMailboxType(MailboxType.None)).Wait();
         }
     }
 }

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Obrabex.Mobile.Mail.Common.Messaging;
 using Obrabex.Mobile.Mail.Common.Models;
@@ -6,6 +8,9 @@ using Obrabex.Mobile.Mail.Common.Navigation;
 using Obrabex.Mobile.Mail.Services.TestServices;
 using Obrabex.Mobile.Mail.ViewModels.BaseViewModels;
 using Prism.Events;
+using Syncfusion.TreeView.Engine;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Obrabex.Mobile.Mail.ViewModels.Tests
@@ -37,6 +42,50 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             Assert.True(sentPackagesOpened);
             Assert.False(folders.Inbox.Selected);
             Assert.Same(sentPackages, folders.SelectedFolderNavInfo.MenuItem);
+        }
+
+        [Fact]
+        public async Task ExpandingAFolderNodeLoadsItsSubFolders()
+        {
+            var folders = new FolderViewModel(new TestMailboxProvider(_events, _device), _events, new TestLogger());
+            await folders.InitializeAsync(ObrabexViewModelBase.CreateNavigationParams(new MailboxNavigationInfo(null)));
+            var parent = folders.MenuItems.Single(m => m.DisplayName == "My Folders");
+            parent.Folder.HasSubFolders = true;
+            var node = new TreeViewNode { Content = parent };
+
+            Assert.True(folders.LoadNodeCommand.CanExecute(node));
+            folders.LoadNodeCommand.Execute(node);
+            folders.NodeExpandedCommand.Execute(node);
+
+            await TestWait.Until(() => parent.SubMenuItems.Count == 3);
+            Assert.Equal(new[] { "Test 1", "Test 2", "Test 3" }, parent.SubMenuItems.Select(m => m.DisplayName));
+            Assert.True(parent.Folder.IsExpanded);
+        }
+
+        [Fact]
+        public async Task UnreadCountsFollowReadsAndFolderChanges()
+        {
+            Forms.Init(null, null);
+            var folders = new FolderViewModel(new TestMailboxProvider(_events, _device), _events, new TestLogger());
+            await folders.InitializeAsync(ObrabexViewModelBase.CreateNavigationParams(new MailboxNavigationInfo(null)));
+            var changed = new List<string>();
+            folders.Inbox.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+
+            folders.Inbox.Folder.UnreadCount = 4;
+            _events.GetEvent<MailItemEvent>().Publish(new MailItemEventPayload("m1", MailItemEventType.Read));
+            _events.GetEvent<FolderChangeEvent>().Publish(new FolderChangeEventPayload(folders.Inbox.Id));
+            RunMainLoop();
+
+            Assert.Equal(new[] { nameof(NavigationMenuItem.DisplayCount), nameof(NavigationMenuItem.DisplayCount) }, changed);
+            Assert.Equal(4, folders.Inbox.DisplayCount);
+        }
+
+        // Runs what was posted to the main thread (UIThread subscribers) on a thread of its own, which the loop takes as its main thread.
+        private static void RunMainLoop()
+        {
+            var loop = new Thread(() => MainLoop.RunUntilIdle());
+            loop.Start();
+            loop.Join();
         }
     }
 }
