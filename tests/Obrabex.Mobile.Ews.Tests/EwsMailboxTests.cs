@@ -276,9 +276,11 @@ namespace Obrabex.Mobile.Ews.Tests
 
             var outbox = (await alice.Mailbox.GetRootFolders()).OfType<OutboxFolder>().Single();
             var queued = Assert.Single((await outbox.GetMessages(0, 10)).Messages);
+            var changed = await outbox.GetMessageContent(queued.Id);
             alice.Mailbox.CancelSend(queued.Id);
 
             Assert.Equal(MessageType.Outbox, queued.MessageType);
+            Assert.Equal(MessageType.Outbox, changed.MessageType);
         }
 
         [Fact]

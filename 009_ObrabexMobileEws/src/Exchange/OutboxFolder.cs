@@ -43,17 +43,24 @@ namespace Obrabex.Mobile.Ews.Exchange
 
         public Task<FolderMessageResult> GetMessages(int start, int count)
         {
-            var messages = _outbox.GetAll().Skip(start).Take(count).Select(x =>
-            {
-                x.Content.HasError = x.HasError;
-                x.Content.MessageType = MessageType.Outbox;
-                return x.Content;
-            });
+            var messages = _outbox.GetAll().Skip(start).Take(count).Select(ToOutboxMessage);
 
             return Task.FromResult(new FolderMessageResult { Messages = messages.ToList() });
         }
 
-        public Task<IMailMessage> GetMessageContent(string messageId, bool previewOnly = false) => Task.FromResult(_outbox.Get(messageId)?.Content);
+        public Task<IMailMessage> GetMessageContent(string messageId, bool previewOnly = false)
+        {
+            var message = _outbox.Get(messageId);
+            return Task.FromResult(message == null ? null : ToOutboxMessage(message));
+        }
+
+        // The message as the outbox lists it: with its error state, as an outbox message.
+        private static IMailMessage ToOutboxMessage(ISentMailMessage message)
+        {
+            message.Content.HasError = message.HasError;
+            message.Content.MessageType = MessageType.Outbox;
+            return message.Content;
+        }
 
         public Task<FolderSearchResult> SearchMessages(string searchTerm, int offset, int count)
         {
