@@ -266,9 +266,11 @@ namespace Obrabex.Mobile.Ews.Tests
         }
 
         [Fact]
-        public async Task MessageWaitingInTheOutboxIsListedAsAnOutboxMessage()
+        public async Task MessageWaitingInTheOutboxIsListedAsAnOutboxMessageAndQueuedAgainOnRetry()
         {
             var alice = SignIn(Alice, "alice-pw");
+            var queuedTimes = 0;
+            alice.Mailbox.SentMessageAdded += (s, e) => queuedTimes++;
             await alice.Mailbox.SendMessage(new SentMailMessage(new MailMessage
             {
                 Id = Guid.NewGuid().ToString("N"), Subject = "Queued", To = new[] { new MailRecipient(Bob, "Bob") }, MessageType = MessageType.Package
@@ -277,10 +279,12 @@ namespace Obrabex.Mobile.Ews.Tests
             var outbox = (await alice.Mailbox.GetRootFolders()).OfType<OutboxFolder>().Single();
             var queued = Assert.Single((await outbox.GetMessages(0, 10)).Messages);
             var changed = await outbox.GetMessageContent(queued.Id);
+            await alice.Mailbox.RetryMessage(queued.Id);
             alice.Mailbox.CancelSend(queued.Id);
 
             Assert.Equal(MessageType.Outbox, queued.MessageType);
             Assert.Equal(MessageType.Outbox, changed.MessageType);
+            Assert.Equal(2, queuedTimes);
         }
 
         [Fact]

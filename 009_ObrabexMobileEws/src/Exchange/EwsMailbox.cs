@@ -251,10 +251,14 @@ namespace Obrabex.Mobile.Ews.Exchange
             Cache.GetOutbox().Remove(messageId);
         }
 
-        public Task RetryMessage(string messageId)
+        /// <summary>
+        /// The message is queued again, as a new one is.
+        /// </summary>
+        public async Task RetryMessage(string messageId)
         {
             Logger.LogInformation(EventCodes.RetrySend, "Retrying send. MessageId:[{0}]", messageId);
-            return Cache.GetOutbox().ClearErrorStatus(messageId);
+            await Cache.GetOutbox().ClearErrorStatus(messageId);
+            SentMessageAdded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
