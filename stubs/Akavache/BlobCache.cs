@@ -24,7 +24,7 @@ namespace Akavache
 				lock (s_lock)
 				{
 					return s_userAccount ??= new JsonFileBlobCache(Path.Combine(
-						Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), ApplicationName, "BlobCache"));
+						Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ApplicationName, "BlobCache"));
 				}
 			}
 			set
