@@ -1,7 +1,7 @@
 // Stand-in for Prism.Plugin.Popups' PopupPageNavigationService: PageNavigationService that shows pages
 // derived from Rg.Plugins.Popup's PopupPage through PopupNavigation, goes back from a popup by removing it,
-// and on absolute navigation removes all popups. A popup closed outside it (its own code, a background
-// click) still gets OnNavigatedFrom/Destroy and the page below OnNavigatedTo.
+// and on absolute navigation, or navigation from a popup to a page, first removes all popups. A popup closed
+// outside it (its own code, a background click) still gets OnNavigatedFrom/Destroy and the page below OnNavigatedTo.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -24,7 +24,7 @@ namespace Obrabex.Mobile.Common.Models
     /// Unknown
     /// </summary>
     Unknown = 3,
-    NotEnabled = Disabled,
+    NotEnabled = Unknown,
     Explicit = EnabledThenDisabled
   }
 
@@ -195,10 +195,10 @@ namespace Obrabex.Mobile.Common.Models
     ObrabexMail = ESI,
     Oidc = ESI,
     Unknown = ESI,
+    UserCredentials = ESI,
 
     BioProtected = Bio,
-    Biometric = Bio,
-    UserCredentials = Bio
+    Biometric = Bio
   }
   [Flags]
   public enum RegistrationInformationRequired

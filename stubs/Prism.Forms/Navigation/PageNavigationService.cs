@@ -4,7 +4,8 @@
 // - "NavigationPage/A/B": a new NavigationPage with A as root and B pushed; from a FlyoutPage it becomes
 //   the Detail, where a Detail NavigationPage whose root is already an A is reused (popped to its root,
 //   A initialized again); elsewhere it is shown modally;
-// - "A": pushed on the NavigationPage of the page, else shown modally; popups (see the popup plugin).
+// - "A": pushed on the NavigationPage of the page, else shown modally; popups (see the popup plugin);
+//   from a popup, the popups go first.
 // Order of calls: each new page is made, gets its view model as BindingContext, Initialize and
 // InitializeAsync; then it is shown; then OnNavigatedFrom on the page left and OnNavigatedTo on each new
 // page; then Disappearing and Destroy on the pages removed. GoBackAsync: OnNavigatedFrom, pop,
@@ -149,7 +150,18 @@ namespace Prism.Navigation
             }
 
             if (IsPopup(host.GetType()))
+            {
+                s_popping++;
+                try
+                {
+                    await RemovePopupsAsync(removed);
+                }
+                finally
+                {
+                    s_popping--;
+                }
                 host = GetDisplayedPage();
+            }
             var navigationPage = host as NavigationPage ?? host.Parent as NavigationPage;
 
             if (host is FlyoutPage flyoutPage && useModalNavigation != true)
