@@ -6,9 +6,14 @@ using Android.Content;
 using Android.OS;
 using Obrabex.Mobile.Mail.Common.Hints;
 using Obrabex.Mobile.Mail.Common.Messaging;
+using Obrabex.Mobile.Mail.Common.Navigation;
 using Obrabex.Mobile.Mail.UI;
+using Obrabex.Mobile.Mail.ViewModels;
+using Obrabex.Mobile.Mail.ViewModels.BaseViewModels;
 using Prism.Events;
 using Prism.Ioc;
+using Prism.Navigation;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 
@@ -74,6 +79,24 @@ namespace Obrabex.Mobile.Droid.Tests
                 .PutParcelableArrayListExtra(Intent.ExtraStream, files.Cast<IParcelable>().ToList()));
 
             Assert.Equal(files.Select(f => f.Path), attached?.FilePaths);
+        }
+
+        [Fact]
+        public void DecliningDeviceAuthenticationLeavesThePopupForTheNextPage()
+        {
+            MainLoop.Post(async () => await ContainerLocator.Container.Resolve<INavigationService>().NavigateAsync("EnableBioPopup",
+                ObrabexViewModelBase.CreateNavigationParams(new EnableBioNavigationInfo("user@sample.example", "secret", "localhost", "ConfigureMailboxPage"))));
+            MainLoop.RunUntilIdle(300);
+            var popup = PopupNavigation.Instance.PopupStack.Single();
+
+            MainLoop.Post(() => ((EnableBioViewModel)popup.BindingContext).SkipBioCommand.Execute(null));
+            MainLoop.RunUntilIdle(300);
+
+            Assert.Empty(PopupNavigation.Instance.PopupStack);
+            var navigation = Xamarin.Forms.Application.Current.MainPage.Navigation;
+            Assert.IsType<ConfigureMailboxPage>(navigation.ModalStack.Last());
+            MainLoop.Post(async () => await navigation.PopModalAsync());
+            MainLoop.RunUntilIdle(300);
         }
 
         [Fact]

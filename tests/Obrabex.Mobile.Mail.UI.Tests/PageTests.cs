@@ -54,6 +54,19 @@ namespace Obrabex.Mobile.Mail.UI.Tests
             });
         }
 
+        [Fact]
+        public void ConfigureMailboxPage_ShowsTextRatherThanResourceKeys()
+        {
+            HeadlessForms.Run(() =>
+            {
+                var texts = Descendants(new ConfigureMailboxPage()).OfType<Label>().Select(l => l.Text).ToList();
+
+                Assert.DoesNotContain("Info Mailbox Message", texts);
+                Assert.DoesNotContain("OnlyMSAccountsMessage", texts);
+                Assert.Contains("Exchange", texts);
+            });
+        }
+
         private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element)
         {
             foreach (var child in ((IElementController)element).LogicalChildren)

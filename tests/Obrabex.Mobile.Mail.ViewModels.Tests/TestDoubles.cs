@@ -11,8 +11,9 @@ using Prism.Navigation;
 
 namespace Obrabex.Mobile.Mail.ViewModels.Tests
 {
-    /// <summary>The device as the view models see it: the app's own test settings and credentials, no MAM, alerts recorded.</summary>
-    internal class TestDevice : IDeviceServices, IDeviceMessaging, IKeyboard, IDeviceCrypto
+    /// <summary>The device as the view models see it: the app's own test settings and credentials, no MAM, alerts recorded,
+    /// a biometric sensor whose scans end in <see cref="ScanStatus"/>.</summary>
+    internal class TestDevice : IDeviceServices, IDeviceMessaging, IKeyboard, IDeviceCrypto, IDeviceInteraction
     {
         public IDeviceSettings Settings { get; } = new TestDeviceSettings();
         public TestStorage Storage { get; } = new TestStorage();
@@ -23,7 +24,7 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
         public IDeviceMessaging Messaging => this;
         public IAttachmentHandler AttachmentHandler => null;
         public IDeviceCache Cache => null;
-        public IDeviceInteraction DeviceInteraction => null;
+        public IDeviceInteraction DeviceInteraction => this;
         public IMSALAuthenticationProvider MSALAuthenticationProvider { get; } = new TestMSALAuthProvider();
         public INotificationHandler Notifications => null;
         public IContactStore Contacts => null;
@@ -34,6 +35,8 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
         public List<AlertAction> AlertActions { get; } = new List<AlertAction>();
 
         public bool CryptoReset { get; private set; }
+
+        public BioAuthenticationResultStatus ScanStatus { get; set; } = BioAuthenticationResultStatus.Succeeded;
 
         /// <summary>Signs a user in, as the credentials the services read.</summary>
         public TestDevice SignedIn()
@@ -70,6 +73,17 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
         public byte[] Decrypt(byte[] data) => throw new NotSupportedException();
 
         public void Reset() => CryptoReset = true;
+
+        public bool CanComposeEmail => false;
+
+        public Task ComposeEmail(IMailMessage message) => throw new NotSupportedException();
+
+        public Task<bool> IsBioAuthAvailable(string username, bool ignorePolicyCheckException = false) => Task.FromResult(true);
+
+        public Task<BioAuthenticationResult> PerformBioScan(string title, string reason, bool allowPinFallback = false)
+            => Task.FromResult(new BioAuthenticationResult { Status = ScanStatus });
+
+        public Task ViewLogFile(string logFile) => throw new NotSupportedException();
     }
 
     /// <summary>App storage that only notes being cleared.</summary>
