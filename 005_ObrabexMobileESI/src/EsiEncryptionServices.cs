@@ -65,7 +65,17 @@ namespace Obrabex.Mobile.ESI
                 using (var conn = await CreateConnection())
                 {
                     return conn.GetPolicyNotes(new MediaId(mediaId), requiredIds)
-                        .Select(x => new PolicyNoteInfo(x.Id, x.OrdinalId?.ToString(), x.Text, x.IsOptional, x.IsAccepted))
+                        .Select(x => new PolicyNoteInfo(x.Id, x.OrdinalId?.ToString(), PolicyNoteParser.Parse(x.Id, x.Text, DeviceStorage), x.IsOptional, x.IsAccepted)
+                        {
+                            IdWithoutCookie = x.GetIdWithoutCookie(),
+                            IsQuestion = x.Question != null,
+                            Question = x.Question,
+                            ValidationHint = x.ValidationHint,
+                            UseSystemPasswordChar = x.UseSystemPasswordChar,
+                            AcceptText = x.AcceptText,
+                            DenyText = x.DenyText,
+                            GetAcceptString = x.GetAcceptString
+                        })
                         .ToArray();
                 }
             }

@@ -62,6 +62,7 @@ namespace EsiServer
         readonly EsiState _state;
         readonly string _stateFile;
         readonly List<EncodedPolicy> _policies;
+        readonly PolicyNotes _notes;
         readonly TextWriter _log;
         readonly ConcurrentDictionary<string, string> _captchas = new ConcurrentDictionary<string, string>();
         static readonly AsyncLocal<Caller> s_caller = new AsyncLocal<Caller>();
@@ -73,12 +74,13 @@ namespace EsiServer
             _state = EsiState.Load(_stateFile);
             _state.Save(_stateFile);
             _policies = LoadPolicies(policiesFile);
+            _notes = new PolicyNotes(XDocument.Load(policiesFile).Root.Element(nameof(PolicyNotes)));
             _log = log;
         }
 
         /// <summary>Each policy of the file, read into its 015 class (by element name) and encoded as Synchronize sends it.</summary>
         public static List<EncodedPolicy> LoadPolicies(string file) =>
-            XDocument.Load(file).Root.Elements().Select(element =>
+            XDocument.Load(file).Root.Elements().Where(element => element.Name.LocalName != nameof(PolicyNotes)).Select(element =>
             {
                 var type = typeof(Policy).Assembly.GetTypes().Single(t => t.Name == element.Name.LocalName && typeof(Policy).IsAssignableFrom(t));
                 var policy = (Policy)new XmlSerializer(type).Deserialize(element.CreateReader());
@@ -332,6 +334,7 @@ namespace EsiServer
                     CreatorInfo = new CreatorInfoData { EmailAddress = owner?.Email, UserPrincipalName = owner?.Email, DisplayName = owner?.DisplayName }
                 });
             }
+            _notes.Check(p.Properties.SecurityLabelId, par.AcceptedPolicyIds);
             audit(p, EventCode.MediaAccessGranted);
             p.LastAccessUtc = now;
             save();
@@ -347,7 +350,7 @@ namespace EsiServer
             };
         }
 
-        public PolicyNote[] GetPolicyNotes(MediaId mediaId, string[] noteIds) => new PolicyNote[0]; // the default policy set has no notes
+        public PolicyNote[] GetPolicyNotes(MediaId mediaId, string[] noteIds) => _notes.Get(noteIds);
 
         public Guid SendAccessRequest(MediaId mediaId, string message, bool notifyOnProcessing)
         {

@@ -62,8 +62,10 @@ namespace Obrabex.Mobile.ESI.Tests
             return app;
         }
 
-        /// <summary>A message from Ann, prepared and registered by her app, as it reaches its recipients.</summary>
-        public async Task<IMailMessage> Send(string subject, params string[] to)
+        public Task<IMailMessage> Send(string subject, params string[] to) => Send("confidential", subject, to);
+
+        /// <summary>A message from Ann of the classification, prepared and registered by her app, as it reaches its recipients.</summary>
+        public async Task<IMailMessage> Send(string classification, string subject, string[] to)
         {
             var ann = await SignedIn(Ann);
             var message = new MailMessage
@@ -73,7 +75,7 @@ namespace Obrabex.Mobile.ESI.Tests
                 Subject = subject,
                 MessageBody = new MessageBody("Quarterly figures attached.", "<p>Quarterly figures attached.</p>")
             };
-            var sent = await ann.Encryption.PrepareMessage(message, "confidential");
+            var sent = await ann.Encryption.PrepareMessage(message, classification);
             await ann.Encryption.RegisterMessage(sent.RegistrationInfo, sent.Recipients);
 
             var package = sent.Content.Attachments.Single();

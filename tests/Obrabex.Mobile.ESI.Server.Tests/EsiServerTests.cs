@@ -5,6 +5,7 @@ using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Exceptions;
 using Obrabex.Mobile.Common.Models;
 using Obrabex.Sdx.ClientServer.CommonData;
+using Obrabex.Sdx.ClientServer.CSLib;
 using Xunit;
 
 namespace Obrabex.Mobile.ESI.Tests
@@ -40,7 +41,7 @@ namespace Obrabex.Mobile.ESI.Tests
 
             var classifications = await app.Encryption.GetClassifications();
 
-            Assert.Equal(new[] { "Public", "Internal", "Confidential" }, classifications.Select(c => c.Name));
+            Assert.Equal(new[] { "Public", "Internal", "Confidential", "Restricted" }, classifications.Select(c => c.Name));
             Assert.Equal("internal", classifications.Single(c => c.IsDefault).Id);
             Assert.NotNull(await app.Encryption.GetLastSyncTime());
         }
@@ -54,6 +55,40 @@ namespace Obrabex.Mobile.ESI.Tests
             var opened = await bob.Encryption.DecryptMessage(received);
 
             Assert.Equal("Quarterly figures attached.", opened.MessageBody.PlainText.Trim());
+        }
+
+        [Fact]
+        public async Task PolicyNotesOfTheClassificationAreShownAndOpenThePackageOnceAccepted()
+        {
+            var received = await F.Send("restricted", subject("Plans"), new[] { F.Bob });
+            var bob = await F.SignedIn(F.Bob);
+
+            var required = await Assert.ThrowsAsync<PolicyNotesRequiredException>(() => bob.Encryption.DecryptMessage(received));
+            var notes = await bob.Encryption.GetPolicyNotes(required.MediaId, required.RequiredPolicyNotes);
+
+            Assert.Equal(new[] { "terms", "passphrase" }, notes.Select(n => n.Id));
+            Assert.Equal(("<p>This package is restricted: read it where no one else sees your screen.</br>Forward none of it.</p>", "I agree", false),
+                (notes[0].BodyHtml, notes[0].AcceptText, notes[0].IsQuestion));
+            Assert.Equal((true, "Passphrase", true), (notes[1].IsQuestion, notes[1].Question, notes[1].UseSystemPasswordChar));
+            Assert.StartsWith("Type the passphrase", notes[1].ValidationHint);
+            var opened = await bob.Encryption.DecryptMessage(received, new[] { notes[0].GetAcceptString(null), notes[1].GetAcceptString("BlueBird") });
+            Assert.Equal("Quarterly figures attached.", opened.MessageBody.PlainText.Trim());
+        }
+
+        [Theory]
+        [InlineData(null, "PolicyNoteMustBeAccepted")]
+        [InlineData("crow", "PolicyNoteInvalidAnswer")]
+        public async Task PackageStaysClosedWithoutTheRightAnswer(string answer, string refusal)
+        {
+            var received = await F.Send("restricted", subject("Plans"), new[] { F.Bob });
+            var bob = await F.SignedIn(F.Bob);
+            var required = await Assert.ThrowsAsync<PolicyNotesRequiredException>(() => bob.Encryption.DecryptMessage(received));
+            var notes = await bob.Encryption.GetPolicyNotes(required.MediaId, required.RequiredPolicyNotes);
+
+            var accepted = answer == null ? new[] { "terms" } : new[] { "terms", notes[1].GetAcceptString(answer) };
+            var refused = await Assert.ThrowsAsync<PolicyNotesRequiredException>(() => bob.Encryption.DecryptMessage(received, accepted));
+            Assert.Equal(refusal, ((AccessDeniedException)refused.InnerException).CPFaultSubCode.SubCode);
+            Assert.Equal(new[] { "terms", "passphrase" }, refused.RequiredPolicyNotes);
         }
 
         [Fact]

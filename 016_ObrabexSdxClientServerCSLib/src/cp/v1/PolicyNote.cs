@@ -5,7 +5,8 @@ namespace Obrabex.Sdx.ClientServer.CSLib.cp.v1 {
     /// <summary>
     /// A note that a user must read, and may have to accept or answer, before accessing media.
     /// Text holds the note as a MIME message; a note with a Question is answered, and the answer
-    /// is checked against ValidationPattern after the Normalizations.
+    /// is checked against ValidationPattern after the Normalizations; ValidationHint tells what a valid answer is, and
+    /// UseSystemPasswordChar hides the answer as it is typed.
     /// </summary>
     [System.Serializable()]
     [System.Runtime.Serialization.DataContractAttribute(Namespace = "http://sdx.obrabex.com/namespace/cp/1")]
@@ -50,6 +51,12 @@ namespace Obrabex.Sdx.ClientServer.CSLib.cp.v1 {
         
         [System.Runtime.Serialization.DataMemberAttribute()]
         public string ValidationPattern;
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public string ValidationHint;
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public bool UseSystemPasswordChar;
         
         [System.Runtime.Serialization.DataMemberAttribute()]
         public AnswerNormalizations Normalizations;
