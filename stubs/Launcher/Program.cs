@@ -2,7 +2,7 @@
 // activity with an Intent made from its command line, gives the app its data folder (OBRABEX_DATA) and
 // managed configuration (OBRABEX_MANAGED_CONFIG), runs the main thread, and stands in for the screen
 // (see Screen): it prints the page on show after each change and takes typed commands from standard input,
-// ending by itself when the input ends or the app's last activity finishes.
+// ending by itself when the input ends or the app's last activity finishes, once the app's services have ended.
 //
 //   dotnet run --project stubs/Launcher [-- [--app <assembly name or .dll>] [--view <file or URL>
 //                                            | --send <file> | --send-multiple <file>...]]
@@ -84,7 +84,7 @@ namespace AndroidHost
             ActivityThread.AllFinished += () => finished = true;
             var screen = new Screen();
             var commands = ReadCommands();
-            Console.WriteLine("[os] commands: tap <text or n>, type <n> <text>, pick <n>, flyout, back, show, wait [seconds], quit");
+            Console.WriteLine($"[os] commands: {Screen.Commands}");
             Console.WriteLine($"[os] starts {intent}");
             Application.Context.StartActivity(intent);
 
@@ -138,6 +138,18 @@ namespace AndroidHost
                 Console.WriteLine("FATAL EXCEPTION: main");
                 Console.WriteLine(ex);
                 return 1;
+            }
+
+            // As Android keeps a process whose service runs, the launcher ends when the app's services have.
+            if (ActivityThread.ServicesRunning)
+            {
+                Console.WriteLine("[os] the app's services run to their end");
+            }
+
+            while (ActivityThread.ServicesRunning)
+            {
+                MainLoop.RunUntilIdle(50);
+                screen.Refresh();
             }
 
             Console.WriteLine(finished ? "[os] the app has finished" : "[os] end of input: the app is closed");

@@ -1,15 +1,18 @@
 // The Android host stand-in's screen: it shows in plain text what a device would draw, walking the
 // Xamarin.Forms visual tree of the page on show (through NavigationPage, FlyoutPage and TabbedPage current
 // pages, the modal stack and Rg.Plugins.Popup's popups), with the dialogs on top (Android AlertDialogs and
-// Xamarin.Forms alerts, action sheets and prompts). Every element that takes input gets a number, and the
-// typed commands act on them as a finger would.
+// Xamarin.Forms alerts, action sheets and prompts, a list row's long-press menu). Every element that takes
+// input gets a number, and the typed commands act on them as a finger would: tap, type (ending with the
+// keyboard's Done key), long press (hold), swipe, pull to refresh, expand a tree node; Home and back to the app.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using Android.App;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -25,6 +28,9 @@ namespace AndroidHost
             public bool IsItem;
             public Action Tap;
             public Action<string> Type;
+            public Action Hold;
+            public Action<string> Swipe;
+            public Action Expand;
         }
 
         readonly List<object> _formsDialogs = new List<object>();
@@ -33,6 +39,8 @@ namespace AndroidHost
         readonly Dictionary<object, string> _promptValues = new Dictionary<object, string>();
         StringBuilder _text;
         string _shown;
+        Action _pull;
+        (string Of, IList<MenuItem> Items)? _menu;
 
         public Screen()
         {
@@ -60,11 +68,16 @@ namespace AndroidHost
         string Draw()
         {
             _targets.Clear();
+            _pull = null;
             _text = new StringBuilder();
             var main = Xamarin.Forms.Application.Current?.MainPage;
             var page = main?.Navigation.ModalStack.LastOrDefault() ?? main;
             var popup = Popups().LastOrDefault();
-            if (DrawDialogs())
+            if (ActivityThread.InBackground)
+            {
+                Line(0, "(home screen: the app is in the background; 'resume' brings it back)");
+            }
+            else if (DrawDialogs())
             {
                 Line(0, $"(over {Title(popup ?? page)})");
             }
@@ -88,9 +101,17 @@ namespace AndroidHost
         bool DrawDialogs()
         {
             _formsDialogs.RemoveAll(Answered);
-            var dialog = (object)_formsDialogs.LastOrDefault() ?? ActivityThread.Dialogs.LastOrDefault();
+            var dialog = _formsDialogs.LastOrDefault() ?? ActivityThread.Dialogs.LastOrDefault() ?? (object)_menu;
             switch (dialog)
             {
+                case ValueTuple<string, IList<MenuItem>> menu:
+                    Line(0, $"menu of {menu.Item1}:");
+                    foreach (var item in menu.Item2)
+                    {
+                        Add(1, $"button {item.Text}", () => ((IMenuItemController)item).Activate(), enabled: item.IsEnabled, label: item.Text);
+                    }
+
+                    return true;
                 case AlertDialog alert:
                     Line(0, $"dialog: {alert.Title}");
                     Line(1, alert.Message);
@@ -185,6 +206,11 @@ namespace AndroidHost
                         Add(depth + 1, $"toolbar {item.Text}", () => ((IMenuItemController)item).Activate(), label: item.Text);
                     }
 
+                    if (Xamarin.Forms.NavigationPage.GetTitleView(page) is View titleView)
+                    {
+                        DrawView(titleView, depth + 1);
+                    }
+
                     if (page.Parent is NavigationPage parent && parent.Navigation.NavigationStack.Count > 1)
                     {
                         Line(depth + 1, "('back' goes back)");
@@ -237,7 +263,7 @@ namespace AndroidHost
             var taps = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
             if (taps?.Count > 0)
             {
-                var text = TextOf(element);
+                var text = TextOf(element) ?? IconOf(element);
                 Add(depth, $"tap area: {text}", () => taps.ForEach(t => t.SendTapped((View)element)), label: text);
                 depth++;
             }
@@ -248,7 +274,11 @@ namespace AndroidHost
                     Line(depth, label.FormattedText?.ToString() ?? label.Text);
                     return;
                 case Entry entry:
-                    Add(depth, $"entry {entry.Placeholder}: {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}", null, text => entry.Text = text, entry.IsEnabled);
+                    Add(depth, $"entry {entry.Placeholder}: {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}", null, text =>
+                    {
+                        entry.Text = text;
+                        entry.SendCompleted();
+                    }, entry.IsEnabled);
                     return;
                 case Editor editor:
                     Add(depth, $"editor {editor.Placeholder}: {editor.Text}", null, text => editor.Text = text, editor.IsEnabled);
@@ -276,21 +306,55 @@ namespace AndroidHost
                     }
 
                     return;
+                case WebView web when web.Source is HtmlWebViewSource html:
+                    Line(depth, "web page:");
+                    foreach (var text in HtmlText(html.Html))
+                    {
+                        Line(depth + 1, text);
+                    }
+
+                    return;
                 case WebView web:
-                    Line(depth, $"web page: {(web.Source as UrlWebViewSource)?.Url ?? (web.Source as HtmlWebViewSource)?.BaseUrl ?? "html"}");
+                    Line(depth, $"web page: {(web.Source as UrlWebViewSource)?.Url}");
                     return;
                 case ListView list:
-                    DrawItems(list, depth, ((ITemplatedItemsView<Cell>)list).TemplatedItems.Select((cell, i) => ((object)cell.BindingContext, TextOf(cell), (Action)(() => list.NotifyRowTapped(i, cell)))));
+                    if (list.IsPullToRefreshEnabled)
+                    {
+                        _pull ??= ((IListViewController)list).SendRefreshing;
+                    }
+
+                    DrawItems(list, depth, ((ITemplatedItemsView<Cell>)list).TemplatedItems.Select((cell, i) => ((object)cell.BindingContext, TextOf(cell), (Action)(() => list.NotifyRowTapped(i, cell)), (Element)cell)));
+                    return;
+                case CarouselView carousel:
+                    var shown = ItemView(carousel, carousel.ItemsSource?.Cast<object>().ElementAtOrDefault(carousel.Position));
+                    if (shown != null)
+                    {
+                        DrawView(shown, depth);
+                    }
+
                     return;
             }
 
-            var itemsSource = element.GetType().GetProperty("ItemsSource")?.GetValue(element) as IEnumerable;
-            var tapItem = element.GetType().GetMethod("TapItem");
+            var type = element.GetType();
+            if (type.GetMethod("StartRefreshing") is MethodInfo startRefreshing)
+            {
+                _pull ??= () => startRefreshing.Invoke(element, null);
+            }
+
+            if (type.GetProperty("Nodes")?.GetValue(element) is IEnumerable nodes && type.GetMethod("TapNode") != null)
+            {
+                DrawNodes(element, nodes, depth);
+                return;
+            }
+
+            var itemsSource = type.GetProperty("ItemsSource")?.GetValue(element) as IEnumerable;
+            var tapItem = type.GetMethod("TapItem");
             if (itemsSource != null && (!(element is Layout) || tapItem != null))
             {
-                var selected = element.GetType().GetProperty("SelectedItem");
+                var selected = type.GetProperty("SelectedItem");
                 DrawItems(element, depth, itemsSource.Cast<object>().Select(item => (item, TextOf(ItemView(element, item)) ?? item?.ToString(),
-                    tapItem != null ? () => tapItem.Invoke(element, new[] { item }) : selected?.CanWrite == true ? () => selected.SetValue(element, item) : (Action)null)));
+                    tapItem != null ? () => tapItem.Invoke(element, new[] { item }) : selected?.CanWrite == true ? () => selected.SetValue(element, item) : (Action)null,
+                    (Element)ItemView(element, item))));
                 return;
             }
 
@@ -300,18 +364,81 @@ namespace AndroidHost
             }
         }
 
-        void DrawItems(Element list, int depth, IEnumerable<(object Item, string Text, Action Pick)> items)
+        /// <summary>A list's items, with the buttons inside each, its long press and swipe, and its swipe actions when swiped open.</summary>
+        void DrawItems(Element list, int depth, IEnumerable<(object Item, string Text, Action Pick, Element View)> items)
         {
             var any = false;
-            foreach (var (item, text, pick) in items)
+            var type = list.GetType();
+            var hold = type.GetMethod("HoldItem");
+            var swipe = type.GetMethod("SwipeItem");
+            foreach (var (item, text, pick, view) in items)
             {
                 any = true;
-                Add(depth, $"item {text}", pick, isItem: true, label: text);
+                var target = Add(depth, $"item {text}", pick, isItem: true, label: text);
+                if (hold != null)
+                {
+                    target.Hold = () => hold.Invoke(list, new[] { item });
+                }
+                else if ((view as Cell)?.ContextActions.Count > 0)
+                {
+                    target.Hold = () => _menu = (text, ((Cell)view).ContextActions);
+                }
+
+                if (swipe != null)
+                {
+                    target.Swipe = direction => swipe.Invoke(list, new[] { item, Enum.Parse(swipe.GetParameters()[1].ParameterType, direction, true) });
+                }
+
+                if (view != null)
+                {
+                    DrawInputs((view as ViewCell)?.View ?? view, depth + 1);
+                }
+
+                if (item != null && item == type.GetProperty("SwipedItem")?.GetValue(list) && type.GetProperty("SwipeView")?.GetValue(list) is View actions)
+                {
+                    Line(depth + 1, "swiped open:");
+                    DrawView(actions, depth + 2);
+                }
             }
 
             if (!any)
             {
                 Line(depth, "(empty list)");
+            }
+        }
+
+        /// <summary>The buttons and tap areas inside an item's view.</summary>
+        void DrawInputs(Element element, int depth)
+        {
+            foreach (var child in Children(element).Where(c => !(c is VisualElement v) || v.IsVisible))
+            {
+                if (child is Button || child is ImageButton || (child as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().Any() == true)
+                {
+                    DrawView(child, depth);
+                }
+                else
+                {
+                    DrawInputs(child, depth);
+                }
+            }
+        }
+
+        /// <summary>A tree's visible nodes, indented by level: a tap selects, 'expand' expands or collapses (+ or - before a node with children).</summary>
+        void DrawNodes(Element tree, IEnumerable nodes, int depth)
+        {
+            foreach (var node in nodes)
+            {
+                object Get(string name) => node.GetType().GetProperty(name).GetValue(node);
+                void Call(string name) => tree.GetType().GetMethod(name).Invoke(tree, new[] { node });
+                var children = (IList)Get("ChildNodes");
+                var expanded = (bool)Get("IsExpanded");
+                var text = TextOf(ItemView(tree, Get("Content"))) ?? Get("Content")?.ToString();
+                var target = Add(depth, $"item {(children.Count == 0 ? string.Empty : expanded ? "- " : "+ ")}{text}", () => Call("TapNode"), isItem: true, label: text);
+                target.Expand = () => Call(expanded ? "CollapseNode" : "ExpandNode");
+                if (expanded)
+                {
+                    DrawNodes(tree, children, depth + 1);
+                }
             }
         }
 
@@ -381,6 +508,19 @@ namespace AndroidHost
             return text.Length == 0 ? null : text;
         }
 
+        /// <summary>The file name of the first image an element shows (an icon that stands for a text).</summary>
+        static string IconOf(Element element) => element is Image image && image.IsVisible
+            ? (image.Source as FileImageSource)?.File
+            : Children(element).Select(IconOf).FirstOrDefault(icon => icon != null);
+
+        /// <summary>The text of an HTML page, one line per line break or block.</summary>
+        static IEnumerable<string> HtmlText(string html)
+        {
+            html = Regex.Replace(html ?? string.Empty, @"<(script|style|head)\b.*?</\1\s*>", string.Empty, RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            html = Regex.Replace(html, @"<(br|/p|/div|/li|/tr|/h\d)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            return WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", string.Empty)).Split('\n').Where(line => !string.IsNullOrWhiteSpace(line));
+        }
+
         static IEnumerable<Element> Children(Element element) => ((IElementController)element).LogicalChildren;
 
         static string Title(Page page)
@@ -410,16 +550,18 @@ namespace AndroidHost
             }
         }
 
-        void Add(int depth, string text, Action tap, Action<string> type = null, bool enabled = true, bool isItem = false, string label = null)
+        Target Add(int depth, string text, Action tap, Action<string> type = null, bool enabled = true, bool isItem = false, string label = null)
         {
+            var target = new Target { Text = label ?? text, Tap = tap, Type = type, IsItem = isItem };
             if (!enabled)
             {
                 Line(depth, $"{text} (disabled)");
-                return;
+                return target;
             }
 
-            _targets.Add(new Target { Text = label ?? text, Tap = tap, Type = type, IsItem = isItem });
+            _targets.Add(target);
             Line(depth, $"[{_targets.Count}] {text}");
+            return target;
         }
 
         /// <summary>Runs one typed command on the main thread.</summary>
@@ -428,10 +570,49 @@ namespace AndroidHost
             Draw();
             var parts = line.Split(' ', 2);
             var argument = parts.Length > 1 ? parts[1].Trim() : string.Empty;
-            switch (parts[0].ToLowerInvariant())
+            var command = parts[0].ToLowerInvariant();
+            var menu = _menu;
+            if (command != "show")
+            {
+                _menu = null;
+            }
+
+            switch (command)
             {
                 case "show":
                     Refresh(true);
+                    return;
+                case "hold":
+                    Find(argument, t => t.Hold != null)?.Hold();
+                    return;
+                case "swipe":
+                    var at = argument.LastIndexOf(' ');
+                    var direction = at < 0 ? string.Empty : argument.Substring(at + 1).ToLowerInvariant();
+                    if (direction != "left" && direction != "right")
+                    {
+                        Console.WriteLine("[screen] swipe <text or n> left|right");
+                        return;
+                    }
+
+                    Find(argument.Substring(0, at), t => t.Swipe != null)?.Swipe(direction);
+                    return;
+                case "expand":
+                    Find(argument, t => t.Expand != null)?.Expand();
+                    return;
+                case "pull":
+                    if (_pull == null)
+                    {
+                        Console.WriteLine("[screen] nothing on show refreshes by a pull");
+                        return;
+                    }
+
+                    _pull();
+                    return;
+                case "home":
+                    ActivityThread.Home();
+                    return;
+                case "resume":
+                    ActivityThread.Resume();
                     return;
                 case "tap":
                     Find(argument, t => t.Tap != null)?.Tap();
@@ -455,13 +636,20 @@ namespace AndroidHost
                     flyout.IsPresented = !flyout.IsPresented;
                     return;
                 case "back":
-                    Back();
+                    if (menu == null)
+                    {
+                        Back();
+                    }
+
                     return;
                 default:
-                    Console.WriteLine("[screen] commands: tap <text or n>, type <n> <text>, pick <n>, flyout, back, show, wait [seconds], quit");
+                    Console.WriteLine($"[screen] commands: {Commands}");
                     return;
             }
         }
+
+        public const string Commands = "tap <text or n>, type <n> <text>, pick <n>, hold <text or n>, swipe <text or n> left|right, expand <text or n>, pull, "
+            + "flyout, back, home, resume, show, wait [seconds], quit";
 
         Target Find(string what, Func<Target, bool> fits)
         {

@@ -1,6 +1,7 @@
 // Stand-in for Syncfusion's SfListView (Syncfusion.SfListView.XForms): a plain list that shows one view per item
 // of ItemsSource, made from ItemTemplate (a DataTemplateSelector picks per item) with the item as its binding
-// context, keeps the selection, and raises the tap, hold and swipe events that the host's input gives it.
+// context, keeps the selection, raises the tap, hold and swipe events that the host's input gives it, and holds
+// the swipe actions of the item swiped open.
 using System;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -71,16 +72,32 @@ namespace Syncfusion.ListView.XForms
 
         public void HoldItem(object item) => ItemHolding?.Invoke(this, new ItemHoldingEventArgs(item));
 
-        // A swipe of an item; a handler may cancel it before it ends.
+        // The item swiped open and the view of its swipe actions (from LeftSwipeTemplate on a swipe to the right,
+        // RightSwipeTemplate on a swipe to the left, bound to the item), until ResetSwipe.
+        public object SwipedItem { get; private set; }
+        public View SwipeView { get; private set; }
+
+        // A swipe of an item (when AllowSwiping); a handler may cancel it before it ends.
         public void SwipeItem(object item, SwipeDirection direction)
         {
+            if (!AllowSwiping)
+                return;
             var swiping = new SwipingEventArgs(item, direction);
             Swiping?.Invoke(this, swiping);
-            if (!swiping.Cancel)
-                SwipeEnded?.Invoke(this, new SwipeEndedEventArgs(item, direction));
+            if (swiping.Cancel)
+                return;
+            SwipedItem = item;
+            SwipeView = (direction == SwipeDirection.Right ? LeftSwipeTemplate : RightSwipeTemplate)?.CreateContent() as View;
+            if (SwipeView != null)
+                SwipeView.BindingContext = item;
+            SwipeEnded?.Invoke(this, new SwipeEndedEventArgs(item, direction));
         }
 
-        public void ResetSwipe(bool animated = true) => SwipeReset?.Invoke(this, new ResetSwipeEventArgs());
+        public void ResetSwipe(bool animated = true)
+        {
+            SwipedItem = SwipeView = null;
+            SwipeReset?.Invoke(this, new ResetSwipeEventArgs());
+        }
 
         private static void OnItemsSourceChanged(BindableObject bindable, object oldValue, object newValue)
         {

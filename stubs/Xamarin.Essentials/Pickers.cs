@@ -1,10 +1,12 @@
 // Stand-in for Xamarin.Essentials FilePicker, MediaPicker and FileResult (the Android build of
-// Xamarin.Essentials). Picking is done by another app (the system's document picker, the gallery); the
-// stand-in device has none, so the user comes back having picked nothing.
+// Xamarin.Essentials). Picking is done by another app: the system's document picker is a dialog on the
+// stand-in screen that takes a file's path; the stand-in device has no gallery, so no photo is picked.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using Android.App;
+using Android.Widget;
 
 namespace Xamarin.Essentials
 {
@@ -26,8 +28,16 @@ namespace Xamarin.Essentials
     {
         public static Task<IEnumerable<FileResult>> PickMultipleAsync()
         {
-            Console.WriteLine("[os] no app on the device picks documents: nothing picked");
-            return Task.FromResult<IEnumerable<FileResult>>(null);
+            var picked = new TaskCompletionSource<IEnumerable<FileResult>>();
+            var path = new EditText(Platform.AppContext) { Hint = "path of a file on this machine" };
+            var dialog = new AlertDialog.Builder(Platform.AppContext).SetTitle("Open from Files")
+                .SetPositiveButton("Open", (s, e) => picked.TrySetResult(File.Exists(path.Text) ? new[] { new FileResult(Path.GetFullPath(path.Text)) } : null))
+                .SetNegativeButton("Cancel", (s, e) => picked.TrySetResult(null))
+                .Create();
+            dialog.SetView(path);
+            dialog.CancelEvent += (s, e) => picked.TrySetResult(null);
+            dialog.Show();
+            return picked.Task;
         }
     }
 

@@ -34,6 +34,8 @@ namespace Android.App
 
         internal void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
 
+        internal void PerformRestart() => OnRestart();
+
         internal void PerformStart() => OnStart();
 
         internal void PerformResume() => OnResume();
@@ -47,6 +49,10 @@ namespace Android.App
         internal void PerformNewIntent(Intent intent) => OnNewIntent(intent);
 
         protected virtual void OnCreate(Bundle savedInstanceState)
+        {
+        }
+
+        protected virtual void OnRestart()
         {
         }
 

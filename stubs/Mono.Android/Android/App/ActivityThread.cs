@@ -3,6 +3,7 @@
 // every lifecycle step runs on the main looper in the device's order.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -34,6 +35,21 @@ namespace Android.App
 
         internal static Activity Top => _stack.LastOrDefault();
 
+        /// <summary>The app is off the screen after the Home key (its activities stopped, the process kept).</summary>
+        internal static bool InBackground { get; private set; }
+
+        /// <summary>A service of the app still works: Android keeps the process for it.</summary>
+        internal static bool ServicesRunning
+        {
+            get
+            {
+                lock (_services)
+                {
+                    return _services.Values.Any(s => s.Running);
+                }
+            }
+        }
+
         /// <summary>Dialogs on show, topmost last.</summary>
         internal static List<Dialog> Dialogs { get; } = new List<Dialog>();
 
@@ -47,11 +63,12 @@ namespace Android.App
             application.AttachBaseContext(new ContextImpl());
             Application.Context = application;
 
-            // As in an app's process on a device, the home folder (Personal) is the files folder and the
-            // temporary folder is the cache folder.
+            // As in an app's process on a device, the home folder (Personal) is the files folder, with
+            // LocalApplicationData (.local/share) in it, and the temporary folder is the cache folder.
             Environment.SetEnvironmentVariable("HOME", application.FilesDir.Path);
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", application.FilesDir.Path);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            Directory.CreateDirectory(Path.Combine(application.FilesDir.Path, ".local", "share"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             Environment.SetEnvironmentVariable("TMPDIR", application.CacheDir.Path + "/");
         }
@@ -79,6 +96,29 @@ namespace Android.App
         internal static void StartActivity(Intent intent) => _main.Post(() => Launch(intent));
 
         internal static void Finish(Activity activity) => _main.Post(() => Destroy(activity, true));
+
+        /// <summary>The Home key: the activity on top pauses and stops.</summary>
+        internal static void Home() => _main.Post(() =>
+        {
+            if (Top != null && !InBackground)
+            {
+                InBackground = true;
+                Top.PerformPause();
+                Top.PerformStop();
+            }
+        });
+
+        /// <summary>Back to the app (its icon or the recent apps): the activity on top restarts and resumes.</summary>
+        internal static void Resume() => _main.Post(() =>
+        {
+            if (Top != null && InBackground)
+            {
+                InBackground = false;
+                Top.PerformRestart();
+                Top.PerformStart();
+                Top.PerformResume();
+            }
+        });
 
         static void Launch(Intent intent)
         {

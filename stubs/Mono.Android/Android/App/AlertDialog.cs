@@ -29,7 +29,13 @@ namespace Android.App
 
         public void Dismiss() => ActivityThread.Dialogs.Remove(this);
 
-        public void Cancel() => Dismiss();
+        public event EventHandler CancelEvent;
+
+        public void Cancel()
+        {
+            Dismiss();
+            CancelEvent?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     public class AlertDialog : Dialog

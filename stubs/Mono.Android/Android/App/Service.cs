@@ -1,5 +1,5 @@
 // Stand-in for Android.App.Service and IntentService (Mono.Android): each StartService hands its intent to
-// OnHandleIntent on the service's one worker thread, one intent after another.
+// OnHandleIntent on the service's one worker thread, one intent after another; the process waits for it.
 using System;
 using System.Threading.Tasks;
 using Android.Content;
@@ -13,6 +13,8 @@ namespace Android.App
         }
 
         internal abstract void Start(Intent intent);
+
+        internal virtual bool Running => false;
     }
 
     public abstract class IntentService : Service
@@ -20,6 +22,8 @@ namespace Android.App
         Task _worker = Task.CompletedTask;
 
         protected abstract void OnHandleIntent(Intent intent);
+
+        internal override bool Running => !_worker.IsCompleted;
 
         internal override void Start(Intent intent)
         {
