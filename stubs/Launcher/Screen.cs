@@ -263,7 +263,7 @@ namespace AndroidHost
             var taps = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
             if (taps?.Count > 0)
             {
-                var text = TextOf(element) ?? IconOf(element);
+                var text = TextOf(element);
                 Add(depth, $"tap area: {text}", () => taps.ForEach(t => t.SendTapped((View)element)), label: text);
                 depth++;
             }
@@ -469,7 +469,7 @@ namespace AndroidHost
             });
         }
 
-        /// <summary>The texts an element shows, joined; null when it shows none.</summary>
+        /// <summary>The texts an element shows (an icon by its file name), joined; null when it shows none.</summary>
         static string TextOf(Element element)
         {
             var texts = new List<string>();
@@ -487,6 +487,9 @@ namespace AndroidHost
                         return;
                     case Button button:
                         texts.Add(button.Text);
+                        return;
+                    case Image image:
+                        texts.Add((image.Source as FileImageSource)?.File);
                         return;
                     case TextCell cell:
                         texts.Add(cell.Text);
@@ -507,11 +510,6 @@ namespace AndroidHost
             var text = string.Join(" | ", texts.Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim()));
             return text.Length == 0 ? null : text;
         }
-
-        /// <summary>The file name of the first image an element shows (an icon that stands for a text).</summary>
-        static string IconOf(Element element) => element is Image image && image.IsVisible
-            ? (image.Source as FileImageSource)?.File
-            : Children(element).Select(IconOf).FirstOrDefault(icon => icon != null);
 
         /// <summary>The text of an HTML page, one line per line break or block.</summary>
         static IEnumerable<string> HtmlText(string html)

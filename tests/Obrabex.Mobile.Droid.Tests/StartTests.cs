@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.OS;
+using Android.Widget;
+using Obrabex.Mobile.Common.Contracts;
+using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Hints;
 using Obrabex.Mobile.Mail.Common.Messaging;
 using Obrabex.Mobile.Mail.UI;
@@ -85,6 +91,63 @@ namespace Obrabex.Mobile.Droid.Tests
             Send(new Intent(Application.Context, typeof(MainActivity)).SetAction("ViewMessage"));
 
             Assert.True(opened);
+        }
+
+        [Fact]
+        public void HomeSyncsTheOutboxToItsEndAndResumeShowsTheAppAgain()
+        {
+            var outbox = new SlowOutboxSync();
+            ContainerLocator.Current.RegisterInstance(typeof(IOutboxSyncService), outbox);
+            var settings = ContainerLocator.Container.Resolve<IAppSettings>();
+
+            ActivityThread.Home();
+            MainLoop.RunUntilIdle(100);
+            Assert.False(settings.IsAppVisible);
+            while (ActivityThread.ServicesRunning)
+            {
+                MainLoop.RunUntilIdle(50);
+            }
+
+            Assert.True(outbox.Synced);
+            ActivityThread.Resume();
+            MainLoop.RunUntilIdle(100);
+            Assert.True(settings.IsAppVisible);
+        }
+
+        [Fact]
+        public void AttachFileGetsTheFileNamedInTheDocumentPicker()
+        {
+            IEnumerable<IMailAttachment> attached = null;
+            var file = NewFile("picked.txt");
+            MainLoop.Post(() => ContainerLocator.Container.Resolve<IDeviceServices>().AttachmentHandler.AttachFileFromDevice(a => attached = a));
+            MainLoop.RunUntilIdle(100);
+
+            var picker = (AlertDialog)ActivityThread.Dialogs.Last();
+            ((EditText)picker.View).Text = file.Path;
+            picker.Click(-1);
+            MainLoop.RunUntilIdle(300);
+
+            Assert.Equal("picked.txt", attached?.Single().Filename);
+        }
+
+        [Fact]
+        public async Task DurableRequestsAreKeptInTheDataFolder()
+        {
+            await ContainerLocator.Container.Resolve<IDurableRequestStore>().AddRequest("mark as read", "MarkAsRead");
+
+            Assert.NotEmpty(Directory.GetFiles(DataDir, "blobs.json", SearchOption.AllDirectories));
+        }
+
+        sealed class SlowOutboxSync : IOutboxSyncService
+        {
+            public bool Synced { get; private set; }
+
+            public Task Sync()
+            {
+                Thread.Sleep(300);
+                Synced = true;
+                return Task.CompletedTask;
+            }
         }
     }
 }
