@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,6 +8,7 @@ using Android.App;
 using Android.App.Job;
 using Android.Content;
 using Android.OS;
+using Android.Widget;
 using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Models;
 using Obrabex.Mobile.Droid.Services;
@@ -15,10 +16,15 @@ using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Extensions;
 using Obrabex.Mobile.Mail.Common.Hints;
 using Obrabex.Mobile.Mail.Common.Messaging;
+using Obrabex.Mobile.Mail.Common.Navigation;
 using Obrabex.Mobile.Mail.Services;
 using Obrabex.Mobile.Mail.UI;
+using Obrabex.Mobile.Mail.ViewModels;
+using Obrabex.Mobile.Mail.ViewModels.BaseViewModels;
 using Prism.Events;
 using Prism.Ioc;
+using Prism.Navigation;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 
@@ -87,6 +93,24 @@ namespace Obrabex.Mobile.Droid.Tests
         }
 
         [Fact]
+        public void DecliningDeviceAuthenticationLeavesThePopupForTheNextPage()
+        {
+            MainLoop.Post(async () => await ContainerLocator.Container.Resolve<INavigationService>().NavigateAsync("EnableBioPopup",
+                ObrabexViewModelBase.CreateNavigationParams(new EnableBioNavigationInfo("user@sample.example", "secret", "localhost", "ConfigureMailboxPage"))));
+            MainLoop.RunUntilIdle(300);
+            var popup = PopupNavigation.Instance.PopupStack.Single();
+
+            MainLoop.Post(() => ((EnableBioViewModel)popup.BindingContext).SkipBioCommand.Execute(null));
+            MainLoop.RunUntilIdle(300);
+
+            Assert.Empty(PopupNavigation.Instance.PopupStack);
+            var navigation = Xamarin.Forms.Application.Current.MainPage.Navigation;
+            Assert.IsType<ConfigureMailboxPage>(navigation.ModalStack.Last());
+            MainLoop.Post(async () => await navigation.PopModalAsync());
+            MainLoop.RunUntilIdle(300);
+        }
+
+        [Fact]
         public void TheNewMailNotificationOpensTheInbox()
         {
             var opened = false;
@@ -109,24 +133,79 @@ namespace Obrabex.Mobile.Droid.Tests
         [Fact]
         public void AMessageQueuedInTheOutboxStartsAnOutboxSync()
         {
+            var outboxSync = new SlowOutboxSync();
+            ContainerLocator.Current.RegisterInstance(typeof(IOutboxSyncService), outboxSync);
             var settings = ContainerLocator.Container.Resolve<IDeviceServices>().Settings;
             Task.Run(() => settings.SetMailboxType(MailboxType.Exchange)).Wait();
             Events.GetEvent<MailboxConfiguredEvent>().Publish();
             var message = new MailMessage { Id = Guid.NewGuid().ToString("N"), Subject = "Hi", To = new[] { new MailRecipient("bob@example.com", "Bob") } };
 
             Task.Run(() => ContainerLocator.Container.Resolve<IMailboxProvider>().GetActiveMailbox().SendMessage(new SentMailMessage(message))).Wait();
-
-            // no Exchange account is signed in: the sync tries once and counts the attempt
-            var outbox = ContainerLocator.Container.Resolve<IDeviceCache>().GetMailboxCache(string.Empty).GetOutbox();
-            var watch = Stopwatch.StartNew();
-            while (outbox.Get(message.Id)?.Attempt == 0 && watch.Elapsed.TotalSeconds < 20)
+            while (ActivityThread.ServicesRunning)
             {
-                Thread.Sleep(50);
+                MainLoop.RunUntilIdle(50);
             }
 
-            Assert.Equal(1, outbox.Get(message.Id)?.Attempt);
-            outbox.Remove(message.Id);
+            Assert.True(outboxSync.Synced);
+            ContainerLocator.Container.Resolve<IDeviceCache>().GetMailboxCache(string.Empty).GetOutbox().Remove(message.Id);
             Task.Run(() => settings.SetMailboxType(MailboxType.None)).Wait();
+        }
+
+        [Fact]
+        public void HomeSyncsTheOutboxToItsEndAndResumeShowsTheAppAgain()
+        {
+            var outbox = new SlowOutboxSync();
+            ContainerLocator.Current.RegisterInstance(typeof(IOutboxSyncService), outbox);
+            var settings = ContainerLocator.Container.Resolve<IAppSettings>();
+
+            ActivityThread.Home();
+            MainLoop.RunUntilIdle(100);
+            Assert.False(settings.IsAppVisible);
+            while (ActivityThread.ServicesRunning)
+            {
+                MainLoop.RunUntilIdle(50);
+            }
+
+            Assert.True(outbox.Synced);
+            ActivityThread.Resume();
+            MainLoop.RunUntilIdle(100);
+            Assert.True(settings.IsAppVisible);
+        }
+
+        [Fact]
+        public void AttachFileGetsTheFileNamedInTheDocumentPicker()
+        {
+            IEnumerable<IMailAttachment> attached = null;
+            var file = NewFile("picked.txt");
+            MainLoop.Post(() => ContainerLocator.Container.Resolve<IDeviceServices>().AttachmentHandler.AttachFileFromDevice(a => attached = a));
+            MainLoop.RunUntilIdle(100);
+
+            var picker = (AlertDialog)ActivityThread.Dialogs.Last();
+            ((EditText)picker.View).Text = file.Path;
+            picker.Click(-1);
+            MainLoop.RunUntilIdle(300);
+
+            Assert.Equal("picked.txt", attached?.Single().Filename);
+        }
+
+        [Fact]
+        public async Task DurableRequestsAreKeptInTheDataFolder()
+        {
+            await ContainerLocator.Container.Resolve<IDurableRequestStore>().AddRequest("mark as read", "MarkAsRead");
+
+            Assert.NotEmpty(Directory.GetFiles(DataDir, "blobs.json", SearchOption.AllDirectories));
+        }
+
+        sealed class SlowOutboxSync : IOutboxSyncService
+        {
+            public bool Synced { get; private set; }
+
+            public Task Sync()
+            {
+                Thread.Sleep(300);
+                Synced = true;
+                return Task.CompletedTask;
+            }
         }
     }
 }
