@@ -1,6 +1,6 @@
 // Stand-in for the EWS managed API (Microsoft.Exchange.WebServices.Data): ExchangeService and its
 // credentials. The URL's host names the server in the local store (see Store.cs); each request checks
-// the credentials against the account there.
+// the credentials against the account there, and completes later (Task.Yield), as a request over the network does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,6 +58,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The folders directly under a folder.</summary>
         public async Task<FindFoldersResults> FindFolders(FolderId parentFolderId, FolderView view)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(this);
@@ -71,6 +72,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The items of a folder that match the filter, newest first.</summary>
         public async Task<FindItemsResults<Item>> FindItems(FolderId parentFolderId, SearchFilter searchFilter, ItemView view)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(this);
@@ -95,6 +97,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>One response per id; an item that is not in the store has none.</summary>
         public async Task<IEnumerable<GetItemResponse>> BindToItems(IEnumerable<ItemId> itemIds, PropertySet propertySet)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(this);
@@ -116,6 +119,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public async Task<ChangeCollection<ItemChange>> SyncFolderItems(FolderId syncFolderId, PropertySet propertySet,
             IEnumerable<ItemId> ignoredItemIds, int maxChangesReturned, SyncFolderItemsScope syncScope, string syncState)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(this);
@@ -143,6 +147,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The account's folders that were made or removed since the sync state (every folder for none).</summary>
         public async Task<ChangeCollection<FolderChange>> SyncFolderHierarchy(PropertySet propertySet, string syncState)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(this);
@@ -164,6 +169,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>A subscription to the events of all folders after the watermark (from now for none).</summary>
         public async Task<PullSubscription> SubscribeToPullNotificationsOnAllFolders(int timeout, string watermark, params EventType[] eventTypes)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(this);
@@ -174,6 +180,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The accounts of the server whose address or display name holds the text.</summary>
         public async Task<NameResolutionCollection> ResolveName(string nameToResolve)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(this);

@@ -47,6 +47,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public static async Task<Folder> Bind(ExchangeService service, FolderId id, PropertySet propertySet)
         {
+
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(service);

@@ -75,6 +75,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public async Task Load(PropertySet propertySet)
         {
+
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 Fill(Find(StoreAccount.Open(Service), Id), propertySet);
@@ -83,6 +85,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public async Task Delete(DeleteMode deleteMode)
         {
+
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);
@@ -103,6 +107,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Moves the item; the item in the destination folder has a new id.</summary>
         public async Task<Item> Move(FolderId destinationFolderId)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);
@@ -115,6 +120,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Saves a new item into a folder, as a draft.</summary>
         public async Task Save(FolderId parentFolderId)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);
@@ -126,6 +132,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Writes the read flag back to the store.</summary>
         public async Task Update(ConflictResolutionMode conflictResolutionMode)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);
@@ -245,6 +252,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public static async Task<EmailMessage> Bind(ExchangeService service, ItemId id, PropertySet propertySet = null)
         {
+
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var message = new EmailMessage(service);
@@ -259,6 +268,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// </summary>
         public async Task SendAndSaveCopy()
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);

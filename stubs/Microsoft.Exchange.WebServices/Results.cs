@@ -251,6 +251,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public async Task<GetEventsResults> GetEvents()
         {
+
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var events = StoreAccount.Open(_service).Events();
