@@ -1,6 +1,6 @@
 // Stand-in for Syncfusion's SfTreeView (Syncfusion.SfTreeView.XForms): builds TreeViewNodes from ItemsSource
 // (children from the ChildPropertyName property of each item), shows one view per visible node made from
-// ItemTemplate and indented by level, expands and collapses nodes (raising NodeExpanding/NodeCollapsed and running
+// ItemTemplate and indented by level, expands (a node not yet expanded) and collapses nodes (raising NodeExpanding/NodeCollapsed and running
 // ExpandCommand/CollapseCommand with the node; a node without children that LoadOnDemandCommand can load is handed
 // to it, and its PopulateChildNodes shows them), and raises ItemTapped and sets SelectedItem on a tap.
 using System;
@@ -66,6 +66,8 @@ namespace Syncfusion.XForms.TreeView
 
         public void ExpandNode(TreeViewNode node)
         {
+            if (node.IsExpanded)
+                return;
             var args = new NodeExpandingCollapsingEventArgs(node);
             NodeExpanding?.Invoke(this, args);
             if (args.Cancel)
