@@ -2,7 +2,7 @@
  * Signs in to an Exchange server. Login checks the typed credentials against the Exchange mailbox
  * and only then stores them, saves the mailbox type, publishes MailboxConfiguredEvent and moves on
  * to the authentication page. Rejected credentials or an unreachable server end in an alert and
- * leave the user on the page.
+ * leave the user on the page. A server set in managed configuration (SDX_EXCHANGE_SERVER) comes preset.
  */
 using System;
 using System.Threading.Tasks;
@@ -37,6 +37,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
         {
             _mailboxProvider = mailboxProvider;
             _eventAggregator = eventAggregator;
+            Server = deviceServices.Settings.GetManagedConfigValue("SDX_EXCHANGE_SERVER");
             Login = new DelegateCommand(async () => await DoLogin(), () => CanLogin).ObservesProperty(() => CanLogin);
         }
 

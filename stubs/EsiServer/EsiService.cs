@@ -180,6 +180,7 @@ namespace EsiServer
             {
                 me.DeletionRequestedUtc = deletionRequest.Delete ? DateTime.UtcNow : (DateTime?)null;
                 save();
+                log($"Deletion of account {me.Email} {(deletionRequest.Delete ? "requested" : "cancelled")}");
             }
             return me.DeletionRequestedUtc;
         }

@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Models;
+using Obrabex.Mobile.Mail.Common.Models;
+using Obrabex.Mobile.Mail.Services.TestServices;
 using Obrabex.Mobile.Mail.UI.Converters;
 using Obrabex.Mobile.Mail.ViewModels;
 using Xamarin.Forms;
@@ -79,6 +81,15 @@ namespace Obrabex.Mobile.Mail.UI.Tests
 
             Assert.Equal(Color.Pink, converter.Convert(waiting, typeof(Color), null, CultureInfo.InvariantCulture));
             Assert.Equal(Color.Transparent, converter.Convert(quiet, typeof(Color), null, CultureInfo.InvariantCulture));
+        }
+
+        [Fact]
+        public void MailboxFolderToDescription_NamesTheReadersSentPackagesSo()
+        {
+            // The reader mailbox's Sent Packages folder is of the kind Sent, which the Outbox shares.
+            var sentPackages = new TestFolder(null, MailboxFolderType.Sent, "sent", "Sent Packages");
+
+            Assert.Equal("Sent Packages", new MailboxFolderToDescription().Convert(sentPackages, typeof(string), null, CultureInfo.InvariantCulture));
         }
     }
 }

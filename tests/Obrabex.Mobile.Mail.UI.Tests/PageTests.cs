@@ -33,6 +33,18 @@ namespace Obrabex.Mobile.Mail.UI.Tests
         }
 
         [Fact]
+        public void SettingsPage_OffersAccountDeletionOnceRequestedSoItCanBeCancelled()
+        {
+            HeadlessForms.Run(() =>
+            {
+                // CanRequestDeletion is false once a deletion is requested; the popup then offers to cancel it.
+                var page = new SettingsPage { BindingContext = new { CanRequestDeletion = false } };
+
+                Assert.True(Descendants(page).OfType<Button>().Single(b => b.AutomationId == "a_DeleteAccount").IsVisible);
+            });
+        }
+
+        [Fact]
         public void Pages_BuildFromTheirXamlAndCode()
         {
             HeadlessForms.Run(() =>

@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Obrabex.Mobile.Common.Contracts;
+using Obrabex.Mobile.Common.Exceptions;
 using Obrabex.Mobile.Common.Models;
+using Obrabex.Mobile.Mail.Common.Contracts;
+using Obrabex.Mobile.Mail.Common.Hints;
 using Obrabex.Mobile.Mail.Common.Models;
 using Obrabex.Mobile.Mail.Common.Navigation;
 using Obrabex.Mobile.Mail.Services.TestServices;
@@ -45,6 +51,70 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             var result = _navigation.BackNavigations.Single().Select(p => p.Value).OfType<MessagesNavigationResult>().Single();
             Assert.Equal(MessagesNavigationResultType.DeleteMessage, result.ResultType);
             Assert.Equal(message.Id, result.DeleteMessageResult.Id);
+        }
+
+        [Fact]
+        public async Task A_package_from_another_app_is_kept_by_the_reader_mailbox_once_opened()
+        {
+            var opened = new MailMessage { Id = "media-1", Subject = "Figures" };
+            var reader = new RecordingReaderMailbox();
+            var content = new EmailContentViewModel(_navigation, _device, new TestLogger(), new TestLocalizer(),
+                new PackageEncryption(_device, () => opened), new ReaderProvider(reader), new BrowserImplementation());
+
+            await content.InitializeAsync(ObrabexViewModelBase.CreateNavigationParams(
+                new EncryptedEmailContentNavigationInfo(new OpenContainerStartupHint("/tmp/a.switch"))));
+
+            Assert.Equal("Figures", content.Subject);
+            Assert.Same(opened, reader.MarkedRead.Single());
+        }
+
+        [Fact]
+        public async Task A_package_from_another_app_that_cannot_be_opened_shows_why()
+        {
+            var content = new EmailContentViewModel(_navigation, _device, new TestLogger(), new TestLocalizer(),
+                new PackageEncryption(_device, () => throw new AccessPackageException(null, false, "Failed to access secure message.",
+                    new DownloadMessageException("Failed to download package from reader. StatusCode: NotFound"))),
+                new ReaderProvider(new RecordingReaderMailbox()), new BrowserImplementation());
+
+            await content.InitializeAsync(ObrabexViewModelBase.CreateNavigationParams(
+                new EncryptedEmailContentNavigationInfo(new OpenContainerStartupHint("https://localhost/gone.switch"))));
+
+            var denied = _navigation.Navigations.Single();
+            Assert.Equal("AccessDeniedPage", denied.Name);
+            Assert.Equal("Failed to access secure message.", denied.Parameters.Select(p => p.Value).OfType<AccessDeniedNavigationInfo>().Single().AdditionalInfo);
+        }
+
+        /// <summary>The app's test encryption service, opening a package into the message the test gives (or failing as it says).</summary>
+        private class PackageEncryption : TestEncryptionServices, IMailEncryptionService
+        {
+            private readonly Func<IMailMessage> _open;
+
+            public PackageEncryption(IDeviceServices device, Func<IMailMessage> open) : base(device) => _open = open;
+
+            public new Task<IMailMessage> DecryptMessage(IMailMessage sourceMessage, string[] acceptedPolicyNotes = null) => Task.FromResult(_open());
+        }
+
+        /// <summary>The reader mode's mailbox; the messages marked read are those its Recent folder keeps.</summary>
+        private class RecordingReaderMailbox : TestReaderMailbox, IMailbox
+        {
+            public List<IMailMessage> MarkedRead { get; } = new List<IMailMessage>();
+
+            public new Task MarkAsRead(IMailMessage message)
+            {
+                MarkedRead.Add(message);
+                return Task.CompletedTask;
+            }
+        }
+
+        private class ReaderProvider : IMailboxProvider
+        {
+            private readonly IMailbox _reader;
+
+            public ReaderProvider(IMailbox reader) => _reader = reader;
+
+            public IMailbox GetActiveMailbox() => _reader;
+
+            public IMailbox GetMailbox(MailboxType mailboxType) => _reader;
         }
     }
 }

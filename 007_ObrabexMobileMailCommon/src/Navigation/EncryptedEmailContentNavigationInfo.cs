@@ -18,6 +18,7 @@ namespace Obrabex.Mobile.Mail.Common.Navigation
         {
             Message = message;
             Hint = hint;
+            MarkAsRead = true;
         }
 
         public ExternalPackageMessage Message { get; }

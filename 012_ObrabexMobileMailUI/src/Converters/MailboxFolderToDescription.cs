@@ -10,7 +10,8 @@ namespace Obrabex.Mobile.Mail.UI.Converters
 {
     /// <summary>
     /// The name shown for a folder (a menu item or the folder itself): the well-known folders by
-    /// their localized kind, the others by their own display name.
+    /// their localized kind, the others by their own display name. The Outbox kind, which the reader's
+    /// Sent Packages folder shares, goes by its localized display name.
     /// </summary>
     public class MailboxFolderToDescription : IValueConverter
     {
@@ -31,7 +32,7 @@ namespace Obrabex.Mobile.Mail.UI.Converters
                 case MailboxFolderType.SentItems:
                     return ResourceResolver.Current.Localize("Sent Items");
                 case MailboxFolderType.Outbox:
-                    return ResourceResolver.Current.Localize("Outbox");
+                    return ResourceResolver.Current.Localize(folder.DisplayName);
                 case MailboxFolderType.SentPackages:
                     return ResourceResolver.Current.Localize("Sent Packages");
                 case MailboxFolderType.Deleted:
