@@ -83,6 +83,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
             try
             {
                 await PropertiesViewModel.InitializeAsync(CreateNavigationParams(NavInfo));
+                AccessListViewModel.Initialize(CreateNavigationParams(NavInfo));
                 AccessRequestListViewModel.Initialize(CreateNavigationParams(NavInfo));
                 await AuditLogViewModel.InitializeAsync(CreateNavigationParams(NavInfo));
             }
