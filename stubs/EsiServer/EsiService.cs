@@ -337,7 +337,7 @@ namespace EsiServer
             save();
             return new MediaAccessInfo
             {
-                Id = p.Id, Status = p.Status, Description = p.Properties.Description, RestrictionList = p.Properties.RestrictionList,
+                Id = p.Id, Status = p.Status, Description = p.Properties.Description, RestrictionList = p.Properties.RestrictionList ?? new Restriction[0],
                 HashInfo = p.Contents?.HashInfo, DirectoryHash = p.Contents?.DirectoryHash, MediaSize = p.Contents?.MediaSize ?? -1,
                 ClassificationDisplayName = p.Properties.SecurityLabelName, RegistrationUtc = p.RegistrationUtc,
                 CreatorInfo = new CreatorInfo { EmailAddress = owner?.Email, UserPrincipalName = owner?.Email, DisplayName = owner?.DisplayName },
@@ -413,13 +413,15 @@ namespace EsiServer
         public MediaInfo Update(MediaId mid, MediaProperties mediaProperties, Guid[] authRequestsToDelete)
         {
             var p = owned(mid);
-            p.Properties.Description = mediaProperties.Description;
+            p.Properties.Description = mediaProperties.Description ?? p.Properties.Description;
             p.Properties.NotBeforeUtc = mediaProperties.NotBeforeUtc;
             p.Properties.NotAfterUtc = mediaProperties.NotAfterUtc;
-            p.Properties.SecurityLabelId = mediaProperties.SecurityLabelId;
-            p.Properties.SecurityLabelName = mediaProperties.SecurityLabelName;
+            p.Properties.SecurityLabelId = mediaProperties.SecurityLabelId ?? p.Properties.SecurityLabelId;
+            p.Properties.SecurityLabelName = mediaProperties.SecurityLabelName ?? p.Properties.SecurityLabelName;
             p.Properties.RecipientList = mediaProperties.RecipientList ?? p.Properties.RecipientList;
-            p.AccessRequests.RemoveAll(r => authRequestsToDelete?.Contains(r.RequestId) == true);
+            // a request is answered when it is to be deleted or its sender is made a recipient
+            p.AccessRequests.RemoveAll(r => authRequestsToDelete?.Contains(r.RequestId) == true
+                || p.Properties.RecipientList?.Any(x => string.Equals(x.Filter, r.From?.EmailAddress, StringComparison.OrdinalIgnoreCase)) == true);
             p.LastUpdateUtc = DateTime.UtcNow;
             audit(p, EventCode.MediaPropertyChange);
             save();

@@ -54,6 +54,7 @@ namespace Obrabex.Mobile.ESI.Tests
             var opened = await bob.Encryption.DecryptMessage(received);
 
             Assert.Equal("Quarterly figures attached.", opened.MessageBody.PlainText.Trim());
+            Assert.Equal(MessageRestrictions.None, opened.Restrictions);
         }
 
         [Fact]
@@ -71,6 +72,28 @@ namespace Obrabex.Mobile.ESI.Tests
             var package = Assert.Single((await ann.Packages.SearchSentPackages(0, 10, title)).Packages);
             var request = Assert.Single(await ann.Packages.GetAccessRequests(package.MediaId));
             Assert.Equal((F.Eve, "May I read it?"), (request.EmailAddress, request.Message));
+        }
+
+        [Fact]
+        public async Task ApprovalAddsTheRequesterAndAnswersTheRequestAndPartialUpdatesKeepTheOtherFields()
+        {
+            var title = subject("Budget");
+            var received = await F.Send(title, F.Bob);
+            var eve = await F.SignedIn(F.Eve);
+            var refused = await Assert.ThrowsAsync<AccessPackageException>(() => eve.Encryption.DecryptMessage(received));
+            await eve.Packages.RequestAccess(refused.MediaId, "May I read it?");
+
+            var ann = await F.SignedIn(F.Ann);
+            var package = Assert.Single((await ann.Packages.SearchSentPackages(0, 10, title)).Packages);
+            var recipients = package.Properties.Recipients.Append(new MailRecipient(F.Eve, "Eve")).ToArray();
+            // as the access requests tab approves: the recipients and the valid range only
+            var approved = await ann.Packages.UpdatePackageProperties(package.MediaId, new PackageProperties { Recipients = recipients });
+            var renamed = await ann.Packages.UpdatePackageProperties(package.MediaId, new PackageProperties { Subject = title + " v2" });
+
+            Assert.Empty(await ann.Packages.GetAccessRequests(package.MediaId));
+            Assert.Equal((title, "Confidential", 2), (approved.Properties.Subject, approved.Properties.ClassificationName, approved.Properties.Recipients.Length));
+            Assert.Equal((title + " v2", "Confidential", 2), (renamed.Properties.Subject, renamed.Properties.ClassificationName, renamed.Properties.Recipients.Length));
+            await eve.Encryption.DecryptMessage(received);
         }
 
         [Fact]
