@@ -515,7 +515,7 @@ namespace AndroidHost
         static IEnumerable<string> HtmlText(string html)
         {
             html = Regex.Replace(html ?? string.Empty, @"<(script|style|head)\b.*?</\1\s*>", string.Empty, RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            html = Regex.Replace(html, @"<(br|/p|/div|/li|/tr|/h\d)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            html = Regex.Replace(html, @"<(/?br|/p|/div|/li|/tr|/h\d)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
             return WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", string.Empty)).Split('\n').Where(line => !string.IsNullOrWhiteSpace(line));
         }
 
