@@ -1,5 +1,6 @@
 // Stand-in for the EWS managed API (Microsoft.Exchange.WebServices.Data): items (messages), their
-// addresses, headers, bodies and attachments, read from and written to the local store as MIME.
+// addresses, headers, bodies and attachments, read from and written to the local store as MIME (extended properties
+// of the InternetHeaders set as message headers).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -48,6 +49,12 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public ExtendedPropertyCollection ExtendedProperties { get; } = new ExtendedPropertyCollection();
 
+        public void SetExtendedProperty(ExtendedPropertyDefinition extendedPropertyDefinition, object value)
+        {
+            ExtendedProperties.Items.RemoveAll(p => p.PropertyDefinition == extendedPropertyDefinition);
+            ExtendedProperties.Items.Add(new ExtendedProperty(extendedPropertyDefinition, value));
+        }
+
         protected T Get<T>(PropertyDefinitionBase property) => Values.TryGetValue(property, out var value) && value is T t ? t : default;
 
         /// <summary>False when the property was not loaded or has no value.</summary>
@@ -68,6 +75,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public async Task Load(PropertySet propertySet)
         {
+
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 Fill(Find(StoreAccount.Open(Service), Id), propertySet);
@@ -76,6 +85,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public async Task Delete(DeleteMode deleteMode)
         {
+
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);
@@ -96,6 +107,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Moves the item; the item in the destination folder has a new id.</summary>
         public async Task<Item> Move(FolderId destinationFolderId)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);
@@ -108,6 +120,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Saves a new item into a folder, as a draft.</summary>
         public async Task Save(FolderId parentFolderId)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);
@@ -119,6 +132,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Writes the read flag back to the store.</summary>
         public async Task Update(ConflictResolutionMode conflictResolutionMode)
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);
@@ -144,6 +158,11 @@ namespace Microsoft.Exchange.WebServices.Data
             message.Bcc.AddRange(Get<EmailAddressCollection>(EmailMessageSchema.BccRecipients).Select(a => new MailboxAddress(a.Name, a.Address)));
             message.Subject = Subject ?? string.Empty;
             message.Date = DateTimeOffset.Now;
+
+            foreach (var header in ExtendedProperties.Where(p => p.PropertyDefinition.PropertySet == DefaultExtendedPropertySet.InternetHeaders))
+            {
+                message.Headers.Add(header.PropertyDefinition.Name, header.Value?.ToString() ?? string.Empty);
+            }
 
             var builder = new BodyBuilder();
 
@@ -233,6 +252,8 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public static async Task<EmailMessage> Bind(ExchangeService service, ItemId id, PropertySet propertySet = null)
         {
+
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var message = new EmailMessage(service);
@@ -247,6 +268,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// </summary>
         public async Task SendAndSaveCopy()
         {
+            await Task.Yield();
             lock (StoreAccount.Lock)
             {
                 var account = StoreAccount.Open(Service);

@@ -5,14 +5,19 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
+using Android.App.Job;
 using Android.Content;
 using Android.OS;
 using Android.Widget;
 using Obrabex.Mobile.Common.Contracts;
+using Obrabex.Mobile.Common.Models;
+using Obrabex.Mobile.Droid.Services;
 using Obrabex.Mobile.Mail.Common.Contracts;
+using Obrabex.Mobile.Mail.Common.Extensions;
 using Obrabex.Mobile.Mail.Common.Hints;
 using Obrabex.Mobile.Mail.Common.Messaging;
 using Obrabex.Mobile.Mail.Common.Navigation;
+using Obrabex.Mobile.Mail.Services;
 using Obrabex.Mobile.Mail.UI;
 using Obrabex.Mobile.Mail.ViewModels;
 using Obrabex.Mobile.Mail.ViewModels.BaseViewModels;
@@ -114,6 +119,36 @@ namespace Obrabex.Mobile.Droid.Tests
             Send(new Intent(Application.Context, typeof(MainActivity)).SetAction("ViewMessage"));
 
             Assert.True(opened);
+        }
+
+        [Fact]
+        public void TheBackgroundSyncIsTheAppsScheduledWork()
+        {
+            var job = Assert.Single(((JobScheduler)Application.Context.GetSystemService(Context.JobSchedulerService)).AllPendingJobs);
+
+            Assert.Equal(typeof(BackgroundSyncJobService).FullName, job.Service.ClassName);
+            Assert.IsType<BackgroundSyncService>(ContainerLocator.Container.Resolve<IBackgroundSyncService>());
+        }
+
+        [Fact]
+        public void AMessageQueuedInTheOutboxStartsAnOutboxSync()
+        {
+            var outboxSync = new SlowOutboxSync();
+            ContainerLocator.Current.RegisterInstance(typeof(IOutboxSyncService), outboxSync);
+            var settings = ContainerLocator.Container.Resolve<IDeviceServices>().Settings;
+            Task.Run(() => settings.SetMailboxType(MailboxType.Exchange)).Wait();
+            Events.GetEvent<MailboxConfiguredEvent>().Publish();
+            var message = new MailMessage { Id = Guid.NewGuid().ToString("N"), Subject = "Hi", To = new[] { new MailRecipient("bob@example.com", "Bob") } };
+
+            Task.Run(() => ContainerLocator.Container.Resolve<IMailboxProvider>().GetActiveMailbox().SendMessage(new SentMailMessage(message))).Wait();
+            while (ActivityThread.ServicesRunning)
+            {
+                MainLoop.RunUntilIdle(50);
+            }
+
+            Assert.True(outboxSync.Synced);
+            ContainerLocator.Container.Resolve<IDeviceCache>().GetMailboxCache(string.Empty).GetOutbox().Remove(message.Id);
+            Task.Run(() => settings.SetMailboxType(MailboxType.None)).Wait();
         }
 
         [Fact]
