@@ -74,7 +74,8 @@ namespace Obrabex.Mobile.ESI
                             UseSystemPasswordChar = x.UseSystemPasswordChar,
                             AcceptText = x.AcceptText,
                             DenyText = x.DenyText,
-                            GetAcceptString = x.GetAcceptString
+                            GetAcceptString = x.GetAcceptString,
+                            IsAnswerAcceptable = x.IsAnswerAcceptable
                         })
                         .ToArray();
                 }
@@ -172,7 +173,7 @@ namespace Obrabex.Mobile.ESI
                 }
                 else if (ade.CPFaultSubCode == CPFaultSubCode.PolicyNoteInvalidAnswer)
                 {
-                    throw new PolicyNotesRequiredException(mediaId?.ToString(), "Invalid answer given to the question", ade.RequiredPolicyNotes, ade);
+                    throw new PolicyNotesRequiredException(mediaId?.ToString(), "Invalid answer given to the question", ade.RequiredPolicyNotes, ade) { InvalidAnswer = true };
                 }
                 else if (new [] { CPFaultSubCode.InappropriateMediaState, CPFaultSubCode.RecipientNotAllowed, CPFaultSubCode.Expired, CPFaultSubCode.NotYetValid, CPFaultSubCode.InsufficientPermissions, CPFaultSubCode.InsufficientPrivileges }.Contains(ade.CPFaultSubCode))
                 {

@@ -1,8 +1,9 @@
 /*
  * Shows, one after the other, the policy notes that must be accepted before a secure message opens.
- * A note may ask a question; its answer must be given and makes the note's accept string. Once the
- * last note is accepted, the accepted notes go back to the message, which tries to open again.
- * Cancel says that the message stays closed.
+ * A note may ask a question; its answer must be given, fit the note's validation pattern, and makes the note's
+ * accept string. When the page opens on a refused answer, it says so. Once the last note is accepted, the
+ * accepted notes go back to the message, which tries to open again. Cancel says that the message stays closed;
+ * an Accept clears what was said.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -58,7 +59,8 @@ namespace Obrabex.Mobile.Mail.ViewModels
             }
         }
 
-        public bool IsValidAnswer => Current?.IsQuestion != true || !string.IsNullOrWhiteSpace(Answer);
+        public bool IsValidAnswer => Current?.IsQuestion != true
+            || !string.IsNullOrWhiteSpace(Answer) && Current.IsAnswerAcceptable?.Invoke(Answer) != false;
 
         public string DeniedMessage
         {
@@ -75,6 +77,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
             await base.InitializeAsync(parameters);
             _notes = await _encryptionService.GetPolicyNotes(NavInfo.MediaId, NavInfo.RequiredPolicyNotes);
             Current = _notes.FirstOrDefault();
+            DeniedMessage = NavInfo.InvalidAnswer ? Localize(NavInfo.Message) : null;
         }
 
         private async Task Accept()
@@ -84,6 +87,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
                 return;
             }
 
+            DeniedMessage = null;
             _accepted.Add(Current.GetAcceptString?.Invoke(Answer) ?? Current.Id);
             var next = _notes.SkipWhile(n => n != Current).Skip(1).FirstOrDefault();
             if (next != null)

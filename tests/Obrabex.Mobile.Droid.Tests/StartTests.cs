@@ -200,11 +200,10 @@ namespace Obrabex.Mobile.Droid.Tests
         {
             public bool Synced { get; private set; }
 
-            public Task Sync()
+            public async Task Sync()
             {
-                Thread.Sleep(300);
+                await Task.Delay(300);
                 Synced = true;
-                return Task.CompletedTask;
             }
         }
     }

@@ -72,6 +72,7 @@ namespace Obrabex.Mobile.ESI.Tests
                 (notes[0].BodyHtml, notes[0].AcceptText, notes[0].IsQuestion));
             Assert.Equal((true, "Passphrase", true), (notes[1].IsQuestion, notes[1].Question, notes[1].UseSystemPasswordChar));
             Assert.StartsWith("Type the passphrase", notes[1].ValidationHint);
+            Assert.Equal((false, true), (notes[1].IsAnswerAcceptable("blue bird"), notes[1].IsAnswerAcceptable("BlueBird")));
             var opened = await bob.Encryption.DecryptMessage(received, new[] { notes[0].GetAcceptString(null), notes[1].GetAcceptString("BlueBird") });
             Assert.Equal("Quarterly figures attached.", opened.MessageBody.PlainText.Trim());
         }
@@ -89,6 +90,7 @@ namespace Obrabex.Mobile.ESI.Tests
             var accepted = answer == null ? new[] { "terms" } : new[] { "terms", notes[1].GetAcceptString(answer) };
             var refused = await Assert.ThrowsAsync<PolicyNotesRequiredException>(() => bob.Encryption.DecryptMessage(received, accepted));
             Assert.Equal(refusal, ((AccessDeniedException)refused.InnerException).CPFaultSubCode.SubCode);
+            Assert.Equal(answer != null, refused.InvalidAnswer);
             Assert.Equal(new[] { "terms", "passphrase" }, refused.RequiredPolicyNotes);
         }
 

@@ -1,5 +1,6 @@
 /*
- * Raised when a package opens only after the listed policy notes are accepted.
+ * Raised when a package opens only after the listed policy notes are accepted; InvalidAnswer says that they were
+ * given, but a question's answer was refused.
  */
 using System;
 
@@ -16,5 +17,6 @@ namespace Obrabex.Mobile.Common.Exceptions
 
         public string MediaId { get; }
         public string[] RequiredPolicyNotes { get; }
+        public bool InvalidAnswer { get; set; }
     }
 }

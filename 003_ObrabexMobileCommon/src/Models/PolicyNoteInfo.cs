@@ -1,7 +1,8 @@
 /*
  * A policy note that must be accepted before a package opens; BodyHtml is its text as shown. A note may ask a
  * question, in which case GetAcceptString turns the user's answer into the text sent back as acceptance;
- * ValidationHint tells what a valid answer is, and UseSystemPasswordChar hides the answer as it is typed.
+ * IsAnswerAcceptable tells whether an answer fits the note's validation pattern, ValidationHint tells what a valid
+ * answer is, and UseSystemPasswordChar hides the answer as it is typed.
  */
 using System;
 
@@ -38,5 +39,6 @@ namespace Obrabex.Mobile.Common.Models
         public string AcceptText { get; set; }
         public string DenyText { get; set; }
         public Func<string, string> GetAcceptString { get; set; }
+        public Func<string, bool> IsAnswerAcceptable { get; set; }
     }
 }

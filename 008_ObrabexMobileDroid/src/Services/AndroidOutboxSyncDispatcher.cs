@@ -1,7 +1,7 @@
 /*
  * Background Android service that runs one outbox sync each time it is started, resolving the sync
- * service from the Prism container. IntentService handles each intent on a worker thread, and this
- * method logs any failure instead of letting it escape.
+ * service from the Prism container. IntentService handles each intent on a worker thread, which waits
+ * here for the sync to end, and this method logs any failure instead of letting it escape.
  */
 using System;
 using System.Threading.Tasks;
@@ -30,7 +30,7 @@ namespace Obrabex.Mobile.Droid.Services
             try
             {
                 var syncService = ContainerLocator.Container.Resolve<IOutboxSyncService>();
-                syncService.Sync();
+                syncService.Sync().GetAwaiter().GetResult();
             }
             catch (CredentialException ex)
             {
