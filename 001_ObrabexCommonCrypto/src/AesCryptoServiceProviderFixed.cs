@@ -250,7 +250,7 @@ namespace Obrabex.Common.Crypto
 
             set
             {
-                _aes.BlockSize = _aes.BlockSize;
+                _aes.BlockSize = value;
             }
         }
 
