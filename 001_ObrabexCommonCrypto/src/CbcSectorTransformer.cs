@@ -88,6 +88,7 @@ namespace Obrabex.Common.Crypto
             _tweak = _algorithm.CreateEncryptor( tweak, null );
 
             // replace key with encrypted buffer
+            _key.Dispose();
             _key = key.Copy().Protect();
         }
 
