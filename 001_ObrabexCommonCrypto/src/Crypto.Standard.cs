@@ -454,10 +454,6 @@ namespace Obrabex.Common.Crypto
 				throw new ArgumentNullException ("keyEntry");
 			if (_readOnly)
 				throw new InvalidOperationException ("Keychain is readonly");
-			// The cached secret for this ID is dropped first, so a replaced entry is never served
-			// with the old key material.
-			lock (_decrypted)
-				_decrypted.Remove (keyEntry.Id);
 			// Copy-on-write: a new dictionary replaces the old one in one atomic swap, so lookups
 			// and enumerations already running over the old dictionary are unaffected. An existing
 			// entry with the same ID is replaced, and the stored entry is a copy owned by this
@@ -466,6 +462,10 @@ namespace Obrabex.Common.Crypto
 			entries.Remove (keyEntry.Id);
 			entries.Add (keyEntry.Id, new KeychainEntry (this, keyEntry));
 			Interlocked.Exchange (ref _entries, entries);
+			// The cached secret for this ID is dropped after the swap, so a replaced entry is
+			// never served with the old key material.
+			lock (_decrypted)
+				_decrypted.Remove (keyEntry.Id);
 		}
 
         /// <summary>
@@ -1227,10 +1227,15 @@ namespace Obrabex.Common.Crypto
 			{
 				if (k == null)
 					throw new KeyNotFoundException("Key ID=" + id.ToString() + " is in invalid format");
-				// The copy goes into the cache and k is disposed by using. Later calls for this ID
-				// skip decryption until Add, Remove or clear drops it.
+				// The copy goes into the cache, if the entry is still current, and k is disposed by
+				// using. Later calls for this ID skip decryption until Add, Remove or clear drops it.
 				var keyCopy = k.Copy();
-				lock (_decrypted) _decrypted[wrappedKey.Id] = keyCopy;
+				lock (_decrypted)
+				{
+					KeychainEntry current;
+					if (_entries.TryGetValue(id, out current) && object.ReferenceEquals(current, wrappedKey))
+						_decrypted[wrappedKey.Id] = keyCopy;
+				}
 				return keyCopy;
 			}
 		}
@@ -1307,8 +1312,8 @@ namespace Obrabex.Common.Crypto
 							value = reader.ReadElementString();
 						// A duplicate ID makes Add throw and leaves the keychain unchanged,
 						// because the new dictionary is swapped in only at the end. These entries
-						// carry no owner.
-						keys.Add (keyId, new KeychainEntry (keyId, value, tags, description, options));
+						// are owned by this keychain.
+						keys.Add (keyId, new KeychainEntry (this, new KeychainEntry (keyId, value, tags, description, options)));
 					}
 					else
 						reader.Read();
