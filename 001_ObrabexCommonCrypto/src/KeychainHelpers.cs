@@ -38,7 +38,7 @@ namespace Obrabex.Common.Crypto
         {
             if (location != null)
             {
-                location = keychain == null ? null : DecryptSubstrings(keychain, location, Uri.EscapeDataString);
+                location = keychain == null ? location : DecryptSubstrings(keychain, location, Uri.EscapeDataString);
             }
 
             if (location != null && Uri.TryCreate(location, UriKind.Absolute, out var uri) && !string.IsNullOrWhiteSpace(uri.UserInfo))
@@ -248,9 +248,9 @@ namespace Obrabex.Common.Crypto
             if (databytes.Length == 0)
                 return string.Empty;
 
-            var secret = keychain.Decrypt(tag, databytes);
-            return Encoding.UTF8.GetString(secret.Unprotect()
-                .ToArray());
+            using (var secret = keychain.Decrypt(tag, databytes))
+            using (var unprotected = secret.Unprotect())
+                return Encoding.UTF8.GetString(unprotected.ToArray());
         }
 
         public static byte[] EncryptXml(this IKeychain keychain, string tag, XDocument xDocument)
