@@ -25,6 +25,8 @@ namespace Obrabex.Common.Crypto
                 PasswordHashAlgorithm.PBKDF2_HMAC_SHA512 => "PS5",
                 PasswordHashAlgorithm.NTHash_PBKDF2_HMAC_SHA256 => "#PS2",
                 PasswordHashAlgorithm.NTHash_PBKDF2_HMAC_SHA512 => "#PS5",
+                PasswordHashAlgorithm.PBKDF2_HMAC_SHA1 => "PS1",
+                PasswordHashAlgorithm.NTHash_PBKDF2_HMAC_SHA1 => "#PS1",
 
                 _ => throw new ArgumentOutOfRangeException(nameof(algorithm), algorithm, null)
             };
@@ -141,6 +143,13 @@ namespace Obrabex.Common.Crypto
                     {
                         password = Md4.Hash(password);
                         var result = HashPassword(PasswordHashAlgorithm.PBKDF2_HMAC_SHA512, iterations, password, salt);
+                        Secret.Zeroize(password);
+                        return result;
+                    }
+                case PasswordHashAlgorithm.NTHash_PBKDF2_HMAC_SHA1:
+                    {
+                        password = Md4.Hash(password);
+                        var result = HashPassword(PasswordHashAlgorithm.PBKDF2_HMAC_SHA1, iterations, password, salt);
                         Secret.Zeroize(password);
                         return result;
                     }
