@@ -167,7 +167,7 @@ namespace Obrabex.Common.Crypto
                     return xpRs;
                 }
 
-                if (((HowManyNums - 1) * numHashOctetBytes + oneCachPos) > xpRs.Length)
+                if (((HowManyNums - 1) * numHashOctetBytes + oneCachPos) >= xpRs.Length)
                     HowManyNums--;
 
                 _pos = 0;
