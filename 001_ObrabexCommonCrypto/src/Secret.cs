@@ -207,6 +207,9 @@ namespace Obrabex.Common.Crypto
         return new byte[0] { };        
       }
 
+      if (hexString.Length % 2 != 0)
+        throw new ArgumentException("Invalid hex string", "hexString");
+
       byte[] result = new byte[hexString.Length / 2];
 
       for (int i = 0; i < hexString.Length; i += 2)
@@ -222,10 +225,13 @@ namespace Obrabex.Common.Crypto
       if (p >= 'a' && p <= 'f')
         return (byte)((byte)(p - 'a') + 10);
 
-      if (p >= 'A')
+      if (p >= 'A' && p <= 'F')
         return (byte)((byte)(p - 'A') + 10);
       
-      return (byte)((byte)(p - '0'));      
+      if (p >= '0' && p <= '9')
+        return (byte)((byte)(p - '0'));      
+
+      throw new ArgumentException("Invalid hex character");
     }
 
     /// <summary>
@@ -798,6 +804,7 @@ namespace Obrabex.Common.Crypto
             init(dataout.pbData.ToPointer(), dataout.cbData, protection);
 
             Zeroize(dataout.pbData, dataout.cbData);
+            MS.FreeHGlobal(dataout.pbData);
           }
 
           break;
@@ -1107,6 +1114,7 @@ namespace Obrabex.Common.Crypto
 
             // Clear the ram holding the plaintext result.
             Zeroize(dataout.pbData, dataout.cbData);
+            MS.FreeHGlobal(dataout.pbData);
           }
 
           break;
@@ -1244,6 +1252,9 @@ namespace Obrabex.Common.Crypto
 
       if (otherSecret != null && otherSecret._length == this._length && otherSecret._protection == this._protection)
       {
+        if (_length == 0)
+          return true;
+
         if (_dataUnix != null)
         {
           fixed (byte* p = _dataUnix)
