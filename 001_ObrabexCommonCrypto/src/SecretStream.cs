@@ -285,9 +285,11 @@ namespace Obrabex.Common.Crypto
 		/// </summary>
 		public void FlushFinalBlock()
 		{
-			// The outer layer is flushed first, so buffered compressed data reaches the crypto
-			// stream before its final padded block is written.
+			// The outer layer is flushed first, and a compressing layer is closed, so buffered
+			// compressed data and its trailer reach the crypto stream before its final padded
+			// block is written.
 			getStream().Flush();
+			if (_zipStream != null && _mode != SecretStreamMode.Read) { _zipStream.Close(); _zipStream = null; }
 			if (_paged != null) _paged.FlushFinalBlock();
 			if (_crypto != null) _crypto.FlushFinalBlock();
 			_finalBlockFlushed = true;
