@@ -66,7 +66,7 @@ namespace Obrabex.Common.Crypto
     public bool IsKeyValid(Secret key)
     {
       //Secret should have the algorithm byte followed by the key bytes.
-      if (key == null)
+      if (key == null || key.Length < 1)
         return false;
 
       int nKeysCount;
