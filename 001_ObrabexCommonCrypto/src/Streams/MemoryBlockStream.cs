@@ -1,8 +1,8 @@
 /*
  * Keeps stream contents in a list of equal-size byte arrays, so growing the stream never copies
  * existing data. A parallel _writable list marks which arrays this instance owns. Fork shares the
- * arrays with a new stream whose flags are all false, and makeWriteable copies a shared block
- * before the first write to it. Reads, writes and CopyToAsync split each request at block
+ * arrays with a new stream and clears the flags of both streams, and makeWriteable copies a shared
+ * block before the first write to it. Reads, writes and CopyToAsync split each request at block
  * boundaries, starting from the block index and offset given by the position. Dispose zeroes only
  * the owned blocks, so shared ones stay intact for other streams.
  */
@@ -82,11 +82,13 @@ namespace Obrabex.Common.Crypto.Streams
                              _readOnly = _readOnly
                            };
 
-      // The fork holds the same arrays, all marked as not owned. It therefore copies a block
-      // before writing to it and never wipes shared arrays on Dispose.
+      // The fork holds the same arrays, and both streams mark them as not owned. Each therefore
+      // copies a block before writing to it and never wipes shared arrays on Dispose.
       forkedStream._blocks.AddRange(_blocks);
       forkedStream._writable.Clear();
       forkedStream._writable.AddRange(Enumerable.Repeat(false, forkedStream._blocks.Count));
+      for (int k = 0; k < _writable.Count; ++k)
+        _writable[k] = false;
 
       return forkedStream;
     }
