@@ -135,7 +135,7 @@ namespace Obrabex.Common.Crypto
         [ReliabilityContract(Consistency.WillNotCorruptState, Cer.MayFail)]
         public IntPtr AllocAndCopy(byte[] data)
         {
-            if (null == data)
+            if (null == data || data.Length == 0)
             {
                 return IntPtr.Zero;
             }
