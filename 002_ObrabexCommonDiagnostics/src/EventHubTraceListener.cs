@@ -70,7 +70,7 @@ namespace Obrabex.Common.Diagnostics
                     throw new InvalidOperationException("EhConnectionString attribute is not specified or is invalid. Must contain complete connection string.");
                 }
 
-                var rawInput = connectionString.Split(';').Select(x => x.Split(new[] { '=' }, 2)).ToDictionary(x => x[0], x =>
+                var rawInput = connectionString.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Split(new[] { '=' }, 2)).ToDictionary(x => x[0], x =>
                 {
                     if (x.Length != 2)
                     {
@@ -87,9 +87,9 @@ namespace Obrabex.Common.Diagnostics
                 this._listener = new UriBuilder(new Uri(new Uri(endpoint), path + "/messages?timeout=60&api-version=2014-01")) { Scheme = "https" }.Uri;
 
                 this._messageFieldPrefix = this.GetAttribute("messageFieldPrefix") ?? "_";
-                this._tags = parseTags(SharedWriter.ExpandName(this.GetAttribute("ehTags") ?? String.Empty, DateTime.UtcNow, false));
                 this._properties = parseTags(SharedWriter.ExpandName(this.GetAttribute("ehProperties") ?? String.Empty, DateTime.UtcNow, false));
                 this.CreateFileCache(500000);
+                this._tags = parseTags(SharedWriter.ExpandName(this.GetAttribute("ehTags") ?? String.Empty, DateTime.UtcNow, false));
             }
         }
 

@@ -80,8 +80,8 @@ namespace Obrabex.Common.Diagnostics
 						tags[val[0]] = val[1];
 				}
 
-				_tags = tags;
 				CreateFileCache();
+				_tags = tags;
 			}
 		}
 
