@@ -38,7 +38,8 @@ namespace Obrabex.Common.Diagnostics
             {
                 if (s_flushTimers.TryGetValue(_timerKey, out var timerInfo))
                 {
-                    timerInfo.Caches.Add(this);
+                    lock (timerInfo.Caches)
+                        timerInfo.Caches.Add(this);
                 }
                 else
                 {
@@ -127,7 +128,7 @@ namespace Obrabex.Common.Diagnostics
 
                 _tw = new FileStream(fullPath, FileMode.Append, FileAccess.Write, FileShare.Read);
 
-                _sinceFirstWrite.Start();
+                _sinceFirstWrite.Restart();
 
                 _selfFlush.Change(_config.FlushToCloudAfter, _config.FlushToCloudEvery);
             }
@@ -139,9 +140,10 @@ namespace Obrabex.Common.Diagnostics
             {
                 lock (_lock)
                 {
-                    CloseCurrentFile();
                     _selfFlush.Change(-1, (int)_config.FlushToCloudEvery.TotalMilliseconds);
                 }
+
+                CloseCurrentFile();
             }
             catch
             {
@@ -164,8 +166,15 @@ namespace Obrabex.Common.Diagnostics
             var ignore = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
             var justClosed = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 
-            foreach (var cache in caches)
+            FileCache[] snapshot;
+            lock (caches)
             {
+                snapshot = caches.ToArray();
+            }
+
+            foreach (var cache in snapshot)
+            {
+                var close = false;
                 lock (cache._lock)
                 {
                     var name = cache._tw?.Name;
@@ -175,13 +184,17 @@ namespace Obrabex.Common.Diagnostics
                             && cache._sinceFirstWrite.Elapsed > config.FlushToCloudAfter)
                         {
                             justClosed.Add(Path.GetFileName(name));
-                            cache.CloseCurrentFile();
-                            continue;
+                            close = true;
                         }
-
-                        ignore.Add(Path.GetFileName(name));
+                        else
+                        {
+                            ignore.Add(Path.GetFileName(name));
+                        }
                     }
                 }
+
+                if (close)
+                    cache.CloseCurrentFile();
             }
 
             try
@@ -309,26 +322,28 @@ namespace Obrabex.Common.Diagnostics
 
         public void CloseCurrentFile()
         {
+            var written = false;
+
             lock (_lock)
             {
                 if (_tw != null)
                 {
-                    var written = _written > 0;
+                    written = _written > 0;
 
                     _tw.Close();
                     _written = 0;
                     _tw = null;
                     _sinceFlush.Stop();
+                }
+            }
 
-                    if (written)
+            if (written)
+            {
+                lock (s_flushTimers)
+                {
+                    if (s_flushTimers.TryGetValue(_timerKey, out var timerCallback))
                     {
-                        lock (s_flushTimers)
-                        {
-                            if (s_flushTimers.TryGetValue(_timerKey, out var timerCallback))
-                            {
-                                timerCallback.Timer.Change(TimeSpan.Zero, timerCallback.CleanPeriod);
-                            }
-                        }
+                        timerCallback.Timer.Change(TimeSpan.Zero, timerCallback.CleanPeriod);
                     }
                 }
             }
@@ -352,7 +367,8 @@ namespace Obrabex.Common.Diagnostics
             {
                 if (s_flushTimers.TryGetValue(_timerKey, out var timerInfo))
                 {
-                    timerInfo.Caches.Remove(this);
+                    lock (timerInfo.Caches)
+                        timerInfo.Caches.Remove(this);
                     if (timerInfo.Caches.Count == 0)
                     {
                         using (var done = timerInfo.Done = new ManualResetEvent(false))
