@@ -70,7 +70,9 @@ namespace Obrabex.Common.Diagnostics
                 "cacheScanPeriod",
                 "cacheDiskFlushEvery",
                 "cacheShutdownDelay",
+                "cacheShutdownFinalDelay",
                 "cacheMaxSize",
+                "cacheParallel",
                 "cacheRetryPeriods",
             });
             return supported.ToArray();
@@ -162,6 +164,8 @@ namespace Obrabex.Common.Diagnostics
             var capacity = text.Length + 4;
 
             var sb = new System.Text.StringBuilder(capacity);
+            var cutLength = maxLength > 30 ? maxLength - 3 : maxLength;
+            var safeLength = 0;
 
             foreach (var c in text)
             {
@@ -199,16 +203,19 @@ namespace Obrabex.Common.Diagnostics
                 {
                     if (maxLength > 30)
                     {
-                        sb.Length = maxLength - 3;
+                        sb.Length = safeLength;
                         sb.Append("...");
                     }
                     else
                     {
-                        sb.Length = maxLength;
+                        sb.Length = safeLength;
                     }
 
                     break;
                 }
+
+                if (sb.Length <= cutLength)
+                    safeLength = sb.Length;
             }
 
             return sb.ToString();
