@@ -75,7 +75,7 @@ namespace Obrabex.Common.Diagnostics
         public bool TryGetValue(string key, out string value) => _dict.TryGetValue(key, out value);
         ICollection<string> IDictionary<string, string>.Values => _dict.Values;
         public int Count => _dict.Count;
-        public string this[string key] { get { _dict.TryGetValue(key, out string val); return val; } set => _dict[key] = value; }
+        public string this[string key] { get { _dict.TryGetValue(key, out string val); return val; } set { checkReadonly(); _dict[key] = value; } }
 
         void ICollection<KeyValuePair<string, string>>.Add(KeyValuePair<string, string> item) { checkReadonly(); ((IDictionary<string, string>)_dict).Add(item); }
         public void Clear() { checkReadonly(); _dict.Clear(); }
