@@ -81,14 +81,14 @@ namespace Obrabex.Common.Diagnostics
 
             if (_messageRegex != null)
             {
-                var isMatch = _messageRegex.IsMatch(le.Message);
+                var isMatch = _messageRegex.IsMatch(le.Message ?? string.Empty);
                 if (_messageRegexNot ? isMatch : !isMatch)
                     return false;
             }
 
             if (_sourceRegex != null)
             {
-                var isMatch = _sourceRegex.IsMatch(le.Source);
+                var isMatch = _sourceRegex.IsMatch(le.Source ?? string.Empty);
                 if (_sourceRegexNot ? isMatch : !isMatch)
                     return false;
             }
