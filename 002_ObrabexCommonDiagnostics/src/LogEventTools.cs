@@ -49,7 +49,7 @@ public static class LogEventTools
             {
                 return 1;
             }
-            return x.Message.CompareTo(y.Message);
+            return string.Compare(x.Message, y.Message);
         }
     }
 
