@@ -22,7 +22,7 @@ namespace Obrabex.Common.Diagnostics
         public bool IsEmpty => (FromUtc == DateTime.MinValue && ToUtc == DateTime.MaxValue);
         public bool IsInRange(DateTime tm)
         {
-            if (tm.Kind == DateTimeKind.Local)
+            if (tm.Kind != DateTimeKind.Utc)
                 tm = tm.ToUniversalTime();
 
             return (tm >= FromUtc && tm <= ToUtc);
