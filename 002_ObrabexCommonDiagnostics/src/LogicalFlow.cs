@@ -300,8 +300,8 @@ public class LogicalFlowApplication : ILogicalOperation
     private string _lastLine;
 
     /// <summary>
-    /// After a live-file retry, this makes ReadLine compare each new line's first tab position with
-    /// _lastLine.
+    /// After a live-file retry, this makes ReadLine compare each new line's text before the first
+    /// tab with _lastLine.
     /// </summary>
     private bool _abortTimeDifferent;
 
@@ -482,20 +482,21 @@ public class LogicalFlowApplication : ILogicalOperation
                 if (_buf.Length >= 3 && _buf[_pos] == 239 && _buf[_pos + 1] == 187 && _buf[_pos + 2] == 191)
                 {
                     _pos += 3;
+                    _offset += 3;
                     num -= 3;
                 }
                 string text = Encoding.UTF8.GetString(_buf, _pos, num);
                 // Moves Position past this line and its terminator, to the next line's first byte.
                 _offset += i - _pos + 1;
                 _pos = i + 1;
-                // After a live-file retry, a line whose first tab sits at a different index from
+                // After a live-file retry, a line whose text before the first tab differs from
                 // the previous line's ends reading with null; that line is consumed and not kept
                 // as _lastLine.
                 if (_abortTimeDifferent && _lastLine != null)
                 {
                     int num2 = _lastLine.IndexOf('\t');
                     int num3 = text.IndexOf('\t');
-                    if (num2 != num3 && num2 != -1 && num3 != -1 && _lastLine.Substring(0, num2) != text.Substring(0, num3))
+                    if (num2 != -1 && num3 != -1 && _lastLine.Substring(0, num2) != text.Substring(0, num3))
                     {
                         return null;
                     }
