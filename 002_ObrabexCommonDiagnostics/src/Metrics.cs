@@ -159,10 +159,19 @@ namespace Obrabex.Common.Diagnostics
 						if (string.IsNullOrEmpty(host))
 							host = ".";
 						_namedPipe = new NamedPipeClientStream(host, destination.GetComponents(UriComponents.Path, UriFormat.Unescaped), PipeDirection.Out, PipeOptions.None);
-						if (timeout <= TimeSpan.Zero)
-							_namedPipe.Connect();
-						else
-							_namedPipe.Connect((int)timeout.TotalMilliseconds);
+						try
+						{
+							if (timeout <= TimeSpan.Zero)
+								_namedPipe.Connect();
+							else
+								_namedPipe.Connect((int)timeout.TotalMilliseconds);
+						}
+						catch
+						{
+							_namedPipe.Dispose();
+							_namedPipe = null;
+							throw;
+						}
 
 						if (period <= TimeSpan.FromSeconds(1))
 							period = TimeSpan.FromSeconds(1);
@@ -257,7 +266,7 @@ namespace Obrabex.Common.Diagnostics
 			{
 				try
 				{
-					t.Change(TimeSpan.Zero, _period);
+					t.Change(TimeSpan.Zero, _period <= TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : _period);
 				}
 				catch
 				{
@@ -270,7 +279,7 @@ namespace Obrabex.Common.Diagnostics
 		{
 			lock (_lock)
 			{
-				_values.Clear();
+				_values?.Clear();
 			}
 		}
 
