@@ -400,7 +400,7 @@ namespace Obrabex.Common.Diagnostics
 
             if (isEnabled(ReadableTraceOutputOptions.OutputConsole))
             {
-                var rd = new StringReader(string.Format("{0} {1}", prefix.Replace("\t", " "), message.TrimEnd(Array.Empty<char>())));
+                var rd = new StringReader(string.Format("{0} {1}", prefix.Replace("\t", " "), (message ?? string.Empty).TrimEnd(Array.Empty<char>())));
                 string line;
                 while ((line = rd.ReadLine()) != null)
                 {
@@ -436,6 +436,7 @@ namespace Obrabex.Common.Diagnostics
         /// <returns>formatted string that contains event data</returns>
         protected string FormatEventString(TraceEventCache eventCache, string source, TraceEventType eventType, int eventId, string message, out string prefix)
         {
+            message = message ?? string.Empty;
             var sb = new StringBuilder(message.Length * 2); // it will probably be longer than the message because contains timestamps, headers
 
             if (string.IsNullOrEmpty(source))
@@ -546,7 +547,7 @@ namespace Obrabex.Common.Diagnostics
 
         public string NormalizeMessage(string message, bool hasFields)
         {
-            if (message == null) return message;
+            if (message == null) return string.Empty;
 
             if (hasFields)
             {
