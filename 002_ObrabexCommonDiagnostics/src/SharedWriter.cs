@@ -100,7 +100,7 @@ namespace Obrabex.Common.Diagnostics
                 // should we reset the log?
                 if (_fs != null && utcNow >= _lastInitUtc)
                 {
-                    if ((_lastInitUtc - utcNow).TotalMinutes <= 5)
+                    if ((utcNow - _lastInitUtc).TotalMinutes <= 5)
                     {
                         // if there is time-based newlog action, check if has passed
                         if ((_newlogAt.HasValue && _newlogAt < utcNow.ToLocalTime()) ||  // local
@@ -296,14 +296,14 @@ namespace Obrabex.Common.Diagnostics
 
                                 case "month":
                                 case "monthly":
-                                    this._newlogAt = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0, DateTimeKind.Local).AddMonths(1);
+                                    this._newlogAt = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Local).AddMonths(1);
                                     break;
 
                                 case "monthutc":
                                 case "monthlyutc":
                                 case "utcmonth":
                                 case "utcmonthly":
-                                    this._newlogAtUtc = new DateTime(nowUtc.Year, nowUtc.Month, nowUtc.Day, 0, 0, 0, DateTimeKind.Utc).AddMonths(1);
+                                    this._newlogAtUtc = new DateTime(nowUtc.Year, nowUtc.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(1);
                                     break;
                             }
 
@@ -377,7 +377,7 @@ namespace Obrabex.Common.Diagnostics
                             return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
                         case "programdata":
-                            return Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
+                            return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
                         case "temp":
                             return System.IO.Path.GetTempPath();
@@ -492,6 +492,16 @@ namespace Obrabex.Common.Diagnostics
                             lockTaken = this._mutex.WaitOne(20000, false);
                             if (!lockTaken)
                             {
+                                if (state as string == "timer")
+                                {
+                                    lock (this._timer)
+                                    {
+                                        // postpone another flush
+                                        this._timer.Change(sleepMs, Timeout.Infinite);
+                                        _timerScheduled = true;
+                                    }
+                                }
+
                                 return;
                             }
                         }
@@ -670,6 +680,7 @@ namespace Obrabex.Common.Diagnostics
                 if (disposing)
                 {
                     GC.SuppressFinalize(this);
+                    _timer.Dispose();
                 }
 
                 this.flushTimer("dispose");
