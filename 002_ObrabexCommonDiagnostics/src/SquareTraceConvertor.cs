@@ -127,7 +127,7 @@ namespace Obrabex.Common.Diagnostics
             var ae = exception as AggregateException;
             if (ae != null)
             {
-                exception = ae.Flatten();
+                exception = ae = ae.Flatten();
                 if (ae.InnerExceptions.Count == 1)
                 {
                     prefix = "AggregateException/";
