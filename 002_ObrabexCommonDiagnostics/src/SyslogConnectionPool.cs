@@ -256,7 +256,7 @@ namespace Obrabex.Common.Diagnostics
                         }
 
                         // No preconnected connection, not worth retrying.
-                        break;
+                        throw;
                     }
                 }
 
