@@ -88,7 +88,7 @@ namespace Obrabex.Common.Diagnostics
                     severity = SysLogSeverity.Warning;
                     break;
                 case TraceEventType.Verbose:
-                    severity = SysLogSeverity.Notice;
+                    severity = SysLogSeverity.Debug;
                     break;
                 case TraceEventType.Critical:
                     severity = SysLogSeverity.Critical;

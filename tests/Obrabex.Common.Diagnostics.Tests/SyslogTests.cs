@@ -47,7 +47,7 @@ namespace Obrabex.Common.Diagnostics.Tests
 
         [Theory]
         [InlineData(TraceEventType.Critical, "<10>")]
-        [InlineData(TraceEventType.Verbose, "<13>")]
+        [InlineData(TraceEventType.Verbose, "<15>")]
         public void Rfc3164HeaderCarriesPriorityOfEventType(TraceEventType type, string pri)
         {
             var formatter = new SyslogFormatter(new SyslogConfiguration { Format = SyslogFormat.RFC3164 })
