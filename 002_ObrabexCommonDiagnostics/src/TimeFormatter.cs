@@ -29,7 +29,8 @@ namespace Obrabex.Common.Diagnostics
 				long v = Interlocked.Increment(ref s_tick) % 10000;
 				if (v > 9900)
 				{
-					s_tick = Interlocked.Exchange(ref v, DateTime.UtcNow.Ticks % 2000 + v % 50);
+					v = DateTime.UtcNow.Ticks % 2000 + v % 50;
+					Interlocked.Exchange(ref s_tick, v);
 				}
 
 				s_times.Add(cache, new BoxIt() { Value = (uint)v });
