@@ -300,6 +300,8 @@ namespace Obrabex.Common.Diagnostics
             try
             {
                 var attribute = TraceEventFormatAttribute.GetFormat(code);
+                if (!IsEventLogged(Convert.ToInt32(code)))
+                    return;
                 if (!etOverride.HasValue)
                 {
                     if (!Switch.ShouldTrace(attribute.EventType))
