@@ -118,10 +118,10 @@ namespace Obrabex.Mobile.Common
         {
             string[] units = { "bytes", "KB", "MB", "GB" };
 
-            // The loop starts at KB, so "bytes" is never emitted. For 1500 the check 1500 <=
+            // The loop starts at bytes, so values up to 1024 are shown in bytes. For 1500 the check 1500 <=
             // 1024^2 picks KB, and 1.46 rounded to 0 digits gives "1KB". Values above 1024^4 fall
             // through to "-".
-            for (var i = 1; i < units.Length; i++)
+            for (var i = 0; i < units.Length; i++)
             {
                 if (value <= Math.Pow(1024, i + 1))
                 {
