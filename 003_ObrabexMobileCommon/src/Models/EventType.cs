@@ -9,7 +9,7 @@ namespace Obrabex.Mobile.Common.Models
     Error = 2,
     Warning = 3,
     Update = 4,
-    Information = 4,
+    Information = 5,
     None = Unknown,
     Opened = Success,
     Failed = Error,
