@@ -22,7 +22,7 @@ namespace Obrabex.Mobile.Common.Models
         public ObrabexObservableCollection() {
             // Field initializers have already set the MainThread invokers; on an unknown platform,
             // such as outside an app, they are replaced with inline calls. The items constructor
-            // skips this check.
+            // applies the same check.
             if(DeviceInfo.Platform == DevicePlatform.Unknown)
             {
                 _asyncInvoker = DummyDispatcher.ExecuteOnMainThreadAsync;
@@ -30,7 +30,13 @@ namespace Obrabex.Mobile.Common.Models
             }
         }
 
-        public ObrabexObservableCollection(IEnumerable<T> items) : base(items) { }
+        public ObrabexObservableCollection(IEnumerable<T> items) : base(items) {
+            if(DeviceInfo.Platform == DevicePlatform.Unknown)
+            {
+                _asyncInvoker = DummyDispatcher.ExecuteOnMainThreadAsync;
+                _syncInvoker = DummyDispatcher.ExecuteOnMainThread;
+            }
+        }
 
         public virtual bool EventsAreSuppressed => _suppressEvents > 0;
 
@@ -162,7 +168,7 @@ namespace Obrabex.Mobile.Common.Models
 
             var end = start + count - 1;
 
-            if (end < 0 || end > Count)
+            if (end < start - 1 || end >= Count)
                 throw new ArgumentOutOfRangeException(nameof(count));
 
             var itemsList = new List<T>(count);
