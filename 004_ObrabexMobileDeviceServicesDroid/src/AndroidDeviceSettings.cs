@@ -63,7 +63,7 @@ namespace Obrabex.Mobile.DeviceServices.Droid
 		{
 			if (Application.Current.Properties.ContainsKey(key))
 			{
-				return Application.Current.Properties[key].ToString();
+				return Application.Current.Properties[key]?.ToString();
 			}
 
 			return null;
