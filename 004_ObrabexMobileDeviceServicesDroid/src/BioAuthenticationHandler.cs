@@ -57,9 +57,13 @@ namespace Obrabex.Mobile.DeviceServices.Droid
                 ErrorMessage = errorMessage
             };
 
-            if (errorCode == BiometricPrompt.ErrorLockout)
+            if (errorCode == BiometricPrompt.ErrorNoDeviceCredential)
             {
                 r.Status = BioAuthenticationResultStatus.PasscodeNotSetError;
+            }
+            else if (errorCode == BiometricPrompt.ErrorLockout)
+            {
+                r.Status = BioAuthenticationResultStatus.TooManyAttempts;
             }
 
             SetResultSafe(r);

@@ -17,6 +17,8 @@ namespace Obrabex.Mobile.DeviceServices.Droid
                     return BioAuthStatus.Cancel;
                 case BioAuthenticationResultStatus.PasscodeNotSetError:
                     return BioAuthStatus.PasscodeNotSetError;
+                case BioAuthenticationResultStatus.TooManyAttempts:
+                    return BioAuthStatus.TooManyAttempts;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(status), status, null);
             }

@@ -25,6 +25,7 @@ namespace AndroidX.Biometric
         public const int ErrorLockout = 7;
         public const int ErrorUserCanceled = 10;
         public const int ErrorNegativeButton = 13;
+        public const int ErrorNoDeviceCredential = 14;
 
         readonly Java.Util.Concurrent.IExecutor _executor;
         readonly AuthenticationCallback _callback;
