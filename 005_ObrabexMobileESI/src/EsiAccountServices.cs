@@ -205,14 +205,15 @@ namespace Obrabex.Mobile.ESI
             {
                 var options = getConnectionOptions(DeviceSettings);
 
-                using (var sc = new ServiceConnection(credentials.Server, credentials.Email, Secret.FromString(credentials.Password), options))
+                using (var password = Secret.FromString(credentials.Password))
+                using (var sc = new ServiceConnection(credentials.Server, credentials.Email, password, options))
                 {
                     return await sc.PingAsync();
                 }
             }
-            catch (AggregateException eggEx)
+            catch (Exception eggEx)
             {
-                var ex = ServiceConnection.TranslateException(eggEx.InnerException);
+                var ex = ServiceConnection.TranslateException(eggEx is AggregateException ? eggEx.InnerException : eggEx);
                 if (ex is InvalidCredentialException)
                     throw new CredentialException(12, "Unknown username or password", ex);
                 else if (ex is AuthenticationException acEx)
@@ -240,9 +241,10 @@ namespace Obrabex.Mobile.ESI
         {
             try
             {
+                using (var tekey = Secret.FromByteArray(secret))
                 using (var tunnel = new ServiceConnection(server, "anonymous@user", null, getConnectionOptions(DeviceSettings)))
                 {
-                    var config = ClientSsoConfiguration.Parse(tunnel.GetLoginUri(username, returnUrl, Secret.FromByteArray(secret)));
+                    var config = ClientSsoConfiguration.Parse(tunnel.GetLoginUri(username, returnUrl, tekey));
                     if ((config != null))
                     {
                         if (string.IsNullOrEmpty(config.RelayState))
@@ -279,7 +281,7 @@ namespace Obrabex.Mobile.ESI
             catch (Exception)
             {
                 // since we attempted to disable the account, we can assume that it is disabled now even if it fails
-                return null;
+                return DateTime.MinValue;
             }
         }
 
