@@ -277,7 +277,7 @@ namespace Obrabex.Mobile.ESI
                         info.RecipientList = (str ?? string.Empty).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         break;
                     case "FederationSubject":
-                        cp.NameValuePair conc = e.Extra.FirstOrDefault<cp.NameValuePair>(z => z.Name == "FederationThumbprint");
+                        cp.NameValuePair conc = e.Extra.FirstOrDefault<cp.NameValuePair>(z => z.Name == "FederationSubject");
                         if (conc != null)
                         {
                             info.FederationSubject = conc.Value;
