@@ -85,16 +85,19 @@ namespace Obrabex.Mobile.ESI
 
 				using (var decryptionSecret = Secret.FromByteArray(secret, SecretProtection.None))
 				{
-					var ssoTokenEncrypted = Secret.FromByteArray(Convert.FromBase64String(ssoToken), SecretProtection.AesKw256);
-					var ssoTokenBytes = ssoTokenEncrypted.Unprotect(decryptionSecret);
-					var review = System.Text.Encoding.UTF8.GetString(ssoTokenBytes.ToArray());
-
-					using (var sc = new ServiceConnection(server, null, Secret.FromString(review), options))
+					using (var ssoTokenEncrypted = Secret.FromByteArray(Convert.FromBase64String(ssoToken), SecretProtection.AesKw256))
 					{
-						var refreshToken = sc.GetToken(new TokenRequest { TokenType = "Refresh" });
-						await SaveRefreshToken(sc.UserName, server, refreshToken);
+						var ssoTokenBytes = ssoTokenEncrypted.Unprotect(decryptionSecret);
+						var review = System.Text.Encoding.UTF8.GetString(ssoTokenBytes.ToArray());
 
-						return refreshToken;
+						using (var ssoTokenSecret = Secret.FromString(review))
+						using (var sc = new ServiceConnection(server, null, ssoTokenSecret, options))
+						{
+							var refreshToken = sc.GetToken(new TokenRequest { TokenType = "Refresh" });
+							await SaveRefreshToken(sc.UserName, server, refreshToken);
+
+							return refreshToken;
+						}
 					}
 				}
 			}
@@ -320,7 +323,7 @@ namespace Obrabex.Mobile.ESI
 					catch (Exception e)
 					{
 						_logger.FailedToGetRefreshToken(e, credentials.Server, credentials.Email);
-						encodedRefreshToken = null;
+						encodedRefreshToken = refreshToken.Token;
 					}
 				}
 				return encodedRefreshToken;
