@@ -100,7 +100,7 @@ namespace Obrabex.Mobile.ESI
 			var counter = 0;
 			while (root.FindChild(filename) != null)
 			{
-				filename = string.Format("{0}-{1}{2}", Path.GetFileNameWithoutExtension(filename), ++counter, Path.GetExtension(filename));
+				filename = string.Format("{0}-{1}{2}", Path.GetFileNameWithoutExtension(name), ++counter, Path.GetExtension(name));
 			}
 			return filename;
 		}
