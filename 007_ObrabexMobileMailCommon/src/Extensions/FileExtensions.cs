@@ -51,7 +51,9 @@ namespace Obrabex.Mobile.Mail.Common.Extensions
                     return VIDEO_ICON;
                 case "zip":
                 case "7zip":
+                case "7z":
                 case "gzip":
+                case "gz":
                 case "rar":
                     return ARCHIVE_ICON;
                 case "mp3":

@@ -33,6 +33,7 @@ namespace Obrabex.Mobile.Mail.UI.Converters
                     return "\uF1C5";
                 case ".zip":
                 case ".7z":
+                case ".gz":
                     return "\uF1C6";
                 case ".txt":
                     return "\uF15C";
