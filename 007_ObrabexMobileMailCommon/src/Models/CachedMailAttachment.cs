@@ -33,7 +33,7 @@ namespace Obrabex.Mobile.Mail.Common.Models
 
         public Task<byte[]> GetContentAsync()
         {
-            return Resolver?.GetContentAsync(_messageId, Id);
+            return Resolver?.GetContentAsync(_messageId, Id) ?? Task.FromResult<byte[]>(null);
         }
     }
 }
