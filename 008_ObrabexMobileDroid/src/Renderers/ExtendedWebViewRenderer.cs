@@ -25,10 +25,9 @@ namespace Obrabex.Mobile.Droid.Renderers
     public class ExtendedWebViewRenderer : WebViewRenderer
     {
         /// <summary>
-        /// Static, so every renderer instance shares the element attached last; the nested client
-        /// reads this field too.
+        /// The element attached to this renderer instance; the nested client reads this field too.
         /// </summary>
-        private static ExtendedWebView _xwebView;
+        private ExtendedWebView _xwebView;
 
         private Android.Webkit.WebView _webView;
 
@@ -171,6 +170,8 @@ namespace Obrabex.Mobile.Droid.Renderers
         {
             private readonly ExtendedWebViewRenderer _renderer;
 
+            private ExtendedWebView _xwebView => _renderer._xwebView;
+
             /// <summary>
             /// The initial scaling factor of the webview. Any new scaling values which are above this initial scale are considered zooms.
             /// </summary>
@@ -216,7 +217,7 @@ namespace Obrabex.Mobile.Droid.Renderers
             public override void OnPageStarted(Android.Webkit.WebView view, string url, Bitmap favicon)
             {
                 // Runs before each page loads. The wide viewport and overview mode fit the mail
-                // width, the image CSS goes through the shared static element, and the start scale
+                // width, the image CSS is added once the page finishes, and the start scale
                 // is 30 percent.
                 if (view?.Settings != null)
                 {
@@ -224,7 +225,6 @@ namespace Obrabex.Mobile.Droid.Renderers
                     view.Settings.LoadWithOverviewMode = true;
                     view.Settings.UseWideViewPort = true;
                     view.Settings.SetSupportMultipleWindows(false);
-                    _xwebView?.EvaluateJavaScriptAsync(ImageSizing);
                     view.SetInitialScale(30);
                 }
                 
@@ -238,6 +238,7 @@ namespace Obrabex.Mobile.Droid.Renderers
             {
                 try
                 {
+                    view?.EvaluateJavascript(ImageSizing, null);
                     if (_xwebView != null)
                     {
                         await Task.Delay(100);
