@@ -57,10 +57,9 @@ namespace Obrabex.Mobile.Droid.Services
                 {
                     Description = "New emails"
                 };
-                // Reads Platform.CurrentActivity, so an instance must be created while an activity
-                // is current. Registering a channel ID that already exists does not create a
-                // second channel.
-                if (Platform.CurrentActivity.GetSystemService(Android.Content.Context.NotificationService) is Android.App.NotificationManager manager)
+                // Uses the current activity, or the app's context when none is current.
+                // Registering a channel ID that already exists does not create a second channel.
+                if ((Platform.CurrentActivity ?? Platform.AppContext).GetSystemService(Android.Content.Context.NotificationService) is Android.App.NotificationManager manager)
                 {
                     manager.CreateNotificationChannel(channel);
                 }
@@ -95,7 +94,7 @@ namespace Obrabex.Mobile.Droid.Services
                     primaryText = secondaryText;
                     secondaryText = string.Empty;
                 }
-                var context = Platform.CurrentActivity.BaseContext;
+                var context = Platform.CurrentActivity?.BaseContext ?? Platform.AppContext;
                 var notificationIntent = new Android.Content.Intent(context, typeof(MainActivity));
 
                 notificationIntent.SetAction("ViewMessage");
