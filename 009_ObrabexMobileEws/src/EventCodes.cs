@@ -36,7 +36,7 @@ namespace Obrabex.Mobile.Ews
 
         public static EventCode MailboxInitializeFailed = (EventCode)5022;
         public static EventCode FailedSubscribingChangesNotifications = (EventCode)5023;
-        public static EventCode FailedUnsubscribingChangesNotifications = (EventCode)5023;
+        public static EventCode FailedUnsubscribingChangesNotifications = (EventCode)5039;
         public static EventCode SubscribingChangesNotifications = (EventCode)5024;
         public static EventCode CompletedSubscribingChangesNotifications = (EventCode)5025;
         public static EventCode SubscriptionEventError = (EventCode)5026;
