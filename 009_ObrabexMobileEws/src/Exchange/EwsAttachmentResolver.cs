@@ -23,7 +23,7 @@ namespace Obrabex.Mobile.Ews.Exchange
             if (attachment == null)
             {
                 var result = (await _exchangeOperations.GetItem(messageId)).Attachments
-                    .FirstOrDefault(x => x.Id == attachmentId);
+                    .FirstOrDefault(x => x.Id == attachmentId || x.ContentId == attachmentId);
 
                 if (!(result is FileAttachment file))
                 {
