@@ -254,7 +254,12 @@ namespace Obrabex.Mobile.Ews.Exchange
 
         public async Task AddMessage(IMailMessage message)
         {
-            await FolderCache.Add(message, CachedState.Full);
+            await AddMessage(message, CachedState.Full);
+        }
+
+        private async Task AddMessage(IMailMessage message, CachedState loadedState)
+        {
+            await FolderCache.Add(message, loadedState);
             var folderEventPayload = new FolderChangeEventPayload(Id);
             folderEventPayload.Changes.Add(new ItemChangeMessage(message.Id, FolderChangeEventType.Add, message.TimeUtc));
             _eventAggregator.GetEvent<FolderChangeEvent>().Publish(folderEventPayload);
@@ -287,6 +292,7 @@ namespace Obrabex.Mobile.Ews.Exchange
                 {
                     if (ex.ErrorCode != ServiceError.ErrorItemNotFound)
                         throw;
+                    DeleteItemFromCache(messageId);
                 }
                 catch (ServiceRequestException e) when (e.InnerException is WebException exc)
                 {
@@ -356,7 +362,14 @@ namespace Obrabex.Mobile.Ews.Exchange
             }
             else
             {
-                await destinationFolder.AddMessage(cached.Message);
+                if (destinationFolder is EwsMailboxFolder ewsDestination)
+                {
+                    await ewsDestination.AddMessage(cached.Message, cached.LoadedState);
+                }
+                else
+                {
+                    await destinationFolder.AddMessage(cached.Message);
+                }
                 var result = await _durableRequestStore.AddRequest(new MoveOperationData(messageId, destinationFolder.Id), "Move");
                 await _analyticsService.RaiseEvent("QueuedMoveOperation", "RequestId", result.RequestId.ToString());
                 DeleteItemFromCache(messageId);
