@@ -46,7 +46,7 @@ namespace Obrabex.Mobile.Ews.Exchange
 
         public Task Sync(bool notify = true) => Task.CompletedTask;
 
-        public Task<IMailMessage> GetMessageContent(string messageId, bool previewOnly = false) => null;
+        public Task<IMailMessage> GetMessageContent(string messageId, bool previewOnly = false) => Task.FromResult<IMailMessage>(null);
 
         public Task<FolderSearchResult> SearchMessages(string searchTerm, int offset, int count) => Task.FromResult(new FolderSearchResult
         {
