@@ -181,7 +181,7 @@ namespace Obrabex.Mobile.Ews
         public static ItemChangeNotification GetLastEvent(this IEnumerable<ItemChangeNotification> events)
         {
             ItemChangeNotification result = null;
-            foreach (var nextEvent in (events ?? Array.Empty<ItemChangeNotification>()).OrderBy(x => x.TimeStampUtc))
+            foreach (var nextEvent in (events ?? Array.Empty<ItemChangeNotification>()).OrderByDescending(x => x.TimeStampUtc))
             {
                 if (nextEvent.EventType == Microsoft.Exchange.WebServices.Data.EventType.Created ||
                     nextEvent.EventType == Microsoft.Exchange.WebServices.Data.EventType.Deleted ||
@@ -191,7 +191,7 @@ namespace Obrabex.Mobile.Ews
                     break;
                 }
 
-                result = nextEvent;
+                result = result ?? nextEvent;
             }
 
             return result;
