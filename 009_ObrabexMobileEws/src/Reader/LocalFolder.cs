@@ -124,6 +124,11 @@ namespace Obrabex.Mobile.Ews.Reader
         public Task<IMailMessage> GetMessageContent(string messageId, bool previewOnly = false)
         {
             var cachedMessage = _folderCache.Get(messageId);
+            if (cachedMessage == null)
+            {
+                return Task.FromResult<IMailMessage>(null);
+            }
+
             cachedMessage.SetResolver(new CachedAttachmentResolver(_folderCache));
             return Task.FromResult(cachedMessage.Message);
         }
