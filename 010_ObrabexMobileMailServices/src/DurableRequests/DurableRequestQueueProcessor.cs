@@ -194,6 +194,12 @@ namespace Obrabex.Mobile.Mail.Services.DurableRequests
                             CoreLoggingEventCodes.DurableRequestQueueProcessorFailed,
                             error,
                             "Unexpected failure when processing the queue");
+
+                        // No request could be fetched so stop processing this run
+                        if (request == null)
+                        {
+                            break;
+                        }
                     }
 
                     totalRequestsProcessed++;
