@@ -14,7 +14,7 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
             string displayName = null, string message = null)
         {
             Id = requestId ?? Guid.NewGuid();
-            CreatedUtc = createdUtc ?? DateTime.Now;
+            CreatedUtc = createdUtc ?? DateTime.UtcNow;
             EmailAddress = emailAddress;
             DisplayName = displayName;
             Message = message;
