@@ -32,7 +32,7 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
 
         public bool GetValueAsBool(string key, bool fallback)
         {
-            return _defaultBools.ContainsKey(key) && _defaultBools[key];
+            return _defaultBools.ContainsKey(key) ? _defaultBools[key] : fallback;
         }
 
         public Task SetValueAsString(string key, string value)
