@@ -45,11 +45,9 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
 
         public Task MoveMessage(string messageId, IMailboxFolder destinationFolder)
         {
-            return Task.Run(() =>
-            {
-                destinationFolder.AddMessage(_messages.FirstOrDefault(x => x.Id == messageId));
-                _messages.Remove(FindMessage(messageId));
-            });
+            var addTask = destinationFolder.AddMessage(_messages.FirstOrDefault(x => x.Id == messageId));
+            _messages.Remove(FindMessage(messageId));
+            return addTask;
         }
 
         public Task AddMessage(IMailMessage msg)
@@ -99,7 +97,7 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
             await Task.Delay(3000);
             return new FolderMessageResult
             {
-                Messages = _messages.Skip(start).Take(count)
+                Messages = _messages.Skip(start).Take(count).ToList()
             };
         }
 
@@ -119,7 +117,7 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
                 Messages = _messages.Where(m => terms.All(t => m.Subject.ToLower().Contains(t) ||
                                                                m.Sender.Address.ToLower().Contains(t) ||
                                                                m.Sender.DisplayName.ToLower().Contains(t))).Skip(offset)
-                    .Take(count)
+                    .Take(count).ToList()
             };
         }
 
