@@ -350,6 +350,7 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
                 throw new MailboxException("Message not found");
             }
 
+            await DeleteMessage(messageId, true);
             await ((TestFolder)folder).AddMessage(messageToMove);
         }
 
