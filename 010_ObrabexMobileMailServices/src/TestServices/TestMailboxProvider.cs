@@ -5,6 +5,7 @@ using Obrabex.Mobile.Mail.Common.Contracts;
 
 using Prism.Events;
 
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace Obrabex.Mobile.Mail.Services.TestServices
@@ -42,12 +43,14 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
 
         public Task<System.Collections.Generic.IEnumerable<IMailbox>> GetMailboxes()
         {
-            return Task.FromResult<System.Collections.Generic.IEnumerable<IMailbox>>(_mailboxes);
+            return Task.FromResult<System.Collections.Generic.IEnumerable<IMailbox>>(_mailboxes.Where(m => m != null).ToArray());
         }
 
         public void SignOutActiveMailbox()
         {
-            _mailboxes = new IMailbox[0];
+            var mailboxes = (IMailbox[])_mailboxes.Clone();
+            mailboxes[_deviceServices.Settings.GetMailboxType() == MailboxType.ReadOnly ? 1 : 0] = null;
+            _mailboxes = mailboxes;
         }
 
         public Task ValidateMailboxCredentials(Credentials credentials)
