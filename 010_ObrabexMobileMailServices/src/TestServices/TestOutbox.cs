@@ -34,6 +34,7 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
             if (foundMessage != null)
             {
                 _outbox.Remove(foundMessage);
+                ChangeHandler?.Invoke(new MailboxEvent(foundMessage.Content, FolderChangeEventType.Removed));
             }
         }
 
@@ -46,7 +47,16 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
 
         public Task Update(ISentMailMessage message)
         {
-            _outbox.Add(message);
+            int index = _outbox.FindIndex(x => x.Content.Id == message.Content.Id);
+
+            if (index >= 0)
+            {
+                _outbox[index] = message;
+            }
+            else
+            {
+                _outbox.Add(message);
+            }
 
             return Task.CompletedTask;
         }
