@@ -28,7 +28,10 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
                 _accessRequestDictionary.TryGetValue(mediaId, out var requests);
                 var requestsList = requests?.ToList();
                 requestsList?.Remove(requestsList.Find(req => req.Id == accessRequestId));
-                _accessRequestDictionary[mediaId] = requestsList;
+                if (requestsList != null)
+                {
+                    _accessRequestDictionary[mediaId] = requestsList;
+                }
             });
         }
 
@@ -88,7 +91,7 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
             // Return test packages if got enough packages.
             if (_testPackages.Count >= count + start && !await ShouldShowLimitedList())
             {
-                return _testPackages;
+                return _testPackages.Skip(start).Take(count).ToList();
             }
             
             var random = new Random(0);
@@ -104,11 +107,13 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
             
             if (await ShouldShowLimitedList())
             {
+                _testPackages.Clear();
                 _testPackages.AddRange(packages);
                 return packages;
             }
             
-            for (var i = start; i < start + count - 4; i++)
+            var end = start + count - packages.Count;
+            for (var i = start; i < end; i++)
             {
                 packages.Add(new TestSentPackage(null,
                     $"TP-{i}", $"Test Package {i}",
@@ -167,7 +172,10 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
                 _accessRequestDictionary.TryGetValue(mediaId, out var requests);
                 var requestsList = requests?.ToList();
                 requestsList?.Remove(requestsList.Find(req => req.EmailAddress == properties.Recipients.FirstOrDefault()?.Address));
-                _accessRequestDictionary[mediaId] = requestsList;
+                if (requestsList != null)
+                {
+                    _accessRequestDictionary[mediaId] = requestsList;
+                }
             }
             
             found?.UpdateProperties(properties);
