@@ -26,7 +26,7 @@ namespace Obrabex.Mobile.Mail.Storage
         /// <summary>
         /// The failed storing encryption keys
         /// </summary>
-        public static EventCode FailedStoringEncryptionKeys = (EventCode)6002;
+        public static EventCode FailedStoringEncryptionKeys = (EventCode)6029;
 
         /// <summary>
         /// The failed storing package key
@@ -152,7 +152,7 @@ namespace Obrabex.Mobile.Mail.Storage
         /// <summary>
         /// The item reset
         /// </summary>
-        public static EventCode ItemReset = (EventCode)6024;
+        public static EventCode ItemReset = (EventCode)6030;
 
         /// <summary>
         /// The folder changes saved
