@@ -37,7 +37,7 @@ namespace Obrabex.Mobile.Mail.Storage
             try
             {
                 s_lock.WaitOne();
-                await Update(message);
+                Task.Run(() => Write(message)).GetAwaiter().GetResult();
                 ChangeHandler?.Invoke(new MailboxEvent(message.Content));
             }
             catch (Exception e)
@@ -51,7 +51,22 @@ namespace Obrabex.Mobile.Mail.Storage
             }
         }
 
-        public async Task Update(ISentMailMessage message)
+        public Task Update(ISentMailMessage message)
+        {
+            s_lock.WaitOne();
+            try
+            {
+                Task.Run(() => Write(message)).GetAwaiter().GetResult();
+            }
+            finally
+            {
+                s_lock.ReleaseMutex();
+            }
+
+            return Task.CompletedTask;
+        }
+
+        private async Task Write(ISentMailMessage message)
         {
             var messageFolder = GetMessagePath(message.Content.Id);
 
@@ -135,7 +150,11 @@ namespace Obrabex.Mobile.Mail.Storage
             if (!Directory.Exists(path))
                 return;
 
-            Remove(ReadMessage(path));
+            var message = ReadMessage(path);
+            if (message == null)
+                return;
+
+            Remove(message);
         }
 
         private string GetMessagePath(string messageId) => Path.Combine(_path, messageId);
@@ -170,14 +189,22 @@ namespace Obrabex.Mobile.Mail.Storage
         public async Task ClearErrorStatus(string messageId)
         {
             var messageFolder = Path.Combine(_path, messageId);
-            if (!Directory.Exists(messageFolder))
+            s_lock.WaitOne();
+            try
             {
-                return;
-            }
+                if (!Directory.Exists(messageFolder))
+                {
+                    return;
+                }
 
-            var sentMessage = ReadMessage(messageFolder);
-            sentMessage!.Attempt = 0;
-            await Update(sentMessage);
+                var sentMessage = ReadMessage(messageFolder);
+                sentMessage!.Attempt = 0;
+                Task.Run(() => Write(sentMessage)).GetAwaiter().GetResult();
+            }
+            finally
+            {
+                s_lock.ReleaseMutex();
+            }
         }
 
         /// <summary>
