@@ -23,7 +23,9 @@ namespace Obrabex.Mobile.Mail.Storage
         private static readonly SemaphoreSlim Semaphore = new SemaphoreSlim(1, 1);
         private static readonly CacheFactory<IFolderCache> FolderFactory = new CacheFactory<IFolderCache>();
 
-        private static IOutbox s_outbox;
+        private readonly object _outboxLock = new object();
+
+        private IOutbox s_outbox;
 
         private readonly IDeviceCrypto _crypto;
         private readonly ILogger _logger;
@@ -291,12 +293,12 @@ namespace Obrabex.Mobile.Mail.Storage
                     UpdateFolderProperties(folder,
                                            dboFolder);
 
-                    UpdateSubFolders(folder,
-                                     dboFolder,
-                                     context);
-
                     if (folder.SubFolders != null)
                     {
+                        UpdateSubFolders(folder,
+                                         dboFolder,
+                                         context);
+
                         HandleLazyCreatedOrphans(folder,
                                                  dboFolder,
                                                  context);
@@ -418,18 +420,21 @@ namespace Obrabex.Mobile.Mail.Storage
 
         public IOutbox GetOutbox()
         {
-            if (s_outbox is null)
+            lock (_outboxLock)
             {
-                string outboxPath = Path.Combine(_path, _mailboxId, "outbox");
+                if (s_outbox is null)
+                {
+                    string outboxPath = Path.Combine(_path, _mailboxId, "outbox");
 
-                Directory.CreateDirectory(outboxPath);
+                    Directory.CreateDirectory(outboxPath);
 
-                s_outbox = new FileSystemOutbox(outboxPath,
-                                                _crypto,
-                                                _logger);
+                    s_outbox = new FileSystemOutbox(outboxPath,
+                                                    _crypto,
+                                                    _logger);
+                }
+
+                return s_outbox;
             }
-
-            return s_outbox;
         }
 
         public void PurgeCache(TimeSpan expiry)
