@@ -49,7 +49,7 @@ namespace Obrabex.Mobile.Mail.Storage.Services
                 if (request.RequestTypeName != null && request.RequestTypeName != typeof(DurableRequest).FullName)
                 {
                     // Inflate generic type
-                    return InflateDurableRequest(request);
+                    request = InflateDurableRequest(request);
                 }
                 if (request.Callback != null)
                 {
