@@ -201,7 +201,9 @@ namespace Obrabex.Mobile.Mail.Storage.Services
 				{
 					using (var thumbnailstream = _storage.Open(thumbnailLocationCache, StorageOpenFlags.Read))
 					{
-						await thumbnailstream.ReadAsync(cacheContent, 0, cacheContent.Length);
+						int offset = 0, read;
+						while (offset < cacheContent.Length && (read = await thumbnailstream.ReadAsync(cacheContent, offset, cacheContent.Length - offset)) > 0)
+							offset += read;
 					}
 					return cacheContent;
 				}
