@@ -83,7 +83,7 @@ namespace Obrabex.Mobile.Mail.Storage
                         Update(message, loadedState, context);
                     }
 
-                    await context.SaveChangesAsync();
+                    context.SaveChanges();
                 }
             }
             finally
@@ -326,10 +326,10 @@ namespace Obrabex.Mobile.Mail.Storage
                 {
                     results = items.Where(m => m.LoadedState != CachedState.None &&
                                                terms.All(t =>
-                                                   m.Message.Subject.ToLower().Contains(t) ||
-                                                   m.Message.Sender.Address.ToLower().Contains(t) ||
-                                                   m.Message.Sender.DisplayName.ToLower().Contains(t) ||
-                                                   m.Message.Preview.ToLower().Contains(t)))
+                                                   (m.Message.Subject?.ToLower().Contains(t) ?? false) ||
+                                                   (m.Message.Sender?.Address?.ToLower().Contains(t) ?? false) ||
+                                                   (m.Message.Sender?.DisplayName?.ToLower().Contains(t) ?? false) ||
+                                                   (m.Message.Preview?.ToLower().Contains(t) ?? false)))
                         .OrderByDescending(i => i.Message?.TimeUtc)
                         .Skip(offset)
                         .ToList();
@@ -337,9 +337,9 @@ namespace Obrabex.Mobile.Mail.Storage
                 else
                 {
                     results = items.Where(m => terms.All(t =>
-                                                                m.Message.Subject.ToLower().Contains(t) ||
-                                                                m.Message.Sender.Address.ToLower().Contains(t) ||
-                                                                m.Message.Sender.DisplayName.ToLower().Contains(t)))
+                                                                (m.Message.Subject?.ToLower().Contains(t) ?? false) ||
+                                                                (m.Message.Sender?.Address?.ToLower().Contains(t) ?? false) ||
+                                                                (m.Message.Sender?.DisplayName?.ToLower().Contains(t) ?? false)))
                             .OrderByDescending(i => i.Message?.TimeUtc)
                             .Skip(offset)
                             .ToList();
@@ -505,10 +505,21 @@ namespace Obrabex.Mobile.Mail.Storage
 
             if (!_initialised)
             {
-                context.Database.EnsureCreated();
+                Lock.WaitOne();
+                try
+                {
+                    if (!_initialised)
+                    {
+                        context.Database.EnsureCreated();
 
-                UpdateSchemaIfNecessary(context);
-                _initialised = true;
+                        UpdateSchemaIfNecessary(context);
+                        _initialised = true;
+                    }
+                }
+                finally
+                {
+                    Lock.ReleaseMutex();
+                }
             }
 
             return context;

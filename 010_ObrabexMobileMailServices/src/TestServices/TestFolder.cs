@@ -114,9 +114,9 @@ namespace Obrabex.Mobile.Mail.Services.TestServices
             return new FolderSearchResult
             {
                 HasMoreResults = false,
-                Messages = _messages.Where(m => terms.All(t => m.Subject.ToLower().Contains(t) ||
-                                                               m.Sender.Address.ToLower().Contains(t) ||
-                                                               m.Sender.DisplayName.ToLower().Contains(t))).Skip(offset)
+                Messages = _messages.Where(m => terms.All(t => (m.Subject?.ToLower().Contains(t) ?? false) ||
+                                                               (m.Sender?.Address?.ToLower().Contains(t) ?? false) ||
+                                                               (m.Sender?.DisplayName?.ToLower().Contains(t) ?? false))).Skip(offset)
                     .Take(count).ToList()
             };
         }
