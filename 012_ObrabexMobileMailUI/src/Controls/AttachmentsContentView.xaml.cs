@@ -19,7 +19,9 @@ namespace Obrabex.Mobile.Mail.UI.Controls
         public static readonly BindableProperty AttachmentsProperty = BindableProperty.Create(nameof(Attachments), typeof(IEnumerable<IMailAttachment>), typeof(AttachmentsContentView), defaultBindingMode: BindingMode.OneWay, propertyChanged: (b, o, n) => {
             (b as AttachmentsContentView)?.OnAttachmentsChanged(b, o, n);
         });
-        public static readonly BindableProperty MessageLimitSizeProperty = BindableProperty.Create(nameof(MessageLimitSize), typeof(long?), typeof(AttachmentsContentView), defaultBindingMode: BindingMode.OneWay);
+        public static readonly BindableProperty MessageLimitSizeProperty = BindableProperty.Create(nameof(MessageLimitSize), typeof(long?), typeof(AttachmentsContentView), defaultBindingMode: BindingMode.OneWay, propertyChanged: (b, o, n) => {
+            (b as AttachmentsContentView)?.UpdateAttachmentInfo();
+        });
         public static readonly BindableProperty SupportDeleteProperty = BindableProperty.Create(nameof(SupportDelete), typeof(bool), typeof(AttachmentsContentView), false, defaultBindingMode: BindingMode.OneWay);
 
         private readonly DelegateCommand<IMailAttachment> _deleteAttachmentCommand;
@@ -149,6 +151,9 @@ namespace Obrabex.Mobile.Mail.UI.Controls
                     RaiseCollapsingEvent();
                 }
                 _displayOrientation = newDisplay;
+
+                if (AttachmentListView?.ItemsSource != null)
+                    SetScrollViewerHeight();
             }
         }
 
