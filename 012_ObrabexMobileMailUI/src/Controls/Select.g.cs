@@ -16,7 +16,7 @@ namespace Obrabex.Mobile.Mail.UI.Controls {
         
         
         
-        public static readonly global::Xamarin.Forms.BindableProperty MinWidthProperty = global::Xamarin.Forms.BindableProperty.Create("MinWidth", typeof(int), typeof(global::Obrabex.Mobile.Mail.UI.Controls.Select), defaultValue: global::System.Int32.MaxValue);
+        public static readonly global::Xamarin.Forms.BindableProperty MinWidthProperty = global::Xamarin.Forms.BindableProperty.Create("MinWidth", typeof(int), typeof(global::Obrabex.Mobile.Mail.UI.Controls.Select), defaultValue: 0);
         
         
         
