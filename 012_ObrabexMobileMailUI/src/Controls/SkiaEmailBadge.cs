@@ -111,12 +111,23 @@ namespace Obrabex.Mobile.Mail.UI.Controls
             float centerX = canvasWidth / 2.0f;
             float centerY = canvasHeight / 2.0f;
 
-            // Convert.FromBase64String throws FormatException if Image is not valid base64.
+            // Image that is not valid base64 or not a picture leaves resourceBitmap null, so the
+            // text badge is drawn instead.
+            SKBitmap resourceBitmap = null;
             if (!string.IsNullOrEmpty(Image))
             {
-                // Decode bitmap
-                SKBitmap
-                    resourceBitmap = SKBitmap.Decode(new MemoryStream(Convert.FromBase64String(Image)));
+                try
+                {
+                    // Decode bitmap
+                    using (var stream = new MemoryStream(Convert.FromBase64String(Image)))
+                        resourceBitmap = SKBitmap.Decode(stream);
+                }
+                catch (FormatException)
+                {
+                }
+            }
+            if (resourceBitmap != null)
+            {
 
                 SKPaint paint = new SKPaint
                 {
@@ -150,6 +161,8 @@ namespace Obrabex.Mobile.Mail.UI.Controls
                 paint.BlendMode = SKBlendMode.DstOver;
                 paint.Color = BackgroundColor.ToSKColor();
                 canvas.DrawRect(0, 0, canvasWidth, canvasHeight, paint);
+                paint.Dispose();
+                resourceBitmap.Dispose();
             }
             else
             {
@@ -185,6 +198,7 @@ namespace Obrabex.Mobile.Mail.UI.Controls
                 float textOffsetCentering = (Math.Abs(Device.RuntimePlatform == "iOS" ? paint.FontMetrics.Top : paint.FontMetrics.Ascent) + paint.FontMetrics.Descent ) / 4;
                 int cy = (int) (centerY + textOffsetCentering);
                 canvas.DrawText(text, centerX, cy, paint);
+                paint.Dispose();
             }
         }
 
