@@ -38,6 +38,7 @@ namespace Obrabex.Mobile.Mail.UI.Controls
 
         protected void DataTemplateProperty_Changed(BindableObject bindable, object oldValue, object newValue)
         {
+            Children?.Clear();
             createView();
         }
 
@@ -77,6 +78,15 @@ namespace Obrabex.Mobile.Mail.UI.Controls
                 var bindableView = view as View;
                 bindableView.BindingContext = item;
                 Children.Add(bindableView);
+            }
+
+            //Order views as in binding
+            var ordered = ItemsSource.Select(i => Children.FirstOrDefault(c => Equals(c.BindingContext, i))).Where(v => v != null).Distinct().ToArray();
+            for (var i = 0; i < ordered.Length; i++)
+            {
+                if (Children.IndexOf(ordered[i]) == i) continue;
+                Children.Remove(ordered[i]);
+                Children.Insert(i, ordered[i]);
             }
         }
     }
