@@ -635,7 +635,7 @@ namespace Obrabex.Mobile.Mail.UI.Controls
 
         /// <summary>
         /// When expanded, the input always shows. When collapsed with 4 tokens, more is 3: the
-        /// input hides, the label shows, and a label that was already visible gets "+3 more". With
+        /// input hides, the label shows, and the label gets "+3 more". With
         /// 0 or 1 token the label hides and the input returns.
         /// </summary>
         private void TokenLayout_LayoutChanged(object sender, EventArgs e)
@@ -650,7 +650,7 @@ namespace Obrabex.Mobile.Mail.UI.Controls
             var more = _tokens.Count - 1;
             if (more > 0)
             {
-                if (_moreLabel.IsVisible)
+                if (_moreLabel.Text != $"+{more} more")
                 {
                     _moreLabel.Text = $"+{more} more";
                 }
