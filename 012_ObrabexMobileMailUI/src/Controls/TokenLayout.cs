@@ -62,7 +62,7 @@ namespace Obrabex.Mobile.Mail.UI.Controls
             {
                 foreach (var token in row)
                 {
-                    LayoutChildIntoBoundingRegion(token.Child, token.Bounds);
+                    LayoutChildIntoBoundingRegion(token.Child, token.Bounds.Offset(x, y));
                 }
             }
         }
@@ -89,7 +89,7 @@ namespace Obrabex.Mobile.Mail.UI.Controls
             // MinimumWidthRequest is kept free for the entry when capping tokens, and with no
             // entry nothing is reserved.
             var entryWidth = entry?.MinimumWidthRequest ?? 0;
-            double left = Padding.Top;
+            double left = 0;
             double top = 0;
             var currentRow = new Row();
             _rows.Add(currentRow);
@@ -147,9 +147,9 @@ namespace Obrabex.Mobile.Mail.UI.Controls
                 {
                     row.Add(new ChildLayoutInfo(entry, new Rectangle(row.Width, top + topEntry, widthConstraint - row.Width, entrySize.Height)));
                     row.Height = Math.Max(entrySize.Height, row.Height);
-                    row.Width = widthConstraint - row.Width;
+                    row.Width = widthConstraint;
                 }
-                row.Width += entryWidth;
+                row.Width = Math.Max(row.Width, entryWidth);
             }
         }
 
