@@ -252,7 +252,7 @@ namespace Obrabex.Mobile.Mail.UI
                 Padding = new Thickness(0, 0, 0, 12)
             };
             errorLayout.SetBinding(VisualElement.IsVisibleProperty, new Binding("Error", converter: notNull) { FallbackValue = false });
-            Grid.SetRow(errorLayout, 12);
+            Grid.SetRow(errorLayout, 11);
             Grid.SetColumn(errorLayout, 1);
 
             var errorIcon = new Label
@@ -286,7 +286,7 @@ namespace Obrabex.Mobile.Mail.UI
             var customEsiTap = new TapGestureRecognizer();
             customEsiTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("EnableCustomEsi"));
             customEsi.GestureRecognizers.Add(customEsiTap);
-            Grid.SetRow(customEsi, 14);
+            Grid.SetRow(customEsi, 13);
             Grid.SetColumn(customEsi, 1);
             grid.Children.Add(customEsi);
 
