@@ -16,6 +16,8 @@ namespace Obrabex.Mobile.Mail.UI
     {
         private Obrabex.Mobile.Common.Contracts.ISelectHandler<Classification, SelectClassificationEventArgs> _composer;
 
+        private SentPackagePropertiesViewModel _viewModel;
+
         public SentPackagePropertiesPage()
         {
             InitializeComponent();
@@ -24,6 +26,12 @@ namespace Obrabex.Mobile.Mail.UI
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
+            if (_viewModel != null)
+            {
+                _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+                _viewModel = null;
+            }
+
             if (_composer != null)
             {
                 // Detaches from the previously stored object so that it no longer opens the sheet.
@@ -32,14 +40,23 @@ namespace Obrabex.Mobile.Mail.UI
 
             if (BindingContext is SentPackagePropertiesViewModel vm)
             {
-                vm.PropertyChanged += (sender, args) =>
+                _viewModel = vm;
+                vm.PropertyChanged += OnViewModelPropertyChanged;
+            }
+        }
+
+        private void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args)
+        {
+            var vm = _viewModel;
+            if (vm != null && args.PropertyName == nameof(vm.PropertiesViewModel))
+            {
+                if (_composer != null)
                 {
-                    if (args.PropertyName == nameof(vm.PropertiesViewModel))
-                    {
-                        _composer = vm.PropertiesViewModel;
-                        _composer.SelectItem += OnSelectClassification;
-                    }
-                };
+                    _composer.SelectItem -= OnSelectClassification;
+                }
+
+                _composer = vm.PropertiesViewModel;
+                _composer.SelectItem += OnSelectClassification;
             }
         }
 
