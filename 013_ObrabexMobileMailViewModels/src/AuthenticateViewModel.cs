@@ -402,9 +402,9 @@ namespace Obrabex.Mobile.Mail.ViewModels
 
         /// <summary>
         /// Builds new credentials from the stored Exchange email and server plus the typed
-        /// password. It runs Load with them first and only then sets and commits them, so the
-        /// password is tried before it is stored; a CredentialException raised in this callback
-        /// shows the prompt again.
+        /// password. It validates them, runs Load with them and only then sets and commits them,
+        /// so the password is tried before it is stored; a CredentialException raised in this
+        /// callback shows the prompt again, any other failure is shown and nothing is stored.
         /// </summary>
         private void ShowUpdateExchangePasswordAlert()
         {
@@ -426,6 +426,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
                             password,
                             credentials.Server);
 
+                        await ValidateMailboxCredentialsAsync(updatedCredentials);
                         await Load(false, updatedCredentials);
                         DeviceServices.Credentials.SetCredentials(CredentialType.ExchangeCredentials, updatedCredentials);
                         await DeviceServices.Credentials.Commit(CredentialType.ExchangeCredentials);
@@ -434,6 +435,17 @@ namespace Obrabex.Mobile.Mail.ViewModels
                     {
                         Logger.FailedToUpdateEwsPassword(ce);
                         ShowUpdateExchangePasswordAlert();
+                    }
+                    catch (Exception e)
+                    {
+                        // The password could not be tried (e.g. no answer from the server): it is not
+                        // stored, and the failure is shown as Load shows it.
+                        Logger.LogWarning(CoreLoggingEventCodes.FailedValidatingOwaCredentials, e,
+                            "Failed to validate the updated Exchange password");
+                        Message = "";
+                        ErrorMessage = Localize(e is ConnectionException || e is MailboxException
+                            ? "There was a problem connecting to your mailbox server, check your internet connection and try again."
+                            : "We are sorry but something went wrong");
                     }
                 });
         }
@@ -444,6 +456,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
         /// </summary>
         private async void Signout()
         {
+            IsSigningOut = true;
             try
             {
                 await SettingsViewModel.Logout(DeviceServices, _mailBoxProvider, _encryptionService, _tokenService, Logger);
@@ -452,6 +465,10 @@ namespace Obrabex.Mobile.Mail.ViewModels
             catch
             {
                 await NavigationService.NavigateAsync("/NavigationPage/ObrabexIdentityPage");
+            }
+            finally
+            {
+                IsSigningOut = false;
             }
         }
     }
