@@ -67,6 +67,8 @@ namespace Obrabex.Mobile.Mail.ViewModels
         {
             // Returns whichever classification is selected at the time of the call, whether it was
             // preselected here or set by the view's binding.
+            if (Selected == null)
+                return;
             await NavigationService.GoBackAsync(CreateNavBackParams(new ChangeClassificationNavigationResult(Selected.Id)));
         }
     }
