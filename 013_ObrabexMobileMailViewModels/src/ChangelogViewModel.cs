@@ -58,7 +58,9 @@ namespace Obrabex.Mobile.Mail.ViewModels
                 var body = log.Content.Split("<body>").LastOrDefault()?.Split("</body>");
                 if (body != null)
                 {
-                    fullChangelog = fullChangelog.Insert(end, "<hr> \r\n" + body.FirstOrDefault());
+                    var part = "<hr> \r\n" + body.FirstOrDefault();
+                    fullChangelog = fullChangelog.Insert(end, part);
+                    end += part.Length;
                 }
             }
 
