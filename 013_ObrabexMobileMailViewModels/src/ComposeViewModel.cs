@@ -184,7 +184,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
 
                 ObrabexNotifyTask.Create(async () =>
                 {
-                    var maxSize = await _mailbox.MaxMessageSizeAsync();
+                    var maxSize = _mailbox != null ? await _mailbox.MaxMessageSizeAsync() : (long?)null;
 
                     _mainThread.BeginInvokeOnMainThread(() =>
                     {
