@@ -21,8 +21,8 @@ namespace Obrabex.Mobile.Mail.ViewModels
         private readonly Action _action;
         private readonly Timer _timer;
         /// <summary>
-        /// Starts false and is set only by Reset. Until Reset is called, ticks are ignored even
-        /// while the timer runs.
+        /// Starts false, is set by Reset and is cleared when a tick posts the action. While it is
+        /// false, ticks are ignored even while the timer runs.
         /// </summary>
         private bool _active;
 
@@ -32,12 +32,13 @@ namespace Obrabex.Mobile.Mail.ViewModels
             _delay = delay;
             _action = action;
             // System.Timers.Timer repeats by default. After Start and Reset, the action is posted
-            // once per delay interval until Stop is called.
+            // once, one delay interval after the latest Reset.
             _timer = new Timer(delay.TotalMilliseconds);
             _timer.Elapsed += (o, a) =>
             {
                 if (_active)
                 {
+                    _active = false;
                     // BeginInvokeOnMainThread queues the action and returns without waiting for it
                     // to run.
                     _mainThread.BeginInvokeOnMainThread(_action);
@@ -57,6 +58,11 @@ namespace Obrabex.Mobile.Mail.ViewModels
 
         public void Reset()
         {
+            if (_timer.Enabled)
+            {
+                _timer.Stop();
+                _timer.Start();
+            }
             _active = true;
         }
 
