@@ -24,8 +24,8 @@ namespace Obrabex.Mobile.Mail.ViewModels
         public DurableRequestsViewModel(IDurableRequestStore requestStore)
         {
             _durableRequestStore = requestStore;
-            RefreshCommand = new DelegateCommand(() => RefreshRequests());
-            ClearCommand = new DelegateCommand(() => ClearRequests());
+            RefreshCommand = new DelegateCommand(async () => await RefreshRequests());
+            ClearCommand = new DelegateCommand(async () => await ClearRequests());
         }
 
         public ICommand ClearCommand { get; }
@@ -37,7 +37,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
             // Deletes only the requests currently listed, one at a time, so requests added to the
             // store since the last refresh stay there. If a delete throws, the remaining items are
             // not deleted and the list is not cleared.
-            foreach (var item in RequestItems)
+            foreach (var item in RequestItems.ToList())
             {
                 await _durableRequestStore.DeleteRequest(item.RequestId);
             }
