@@ -381,7 +381,8 @@ namespace Obrabex.Mobile.Mail.ViewModels
             async () => await ResetSearch(),
             () => MessagePageState == MessagePageState.Search ||
             (MessagePageState == MessagePageState.Searching && string.IsNullOrEmpty(SearchTerm))
-            ).ObservesProperty(() => SearchTerm);
+            ).ObservesProperty(() => SearchTerm)
+            .ObservesProperty(() => MessagePageState);
 
             _deleteCommand = new DelegateCommand
             (
@@ -442,6 +443,10 @@ namespace Obrabex.Mobile.Mail.ViewModels
                 }
             }
             catch (InvalidOperationException) { }
+            catch (Exception)
+            {
+                FooterMessage = Localize("Unable to load more messages, please wait and try again");
+            }
             finally
             {
                 if (MessagePageState != MessagePageState.Search)
@@ -1404,17 +1409,26 @@ namespace Obrabex.Mobile.Mail.ViewModels
             _searchCancellationToken = new CancellationTokenSource();
 
             IEnumerable<IMailMessage> messages;
-            if (DeviceServices.Settings.GetMailboxType() == MailboxType.ObrabexDirect)
+            try
             {
-                var result = await _folder.SearchMessages(SearchTerm.ToLower(), 0, ReaderSearchPageSize);
-                messages = result?.Messages;
-                Items.OnCanLoadMore = () => false;
+                if (DeviceServices.Settings.GetMailboxType() == MailboxType.ObrabexDirect)
+                {
+                    var result = await _folder.SearchMessages(SearchTerm.ToLower(), 0, ReaderSearchPageSize);
+                    messages = result?.Messages;
+                    Items.OnCanLoadMore = () => false;
+                }
+                else
+                {
+                    _searchResult = await _mailbox.SearchMessages(SearchTerm, this.Folder, 0, MailboxSearchPageSize, false);
+                    messages = _searchResult?.Messages;
+                    OfflineSearchResults = _searchResult?.OfflineSearch ?? false;
+                }
             }
-            else
+            catch (Exception)
             {
-                _searchResult = await _mailbox.SearchMessages(SearchTerm, this.Folder, 0, MailboxSearchPageSize, false);
-                messages = _searchResult?.Messages;
-                OfflineSearchResults = _searchResult?.OfflineSearch ?? false;
+                MessagePageState = PreviousOrDefaultState();
+                DisplayLoadFailedAlert(Localize("Load failed"), Localize("Unable to process the request at the current time. Please try again later."));
+                return;
             }
 
             if (_searchCancellationToken.IsCancellationRequested)
