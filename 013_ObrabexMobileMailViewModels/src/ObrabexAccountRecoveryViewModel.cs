@@ -56,7 +56,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
             _continueCommand = new DelegateCommand(async () => { await onContinue(); })
                 .ObservesCanExecute(() => IsFormValid);
 
-            _showCaptchaHintCommand = new DelegateCommand(() => { CaptchaHint = _captchaInfo.Description; });
+            _showCaptchaHintCommand = new DelegateCommand(() => { CaptchaHint = _captchaInfo?.Description; });
             _redownloadCaptchaCommand = new DelegateCommand(async () => { await downloadCaptcha(); });
 
             QuestionModels = new ObrabexObservableCollection<SecurityQuestionModel>();
@@ -146,6 +146,13 @@ namespace Obrabex.Mobile.Mail.ViewModels
 
         private async Task onContinue()
         {
+            if (_captchaInfo == null)
+            {
+                FailedDownloadingCaptcha = true;
+                _deviceServices.Messaging.ShowOfflineAlert(_localizer, "Failed downloading captcha");
+                return;
+            }
+
             _newUserInfo.SecurityQuestions = QuestionModels.Select(q => q.toCoreModel()).ToArray();
             _newUserInfo.Captcha = new CaptchaResponse(_captchaInfo.Cookie, CaptchaResponse);
 
