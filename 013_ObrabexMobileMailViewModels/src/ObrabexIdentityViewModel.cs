@@ -248,18 +248,19 @@ namespace Obrabex.Mobile.Mail.ViewModels
                 return;
             }
 
+            IsBusy = true;
+
             Create(Run(() =>
             {
-                IsBusy = true;
-
                 try
                 {
                     var serverModel = _esiAccountServices.TryGetLoginUri(Server, Username, new Uri("obrabex://mobile.local"), _secret);
-                    Server = serverModel.AuthenticationServer;
 
                     //Return to main thread before updating UI
                     _mainThread.BeginInvokeOnMainThread(() =>
                     {
+                        Server = serverModel.AuthenticationServer;
+
                         if (string.IsNullOrEmpty(serverModel.AuthenticationUrl))
                         {
                             //If fail - revert to non-wsfed login
@@ -294,12 +295,12 @@ namespace Obrabex.Mobile.Mail.ViewModels
                 catch (Exception e)
                 {
                     //Notify that it was not possible to obtain login type
-                    Error = "Failed to connect to your Obrabex Authentication Server.";
                     _logger.LogError(CoreLoggingEventCodes.FailedGettingLoginType, e, "Failed to request available login modes for user from ESI. Username:[{0}]", Username);
 
                     //Return to main thread before updating UI
                     _mainThread.BeginInvokeOnMainThread(() =>
                     {
+                        Error = "Failed to connect to your Obrabex Authentication Server.";
                         IsBusy = false;
                     });
                 }
@@ -407,7 +408,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
                         await NavigateToAuthPage(logBioAuthenticated);
                     }
 
-                    if (NavInfo.Hint != null)
+                    else if (NavInfo.Hint != null)
                     {
                         await NavigateToRootPage(logBioAuthenticated);
                     }
