@@ -217,15 +217,16 @@ namespace Obrabex.Mobile.Mail.ViewModels
             try
             {
                 IsLoading = true;
+                var start = Items.Count;
 
                 await Task.Run(async () =>
                 {
                     try
                     {
-                        var range = await GetRange(Items.Count, _pageSize);
+                        var range = await GetRange(start, _pageSize);
                         var newItems = range;
 
-                        _mainThread.BeginInvokeOnMainThread(() =>
+                        await _mainThread.InvokeOnMainThreadAsync(() =>
                         {
                             Items.AddRange(newItems);
                             HasItems = Items.Any();
@@ -391,14 +392,12 @@ namespace Obrabex.Mobile.Mail.ViewModels
                         _selected.IsSelected = false;
                     }
 
-                    _selected = value;
+                    SetProperty(ref _selected, value);
 
                     if (_selected != null)
                     {
                         _selected.IsSelected = true;
                     }
-
-                    SetProperty(ref _selected, value);
                     OpenSelectedMessage();
                 }
             }
