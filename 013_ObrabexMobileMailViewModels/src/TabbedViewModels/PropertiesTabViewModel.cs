@@ -103,7 +103,7 @@ namespace Obrabex.Mobile.Mail.ViewModels.TabbedViewModels
 
         void ISelectHandler<Classification, SelectClassificationEventArgs>.ItemSelected(Classification newClassification)
         {
-            Task.Run(async () => await UpdateClassification(newClassification));
+            _mainThread.BeginInvokeOnMainThread(async () => await UpdateClassification(newClassification));
         }
 
         private async Task UpdateClassification(Classification newClassification)
@@ -152,6 +152,8 @@ namespace Obrabex.Mobile.Mail.ViewModels.TabbedViewModels
             catch (Exception e)
             {
                 _logger.FailedToChangePackageStatus(e, _source.MediaId);
+
+                RaisePropertyChanged(nameof(Status));
 
                 _deviceServices.Messaging.ShowAlert(_localizer.Localize("Error"), _localizer.Localize("Failed to change the package's status. please check your internet connection and try again"), new AlertAction(_localizer.Localize("Dismiss")));
             }
@@ -232,9 +234,11 @@ namespace Obrabex.Mobile.Mail.ViewModels.TabbedViewModels
 
             ValidUntil = package.Properties.ValidUntilUtc?.ToLocalTime() ?? _validUntil;
             _validUntilEnabled = package.Properties.ValidUntilUtc != null;
+            RaisePropertyChanged(nameof(ValidUntilEnabled));
 
             ValidFrom = package.Properties.ValidFromUtc?.ToLocalTime() ?? _validFrom;
             _validFromEnabled = package.Properties.ValidFromUtc != null;
+            RaisePropertyChanged(nameof(ValidFromEnabled));
 
             _source.ValidUntilUtc = package.Properties.ValidUntilUtc;
             _source.ValidFromUtc = package.Properties.ValidFromUtc;
