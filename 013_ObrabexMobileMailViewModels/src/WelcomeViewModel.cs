@@ -52,7 +52,8 @@ namespace Obrabex.Mobile.Mail.ViewModels
 
         private void HandleRetrospectiveSignOut()
         {
-            _mamCancelledSignInEventToken = _eventAggregator.GetEvent<UserCancelledMAMSignInEvent>().Subscribe(ShowIntuneSignInReminderPopup);
+            if (_mamCancelledSignInEventToken == null)
+                _mamCancelledSignInEventToken = _eventAggregator.GetEvent<UserCancelledMAMSignInEvent>().Subscribe(ShowIntuneSignInReminderPopup);
             _deviceServices.MAMProvider.LoginAndEnrollAccount(null, (OpenContainerStartupHint)null);
         }
 
