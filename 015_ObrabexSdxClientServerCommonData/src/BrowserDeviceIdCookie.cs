@@ -56,7 +56,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData
             }
             long timestamp;
             Guid id;
-            if (!Int64.TryParse(parts[0], NumberStyles.HexNumber, null, out timestamp) || !Guid.TryParse(parts[1], out id))
+            if (!Int64.TryParse(parts[0], NumberStyles.HexNumber, null, out timestamp) || !Guid.TryParse(parts[1], out id)
+                || timestamp < 0 || timestamp > DateTime.MaxValue.ToFileTimeUtc())
             {
                 return false;
             }
