@@ -15,7 +15,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
         private static String s_unknown;
         private static readonly String s_osVersion;
         private static readonly String s_sCookie;
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct OSVERSIONINFOEX
         {
             public Int32 dwOSVersionInfoSize;
@@ -56,7 +56,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
                         tVersion.Major,
                         tVersion.Minor,
                         eOSVer + 100,
-                        tVersion.MajorRevision,
+                        tVersion.Build,
                         iServicePack);
                 s_sCookie = Hash.GetFailureId();
             }
@@ -72,8 +72,12 @@ namespace Obrabex.Sdx.ClientServer.CommonData
             {
                 // check to see if we can get better information using the newer function call
                 OSVERSIONINFOEX oRtlVersion = new OSVERSIONINFOEX();
-                RtlGetVersion(ref oRtlVersion);
-                oOsVersion = oRtlVersion;
+                oRtlVersion.dwOSVersionInfoSize = Marshal.SizeOf(typeof(OSVERSIONINFOEX));
+                // a zero status (success) marshals as false
+                if (!RtlGetVersion(ref oRtlVersion))
+                {
+                    oOsVersion = oRtlVersion;
+                }
             }
             catch
             {
@@ -84,7 +88,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
                 oOsVersion.dwMajorVersion, oOsVersion.dwMinorVersion, oOsVersion.wProductType, oOsVersion.dwBuildNumber, oOsVersion.wServicePackMajor);
         }
 
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         private static extern bool GetVersionEx(ref OSVERSIONINFOEX osVersionInfo);
 
         [DllImport("ntdll.dll")]
@@ -233,19 +237,24 @@ namespace Obrabex.Sdx.ClientServer.CommonData
             private static String identifier(String wmiClass, String wmiProperty, String wmiMustBeTrue)
             {
                 String result = "";
-                var mc = new ManagementClass(wmiClass);
-                var moc = mc.GetInstances();
-                foreach (ManagementObject mo in moc)
+                using (var mc = new ManagementClass(wmiClass))
+                using (var moc = mc.GetInstances())
                 {
-                    if (mo[wmiMustBeTrue].ToString() == "True" && result.Equals(""))
+                    foreach (ManagementObject mo in moc)
                     {
-                        try
+                        using (mo)
                         {
-                            result = mo[wmiProperty].ToString();
-                            break;
-                        }
-                        catch
-                        {
+                            if (mo[wmiMustBeTrue].ToString() == "True" && result.Equals(""))
+                            {
+                                try
+                                {
+                                    result = mo[wmiProperty].ToString();
+                                    break;
+                                }
+                                catch
+                                {
+                                }
+                            }
                         }
                     }
                 }
@@ -255,23 +264,28 @@ namespace Obrabex.Sdx.ClientServer.CommonData
             private static String identifier(String wmiClass, String wmiProperty)
             {
                 String result = "";
-                var mc = new ManagementClass(wmiClass);
-                var moc = mc.GetInstances();
-                foreach (ManagementObject mo in moc)
+                using (var mc = new ManagementClass(wmiClass))
+                using (var moc = mc.GetInstances())
                 {
-                    if (result.Equals(""))
+                    foreach (ManagementObject mo in moc)
                     {
-                        try
+                        using (mo)
                         {
-                            var o = mo[wmiProperty];
-                            if (o != null)
+                            if (result.Equals(""))
                             {
-                                result = o.ToString();
+                                try
+                                {
+                                    var o = mo[wmiProperty];
+                                    if (o != null)
+                                    {
+                                        result = o.ToString();
+                                    }
+                                    break;
+                                }
+                                catch
+                                {
+                                }
                             }
-                            break;
-                        }
-                        catch
-                        {
                         }
                     }
                 }
