@@ -10,6 +10,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 		Thread _thread;
 		JobData _data;
 		ExceptionDispatchInfo _exception;
+		volatile JobData _completedData;
 
 		AutoResetEvent _hasData = new AutoResetEvent(false);
 		AutoResetEvent _jobCompleted = new AutoResetEvent(false);
@@ -47,16 +48,19 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 						try
 						{
 							this._result = data.Action(t);
+							this._completedData = data;
                             this._jobCompleted?.Set();
 						}
 						catch (ThreadAbortException)
 						{
 							this._exception = ExceptionDispatchInfo.Capture(new TimeoutException());
+							this._completedData = data;
                             this._jobCompleted?.Set();
 						}
 						catch (Exception ex)
 						{
 							this._exception = ExceptionDispatchInfo.Capture(ex);
+							this._completedData = data;
                             this._jobCompleted?.Set();
 						}
 					}
@@ -68,6 +72,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 				}
 
 				this._exception = ExceptionDispatchInfo.Capture(new TimeoutException());
+				this._completedData = this._data;
 			    this._jobCompleted?.Set();
             }
 		    catch
@@ -102,16 +107,23 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 
 			var t = this._timeout - this._firstStart.Elapsed;
 
-			this._data = new JobData
+			var job = new JobData
 			{
 				Action = action,
 			};
+			this._data = job;
 			this._hasData.Set();
 
 			// Ensure we have at least 1 second to execute the acton - and don't wait forever
 			if (t < TimeSpan.FromSeconds(1)) t = TimeSpan.FromSeconds(1);
-			if (!this._jobCompleted.WaitOne(t))
-				throw new TimeoutException();
+			var waited = Stopwatch.StartNew();
+			do
+			{
+				var remaining = t - waited.Elapsed;
+				if (remaining < TimeSpan.Zero || !this._jobCompleted.WaitOne(remaining))
+					throw new TimeoutException();
+			}
+			while (this._completedData != job);
 
 			// Check for errors 
 			if (this._exception != null)
