@@ -218,7 +218,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         {
             get
             {
-                return !string.IsNullOrEmpty(DcHeaderTemplate) || !string.IsNullOrEmpty(DcFooterTemplate) || !string.IsNullOrEmpty(DcWatermarkStyle) ||
+                return !string.IsNullOrEmpty(DcHeaderTemplate) || !string.IsNullOrEmpty(DcFooterTemplate) || !string.IsNullOrEmpty(DcWatermarkTemplate) ||
                     !string.IsNullOrEmpty(DcMode) || !string.IsNullOrEmpty(DcStyle);
             }
         }
@@ -507,7 +507,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
 
         public IContainer CreateContainer()
         {
-            var enc = GetContainerEncryptionAlgorithm() | EncryptionAlgorithmId.WithKeyred;
+            var enc = GetContainerEncryptionAlgorithm();
+            if (enc != EncryptionAlgorithmId.PlainText)
+                enc |= EncryptionAlgorithmId.WithKeyred;
             var container = ContainerFactory.Create();
             container.DefaultContentsAlgorithm = new AlgorithmId(HashAlgorithmId.Sha256, CompressionAlgorithmId.Brotli, enc);
             container.HeaderProtectionAlgorithm = new AlgorithmId(HashAlgorithmId.Sha256, CompressionAlgorithmId.Flate, enc);
