@@ -343,7 +343,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
                     Tuple<uint, string> nrow = new Tuple<uint, string>(row.NodeId, row.Filename);
                     Dictionary<string, HashSet<string>> orow;
                     if (!m.TryGetValue(nrow, out orow))
-                        m[nrow] = orow = new Dictionary<string, HashSet<string>>();
+                        m[nrow] = orow = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
                     foreach (var kv in row.Matches)
                     {
                         HashSet<string> matches;
@@ -354,7 +354,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
                     }
                 }
             }
-            return (from x in m select new CapturedMatch { NodeId = x.Key.Item1, Filename = x.Key.Item2,Matches = (from v in x.Value select new { v.Key, v.Value }).ToDictionary(v => v.Key, v => v.Value.ToArray()) }).ToArray();
+            return (from x in m select new CapturedMatch { NodeId = x.Key.Item1, Filename = x.Key.Item2,Matches = (from v in x.Value select new { v.Key, v.Value }).ToDictionary(v => v.Key, v => v.Value.ToArray(), StringComparer.OrdinalIgnoreCase) }).ToArray();
         }
         public uint NodeId;
         public string Filename;
