@@ -20,6 +20,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         private readonly Dictionary<uint, ZipNodes> _zipArchives = new Dictionary<uint, ZipNodes>();
         private TextNode _bodyNode;
         private BinaryNode _icsNode;
+        private uint _nextZipNodeId = uint.MaxValue - 999999;
         
         public const int MAX_ZIP_ENTRIES = 50000;
         
@@ -58,7 +59,6 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
             if (_icsNode == null && _icsBody != null)
                 _icsNode = new BinaryNode(1, EmailCalendarBodyFakeName, _icsBody);
             if (_icsNode != null) yield return _icsNode;
-            uint idx = uint.MaxValue - 999999;
             if (_attachments != null)
                 using (var e = _attachments.Root.EntriesRecursive.GetEnumerator())
                     while (e.MoveNext())
@@ -82,10 +82,10 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
                                             zip = new ZipArchive(zipStream, ZipArchiveMode.Read, false);
                                             foreach (ZipArchiveEntry entry in zip.Entries)
                                             {
-                                                if(files.Count > MAX_ZIP_ENTRIES)
+                                                if(files.Count >= MAX_ZIP_ENTRIES)
                                                     break;
                                                 if (entry.CompressedLength > 0 && !entry.Name.EndsWith("/", StringComparison.Ordinal))
-                                                    files.Add(new ZipNode(idx++, file.Name + '/', entry));
+                                                    files.Add(new ZipNode(_nextZipNodeId++, file.Name + '/', entry));
                                             }
                                         }
                                         catch
@@ -230,7 +230,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
                     _body = body;
                 }
 
-                public override long? LengthInStorage { get { return _body?.Length ?? 0; } }
+                public override long? LengthInStorage { get { return Encoding.UTF8.GetByteCount((string.IsNullOrWhiteSpace(_subject) ? string.Empty : _subject.Trim() + Environment.NewLine + Environment.NewLine) + (_body ?? string.Empty)); } }
                 public override byte[] Hash { get; set; }
                 public override uint Extra { get; set; }
                 public override Stream Open(Stream containerStream, bool leaveOpen)
