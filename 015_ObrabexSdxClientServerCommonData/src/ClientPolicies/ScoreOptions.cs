@@ -190,6 +190,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
                 && GatewayTotalTimeout == other.GatewayTotalTimeout
                 && ImageMinPixels == other.ImageMinPixels
                 && ImageMetadata == other.ImageMetadata
+                && Classification == other.Classification
                 && Hints == other.Hints);
         }
 
