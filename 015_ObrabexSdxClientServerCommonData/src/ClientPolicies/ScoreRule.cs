@@ -74,7 +74,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         {
             if (!(obj is ScoreRule cmp)) return false;
             return FileRegexp == cmp.FileRegexp && ScoreRange == cmp.ScoreRange && SizeRange == cmp.SizeRange && Engine == cmp.Engine && Hint == cmp.Hint 
-                && OnMatch == cmp.OnMatch && OnNotMatch == cmp.OnNotMatch && OnError == cmp.OnError && Category == cmp.Category;
+                && OnMatch == cmp.OnMatch && OnNotMatch == cmp.OnNotMatch && OnError == cmp.OnError && Category == cmp.Category && Value == cmp.Value;
         }
 
         public override int GetHashCode()
