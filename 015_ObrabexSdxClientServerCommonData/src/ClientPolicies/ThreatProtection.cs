@@ -43,7 +43,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         {
             if (!string.IsNullOrEmpty(serviceUri))
             {
-                if (!serviceUri.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                if (!serviceUri.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && !serviceUri.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
                 {
                     return new Uri("https://" + serviceUri, UriKind.Absolute);
                 }
