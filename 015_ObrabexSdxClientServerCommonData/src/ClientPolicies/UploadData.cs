@@ -101,13 +101,13 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
                         case "suserid":
                             return this.UserId.ToString("N").Substring(16);
                         case "utctime":
-                            return _now.ToString("yyyyMMddHHmmss");
-                        case "time":
                             return _utcnow.ToString("yyyyMMddHHmmss");
+                        case "time":
+                            return _now.ToString("yyyyMMddHHmmss");
                         case "utcdate":
-                            return _now.ToString("yyyyMMdd");
-                        case "date":
                             return _utcnow.ToString("yyyyMMdd");
+                        case "date":
+                            return _now.ToString("yyyyMMdd");
                         default:
                             // REM: example: %{r10}
                             int randomCharLength;
@@ -256,7 +256,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
                     case "ftpes":
                         return UploadProtocol.Ftpes;
                     case "ftps":
-                        return UploadProtocol.Ftpes;
+                        return UploadProtocol.Ftps;
                     case "sftp":
                         return UploadProtocol.Sftp;
                     case "multipart":
@@ -293,6 +293,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         {
             UploadLocation result = new UploadLocation
             {
+                Id = this.Id,
                 IsPassiveFtp = this.IsPassiveFtp,
                 Proxy = this.Proxy == null ? null : this.Proxy.DeepCopy(),
                 Server = this.Server == null ? null : this.Server.DeepCopy(),
