@@ -213,11 +213,12 @@ namespace Obrabex.Sdx.ClientServer.CommonData
                                 if (listItem) outText.Write("\r\n");
                             }
 
+                            empty = true;
                             foreach (HtmlNode subNode in node.ChildNodes)
                             {
                                 convertToPlainText(subNode, outText, level + 1, ref leadingNewline,
                                     ref trailingSpace, ref listIndex, out var subEmpty);
-                                empty |= subEmpty;
+                                empty &= subEmpty;
                             }
                         }
 
@@ -362,6 +363,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
         {
             public int TagNo;
             public bool IsDEMText;
+            public int Depth;
         }
 
         // Recursive descent through the HTML elements on the parse tree.
@@ -446,10 +448,14 @@ namespace Obrabex.Sdx.ClientServer.CommonData
                     break;
             }
 
-            if (node.HasChildNodes)
+            if (node.HasChildNodes && state.Depth < MAX_LEVELS)
+            {
+                state.Depth++;
                 foreach (var childNode in node.ChildNodes)
                     if (processNode(childNode, state))
                         return true;
+                state.Depth--;
+            }
 
             return false;
         }
