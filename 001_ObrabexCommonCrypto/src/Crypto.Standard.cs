@@ -257,8 +257,9 @@ namespace Obrabex.Common.Crypto
 		{
 			// Only RSA certificates are accepted, because the key is encrypted with RSA-OAEP
 			// through the certificate's public key.
-			if (encryptTo.GetRSAPublicKey() == null)
-				throw new NotSupportedException ("Only RSA certificates are supported");
+			using (var rsa = encryptTo.GetRSAPublicKey())
+				if (rsa == null)
+					throw new NotSupportedException ("Only RSA certificates are supported");
 			using (var newKey = sourceSecret.Copy().Unprotect()) {
 				// The plain key bytes are zeroized in finally whether or not encryption succeeds.
 				// The result has the form "cert#<thumbprint>:<Base64>" and can be read back only

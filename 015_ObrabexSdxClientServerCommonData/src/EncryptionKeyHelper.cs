@@ -159,17 +159,19 @@ namespace Obrabex.Sdx.ClientServer.CommonData
                 {
                     case EncryptionAlgorithm.RsaOaepSha1:
                     case EncryptionAlgorithm.RsaOaepSha256:
-                        var rsaCertPrivateKey = certificate.GetRSAPrivateKey();
-                        if (rsaCertPrivateKey == null) throw new InvalidOperationException("RSA private key is required");
-                        var padding = algorithm == EncryptionAlgorithm.RsaOaepSha1 ? RSAEncryptionPadding.OaepSHA1 : RSAEncryptionPadding.OaepSHA256;
-                        byte[] plain = rsaCertPrivateKey.Decrypt(k.Unprotect().ToArray(), padding);
-                        try
+                        using (var rsaCertPrivateKey = certificate.GetRSAPrivateKey())
                         {
-                            return Secret.FromByteArray(plain, 0, plain.Length, SecretProtection.None).Protect();
-                        }
-                        finally
-                        {
-                            Secret.Zeroize(plain);
+                            if (rsaCertPrivateKey == null) throw new InvalidOperationException("RSA private key is required");
+                            var padding = algorithm == EncryptionAlgorithm.RsaOaepSha1 ? RSAEncryptionPadding.OaepSHA1 : RSAEncryptionPadding.OaepSHA256;
+                            byte[] plain = rsaCertPrivateKey.Decrypt(k.Unprotect().ToArray(), padding);
+                            try
+                            {
+                                return Secret.FromByteArray(plain, 0, plain.Length, SecretProtection.None).Protect();
+                            }
+                            finally
+                            {
+                                Secret.Zeroize(plain);
+                            }
                         }
                     default:
                         throw new CryptographicException("Invalid algorithm or key type");

@@ -46,7 +46,8 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Internal
                 doc.Element("wsu:Expires", WsuNs, XmlConvert.ToString(now.AddMinutes(5), XmlDateTimeSerializationMode.Utc))));
             envelope.FindChildElement("Body", envelope.NamespaceURI).SetAttributeNode(doc.Attribute("wsu:Id", WsuNs, "body"));
 
-            var signed = new WsuSignedXml(doc) { SigningKey = certificate.GetRSAPrivateKey() };
+            using var signingKey = certificate.GetRSAPrivateKey();
+            var signed = new WsuSignedXml(doc) { SigningKey = signingKey };
             signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
             foreach (var id in new[] { "#body", "#ts" })
             {
