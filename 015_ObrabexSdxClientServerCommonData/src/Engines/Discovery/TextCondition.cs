@@ -190,7 +190,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines.Discovery
 
 		    var bits = email.Split('@');
 		    if (bits.Length != 2)
-			    return true;
+			    return false;
 
 		    if (Uri.CheckHostName(bits[1]) != UriHostNameType.Dns || bits[1].Length > 100)
 			    return false;
@@ -252,7 +252,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines.Discovery
 			if (string.IsNullOrEmpty(text) || text.Length < 2)
 				return false;
 
-			return getHIBCCheckDigit(text) == text[text.Length - 1];
+			return getHIBCCheckDigit(text.Substring(0, text.Length - 1)) == text[text.Length - 1];
 		}
 
 		public TextCondition(ScoreCalculator calc, bool not, string clause, IEnumerable<string> args, IEnumerable<PolicyCondition> previousConditions, TimeSpan regexTimeout) : base(not)
@@ -302,6 +302,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines.Discovery
                 case "usssnblockregex":
 				case "usssnblockpattern":
 					CheckUsSsn = true;
+					CheckSumCheckers.Add(UsSsnCheck);
 					goto case "blockregex";
 				case "regex":
 				case "pattern":
@@ -516,9 +517,10 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines.Discovery
 							else
 							{
 
+								startIndex = 0;
 								while (true)
 								{
-									var match = Regex[0].Match(input.Value, startIndex);
+									var match = regex.Match(input.Value, startIndex);
 									if (!match.Success) break;
 
 									if (this.CheckSumCheckers.All(checker => checker(match.Value)))
@@ -554,7 +556,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines.Discovery
 							int start = Math.Max(0, match.Index + (this.BlockStartOffset ?? 0));
 							while (start > 0 && char.IsLetterOrDigit(input.Value[start - 1])) --start;
 
-							int end = Math.Min(input.Value.Length, match.Index + (this.BlockEndOffset ?? int.MaxValue));
+							int end = this.BlockEndOffset.HasValue ? Math.Min(input.Value.Length, match.Index + this.BlockEndOffset.Value) : input.Value.Length;
 							while (end < input.Value.Length && char.IsLetterOrDigit(input.Value[end])) ++end;
 
 							int len = end - start;
