@@ -194,7 +194,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
                     sc.Calculator.DebugLog.WriteLine(@"# Lucene index size for '{0}' is {1}. Elapsed: {2} ms", sc.Filename, mi.GetMemorySize(), st.ElapsedMilliseconds);
                 return mi;
             };
-            return (proximity != null ? me() :  sc.GetCache(@"an:" + an.GetType().FullName, me)).CreateSearcher();
+            return (proximity != null ? me() :  sc.GetCache(@"an:" + an.GetType().FullName + @"|" + analyzerName.ToLowerInvariant() + @"|" + lastBody, me)).CreateSearcher();
         }
     }
 }
