@@ -71,7 +71,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
                                 if (matches > opt.MinCount && !opt.Capture)
                                     return false;
 
-                                return ret.Count < opt.MaxCaptures && matches > opt.MinCount;
+                                return ret.Count < opt.MaxCaptures || matches <= opt.MinCount;
                             }))
                             {
                                 var analyser = c.GetAnalyzer(opt.Analyzer);
