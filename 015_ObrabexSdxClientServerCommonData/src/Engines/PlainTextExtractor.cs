@@ -36,7 +36,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
                 while ((n = sr.ReadBlock(buffer, 0, buffer.Length)) > 0 && output.GetStringBuilder().Length < maxLength)
                 {
                     cancel.ThrowIfCancellationRequested();
-                    output.Write(buffer, 0, n);
+                    output.Write(buffer, 0, (int)Math.Min(n, maxLength - output.GetStringBuilder().Length));
                 }
 
                 return new Res(output.GetStringBuilder().ToString());
