@@ -140,6 +140,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
 					if (start < source.Offset)
 						start = source.Offset;
 
+					if (start > source.Offset + source.Length)
+						start = source.Offset + source.Length;
+
 					if (end > source.Offset + source.Length)
 						end = source.Offset + source.Length;
 				}
@@ -149,6 +152,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
 
 					if (start < 0)
 						start = 0;
+
+					if (start > source.Text.Length)
+						start = source.Text.Length;
 
 					if (end > source.Text.Length)
 						end = source.Text.Length;
