@@ -112,6 +112,16 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
 					len -= adj;
 					prev += adj;
 
+					if (match.Length == 0)
+					{
+						// Empty match: step past one character so the next match starts further on.
+						if (len <= 0)
+							break;
+						redacted.Append(t.Text[prev]);
+						len--;
+						prev++;
+					}
+
 					match = re.Match(t.Text, prev, len);
 				}
 
