@@ -25,7 +25,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
 			try
 			{
 				var reHeader = new Regex("^\\s{0,10}>?\\s{0,10}(From|Von|De|Da)\\s?:", RegexOptions.ExplicitCapture | RegexOptions.Multiline);
-				var reEvens = new Regex(">?\\s{0,2}\\w+:", RegexOptions.Singleline);
+				var reEvens = new Regex("\\G>?\\s{0,2}\\w+:", RegexOptions.Singleline);
 				var matches = reHeader.Match(tr.Text, tr.Offset, tr.Length);
 				while (matches.Success)
 				{
@@ -68,7 +68,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
 							end = matches.Index;
 
 						// Header is potentially important, look for start of even, which means this is the final header.
-						start = tr.Text.IndexOfAny(new[] { '\n' }, matches.Index, tr.Length - (matches.Index - tr.Offset));
+						start = tr.Text.IndexOfAny(new[] { '\n' }, matches.Index + matches.Length, tr.Length - (matches.Index + matches.Length - tr.Offset));
 						if (start != -1)
 						{
 							while (start < tr.Offset + tr.Length)
@@ -138,7 +138,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
 				if (length > options.MaxChars)
 					length = options.MaxChars;
 
-				if (!capture && options.MinCount <= 1)
+				if (!capture && options.MinCount <= 1 && options.CheckContent == 0)
 					return re.Match(tr.Text, tr.Offset, length).Success;
 
 				// Check the number of matches found (only valid if false at the end)!
