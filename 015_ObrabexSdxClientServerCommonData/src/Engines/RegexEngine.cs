@@ -156,9 +156,13 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
                                         chars.Append(c);
                                     else if (f < instructions.Length)
                                     {
-                                        var end = instructions[f++];
+                                        var end = instructions[f];
                                         if (end == ']')
+                                        {
+                                            chars.Append(c);
                                             break;
+                                        }
+                                        f++;
                                         for (int range = lastChar + 1; range <= end; range++)
                                             chars.Append((char)range);
                                         lastChar = '\0';
