@@ -126,7 +126,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
             };
 
             if (suppressed.Count > 0) { 
-               var combined = suppressed.Last();
+               var combined = clone(suppressed.Last());
                foreach (var next in suppressed.ToArray().Reverse().Skip(1)) { 
                    combined.CapturedMatches = CapturedMatch.Merge(next.CapturedMatches, combined.CapturedMatches);
                    combined.CapturedMatchesHash = CapturedMatch.Merge(next.CapturedMatchesHash, combined.CapturedMatchesHash);
@@ -149,9 +149,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
                        if (captures.Length>0) { 
                            eagerLog.WriteLine("Captures: {0} entries: ", captures.Length);
                            foreach (var file in captures) {
-                               var matches = file.Matches;
+                               var matches = file.Matches.ToList();
                                if (!matches.Any()) {
-                                   matches.Add("n/a", new string[0]);
+                                   matches.Add(new KeyValuePair<string, string[]>("n/a", new string[0]));
                                }
                                foreach (var cat in matches) {
                                    var catvals = cat.Value;
@@ -239,6 +239,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
             var di = clone(info);
             di.SecurityLabelId = dc.SecurityLabelId;
             di.MessageText = fixCrlf(dc.MessageText);
+            di.RequestSecurityLabel = dc.RequestLabel;
             if (di.RequestSecurityLabel != null) { 
                 di.RequestSecurityLabel.Title = fixCrlf(di.RequestSecurityLabel.Title);
                 di.RequestSecurityLabel.Subtitle = fixCrlf(di.RequestSecurityLabel.Subtitle);
@@ -256,7 +257,6 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
                 }
             }
             di.Tags = dc.TagList.ToArray();
-            di.RequestSecurityLabel = dc.RequestLabel;
             if (di.SelectedIndex!=-1 && !di[di.SelectedIndex].Enabled) { 
                 di.SelectedIndex = -1;
             }
@@ -467,9 +467,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
                 if (captures.Length > 0) {
                     swin.WriteLine("Captures: {0} entries: ", captures.Length);
                     foreach (var file in captures) {
-                        var matches = file.Matches;
+                        var matches = file.Matches.ToList();
                         if (!matches.Any()) {
-                            matches.Add("n/a", new string[0]);
+                            matches.Add(new KeyValuePair<string, string[]>("n/a", new string[0]));
                         }                                           
                         foreach (var cat in matches) {
                             var catvals = cat.Value;
