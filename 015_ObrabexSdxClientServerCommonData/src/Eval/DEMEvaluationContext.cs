@@ -500,7 +500,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
 						var sc2 = c as StringMatchClause;
 						if (sc2 == null)
 							return false;
-						var vars2 = ReplaceCaptures(sc2.Value ?? String.Empty, " ").Split(new char[] { ' ', ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+						var vars2 = ReplaceCaptures(sc2.Value ?? String.Empty, " ").Split(new char[] { ' ', ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
 						var virs2 = new HashSet<string>(vars2.Where(x => !StringWildcardMatchClause.IsWildcard(x)), StringComparer.OrdinalIgnoreCase);
 						var regs2 = vars2.Where(StringWildcardMatchClause.IsWildcard).Select(x => new Regex(StringWildcardMatchClause.WildcardToRegex(x), RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase)).ToArray();
 						var ovl = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -674,7 +674,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
 		{
 			if (text == null)
 				return null;
-			return Regex.Replace(text, "\\<\\<(.*)\\>\\>", op =>
+			return Regex.Replace(text, "\\<\\<(.*?)\\>\\>", op =>
 			{
 				var key = op.Groups[1].Value;
 				var ic = key.IndexOf(':');
