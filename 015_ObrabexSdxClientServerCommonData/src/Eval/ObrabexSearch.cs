@@ -130,7 +130,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
             if (typeof(IObrabexSearchable).IsAssignableFrom(pi.PropertyType))
             {
                 IObrabexSearchable pObject = pi.GetValue(m_object, null) as IObrabexSearchable;
-                return pObject.Search(c);
+                return pObject != null && pObject.Search(c);
             }
             else
             {
@@ -192,7 +192,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
                     {
                         foreach (string s in e)
                         {
-                            if (s.Contains(stringClause.Value))
+                            if (s.ToLowerInvariant().Contains(stringClause.Value.ToLowerInvariant()))
                                 return true;
                         }
                         return false;
@@ -211,8 +211,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
                 }
                 else if (c is StringWildcardMatchClause)
                 {
-                    string str = Regex.Replace((c as StringWildcardMatchClause).Value, "\\%", ".*");
-                    str = Regex.Replace(str, "\\?", ".");
+                    string str = Regex.Replace(Regex.Escape((c as StringWildcardMatchClause).Value), "\\%", ".*");
+                    str = str.Replace("\\?", ".");
                     str = string.Format("^{0}$", str);
 
                     Regex r = new Regex(str, RegexOptions.IgnoreCase);
@@ -365,9 +365,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
             }
             if (typeof(T) == typeof(DateTime))
             {
-                if (strict) return (T)(object)DateTime.Parse(v, CultureInfo.InvariantCulture);
+                if (strict) return (T)(object)DateTime.Parse(v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 DateTime value;
-                if (DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out value)) return (T)(object)value;
+                if (DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value)) return (T)(object)value;
             }
             if (typeof(T).IsEnum)
             { // supports flags where parts are separated by space or comma  
