@@ -51,9 +51,10 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
             int ix = range.IndexOf(@"..", StringComparison.Ordinal);
             if (ix < 0)
             {
-                if (TryParseInt(range, out r1))
+                int one;
+                if (TryParseInt(range, out one))
                 {
-                    r2 = r1;
+                    r1 = r2 = one;
                     return true;
                 }
                 return false;
@@ -173,6 +174,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
                 return def;
             if (value.Equals("true", StringComparison.OrdinalIgnoreCase))
                 return true;
+            if (value.Equals("false", StringComparison.OrdinalIgnoreCase))
+                return false;
             return ParseInt(value, def ? 1 : 0) != 0;
         }
     }
