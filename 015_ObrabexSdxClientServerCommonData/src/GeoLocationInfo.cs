@@ -54,7 +54,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 
             foreach (string snap in vals)
             {
-                if (sb.Length > 95) // SPX-2909, need to allow 5 chars padding for quotes and 'geo='
+                if (sb.Length + (sb.Length > 0 ? 1 : 0) + snap.Length > 95) // SPX-2909, need to allow 5 chars padding for quotes and 'geo='
                 {
                     // we will just ignore the rest
                     break;
