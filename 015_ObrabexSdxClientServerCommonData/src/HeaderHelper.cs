@@ -97,7 +97,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData
                         }
 
                         bool isStartElement = !tag.StartsWith("!") && !tag.StartsWith("/") && !(tag == "body") && !(tag == "html") && !(tag == "style") && !(tag == "head") && !(tag == "meta") &&
-                            !(tag == "style/") && !(tag == "head/") && !(tag == "meta/") && !(tag == "script/") && !(tag == "script") && !(tag == "title") && !(tag == "title/");
+                            !(tag == "style/") && !(tag == "head/") && !(tag == "meta/") && !(tag == "script/") && !(tag == "script") && !(tag == "title") && !(tag == "title/") &&
+                            !(tag == "link") && !(tag == "link/");
 
                         if (isStartElement)
                         {
