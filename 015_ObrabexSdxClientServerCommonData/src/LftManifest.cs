@@ -266,7 +266,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 				int max = MaxPathLength - path.Length - fnExtension.Length;
 
 				if (max > 10)
-					fnBase = fnBase.Substring(0, max);
+					fnBase = fnBase.Substring(0, Math.Min(max, fnBase.Length));
 				else
 					fnBase = e.NodeId.ToString();
 			}
