@@ -79,7 +79,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 
         public override int GetHashCode()
         {
-            return _wildcard.GetHashCode();
+            return _wildcard == null ? 0 : _wildcard.GetHashCode();
         }
 
         public override bool Equals(object obj)
