@@ -323,11 +323,11 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 				}
 				else if (item.StartsWith("/"))
 				{
-					int col = findLabel(item);
+					int col = findLabel(item.Substring(1));
 
 					if (col >= 0)
 					{
-						ii.UnionWith(Enumerable.Range(0, _demsIds.Length).Where(x => _demsIds[x].StartsWith("@")).Select(x => new Coord(x, col)));
+						ii.UnionWith(Enumerable.Range(0, _demsIds.Length).Where(x => _demsIds[x] != null && _demsIds[x].StartsWith("@")).Select(x => new Coord(x, col)));
 					}
 				}
 				else
