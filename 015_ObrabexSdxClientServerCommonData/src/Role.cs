@@ -172,7 +172,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 			var res = new List<string>();
 			foreach (FieldInfo fi in typeof(Role).GetFields(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy))         
 			{
-				if (fi.IsInitOnly && fi.Name != "AllRoles") 
+				if (fi.IsInitOnly && fi.FieldType == typeof(string)) 
 				{
 					res.Add((string)fi.GetValue(null));
 				}
