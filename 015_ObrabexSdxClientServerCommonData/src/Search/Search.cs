@@ -97,6 +97,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
 
         public override void Validate()
         {
+            base.Validate();
             XmlConversionHelper.Convert<T>(Str_Mask, true);
             XmlConversionHelper.Convert<T>(Str_Value, true);
         }

@@ -38,6 +38,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
 
 		public override void Validate()
 		{
+			base.Validate();
 			XmlConversionHelper.Convert<T>(Str_Value, true);
 		}
 	}
