@@ -88,6 +88,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
 
 		public override void Validate()
 		{
+			base.Validate();
 			XmlConversionHelper.Convert<T>(Str_NotAfter, true);
 			XmlConversionHelper.Convert<T>(Str_NotBefore, true);
 		}
