@@ -20,7 +20,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Search
 
 		internal static string Ellipsis(string value, int len = 512)
 		{
-			if (string.IsNullOrEmpty(value) || value.Length < len)
+			if (string.IsNullOrEmpty(value) || value.Length <= len)
 				return value;
 			return value.Substring(0, len) + string.Format("...({0} chars)", value.Length - len);
 		}
