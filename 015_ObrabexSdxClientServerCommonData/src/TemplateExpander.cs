@@ -74,11 +74,11 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 
 			if (template.Contains("{{") && template.Contains("}}"))
 			{
-				return Regex.Replace(template, @"(.*?)\{\{(.*?)\}\}",
+				return Regex.Replace(template, @"(.*?)(?:\{\{(.*?)\}\}|\z)",
 					e => {
-						var text1 = Regex.Replace(e.Groups[1].Value, @"\[\[([^\]]+)\]\]", e2 => expandFunc(e2.Groups[1].Value) ?? e.Value);
+						var text1 = Regex.Replace(e.Groups[1].Value, @"\[\[([^\]]+)\]\]", e2 => expandFunc(e2.Groups[1].Value) ?? e2.Value);
 
-						var text2 = Regex.Replace(e.Groups[2].Value, @"\[\[([^\]]+)\]\]", e2 => expandFunc(e2.Groups[1].Value) ?? e.Value);
+						var text2 = Regex.Replace(e.Groups[2].Value, @"\[\[([^\]]+)\]\]", e2 => expandFunc(e2.Groups[1].Value) ?? e2.Value);
 
 						if (text2.StartsWith("#"))
 						{
