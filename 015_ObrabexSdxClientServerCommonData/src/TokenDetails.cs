@@ -79,7 +79,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 
             long expirationUtc, issueUtc;
             if (!long.TryParse(parts[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out expirationUtc) ||
-                !long.TryParse(parts[5], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out issueUtc))
+                !long.TryParse(parts[5], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out issueUtc) ||
+                expirationUtc < 0 || issueUtc < 0 ||
+                expirationUtc > DateTime.MaxValue.ToFileTimeUtc() || issueUtc > DateTime.MaxValue.ToFileTimeUtc())
                 return false;
 
             string[] auth = parts[3].Split(new[] { '/' }, 2);
