@@ -32,7 +32,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
                 foreach (HtmlNode node in document.DocumentNode.Descendants("a"))
                 {
                     string link = node.Attributes["href"]?.Value;
-                    if (link != null && Uri.TryCreate(link, UriKind.Absolute, out Uri uri))
+                    if (link != null && Uri.TryCreate(WebUtility.HtmlDecode(link), UriKind.Absolute, out Uri uri))
                         yield return uri;
                 }
             }
@@ -130,7 +130,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
             foreach (HtmlNode node in document.DocumentNode.Descendants())
             {
                 string link = node.Attributes["href"]?.Value;
-                if (link != null && Uri.TryCreate(link, UriKind.Absolute, out Uri uri))
+                if (link != null && Uri.TryCreate(WebUtility.HtmlDecode(link), UriKind.Absolute, out Uri uri))
                 {
                     Uri newUri = translator(uri);
                     if (!uri.Equals(newUri))
@@ -141,7 +141,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
                 }
 
                 // Also see if the link has no child nodes in case we've got something like <a href="..."><b>https://{host}/r/o/{guid}@{server}</b></a>
-                if (!node.HasChildNodes && Uri.TryCreate(node.InnerText, UriKind.Absolute, out uri))
+                if (!node.HasChildNodes && Uri.TryCreate(WebUtility.HtmlDecode(node.InnerText), UriKind.Absolute, out uri))
                 {
                     Uri newUri = translator(uri);
                     if (!uri.Equals(newUri))
@@ -502,7 +502,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
             if (newUri != null && !String.IsNullOrEmpty(original.Query))
             {
                 UriBuilder builder = new UriBuilder(newUri);
-                builder.Query = Regex.Replace(original.Query, @"&?id=[^&]*", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).TrimStart('?');
+                builder.Query = Regex.Replace(original.Query, @"(^\??|&)id=[^&]*", "", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).TrimStart('?');
                 newUri = builder.Uri;
             }
 
