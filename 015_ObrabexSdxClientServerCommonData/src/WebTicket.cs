@@ -51,6 +51,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 			{
 				if (value == null)
 				{
+					if (_secret != null)
+						_secret.Dispose();
 					_secret = null;
 					_secretData = null;
 					return;
@@ -58,7 +60,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 				if (_secret != null)
 					_secret.Dispose();
 				_secret = value.Copy();
-				_secretData = _secret.Unprotect().ToArray();
+				using (var view = _secret.Copy().Unprotect())
+					_secretData = view.ToArray();
 			}
 		}
 
