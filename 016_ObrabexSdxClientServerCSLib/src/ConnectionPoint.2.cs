@@ -109,6 +109,8 @@ namespace Obrabex.Sdx.ClientServer.CSLib
             _reason = (AccessDenialReason)info.GetValue("Reason", typeof(AccessDenialReason));
             _creator = (Obrabex.Sdx.ClientServer.CSLib.cp.v1.CreatorInfo)info.GetValue("Creator", typeof(Obrabex.Sdx.ClientServer.CSLib.cp.v1.CreatorInfo));
             _required = (string[])info.GetValue("Required", typeof(string[]));
+            _restrictions = (Restriction[])info.GetValue("Restrictions", typeof(Restriction[]));
+            _recipientInfo = (AsRecipientInfo)info.GetValue("RecipientInfo", typeof(AsRecipientInfo));
         }
 
 
@@ -117,6 +119,8 @@ namespace Obrabex.Sdx.ClientServer.CSLib
             info.AddValue("Reason", _reason);
             info.AddValue("Creator", _creator);
             info.AddValue("Required", _required);
+            info.AddValue("Restrictions", _restrictions);
+            info.AddValue("RecipientInfo", _recipientInfo);
             base.GetObjectData(info, context);
         }
     }
@@ -253,7 +257,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib
             var keks = kw.Select(x => x.EncryptedKEK).Distinct().ToArray();
 
             return new XElement("KStorage",
-                new XAttribute("thumbprint", _certThumbprint),
+                _certThumbprint == null ? null : new XAttribute("thumbprint", _certThumbprint),
                 new XElement("keks",
                     keks.Select((i, n) => new XElement("kek", new XAttribute("kekId", n), Convert.ToBase64String(i)))),
                 new XElement("keys",
