@@ -106,7 +106,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Extensions
                 createHashes(algorithms, allHashes);
 
                 if (uploadPartSize.HasValue && (stream.Length > uploadPartSize.Value))
-                    createHashes(algorithms & DEMHashAlgorithms.MD5, partHashes);
+                    createHashes(DEMHashAlgorithms.MD5, partHashes);
 
                 long thisOffset = 0;
                 long nextOffset = 0;
