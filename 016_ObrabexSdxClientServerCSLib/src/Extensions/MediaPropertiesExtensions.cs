@@ -48,7 +48,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Extensions
 
             replacements["ENCRYPTED"] = now.ToString("F") + now.ToString("zzz");
             replacements["ENCRYPTEDSHORT"] = now.ToString("g") + now.ToString("zzz");
-            replacements["ENCRYPTEDRFC"] = now.ToString("r");
+            replacements["ENCRYPTEDRFC"] = now2.ToString("r");
             replacements["ENCRYPTEDUTC"] = now2.ToString("F");
             replacements["ENCRYPTEDUTCSHORT"] = now2.ToString("g");
             replacements["ENCRYPTEDUTCRFC"] = now2.ToString("r");
