@@ -112,7 +112,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Internal
             if (!CryptoFactory.IsWindows)
                 return true;
             var checkRevocation = (int?)Registry.GetValue((CryptoFactory.IsMono || IntPtr.Size == 4 ? "HKEY_LOCAL_MACHINE\\Software" : "HKEY_LOCAL_MACHINE\\Software\\Wow6432Node") + "\\Obrabex", "CheckRevocation", 1) ?? 1;
-            return ServicePointManager.CheckCertificateRevocationList;
+            return checkRevocation != 0;
         }
 
         private bool certificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
