@@ -59,7 +59,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib
                 changed = true;
             }
 
-            if (Version.PoliciesVersion != update.Version.PoliciesVersion || !ReferenceEquals(Version, update.Version))
+            if (Version.PoliciesVersion != update.Version.PoliciesVersion || Version.SettingsVersion != update.Version.SettingsVersion)
             {
                 changed = true;
             }
