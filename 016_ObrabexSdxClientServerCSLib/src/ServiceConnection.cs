@@ -121,7 +121,8 @@ namespace Obrabex.Sdx.ClientServer.CSLib
 			{
 				if (_factories.TryGetValue(typeof(I), out ChannelFactory cf))
 				{
-					if (cf.State != CommunicationState.Faulted && cf.State != CommunicationState.Closed)
+					if (cf.State != CommunicationState.Faulted && cf.State != CommunicationState.Closed
+						&& (uri == null || cf.Endpoint.Address.Uri == uri) && cf.Endpoint.Binding.SendTimeout == (timeout ?? _timeout))
 						return (ChannelFactory<I>)cf;
 				}
 			}
@@ -386,9 +387,9 @@ namespace Obrabex.Sdx.ClientServer.CSLib
         
 		public Task<SynchronisationUpdate> SynchronizeAsync(SynchronisationVersion previousVersion, string[] activePolicyIds = null)
 		{
-			return callServiceAsync<IAccountAsync, SynchronisationUpdate>((proxy, context) =>
-				apm2tap(iar => proxy.BeginSynchronize(previousVersion, activePolicyIds, iar, context), proxy.EndSynchronize)
-					.ContinueWith(res => patchUpUpdate(res.Result), TaskContinuationOptions.OnlyOnRanToCompletion)
+			return callServiceAsync<IAccountAsync, SynchronisationUpdate>(async (proxy, context) =>
+				patchUpUpdate(await apm2tap(iar => proxy.BeginSynchronize(previousVersion, activePolicyIds, iar, context), proxy.EndSynchronize)
+					.ConfigureAwait(false))
 			);
 		}
 
@@ -613,7 +614,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib
 				MediaId = info.Id == null ? null : new MediaIdReader() { MediaGuid = info.Id.MediaGuid, OrganizationId = info.Id.OrganizationId, ServerName = info.Id.ServerName },
 				MessageBody = originalMessageBody,
 				Sensitivity = info.Sensitivity,
-				ToUserId = info.UserInfo.UserId,
+				ToUserId = info.UserInfo == null ? default : info.UserInfo.UserId,
 				MediaLabel = medialabel,
 				RegistrationUtc = info.RegistrationUtc
 			};
@@ -1010,7 +1011,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib
 
 			if (ex is InvalidOperationException)
 			{
-				var msg = (ex.Data["UIFriendly"] as Boolean?).GetValueOrDefault() ? "An internal error occurred. Please try again later." : ex.Message;
+				var msg = (ex.Data["UIFriendly"] as Boolean?).GetValueOrDefault() ? ex.Message : "An internal error occurred. Please try again later.";
 				return new ConnectionPointException(new SoapException(msg, new FaultCode("Receiver", new FaultCode(CPFaultCode.InternalError.Code, "http://www.w3.org/2003/05/soap-envelope", new FaultCode(CPFaultSubCode.GeneralFailure.SubCode, "http://www.w3.org/2003/05/soap-envelope"))), action),
 					new CPFaultDetail { SuggestedActions = CPSuggestedFaultActions.Retry });
 			}
@@ -1030,7 +1031,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib
 				else if (fdetail.Code.SubCode.Name == CPFaultCode.InternalError.Code || fdetail.Code.SubCode.Name == CPFaultCode.InvalidParameter.Code)
 				{
 					ex = new ConnectionPointException(fdetail, fdetail.Detail);
-					if (fdetail.Code.SubCode != null && fdetail.Code.SubCode.Name == CPFaultSubCode.Quarantine.SubCode)
+					if (fdetail.Code.SubCode.SubCode != null && fdetail.Code.SubCode.SubCode.Name == CPFaultSubCode.Quarantine.SubCode)
 						s_quarantine = ex;
 				}
 			}
