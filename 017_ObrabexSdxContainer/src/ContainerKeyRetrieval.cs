@@ -1,7 +1,7 @@
 /*
  * Answers the container's requests for data and header keys, either from one fixed secret or from
  * caller callbacks. In the fixed-secret form, each request returns the result of Copy on the
- * stored value, and Dispose releases or drops that stored value. The callback forms only forward
+ * stored value, and Dispose releases that stored value. The callback forms only forward
  * requests and hold no secret of their own.
  */
 using System;
@@ -13,8 +13,8 @@ namespace Obrabex.Sdx.Container
 		public ContainerKeyRetrieval(Common.Crypto.Secret secret, bool ownsSecret = true)
 		{
 			_ownsSecret = ownsSecret;
-			// A null secret throws NullReferenceException here. ownsSecret only decides whether
-			// Dispose disposes the stored value returned by Copy or just drops the reference.
+			// A null secret throws NullReferenceException here. Dispose always disposes the stored
+			// value returned by Copy; ownsSecret only decides whether it also drops the reference.
 			_secret = secret.Copy();
 
 			// The lambdas read _secret when they are called, so after a Dispose without ownership
@@ -61,7 +61,10 @@ namespace Obrabex.Sdx.Container
 			if (_ownsSecret)
 				_secret?.Dispose();
 			else
+			{
+				_secret?.Dispose();
 				_secret = null;
+			}
 		}
 
 		private readonly bool _ownsSecret;
