@@ -40,7 +40,7 @@ namespace Obrabex.Sdx.Container.Details
             base.Write(buffer, offset, count);
 
             if (_contentHasher != null)
-                _contentHasher.TransformBlock(buffer, offset, count, buffer, 0);
+                _contentHasher.TransformBlock(buffer, offset, count, null, 0);
 
             _count += count;
         }
