@@ -60,7 +60,7 @@ namespace Obrabex.Sdx.Container
 		/// </summary>
 		public override string ToString()
 		{
-			return $"EnvelopeParameters(envelopeID={EnvelopeId}, server='{ServerName}'";
+			return $"EnvelopeParameters(envelopeID={EnvelopeId}, server='{ServerName}')";
 		}
 
 	}
