@@ -84,6 +84,19 @@ namespace Obrabex.Mobile.DeviceServices.Droid.Tests
         }
 
         [Fact]
+        public async Task ALockedOutSensorIsReportedAsTooManyAttemptsNotAsAMissingPasscode()
+        {
+            var handler = new BioAuthenticationHandler(null);
+            handler.OnAuthenticationError(AndroidX.Biometric.BiometricPrompt.ErrorLockout, new Java.Lang.String("Too many attempts. Try again later."));
+            Assert.Equal(BioAuthenticationResultStatus.TooManyAttempts, (await handler.GetTask()).Status);
+
+            var crypto = new AndroidDeviceCrypto();
+            await new AndroidCredentialStore(crypto, null).SaveBioProtectedCredentials(new Credentials("ann@example.com", "secret", "esi.example.com"));
+            var result = await new AndroidCredentialStore(crypto, new Scan(BioAuthenticationResultStatus.TooManyAttempts)).GetBioProtectedCredentials();
+            Assert.Equal(BioAuthStatus.TooManyAttempts, result.Status);
+        }
+
+        [Fact]
         public async Task BioProtectedCredentialsNeverSavedCannotBeRetrieved()
         {
             var result = await new AndroidCredentialStore(new AndroidDeviceCrypto(), new Scan(BioAuthenticationResultStatus.Succeeded)).GetBioProtectedCredentials();
