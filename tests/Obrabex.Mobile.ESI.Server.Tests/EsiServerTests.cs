@@ -35,6 +35,22 @@ namespace Obrabex.Mobile.ESI.Tests
         }
 
         [Fact]
+        public async Task ARefreshTokenDueForRenewalIsNotTakenForExpiredWhileTheServerIsOutOfReach()
+        {
+            var app = await F.SignedIn(F.Bob);
+            var stored = await app.Credentials.GetCredentials(CredentialType.RefreshToken);
+            var token = Newtonsoft.Json.JsonConvert.DeserializeObject<PersistentRefreshToken>(stored.Password).Token;
+            // halfway through its life (due for renewal), on a device that is offline: nothing listens on port 1
+            var offline = new Credentials(F.Bob, Newtonsoft.Json.JsonConvert.SerializeObject(new PersistentRefreshToken(token, DateTime.UtcNow.AddMinutes(-1))), "https://localhost:1/cp/");
+            app.Credentials.SetCredentials(CredentialType.RefreshToken, offline);
+
+            var error = await Record.ExceptionAsync(() => app.Tokens.GetSessionToken(offline));
+
+            Assert.NotNull(error);
+            Assert.IsNotType<TokenExpiredException>(error);
+        }
+
+        [Fact]
         public async Task PoliciesAreSyncedAndClassificationsListed()
         {
             var app = await F.SignedIn(F.Bob);
