@@ -92,6 +92,21 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Tests
                 "<s:Reason><s:Text xml:lang=\"en\">Refused</s:Text></s:Reason><s:Detail>" + detail + "</s:Detail></s:Fault>");
         }
 
+        [Fact]
+        public async Task SynchronizeAsyncFaultBecomesTheExceptionCallersCatch()
+        {
+            // An expired session token: the app's sync turns this AuthenticationException into "sign in again".
+            var details = new CPFaultDetails { Details = "expired", SuggestedActions = CPSuggestedFaultActions.SignIn };
+            using (var server = new LoopbackSoapServer(r => (500, fault("Authentication", "TokenInvalid", details))))
+            using (var sc = new ServiceConnection(server.Url, "alice@example.org", Secret.FromString("pa55word"), server.CreateOptions()))
+            {
+                var ex = await Assert.ThrowsAsync<AuthenticationException>(() => sc.SynchronizeAsync(null));
+
+                var cpe = Assert.IsType<ConnectionPointException>(ex.InnerException);
+                Assert.Equal(new CPFaultSubCode("TokenInvalid"), cpe.CPFaultSubCode);
+            }
+        }
+
         [Theory]
         [InlineData("AccessDenied", "PolicyNoteMustBeAccepted", typeof(AccessDeniedException))]
         [InlineData("Authentication", "UnknownUsernameOrPassword", typeof(InvalidCredentialException))]
