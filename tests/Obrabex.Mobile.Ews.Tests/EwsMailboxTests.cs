@@ -302,5 +302,38 @@ namespace Obrabex.Mobile.Ews.Tests
 
             Assert.Equal("Confidential", (await drafts.GetMessageContent(draft.Id)).Classification?.Id);
         }
+
+        [Fact]
+        public async Task InlineImageOfACachedMessageIsFetchedFromTheServer()
+        {
+            var logo = new byte[] { 9, 8, 7, 6 };
+            var body = new BodyBuilder { HtmlBody = "<p><img src=\"cid:logo@example.org\"></p>" };
+            body.LinkedResources.Add("logo.png", logo).ContentId = "logo@example.org";
+            var id = MailStore.Deliver(Server, Alice, new MimeMessage(new[] { new MailboxAddress("Carol", "carol@example.org") },
+                new[] { new MailboxAddress("Alice", Alice) }, "Newsletter", body.ToMessageBody()));
+            var session = SignIn(Alice, "alice-pw");
+            var inbox = await session.Folder(MailboxFolderType.Inbox);
+            await inbox.GetMessageContent(id);
+
+            var cached = await inbox.GetMessageContent(id);
+
+            var inline = Assert.Single(cached.MessageBody.InlineAttachments);
+            Assert.Equal("logo@example.org", inline.Id);
+            Assert.Equal(logo, await inline.GetContentAsync());
+        }
+
+        [Fact]
+        public async Task DeletingAMessageAlreadyGoneFromTheServerTakesItOutOfTheFolder()
+        {
+            var id = Deliver("Gone already");
+            var session = SignIn(Alice, "alice-pw");
+            var inbox = await session.Folder(MailboxFolderType.Inbox);
+            await inbox.GetMessages(0, 10);
+            await session.Operations.DeleteMessage(Microsoft.Exchange.WebServices.Data.DeleteMode.HardDelete, id);
+
+            await inbox.RemoveMessage(id);
+
+            Assert.False(inbox.ContainsMessage(id));
+        }
     }
 }

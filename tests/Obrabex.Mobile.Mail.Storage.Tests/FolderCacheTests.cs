@@ -71,5 +71,22 @@ namespace Obrabex.Mobile.Mail.Storage.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, reopened.GetAttachmentData("att/1"));
             Assert.Null(reopened.GetAttachmentData("att/2"));
         }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SearchPassesOverADraftWithoutSenderOrSubject(bool includePreview)
+        {
+            var cache = new SQLiteMailboxCache(Folder, "user@example.org", new TestCrypto(), new TestLogger()).GetFolderCache("drafts");
+            cache.Sync(Enumerable.Range(1, 2).Select(n => new CacheSync("m" + n, CacheSyncAction.Add) { TimeUtc = Start.AddHours(n) }));
+            var draft = Message(2, null);
+            draft.Sender = null;
+            draft.Preview = null;
+            cache.Update(new[] { Message(1, "Invoice March"), draft }, CachedState.Full);
+
+            var found = cache.Search("invoice", 0, 10, includePreview);
+
+            Assert.Equal("m1", Assert.Single(found.Messages).Message.Id);
+        }
     }
 }
