@@ -1,6 +1,10 @@
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Models;
+using Obrabex.Mobile.Mail.Common.Contracts;
+using Obrabex.Mobile.Mail.Common.Hints;
 using Obrabex.Mobile.Mail.Common.Navigation;
 using Obrabex.Mobile.Mail.Services.TestServices;
 using Obrabex.Mobile.Mail.ViewModels.BaseViewModels;
@@ -57,6 +61,31 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             Assert.Equal(new[] { "Unable to send message" }, _device.Alerts);
             Assert.False(compose.IsSending);
             Assert.Empty(_navigation.BackNavigations);
+        }
+
+        [Fact]
+        public async Task A_shared_file_is_attached_while_no_mailbox_is_set_up()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "Quarterly figures");
+            var compose = new ComposeViewModel(new TestEncryptionServices(_device), _events, _navigation, new TestLogger(), new TestLocalizer(),
+                _device, new NoMailboxProvider(), new TestAnalytics(), new MainThreadImplementation());
+
+            compose.Initialize(ObrabexViewModelBase.CreateNavigationParams(new ComposeNavigationInfo(new AttachFilesStartupHint(new[] { file }))));
+            compose.OnNavigatedTo(new NavigationParameters());
+            await TestWait.Until(() => compose.Classification != null);
+
+            await TestWait.Until(() => compose.HasAttachments, 5);
+            Assert.Equal(Path.GetFileName(file), compose.Attachments.Single().Filename);
+            File.Delete(file);
+        }
+
+        /// <summary>No mailbox is set up yet (the compose page then offers to configure one).</summary>
+        private class NoMailboxProvider : IMailboxProvider
+        {
+            public IMailbox GetActiveMailbox() => null;
+
+            public IMailbox GetMailbox(MailboxType mailboxType) => null;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
+using Obrabex.Mobile.Common.Exceptions;
 using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Models;
 using Obrabex.Mobile.Mail.Common.Navigation;
@@ -21,9 +22,9 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
         private readonly EventAggregator _events = new EventAggregator();
         private TestMailbox _mailbox;
 
-        private async Task<(MessagesViewModel List, IMailboxFolder Folder)> OpenFolder(MailboxFolderType type)
+        private async Task<(MessagesViewModel List, IMailboxFolder Folder)> OpenFolder(MailboxFolderType type, TestMailbox mailbox = null)
         {
-            _mailbox = new TestMailbox(_events, _device);
+            _mailbox = mailbox ?? new TestMailbox(_events, _device);
             var folder = (await _mailbox.GetRootFolders(false)).First(f => f.Type == type);
             var list = new MessagesViewModel(new TestLogger(), _events, _navigation, new TestLocalizer(), _device, new TestLifetime(),
                 new TestEsiTokenService(_device), new TestAnalytics(), new MainThreadImplementation(),
@@ -92,6 +93,30 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             await TestWait.Until(() => trash.ContainsMessage(id));
             Assert.False(folder.ContainsMessage(id));
             Assert.DoesNotContain(list.Items, i => i.Id == id);
+        }
+
+        [Fact]
+        public async Task A_search_the_mailbox_cannot_answer_says_so_and_leaves_the_list_usable()
+        {
+            var (list, _) = await OpenFolder(MailboxFolderType.Inbox, new UnreachableSearchMailbox(_events, _device));
+            list.SearchTerm = "figures";
+
+            list.Search.Execute(null);
+            await TestWait.Until(() => _device.Alerts.Any(), 5);
+
+            Assert.Equal(new[] { "Load failed" }, _device.Alerts);
+            Assert.Equal(MessagePageState.Default, list.MessagePageState);
+        }
+
+        /// <summary>A mailbox whose server does not answer searches.</summary>
+        private class UnreachableSearchMailbox : TestMailbox, IMailbox
+        {
+            public UnreachableSearchMailbox(EventAggregator events, TestDevice device) : base(events, device)
+            {
+            }
+
+            public new Task<MailboxSearchResult> SearchMessages(string searchTerm, IMailboxFolder folder, int offset, int count, bool previousSearchOffline)
+                => Task.FromException<MailboxSearchResult>(new ConnectionException("The server did not answer."));
         }
     }
 }

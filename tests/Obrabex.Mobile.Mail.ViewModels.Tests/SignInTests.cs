@@ -1,6 +1,9 @@
 using System.Linq;
 using System.Threading.Tasks;
+using Obrabex.Mobile.Common.Contracts;
+using Obrabex.Mobile.Common.Exceptions;
 using Obrabex.Mobile.Common.Models;
+using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Extensions;
 using Obrabex.Mobile.Mail.Common.Navigation;
 using Obrabex.Mobile.Mail.Services.TestServices;
@@ -48,6 +51,49 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             var (name, parameters) = _navigation.Navigations.Single();
             Assert.Equal("/NavigationPage/ObrabexIdentityPage", name);
             Assert.Equal("https://localhost/cp/", parameters.Select(p => p.Value).OfType<ObrabexIdentityNavigationInfo>().Single().Credentials.Server);
+        }
+
+        [Fact]
+        public async Task A_wrong_exchange_password_typed_at_the_prompt_is_not_stored()
+        {
+            var device = new TestDevice().SignedIn();
+            device.Credentials.SetCredentials(CredentialType.ExchangeCredentials, new Credentials("user@sample.example", "old", "localhost"));
+            var authenticate = new AuthenticateViewModel(_navigation, new TestEncryptionServices(device),
+                new MailboxProvider(new PasswordCheckingMailbox(device, "right")), new TestLocalizer(), new TestLogger(), device,
+                new TestAccountServices(), new TestEsiTokenService(device));
+            await authenticate.InitializeAsync(ObrabexViewModelBase.CreateNavigationParams(
+                new AuthenticateNavigationInfo(CredentialType.ExchangeCredentials)));
+
+            authenticate.OnAppearing();
+            await TestWait.Until(() => device.InputCallback != null);
+            device.InputCallback("wrong");
+            await TestWait.Until(() => device.Alerts.Count(a => a == "Update Password") == 2);
+            await Task.Delay(200);
+
+            Assert.Equal("old", (await device.Credentials.GetCredentials(CredentialType.ExchangeCredentials)).Password);
+        }
+
+        /// <summary>An Exchange mailbox that takes only the one password.</summary>
+        private class PasswordCheckingMailbox : TestMailbox, IMailbox
+        {
+            private readonly string _password;
+
+            public PasswordCheckingMailbox(TestDevice device, string password) : base(new EventAggregator(), device) => _password = password;
+
+            public new Task ValidateCredentials(Credentials credsToTest) => credsToTest?.Password == _password
+                ? Task.CompletedTask
+                : Task.FromException(new CredentialException(14, "Access to the mailbox is unauthorised."));
+        }
+
+        private class MailboxProvider : IMailboxProvider
+        {
+            private readonly IMailbox _mailbox;
+
+            public MailboxProvider(IMailbox mailbox) => _mailbox = mailbox;
+
+            public IMailbox GetActiveMailbox() => _mailbox;
+
+            public IMailbox GetMailbox(MailboxType mailboxType) => _mailbox;
         }
     }
 }

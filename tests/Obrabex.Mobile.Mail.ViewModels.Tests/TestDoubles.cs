@@ -62,7 +62,14 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             AlertActions.Add(secondButtonAction);
         }
 
-        public void ShowInputAlert(string title, string message, string dismissText, TextField field, Action<string> callback) => Alerts.Add(title);
+        /// <summary>What the last input alert does with the text typed into it.</summary>
+        public Action<string> InputCallback { get; private set; }
+
+        public void ShowInputAlert(string title, string message, string dismissText, TextField field, Action<string> callback)
+        {
+            Alerts.Add(title);
+            InputCallback = callback;
+        }
 
         public void ShowActionSheet(string title, string message, params AlertAction[] actions) => Alerts.Add(message);
 
