@@ -66,5 +66,57 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Tests
 
             Assert.Equal(expected, result.Score);
         }
+
+        [Fact]
+        public void BlockRuleFindsTheValueNearAPrecursorInsideTheText()
+        {
+            var rule = new ScoreRule { Engine = "discovery", OnMatch = "1", Value = "Body/BlockRegex : \"card\", \"\\d{4}\"" };
+            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
+            var body = "Please note my card number 1234.";
+
+            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
+
+            Assert.Equal(1, result.Score);
+        }
+
+        [Theory]
+        [InlineData("Card 4111 1111 1111 1111, expires soon.", 1)]
+        [InlineData("Card 4111 1111 1111 1112 fails the Luhn check.", 0)]
+        public void RegexRuleWithoutCategoryStillChecksTheContent(string body, int expected)
+        {
+            var rule = new ScoreRule { Engine = "textr", Hint = "check=Luhn", Value = @"\b\d{4}([ -]?\d{4}){3}\b", OnMatch = "1" };
+            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
+
+            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
+
+            Assert.Equal(expected, result.Score);
+        }
+
+        [Theory]
+        [InlineData("The secret plan. The secret date.", 1)]
+        [InlineData("The secret plan. Nothing else.", 0)]
+        public void LuceneRuleWithAMinimumCountCountsEveryHit(string body, int expected)
+        {
+            var rule = new ScoreRule { Engine = "lucene", Hint = "min=2", Value = "secret", OnMatch = "1" };
+            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
+
+            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
+
+            Assert.Equal(expected, result.Score);
+        }
+
+        [Theory]
+        [InlineData("unique=false", 1)]
+        [InlineData("unique=true", 0)]
+        public void UniqueFalseCountsRepeatedMatches(string unique, int expected)
+        {
+            var rule = new ScoreRule { Engine = "textr", Hint = "min=2|" + unique, Value = @"\bconfidential\b", OnMatch = "1" };
+            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
+            var body = "confidential draft, confidential notes";
+
+            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
+
+            Assert.Equal(expected, result.Score);
+        }
     }
 }
