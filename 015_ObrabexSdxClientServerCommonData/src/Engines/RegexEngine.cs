@@ -4,361 +4,275 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Obrabex.Sdx.ClientServer.CommonData.ClientPolicies;
+using Obrabex.Sdx.ClientServer.CommonData.Engines.Discovery;
+using Obrabex.Sdx.ClientServer.CommonData.Eval;
 
 namespace Obrabex.Sdx.ClientServer.CommonData.Engines
 {
-    public enum NormalizationKind
-    {
-        None = '\0',
-        ToLower = 'L',
-        ToUpper = 'U',
-        RemoveWhitespace = 'S',
-        RemoveDiacritics = 'D',
-        RemovePunctuation = 'P',
-        Replace = '(',
-        RegexReplace = '{',
-        LeaveAlpha = 'A',
-        LeaveDigits = '#',
-        LeaveAlphanumeric = 'W',
-        LeaveRange = '[',
-        RemoveRange = ']',
-        ApplyToCaptures = 'N',
-        Trim = 'T',
-    }
-    public class NormalizationInstruction
-    {
-        public readonly NormalizationKind Kind;
-        public readonly string OriginalExpression;
-        private readonly System.Collections.BitArray _bits;
-        private readonly int _bitsOffset;
-        public readonly string Search;
-        public readonly string ReplaceWith;
+	internal abstract class RegexEngine : IMatchEngine
+	{
+		public abstract string Id { get; }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-        public bool InRange(char c)
-        {
-            if (_bits == null)
-                return false;
-            var b = c - _bitsOffset;
-            return b >= 0 && b < _bits.Count && _bits[b];
-        }
+		public MatchInfo[] Match(ScoreFileContext context, Func<string, IEnumerable<TextRegion>> proximity, string hint, string value, bool capture, CancellationToken cancel)
+		{
+			var options = context.Calculator.GetCache<ROptions>("re-" + capture + ":" + hint, () => new ROptions(hint, capture));
+			return Match(context, proximity, options, value, cancel);
+		}
 
-        public NormalizationInstruction(NormalizationKind kind) : this(kind, null, null)
-        {
-        }
+		internal static TextRegion LastBody(TextRegion tr)
+		{
+			try
+			{
+				var reHeader = new Regex("^\\s{0,10}>?\\s{0,10}(From|Von|De|Da)\\s?:", RegexOptions.ExplicitCapture | RegexOptions.Multiline);
+				var reEvens = new Regex("\\G>?\\s{0,2}\\w+:", RegexOptions.Singleline);
+				var matches = reHeader.Match(tr.Text, tr.Offset, tr.Length);
+				while (matches.Success)
+				{
+					var start = matches.Index;
+					while (start < tr.Offset + tr.Length && (tr.Text[start] == '\n' || tr.Text[start] == '\r'))
+						start++;
 
-        public NormalizationInstruction(NormalizationKind kind, string originalExpression, string characters)
-        {
-            Kind = kind;
-            OriginalExpression = originalExpression;
-            if (string.IsNullOrEmpty(characters))
-            {
-                _bitsOffset = 0;
-                _bits = null;
-            }
-            else
-            {
-                _bitsOffset = characters.Min();
-                _bits = new System.Collections.BitArray(characters.Max() - _bitsOffset + 1);
-                foreach (var c in characters)
-                    _bits.Set(c - _bitsOffset, true);
-            }
-        }
-        public NormalizationInstruction(NormalizationKind kind, string originalExpression, string search, string replaceWith)
-        {
-            Kind = kind;
-            OriginalExpression = originalExpression;
-            Search = search;
-            ReplaceWith = replaceWith;
-        }
-        public override string ToString() => OriginalExpression ?? ((char)Kind).ToString();
-    }
-    public class NormalizationInstructions
-    {
-        private static readonly Dictionary<char, NormalizationKind> s_enumValues = Enum.GetValues(typeof(NormalizationKind)).OfType<NormalizationKind>().ToDictionary(x => (char)x, x => x);
+					// Maximum 100 characters of header.
+					var min = Math.Max(start - 100, tr.Offset);
+					var breaks = 0;
+					var stack = new StringBuilder();
 
-        public static NormalizationInstructions Parse(string instructions)
-        {
-            if (string.IsNullOrEmpty(instructions))
-                return new NormalizationInstructions(null);
+					while (--start >= min)
+					{
+						if (tr.Text[start] == '\n')
+						{
+							var s = stack.ToString();
+							if (!string.IsNullOrWhiteSpace(s)
+								&& s.IndexOf("____", StringComparison.Ordinal) < 0
+								&& s.IndexOf("----", StringComparison.Ordinal) < 0)
+							{
+								// A line of text: stop scanning backward.
+								break;
+							}
 
-            var arr = new List<NormalizationInstruction>();
-            for (int f = 0; f < instructions.Length; f++)
-            {
-                var ch = char.ToUpper(instructions[f]);
-                switch (ch)
-                {
-                    case '(':
-                    case '{':
-                        {
-                            var start = f;
-                            var replaceWith = new StringBuilder();
-                            var search = new StringBuilder();
-                            var escape = ch == '{' ? '}' : ')';
-                            f++;
-                            var rWith = true;
-                            while (f < instructions.Length && instructions[f] != escape)
-                            {
-                                var c = instructions[f++];
-                                if (c == '=' && rWith)
-                                {
-                                    rWith = false;
-                                    continue;
-                                }
-                                if (c == escape)
-                                    break;
-                                if (c == '\\' && f < instructions.Length)
-                                {
-                                    if (instructions[f] == escape || instructions[f] == '!' || instructions[f] == '\\' || instructions[f] == '=' && rWith)
-                                    {
-                                        c = instructions[f++];
-                                        if (c == '!')
-                                            c = '|';
-                                    }
-                                }
-                                if (rWith)
-                                    replaceWith.Append(c);
-                                else
-                                    search.Append(c);
-                            }
+							// Count blank and separator lines.
+							breaks++;
+							stack.Clear();
+						}
+						else
+						{
+							stack.Append(tr.Text[start]);
+						}
+					}
 
-                            if (replaceWith.Length <= 0)
-                                continue;
+					if (breaks >= 2)
+					{
+						var end = start + stack.Length + 1;
+						if (end > matches.Index) // Don't go beyond the match.
+							end = matches.Index;
 
-                            var expr = instructions.Substring(start, f - start + (f < instructions.Length ? 1 : 0));
-                            arr.Add(new NormalizationInstruction((NormalizationKind)(ch == '{' ? '{' : '('), expr, replaceWith.ToString(), search.ToString()));
-                        }
-                        break;
+						// Header is potentially important, look for start of even, which means this is the final header.
+						start = tr.Text.IndexOfAny(new[] { '\n' }, matches.Index + matches.Length, tr.Length - (matches.Index + matches.Length - tr.Offset));
+						if (start != -1)
+						{
+							while (start < tr.Offset + tr.Length)
+							{
+								if (char.IsWhiteSpace(tr.Text[start]))
+								{
+									start++;
+								}
+								else if (reEvens.IsMatch(tr.Text, start))
+								{
+									return new TextRegion(tr.Text, tr.Offset, end - tr.Offset);
+								}
+								else
+								{
+									break;
+								}
+							}
+						}
+					}
 
-                    case '[':
-                        {
-                            var kind = NormalizationKind.None;
-                            var chars = new StringBuilder();
-                            var start = f;
-                            var lastChar = '\0';
-                            f++;
-                            while (f < instructions.Length && instructions[f] != ']')
-                            {
-                                var c = instructions[f++];
-                                if (kind == NormalizationKind.None)
-                                {
-                                    if (c == '^')
-                                    {
-                                        kind = NormalizationKind.RemoveRange;
-                                        continue;
-                                    }
-                                    else
-                                        kind = NormalizationKind.LeaveRange;
-                                }
-                                if (c == '-')
-                                {
-                                    if (lastChar == '\0')
-                                        chars.Append(c);
-                                    else if (f < instructions.Length)
-                                    {
-                                        var end = instructions[f];
-                                        if (end == ']')
-                                        {
-                                            chars.Append(c);
-                                            break;
-                                        }
-                                        f++;
-                                        for (int range = lastChar + 1; range <= end; range++)
-                                            chars.Append((char)range);
-                                        lastChar = '\0';
-                                    }
-                                }
-                                else
-                                {
-                                    if (c == '\\' && f < instructions.Length)
-                                    {
-                                        if (instructions[f] == ']' || instructions[f] == '\\' || instructions[f] == '!')
-                                        {
-                                            c = instructions[f++];
-                                            if (c == '!')
-                                                c = '|';
-                                        }
-                                    }
+					matches = matches.NextMatch();
+				}
+			}
+			catch
+			{
+				// Matching can't fail in a non-critical manner.
+			}
 
-                                    chars.Append(c);
-                                    lastChar = c;
-                                }
-                            }
-                            if (kind == NormalizationKind.None)
-                                kind = NormalizationKind.LeaveRange;
+			return tr;
+		}
 
-                            var expr = instructions.Substring(start, f - start + (f < instructions.Length ? 1 : 0));
-                            arr.Add(new NormalizationInstruction(kind, expr, chars.ToString()));
-                        }
-                        break;
+		protected virtual MatchInfo[] Match(ScoreFileContext context, Func<string, IEnumerable<TextRegion>> proximity, ROptions options, string value, CancellationToken cancel)
+		{
+			// If the rule is empty then the rule auto-fails.
+			if (string.IsNullOrEmpty(value))
+				return null;
 
-                    default:
-                        var inst = instructions.Substring(f, 1);
-                        if (s_enumValues.TryGetValue(ch, out NormalizationKind kind2))
-                        {
-                            arr.Add(new NormalizationInstruction(kind2, null, inst));
-                        }
-                        else
-                        {
-                            arr.Add(new NormalizationInstruction(NormalizationKind.None, null, inst));
-                        }
-                        break;
-                }
-            }
+			// Compile the regex into a cache.
+			var re = context.Calculator.GetCache("regex/" + value + "/" + options.RegexOptions, () => new Regex(value, options.RegexOptions));
 
+			var capture = options.Capture;
 
-            return new NormalizationInstructions(arr.ToArray());
-        }
+			// Whether at least one matching region was found.
+			var matched = false;
 
-        private readonly NormalizationInstruction[] _instructions;
-        private readonly bool _applyToCaptures;
-        public NormalizationInstructions(NormalizationInstruction[] instructions)
-        {
-            _instructions = instructions ?? Array.Empty<NormalizationInstruction>();
+			// Match output is the unique set of found matching content.
+			// "capture" option and "capture" output:
+			var output = new Dictionary<string, string>();
 
-            _applyToCaptures = _instructions.Any(x => x.Kind == NormalizationKind.ApplyToCaptures);
-        }
+			// Store unique capture outputs.
+			var hashUnique = new HashSet<string>();
+			// Stop processing if all required matches have been found (explicitly ok to process) or if exceeding the maximum number of allowed matches (invalid, return "no matches found").
+			var matches = 0;
+			var stop = false;
 
-        public IReadOnlyCollection<NormalizationInstruction> Instructions => _instructions;
+			// Process TextRegion... metadata or content.
+			Func<TextRegion, bool> match = (tr) =>
+			{
+				// Check if we're finished.
+				if (stop)
+					return false;
 
-        public bool ApplyToCaptures => _applyToCaptures;
+				if (options.LastBody)
+					tr = LastBody(tr);
 
-        public string Process(string input, CancellationToken cancel)
-        {
-            if (string.IsNullOrEmpty(input) || _instructions.Length == 0)
-                return input;
-            char[] inputChars = null;
-            var first = 0;
-            int last = 0;
-            foreach (var instruction in _instructions)
-            {
-                cancel.ThrowIfCancellationRequested();
-                if (instruction.Kind == NormalizationKind.Trim)
-                {
-                    if (inputChars != null)
-                    {
-                        while (first < last && (inputChars[first] == '\0' || char.IsWhiteSpace(inputChars[first])))
-                            first++;
+				var length = tr.Length;
+				if (length > options.MaxChars)
+					length = options.MaxChars;
 
-                        while (first < last && (inputChars[last - 1] == '\0' || char.IsWhiteSpace(inputChars[last - 1])))
-                            last--;
+				if (!capture && options.MinCount <= 1 && options.CheckContent == 0)
+					return re.Match(tr.Text, tr.Offset, length).Success;
 
-                        if (first == last)
-                            break;
-                    }
-                    else
-                        input = input.Trim();
-                }
-                else if (instruction.Kind == NormalizationKind.Replace || instruction.Kind == NormalizationKind.RegexReplace)
-                {
-                    if (instruction.Search == null)
-                        continue;
+				// Check the number of matches found (only valid if false at the end)!
+				var anyMatched = false;
 
-                    if (inputChars != null)
-                    {
-                        var newStrLen = 0;
-                        for (int i = first; i < last; i++)
-                        {
-                            if (inputChars[i] != '\0')
-                                inputChars[newStrLen++] = inputChars[i];
-                        }
-                        input = new string(inputChars, 0, newStrLen);
-                        inputChars = null;
-                    }
-                    if (instruction.Kind == NormalizationKind.Replace)
-                        input = input.Replace(instruction.Search, instruction.ReplaceWith);
-                    else
-                    {
-                        try
-                        {
-                            input = Regex.Replace(input, instruction.Search, instruction.ReplaceWith);
-                        }
-                        catch { }
-                    }
-                }
-                else
-                {
-                    if (inputChars == null)
-                    {
-                        inputChars = input.Normalize(NormalizationForm.FormD).ToCharArray();
-                        first = 0;
-                        last = inputChars.Length;
-                    }
-                    for (int i = first; i < last; i++)
-                    {
-                        var c = inputChars[i];
+				var alwaysNormalize = options.Normalization?.ApplyToCaptures ?? false;
 
-                        if (c == '\0')
-                            continue;
-                        switch (instruction.Kind)
-                        {
-                            case NormalizationKind.None:
-                                continue;
-                            case NormalizationKind.ToLower:
-                                c = char.ToLowerInvariant(c);
-                                break;
-                            case NormalizationKind.ToUpper:
-                                c = char.ToUpperInvariant(c);
-                                break;
-                            case NormalizationKind.RemoveWhitespace:
-                                c = char.IsWhiteSpace(c) ? '\0' : c;
-                                break;
-                            case NormalizationKind.RemoveDiacritics:
-                                c = char.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.NonSpacingMark ? '\0' : c;
-                                break;
-                            case NormalizationKind.RemovePunctuation:
-                                c = char.IsPunctuation(c) ? '\0' : c;
-                                break;
-                            case NormalizationKind.LeaveAlpha:
-                                c = char.IsLetter(c) ? c : '\0';
-                                break;
-                            case NormalizationKind.LeaveDigits:
-                                c = char.IsDigit(c) ? c : '\0';
-                                break;
-                            case NormalizationKind.LeaveAlphanumeric:
-                                c = char.IsLetterOrDigit(c) ? c : '\0';
-                                break;
-                            case NormalizationKind.LeaveRange:
-                                c = instruction.InRange(c) ? c : '\0';
-                                break;
-                            case NormalizationKind.RemoveRange:
-                                c = instruction.InRange(c) ? '\0' : c;
-                                break;
+				for (var m = re.Match(tr.Text, tr.Offset, length); m.Success; m = m.NextMatch())
+				{
+					// Permit other threads to abort processing.
+					cancel.ThrowIfCancellationRequested();
 
-                        }
-                        inputChars[i] = c;
-                    }
+					var unique = m.Value;
+					if (options.Normalization != null)
+						unique = options.Normalization.Process(m.Value, cancel);
 
-                    while (first < last)
-                    {
-                        if (inputChars[first] != '\0')
-                            break;
-                        else
-                            first++;
-                    }
-                    while (first < last)
-                    {
-                        if (inputChars[last - 1] != '\0')
-                            break;
-                        else
-                            last--;
-                    }
+					// Additionally check the found value with any of the conditions required.
+					if ((options.CheckContent & CheckContentFlags.Luhn) != 0 && !TextCondition.LuhnCheck(unique.Trim()))
+						continue;
+					if ((options.CheckContent & CheckContentFlags.Ssn) != 0 && !TextCondition.UsSsnCheck(unique.Trim()))
+						continue;
+					if ((options.CheckContent & CheckContentFlags.AbaRtn) != 0 && !TextCondition.AbaRtnCheck(unique.Trim()))
+						continue;
+					if ((options.CheckContent & CheckContentFlags.Vin) != 0 && !TextCondition.VinCheck(unique.Trim()))
+						continue;
+					if ((options.CheckContent & CheckContentFlags.HibccUdi) != 0 && !TextCondition.HibccUdiCheck(unique.Trim()))
+						continue;
+					if ((options.CheckContent & CheckContentFlags.Mod11) != 0 && !TextCondition.Mod11Check(unique.Trim()))
+						continue;
+					if ((options.CheckContent & CheckContentFlags.Uln) != 0 && !TextCondition.UlnCheck(unique.Trim()))
+						continue;
+					if ((options.CheckContent & CheckContentFlags.Date) != 0)
+					{
+						DateTime dt;
+						if (!DateTime.TryParse(unique.Trim(), out dt) || dt.Year < 1900 || dt.Year > 2050)
+							continue;
+					}
+					if ((options.CheckContent & CheckContentFlags.Email) != 0 && !TextCondition.EmailCheck(unique.Trim()))
+						continue;
 
-                    if (first == last) // Hit filters, input no longer contains content
-                        break;
-                }
-            }
-            if (inputChars != null)
-            {
-                var newStrLen = 0;
-                for (int i = first; i < last; i++)
-                {
-                    if (inputChars[i] != '\0')
-                        inputChars[newStrLen++] = inputChars[i];
-                }
-                input = new string(inputChars, 0, newStrLen);
-            }
-            return input;
-        }
-    }
+					// Find unique matched content.
+					var captureUnique = !options.Unique || hashUnique.Add(unique);
+
+					// Captured match.
+					if (captureUnique)
+						matches++;
+
+					// If we have matched more than enough for the scan to pass then stop scanning for more matches.
+					// Effectively: stop at number of required matches plus 1 (which gives us sufficient evidence of excess).
+					// This essentially a conclusive "fail" test.
+					if (options.MinCount <= matches)
+					{
+						anyMatched = true;
+						if (!capture)
+						{
+							// For callers who are not capturing we are done at this point.
+							stop = true;
+							break;
+						}
+					}
+
+					if (capture && captureUnique)
+					{
+						if (!options.Groups.Any())
+						{
+							// Unnamed groups only. (all whole match).
+							if (!output.ContainsKey(unique))
+								output[unique] = ParseHelper.Ellipsis(alwaysNormalize ? unique : m.Value, options.MaxCapturelen, "...");
+						}
+						else
+						{
+							// Named groups, or the first unnamed match group (number one).
+							foreach (var gname in options.Groups)
+							{
+								if (m.Groups[gname].Success)
+								{
+									var captured = m.Groups[gname].Value;
+									if (options.Normalization != null)
+										captured = options.Normalization.Process(captured, cancel);
+									if (!output.ContainsKey(captured))
+										output[captured] = ParseHelper.Ellipsis(alwaysNormalize ? captured : m.Groups[gname].Value, options.MaxCapturelen, "...");
+								}
+							}
+						}
+
+						// If we have captured more than enough for the scan to pass then stop scanning for more matches.
+						if (options.MaxCaptures > 0 && output.Count >= options.MaxCaptures)
+						{
+							stop = true;
+							break;
+						}
+					}
+				}
+
+				return anyMatched;
+			};
+
+			// Support linking to proximity regions...
+			Func<string, bool> matchProx = (t) =>
+			{
+				if (proximity == null)
+					return match(new TextRegion(t));
+
+				var anyMatched = false;
+
+				// Iterate over all proximity regions, matching them until the a valid match is found.
+				foreach (var prox in proximity(t))
+				{
+					if (stop)
+						break;
+
+					anyMatched = match(prox) || anyMatched;
+				}
+
+				return anyMatched;
+			};
+
+			if ((options.MatchLocation & MatchLocation.MetaData) == MatchLocation.MetaData)
+			{
+				var metadata = context.GetMetadata(cancel);
+				foreach (var kv in metadata)
+					matched = matchProx(kv.Key + ": " + kv.Value) || matched;
+			}
+
+			if ((options.MatchLocation & MatchLocation.Content) == MatchLocation.Content)
+				matched = matchProx(context.GetText(cancel) ?? string.Empty) || matched;
+
+			// Report no matches.
+			if (!matched)
+				return null;
+
+			return output
+				.Select((x) => new MatchInfo(x.Key, x.Value))
+				.ToArray();
+		}
+	}
 }
