@@ -172,7 +172,7 @@ namespace Obrabex.Mobile.Mail.ViewModels
                 }
             }
 
-            //Cookies must be cleared when LoginPageViewModel is shown to remove possibility of fake account access (SE-20370)
+            //Cookies must be cleared when LoginPageViewModel is shown to remove possibility of fake account access
             _deviceServices.Storage.DeleteAllCookies();
 
             ResetView();

@@ -127,8 +127,6 @@ namespace Obrabex.Mobile.Droid.Renderers
         /// </summary>
         public override bool OnInterceptTouchEvent(MotionEvent ev)
         {
-            // Workaround reference: https://github.com/mono/maui/issues/586#issuecomment-1113081115
-
             if (!_isSwipeOpenEnabled && !IsDrawerVisible(GravityCompat.Start))
             {
                 return false;

@@ -21,7 +21,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         public bool AddStampMetadata;
 
         /// <summary>
-        /// While suppressClassificationInternals applies to any scenario where we actually do text extraction, this applies when we're generating plaintext versions SYBIL-3873
+        /// While suppressClassificationInternals applies to any scenario where we actually do text extraction, this applies when we're generating plaintext versions
         /// </summary>
         public bool SupressClassificationInternals = true;
 

@@ -205,7 +205,6 @@ namespace Obrabex.Sdx.ClientServer.CSLib.Internal {
 		public MonoClientBaseQuirk(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress, ChannelFactory<I> msg) :
 			base(binding, remoteAddress) {
 			//Accessing the 'private ChannelFactory<I> factory' field can casue odd race conditions on XamarinMac. Instead we just use the field info to set it.
-			//Also See more: https://github.com/xamarin/Xamarin.Forms/issues/10803#issuecomment-970757661
 			var factoryField = typeof(ClientBase<I>).GetField("factory", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 			// GetField returns null when this runtime's ClientBase has no such field. The
 			// assignment is then skipped, and the base keeps the factory that its own constructor
