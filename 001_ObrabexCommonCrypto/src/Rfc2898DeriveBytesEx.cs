@@ -10,7 +10,7 @@ namespace Obrabex.Common.Crypto
         readonly HMAC _hmac;
         byte[] _buffer;
         int _pos;
-        int _f;
+        int _blockIndex;
 
         public Rfc2898DeriveBytesEx(Secret password, byte[] salt, int iterations) : this(password, salt, iterations, "HMACSHA1")
         {
@@ -108,28 +108,28 @@ namespace Obrabex.Common.Crypto
             return GetBytes(password, salt, iterations, "HMACSHA1", count);
         }
 
-        byte[] f(byte[] s, int c, int i)
+        byte[] ComputeBlock(byte[] saltWithIndex, int iterations, int blockIndex)
         {
-            s[s.Length - 4] = (byte)(i >> 24);
-            s[s.Length - 3] = (byte)(i >> 16);
-            s[s.Length - 2] = (byte)(i >> 8);
-            s[s.Length - 1] = (byte)i;
+            saltWithIndex[saltWithIndex.Length - 4] = (byte)(blockIndex >> 24);
+            saltWithIndex[saltWithIndex.Length - 3] = (byte)(blockIndex >> 16);
+            saltWithIndex[saltWithIndex.Length - 2] = (byte)(blockIndex >> 8);
+            saltWithIndex[saltWithIndex.Length - 1] = (byte)blockIndex;
 
-            byte[] sTemp;
-            sTemp = _hmac.ComputeHash(s);
-            byte[] ret = sTemp;
+            byte[] u;
+            u = _hmac.ComputeHash(saltWithIndex);
+            byte[] ret = u;
 
             int numHashOctetBytes = _hmac.HashSize / 8;
 
-            for (int k = 1; k < c; k++)
+            for (int k = 1; k < iterations; k++)
             {
-                byte[] tt = _hmac.ComputeHash(sTemp);
+                byte[] next = _hmac.ComputeHash(u);
                 for (int l = 0; l < numHashOctetBytes; l++)
                 {
-                    ret[l] = (byte)(ret[l] ^ tt[l]);
+                    ret[l] = (byte)(ret[l] ^ next[l]);
                 }
 
-                sTemp = tt;
+                u = next;
             }
 
             return ret;
@@ -145,59 +145,59 @@ namespace Obrabex.Common.Crypto
 
             int numHashOctetBytes = _hmac.HashSize / 8;
 
-            int HowManyNums = cb / numHashOctetBytes;
+            int blockCount = cb / numHashOctetBytes;
 
             if ((cb % numHashOctetBytes) != 0)
             {
-                HowManyNums++;
+                blockCount++;
             }
 
-            byte[] xpRs = new byte[cb];
+            byte[] result = new byte[cb];
 
-            int tgtP = 0;
+            int offset = 0;
 
             if (_pos > 0)
             {
-                int oneCachPos = Math.Min(numHashOctetBytes - _pos, cb);
-                Buffer.BlockCopy(_buffer, _pos, xpRs, 0, oneCachPos);
+                int cachedCount = Math.Min(numHashOctetBytes - _pos, cb);
+                Buffer.BlockCopy(_buffer, _pos, result, 0, cachedCount);
 
-                if (oneCachPos >= cb)
+                if (cachedCount >= cb)
                 {
-                    _pos = (_pos + oneCachPos) % numHashOctetBytes;
-                    return xpRs;
+                    _pos = (_pos + cachedCount) % numHashOctetBytes;
+                    return result;
                 }
 
-                if (((HowManyNums - 1) * numHashOctetBytes + oneCachPos) >= xpRs.Length)
-                    HowManyNums--;
+                if (((blockCount - 1) * numHashOctetBytes + cachedCount) >= result.Length)
+                    blockCount--;
 
                 _pos = 0;
-                tgtP = oneCachPos;
+                offset = cachedCount;
 
             }
 
-            byte[] saltImp = new byte[_salt.Length + 4];
-            Buffer.BlockCopy(_salt, 0, saltImp, 0, _salt.Length);
+            byte[] saltWithIndex = new byte[_salt.Length + 4];
+            Buffer.BlockCopy(_salt, 0, saltWithIndex, 0, _salt.Length);
 
-            for (int ii = 1; ii <= HowManyNums; ii++)
+            for (int ii = 1; ii <= blockCount; ii++)
             {
-                _buffer = f(saltImp, _iteration, ++_f);
+                _buffer = ComputeBlock(saltWithIndex, _iteration, ++_blockIndex);
 
-                int copzS = ii == HowManyNums ? xpRs.Length - tgtP : numHashOctetBytes;
+                int copyCount = ii == blockCount ? result.Length - offset : numHashOctetBytes;
 
-                Buffer.BlockCopy(_buffer, _pos, xpRs, tgtP, copzS);
-                tgtP += _pos + copzS;
-                _pos = copzS == numHashOctetBytes ? 0 : copzS;
+                Buffer.BlockCopy(_buffer, _pos, result, offset, copyCount);
+                offset += _pos + copyCount;
+                _pos = copyCount == numHashOctetBytes ? 0 : copyCount;
 
             }
 
-            return xpRs;
+            return result;
         }
 
         public override void Reset()
         {
             _buffer = null;
             _pos = 0;
-            _f = 0;
+            _blockIndex = 0;
         }
 
         protected override void Dispose(bool disposing)

@@ -472,20 +472,20 @@ public class LogicalFlowApplication : ILogicalOperation
                 {
                     continue;
                 }
-                int num = i - _pos;
+                int lineLength = i - _pos;
                 // A byte 13 just before byte 10 is left out of the text, though _offset below
                 // still counts it.
-                if (num > 0 && _buf[i - 1] == 13)
+                if (lineLength > 0 && _buf[i - 1] == 13)
                 {
-                    num--;
+                    lineLength--;
                 }
                 if (_buf.Length >= 3 && _buf[_pos] == 239 && _buf[_pos + 1] == 187 && _buf[_pos + 2] == 191)
                 {
                     _pos += 3;
                     _offset += 3;
-                    num -= 3;
+                    lineLength -= 3;
                 }
-                string text = Encoding.UTF8.GetString(_buf, _pos, num);
+                string text = Encoding.UTF8.GetString(_buf, _pos, lineLength);
                 // Moves Position past this line and its terminator, to the next line's first byte.
                 _offset += i - _pos + 1;
                 _pos = i + 1;
@@ -494,9 +494,9 @@ public class LogicalFlowApplication : ILogicalOperation
                 // as _lastLine.
                 if (_abortTimeDifferent && _lastLine != null)
                 {
-                    int num2 = _lastLine.IndexOf('\t');
-                    int num3 = text.IndexOf('\t');
-                    if (num2 != -1 && num3 != -1 && _lastLine.Substring(0, num2) != text.Substring(0, num3))
+                    int lastLineTab = _lastLine.IndexOf('\t');
+                    int tab = text.IndexOf('\t');
+                    if (lastLineTab != -1 && tab != -1 && _lastLine.Substring(0, lastLineTab) != text.Substring(0, tab))
                     {
                         return null;
                     }
@@ -508,21 +508,21 @@ public class LogicalFlowApplication : ILogicalOperation
             // before the next read.
             if (_pos < _len && _pos != 0)
             {
-                int num4 = _len - _pos;
-                Buffer.BlockCopy(_buf, _pos, _buf, 0, num4);
+                int remaining = _len - _pos;
+                Buffer.BlockCopy(_buf, _pos, _buf, 0, remaining);
                 _pos = 0;
-                _len = num4;
+                _len = remaining;
             }
             // Doubles the buffer when a partial line fills it; a line longer than 65,536 bytes
             // grows it to 131,072 before the next read.
             if (_buf.Length == _len)
             {
-                byte[] array = new byte[_buf.Length * 2];
-                Buffer.BlockCopy(_buf, 0, array, 0, _buf.Length);
-                _buf = array;
+                byte[] grown = new byte[_buf.Length * 2];
+                Buffer.BlockCopy(_buf, 0, grown, 0, _buf.Length);
+                _buf = grown;
             }
-            int num5 = _stream.Read(_buf, _len, _buf.Length - _len);
-            if (num5 == 0)
+            int bytesRead = _stream.Read(_buf, _len, _buf.Length - _len);
+            if (bytesRead == 0)
             {
                 // At end of stream, if the last returned line ended with a space, a live file gets
                 // one more read after the retry delay, because Parse treats that space as an event
@@ -539,16 +539,16 @@ public class LogicalFlowApplication : ILogicalOperation
                         cancel.WaitHandle.WaitOne(_liveFileRetry.Value);
                         cancel.ThrowIfCancellationRequested();
                     }
-                    num5 = _stream.Read(_buf, _len, _buf.Length - _len);
+                    bytesRead = _stream.Read(_buf, _len, _buf.Length - _len);
                     // From here on, each new line is checked against _lastLine as above.
                     _abortTimeDifferent = true;
                 }
-                if (num5 == 0)
+                if (bytesRead == 0)
                 {
                     return null;
                 }
             }
-            _len += num5;
+            _len += bytesRead;
         }
     }
 
@@ -588,11 +588,11 @@ public class LogicalFlowApplication : ILogicalOperation
             DiscardBufferedData();
             // The tail read may begin mid-line, so that partial line is read and discarded.
             ReadLine(cancel);
-            foreach (LogEvent item2 in Parse())
+            foreach (LogEvent logEvent in Parse())
             {
-                if (!end.HasValue || end.Value < item2.TimeUtc)
+                if (!end.HasValue || end.Value < logEvent.TimeUtc)
                 {
-                    end = item2.TimeUtc;
+                    end = logEvent.TimeUtc;
                 }
             }
         }
@@ -686,14 +686,14 @@ public class LogicalFlowApplication : ILogicalOperation
                 line = null;
                 continue;
             }
-            int num = 0;
-            int num2 = 0;
-            int num3 = 0;
+            int fieldStart = 0;
+            int tabIndex = 0;
+            int fieldIndex = 0;
             string le_src = null;
             TraceEventType le_type = TraceEventType.Information;
             DateTime time = LogEvent.DefaultDate;
             int le_id = 0;
-            uint num4 = 0u;
+            uint ticks = 0u;
             le_other.Length = 0;
             if (otherDefault.Length > 0)
             {
@@ -703,28 +703,28 @@ public class LogicalFlowApplication : ILogicalOperation
             // no further tab is found; it becomes the message below.
             do
             {
-                num2 = line.IndexOf('\t', num);
-                if (num2 == -1)
+                tabIndex = line.IndexOf('\t', fieldStart);
+                if (tabIndex == -1)
                 {
                     break;
                 }
                 // Field length with trailing whitespace trimmed; leading whitespace is kept.
-                int num5 = num2 - num;
-                while (num5 > 0 && isWhiteSpace(line[num + num5 - 1]))
+                int fieldLength = tabIndex - fieldStart;
+                while (fieldLength > 0 && isWhiteSpace(line[fieldStart + fieldLength - 1]))
                 {
-                    num5--;
+                    fieldLength--;
                 }
-                if (num3++ == 0)
+                if (fieldIndex++ == 0)
                 {
-                    string text2 = line.Substring(num, num5);
+                    string timeField = line.Substring(fieldStart, fieldLength);
                     // Fast path for a fixed layout ending in 'Z': digits are read by position,
                     // each character minus 48 giving its digit value. With seven fractional digits
                     // such as .1234567 the field is 28 characters long: 123 become milliseconds
                     // and 4567 becomes the tick value. Shorter fields get a tick value of 0.
-                    if (text2.Length > 23 && text2[10] == 'T' && text2[text2.Length - 1] == 'Z')
+                    if (timeField.Length > 23 && timeField[10] == 'T' && timeField[timeField.Length - 1] == 'Z')
                     {
-                        DateTime dateTime = new DateTime((text2[0] - 48) * 1000 + (text2[1] - 48) * 100 + (text2[2] - 48) * 10 + (text2[3] - 48), (text2[5] - 48) * 10 + (text2[6] - 48), (text2[8] - 48) * 10 + (text2[9] - 48), (text2[11] - 48) * 10 + (text2[12] - 48), (text2[14] - 48) * 10 + (text2[15] - 48), (text2[17] - 48) * 10 + (text2[18] - 48), (text2[20] - 48) * 100 + (text2[21] - 48) * 10 + (text2[22] - 48), DateTimeKind.Utc);
-                        num4 = ((text2.Length <= 27) ? 0u : ((uint)((text2[23] - 48) * 1000 + (text2[24] - 48) * 100 + (text2[25] - 48) * 10) + (uint)(text2[26] - 48)));
+                        DateTime dateTime = new DateTime((timeField[0] - 48) * 1000 + (timeField[1] - 48) * 100 + (timeField[2] - 48) * 10 + (timeField[3] - 48), (timeField[5] - 48) * 10 + (timeField[6] - 48), (timeField[8] - 48) * 10 + (timeField[9] - 48), (timeField[11] - 48) * 10 + (timeField[12] - 48), (timeField[14] - 48) * 10 + (timeField[15] - 48), (timeField[17] - 48) * 10 + (timeField[18] - 48), (timeField[20] - 48) * 100 + (timeField[21] - 48) * 10 + (timeField[22] - 48), DateTimeKind.Utc);
+                        ticks = ((timeField.Length <= 27) ? 0u : ((uint)((timeField[23] - 48) * 1000 + (timeField[24] - 48) * 100 + (timeField[25] - 48) * 10) + (uint)(timeField[26] - 48)));
                         // Times outside the years 2000 to 2100 are ignored, so the event keeps
                         // LogEvent.DefaultDate.
                         if (dateTime.Year >= 2000 && dateTime.Year <= 2100)
@@ -732,43 +732,43 @@ public class LogicalFlowApplication : ILogicalOperation
                             time = dateTime;
                         }
                     }
-                    else if (DateTime.TryParse(text2, null, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var result))
+                    else if (DateTime.TryParse(timeField, null, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var result))
                     {
                         // Other layouts go through DateTime.TryParse with the current culture,
                         // treating a time without an offset as UTC and converting any offset to
                         // UTC; they carry no tick value.
-                        num4 = 0u;
+                        ticks = 0u;
                         if (result.Year >= 2000 && result.Year <= 2100)
                         {
                             time = result;
                         }
                     }
                 }
-                else if (num5 > 0)
+                else if (fieldLength > 0)
                 {
                     // Segments without '=' are ignored; the key is the text before the first '='
                     // and the value runs from after it to the trimmed end.
-                    int num6 = line.IndexOf('=', num, num5);
-                    if (num6 >= 0)
+                    int equalsIndex = line.IndexOf('=', fieldStart, fieldLength);
+                    if (equalsIndex >= 0)
                     {
-                        string text3 = line.Substring(num6 + 1, num + num5 - num6 - 1);
-                        string text4 = line.Substring(num, num6 - num);
-                        switch (text4.ToLowerInvariant())
+                        string value = line.Substring(equalsIndex + 1, fieldStart + fieldLength - equalsIndex - 1);
+                        string key = line.Substring(fieldStart, equalsIndex - fieldStart);
+                        switch (key.ToLowerInvariant())
                         {
                             case "src":
                                 // Interning lets events from the same source share one string
                                 // instance.
-                                le_src = string.Intern(text3);
+                                le_src = string.Intern(value);
                                 break;
                             case "type":
-                                if (!s_types.TryGetValue(text3, out le_type))
+                                if (!s_types.TryGetValue(value, out le_type))
                                 {
                                     le_type = TraceEventType.Information;
                                 }
                                 break;
                             case "id":
                                 // On a parse failure TryParse sets le_id to 0.
-                                int.TryParse(text3, NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingWhite | NumberStyles.AllowLeadingSign, null, out le_id);
+                                int.TryParse(value, NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingWhite | NumberStyles.AllowLeadingSign, null, out le_id);
                                 break;
                             default:
                                 {
@@ -779,7 +779,7 @@ public class LogicalFlowApplication : ILogicalOperation
                                     {
                                         break;
                                     }
-                                    if (!(allFields || fields.ContainsKey(text4.ToLowerInvariant())))
+                                    if (!(allFields || fields.ContainsKey(key.ToLowerInvariant())))
                                     {
                                         break;
                                     }
@@ -787,26 +787,26 @@ public class LogicalFlowApplication : ILogicalOperation
                                     {
                                         le_other.Append('\t');
                                     }
-                                    le_other.Append((text4.IndexOf('\u00a0') == -1) ? text4 : text4.Replace("\u00a0", " "));
+                                    le_other.Append((key.IndexOf('\u00a0') == -1) ? key : key.Replace("\u00a0", " "));
                                     le_other.Append('=');
-                                    le_other.Append(text3);
+                                    le_other.Append(value);
                                     break;
                                 }
                         }
                     }
                 }
-                num = num2 + 1;
+                fieldStart = tabIndex + 1;
             }
-            while (num < line.Length);
+            while (fieldStart < line.Length);
             // The last tab splits header from message; a continuation line must have a tab at the
             // same index and identical text before it.
-            int num7 = line.LastIndexOf('\t');
+            int lastTab = line.LastIndexOf('\t');
             sbText.Length = 0;
-            sbText.Append(line, num7 + 1, line.Length - num7 - 1);
+            sbText.Append(line, lastTab + 1, line.Length - lastTab - 1);
             sbText.AppendLine();
-            string line2 = line;
+            string firstLine = line;
             // Whether the first line ends with a space decides how the group is closed below.
-            bool flag = line.Length > 0 && line[line.Length - 1] == ' ';
+            bool firstEndsWithSpace = line.Length > 0 && line[line.Length - 1] == ' ';
             while (true)
             {
                 line = ReadLine(cancel);
@@ -822,22 +822,22 @@ public class LogicalFlowApplication : ILogicalOperation
                 }
                 // A different header ends the group, and the line stays in line to start the next
                 // event.
-                if (line.Length <= num7 || line[num7] != '\t' || string.CompareOrdinal(line2, 0, line, 0, num7) != 0)
+                if (line.Length <= lastTab || line[lastTab] != '\t' || string.CompareOrdinal(firstLine, 0, line, 0, lastTab) != 0)
                 {
                     break;
                 }
-                bool flag2 = line[line.Length - 1] == ' ';
+                bool endsWithSpace = line[line.Length - 1] == ' ';
                 // When the first line had no trailing space, a same-header line ending in one
                 // starts a new group instead of joining this one.
-                if (!flag && flag2)
+                if (!firstEndsWithSpace && endsWithSpace)
                 {
                     break;
                 }
-                sbText.Append(line, num7 + 1, line.Length - num7 - 1);
+                sbText.Append(line, lastTab + 1, line.Length - lastTab - 1);
                 sbText.AppendLine();
                 // When the first line had a trailing space, the first same-header line without one
                 // closes the event; line is cleared because it has been consumed.
-                if (flag && !flag2)
+                if (firstEndsWithSpace && !endsWithSpace)
                 {
                     line = null;
                     break;
@@ -845,20 +845,20 @@ public class LogicalFlowApplication : ILogicalOperation
             }
             // Trailing whitespace, including the final line break, is removed from the joined
             // message.
-            int num8 = sbText.Length;
-            while (num8 > 0 && isWhiteSpace(sbText[num8 - 1]))
+            int length = sbText.Length;
+            while (length > 0 && isWhiteSpace(sbText[length - 1]))
             {
-                num8--;
+                length--;
             }
-            sbText.Length = num8;
-            num4 %= 10000u;
+            sbText.Length = length;
+            ticks %= 10000u;
             // Within one TimeUtc value the tick number never goes backwards: if the previous event
             // had 4567 and this one parsed to 0 at the same time, it gets 4568.
-            if (prev != null && prev.TimeUtc == time && num4 % 10000u < prev.Ticks)
+            if (prev != null && prev.TimeUtc == time && ticks % 10000u < prev.Ticks)
             {
-                num4 = prev.Ticks + 1;
+                ticks = prev.Ticks + 1;
             }
-            LogEvent logEvent = new LogEvent(time, le_id, le_type, le_src, sbText.ToString(), (le_other.Length > 0) ? le_other.ToString() : null, num4);
+            LogEvent logEvent = new LogEvent(time, le_id, le_type, le_src, sbText.ToString(), (le_other.Length > 0) ? le_other.ToString() : null, ticks);
             prev = logEvent;
             yield return logEvent;
         }

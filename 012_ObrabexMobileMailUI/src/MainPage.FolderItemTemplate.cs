@@ -9,7 +9,7 @@ namespace Obrabex.Mobile.Mail.UI
 {
     public partial class MainPage : MailFlyoutPage
     {
-        private sealed partial class al
+        private sealed partial class FolderItemTemplate
         {
             internal object[] parentValues;
 

@@ -198,7 +198,7 @@ namespace Obrabex.Mobile.Mail.UI
             FolderList.SetValue(SfTreeView.NodeSizeModeProperty, NodeSizeMode.Dynamic);
             FolderList.SetValue(SfTreeView.NodePopulationModeProperty, Syncfusion.TreeView.Engine.TreeNodePopulationMode.Instant);
             FolderList.SetBinding(VisualElement.IsVisibleProperty, new Binding("HideFolders", converter: (IValueConverter)Application.Current.Resources["InverseBoolConverter"]));
-            FolderList.NodeCollapsed += FolderList_OnNodeCollapsing;
+            FolderList.NodeCollapsed += FolderList_OnNodeCollapsed;
             FolderList.NodeExpanding += FolderList_OnNodeExpanding;
             FolderList.ItemTapped += FolderList_OnItemTapped;
             FolderList.SetValue(SfTreeView.IndentationProperty, 10d);
@@ -228,7 +228,7 @@ namespace Obrabex.Mobile.Mail.UI
             Detail = detailPage;
         }
 
-        private object LoadFolderItemTemplate() => new al { parentValues = new object[] { Flyout } }.LoadDataTemplate();
+        private object LoadFolderItemTemplate() => new FolderItemTemplate { parentValues = new object[] { Flyout } }.LoadDataTemplate();
 
         /// <summary>
         /// Places the element in the accessibility tree on iOS only

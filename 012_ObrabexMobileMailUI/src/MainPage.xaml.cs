@@ -95,7 +95,7 @@ namespace Obrabex.Mobile.Mail.UI
             }
         }
 
-        private void FolderList_OnNodeCollapsing(object sender, NodeExpandedCollapsedEventArgs e)
+        private void FolderList_OnNodeCollapsed(object sender, NodeExpandedCollapsedEventArgs e)
         {
             ResizeFolderList();
         }

@@ -45,7 +45,7 @@ namespace Obrabex.Mobile.Mail.UI
             Xamarin.Forms.NavigationPage.SetHasBackButton(this, true);
             Xamarin.Forms.NavigationPage.SetBackButtonTitle(this, string.Empty);
 
-            MessageEmptyState.PropertyChanged += MessageEmptyStateOnPropertyChanging;
+            MessageEmptyState.PropertyChanged += MessageEmptyStateOnPropertyChanged;
         }
 
         protected override bool OnBackButtonPressed()
@@ -59,7 +59,7 @@ namespace Obrabex.Mobile.Mail.UI
             return base.OnBackButtonPressed();
         }
 
-        private void MessageEmptyStateOnPropertyChanging(object sender, PropertyChangedEventArgs e)
+        private void MessageEmptyStateOnPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(Xamarin.Forms.VisualElement.IsVisible))
             {
