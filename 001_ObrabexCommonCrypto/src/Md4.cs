@@ -62,9 +62,9 @@ namespace Obrabex.Common.Crypto
 
             for (int j = 0, bit = 0, idx = 0; j < paddedInput.Count(); j++)
             {
-                var rawBit = paddedInput.ElementAt(j);
+                var inputByte = paddedInput.ElementAt(j);
 
-                bits[idx] |= (uint)(((int)rawBit) << 8 * (bit % 4));
+                bits[idx] |= (uint)(((int)inputByte) << 8 * (bit % 4));
                 if (bit++ % 4 == 3) idx++;
             }
 

@@ -147,7 +147,7 @@ namespace Obrabex.Common.Crypto
             }
 
             List<string> working = new List<string>(suites);
-            working.Sort(new string_comp());
+            working.Sort(new CipherSuiteComparer());
             List<string> filtered = new List<string>();
             foreach (string pattern in include ?? new string[] { "*" })
             {
@@ -467,7 +467,7 @@ namespace Obrabex.Common.Crypto
             return found;
         }
 
-        private class string_comp : IComparer<string>
+        private class CipherSuiteComparer : IComparer<string>
         {
             public int Compare(string x, string y)
             {

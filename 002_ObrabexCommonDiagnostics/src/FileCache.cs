@@ -21,7 +21,7 @@ namespace Obrabex.Common.Diagnostics
         private readonly Stopwatch _sinceFlush = new Stopwatch();
         private readonly Stopwatch _sinceFirstWrite = new Stopwatch();
 
-        private FileStream _tw;
+        private FileStream _stream;
         private int _written;
         private readonly Timer _selfFlush;
         private bool _disposed;
@@ -85,7 +85,7 @@ namespace Obrabex.Common.Diagnostics
             {
                 Init(eventDate);
 
-                _tw.Write(data, 0, data.Length);
+                _stream.Write(data, 0, data.Length);
                 _written += data.Length;
 
                 if (!_sinceFlush.IsRunning)
@@ -94,7 +94,7 @@ namespace Obrabex.Common.Diagnostics
                 }
                 else if (_sinceFlush.Elapsed > _config.DiskFlush)
                 {
-                    _tw.Flush(true);
+                    _stream.Flush(true);
                     _sinceFlush.Restart();
                 }
 
@@ -111,12 +111,12 @@ namespace Obrabex.Common.Diagnostics
 
         public void Init(DateTime utcNow)
         {
-            if (_tw != null) return;
+            if (_stream != null) return;
             if (_disposed) return;
 
             lock (_lock)
             {
-                if (_tw != null) return;
+                if (_stream != null) return;
 
                 var fullPath = Path.GetFullPath(
                     SharedWriter.ExpandName(_config.FilenameTemplate, utcNow, false)
@@ -126,7 +126,7 @@ namespace Obrabex.Common.Diagnostics
                 if (directory != null)
                     Directory.CreateDirectory(directory);
 
-                _tw = new FileStream(fullPath, FileMode.Append, FileAccess.Write, FileShare.Read);
+                _stream = new FileStream(fullPath, FileMode.Append, FileAccess.Write, FileShare.Read);
 
                 _sinceFirstWrite.Restart();
 
@@ -177,7 +177,7 @@ namespace Obrabex.Common.Diagnostics
                 var close = false;
                 lock (cache._lock)
                 {
-                    var name = cache._tw?.Name;
+                    var name = cache._stream?.Name;
                     if (name != null)
                     {
                         if (cache._sinceFirstWrite.IsRunning
@@ -315,7 +315,7 @@ namespace Obrabex.Common.Diagnostics
 
             lock (_lock)
             {
-                var tw = _tw;
+                var tw = _stream;
                 tw?.Flush();
             }
         }
@@ -326,13 +326,13 @@ namespace Obrabex.Common.Diagnostics
 
             lock (_lock)
             {
-                if (_tw != null)
+                if (_stream != null)
                 {
                     written = _written > 0;
 
-                    _tw.Close();
+                    _stream.Close();
                     _written = 0;
-                    _tw = null;
+                    _stream = null;
                     _sinceFlush.Stop();
                 }
             }

@@ -26,7 +26,7 @@ namespace Obrabex.Mobile.Mail.UI
                     Continue.Command.Execute(this);
             };
             Password.Completed += (s, e) => Login.Command.Execute(this);
-            browser.Navigating += _webView_Navigating;
+            browser.Navigating += Browser_Navigating;
             browser.Navigated += (e, s) => _vm.Navigated();
         }
         
@@ -36,7 +36,7 @@ namespace Obrabex.Mobile.Mail.UI
             _vm = BindingContext as ILoginCallback;
         }
         // SSO Modal end of flow callback
-        void _webView_Navigating(object sender, WebNavigatingEventArgs e)
+        void Browser_Navigating(object sender, WebNavigatingEventArgs e)
         {
             var uri = new Uri(e.Url);
             if (uri.Scheme == "obrabex")
