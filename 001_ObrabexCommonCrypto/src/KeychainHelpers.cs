@@ -102,7 +102,6 @@ namespace Obrabex.Common.Crypto
                 value = (string)x.Attribute("value");
 
             var id = (int)x.Attribute("id");
-            var value1 = value;
             var tags = KeychainEntry.SplitTags((string)x.Attribute("tags") ?? string.Empty);
             var description = (string)x.Attribute("description");
             var type = typeof(KeychainEntryOptions);
@@ -110,7 +109,7 @@ namespace Obrabex.Common.Crypto
 
             return new KeychainEntry(
                 id,
-                value1,
+                value,
                 tags,
                 description,
                 (KeychainEntryOptions)Enum.Parse(type, options, true));

@@ -64,7 +64,7 @@ namespace Obrabex.Common.Crypto
             {
                 var inputByte = paddedInput.ElementAt(j);
 
-                bits[idx] |= (uint)(((int)inputByte) << 8 * (bit % 4));
+                bits[idx] |= (uint)(inputByte << 8 * (bit % 4));
                 if (bit++ % 4 == 3) idx++;
             }
 

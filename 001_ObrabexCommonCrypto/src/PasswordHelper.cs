@@ -174,12 +174,12 @@ namespace Obrabex.Common.Crypto
                             using (hAlgorithm)
                             {
                                 var output = new byte[method.Output];
-                                if (code == unchecked((int)0))
+                                if (code == 0)
                                 {
                                     code = NativeMethods.BCryptDeriveKeyPBKDF2(hAlgorithm, password, password.Length, salt, salt.Length, iterations, output, output.Length, 0);
                                 }
 
-                                if (code != unchecked((int)0))
+                                if (code != 0)
                                 {
                                     throw new CryptographicException(code);
                                 }

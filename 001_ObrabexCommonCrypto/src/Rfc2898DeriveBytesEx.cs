@@ -96,8 +96,7 @@ namespace Obrabex.Common.Crypto
 
         public static byte[] GetBytes(Secret password, byte[] salt, int iterations, string hashAlgorithmName, int count)
         {
-            var derive = new Rfc2898DeriveBytesEx(password, salt, iterations, hashAlgorithmName);
-            using (derive)
+            using (var derive = new Rfc2898DeriveBytesEx(password, salt, iterations, hashAlgorithmName))
             {
                 return derive.GetBytes(count);
             }

@@ -161,10 +161,9 @@ public static class LogEventTools
         }
         KeyValuePair<string, ValueType>[] array = list.ToArray();
         Array.Sort(array, (KeyValuePair<string, ValueType> a, KeyValuePair<string, ValueType> b) => (int)a.Value - (int)b.Value);
-        KeyValuePair<string, ValueType>[] array2 = array;
-        for (int i = 0; i < array2.Length; i++)
+        for (int i = 0; i < array.Length; i++)
         {
-            KeyValuePair<string, ValueType> keyValuePair = array2[i];
+            KeyValuePair<string, ValueType> keyValuePair = array[i];
             TraceEventFormatAttribute format = TraceEventFormatAttribute.GetFormat(keyValuePair.Value.GetType(), keyValuePair.Value);
             tw.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5}", keyValuePair.Key, format.EventType, (int)keyValuePair.Value, keyValuePair.Value, format.ArgumentCount, escapeCsv(format.FormatString)));
         }

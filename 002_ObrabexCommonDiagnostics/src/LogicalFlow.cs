@@ -375,8 +375,7 @@ public class LogicalFlowApplication : ILogicalOperation
         private static Dictionary<string, TraceEventType> getTypes()
         {
             Dictionary<string, TraceEventType> dictionary = new Dictionary<string, TraceEventType>();
-            TraceEventType[] array = (TraceEventType[])Enum.GetValues(typeof(TraceEventType));
-            foreach (TraceEventType traceEventType in array)
+            foreach (TraceEventType traceEventType in Enum.GetValues(typeof(TraceEventType)))
             {
                 dictionary[traceEventType.ToString()] = traceEventType;
             }

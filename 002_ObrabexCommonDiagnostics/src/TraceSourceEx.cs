@@ -320,7 +320,7 @@ namespace Obrabex.Common.Diagnostics
                     var item = args[i];
                     // Without a convertor only exceptions are rewritten, honouring
                     // LogExceptionStacktrace; other values pass unchanged.
-                    newarguments[i] = cnv != null ? cnv.Convert(attribute, item) : (item as Exception) is Exception e ? SquareTraceConvertor.FormatException(e, LogExceptionStacktrace) : item;
+                    newarguments[i] = cnv != null ? cnv.Convert(attribute, item) : item is Exception e ? SquareTraceConvertor.FormatException(e, LogExceptionStacktrace) : item;
                 }
 
                 string fmt = null;

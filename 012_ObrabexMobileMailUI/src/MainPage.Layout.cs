@@ -129,7 +129,7 @@ namespace Obrabex.Mobile.Mail.UI
 
             var titleLabel = new Label
             {
-                Text = (string)((IMarkupExtension)new TranslateExtension { Text = "Folders" }).ProvideValue(null),
+                Text = (string)new TranslateExtension { Text = "Folders" }.ProvideValue(null),
                 Margin = new Thickness(12, 0, 0, 0),
                 VerticalOptions = LayoutOptions.CenterAndExpand
             };

@@ -305,7 +305,7 @@ namespace Obrabex.Mobile.Mail.UI
 
         private static string Translate(string text)
         {
-            return (string)((IMarkupExtension)new TranslateExtension { Text = text }).ProvideValue(null);
+            return (string)new TranslateExtension { Text = text }.ProvideValue(null);
         }
     }
 }

@@ -126,7 +126,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Engines
                                 continue;
 
                             var expr = instructions.Substring(start, f - start + (f < instructions.Length ? 1 : 0));
-                            arr.Add(new NormalizationInstruction((NormalizationKind)(ch == '{' ? '{' : '('), expr, replaceWith.ToString(), search.ToString()));
+                            arr.Add(new NormalizationInstruction(ch == '{' ? NormalizationKind.RegexReplace : NormalizationKind.Replace, expr, replaceWith.ToString(), search.ToString()));
                         }
                         break;
 

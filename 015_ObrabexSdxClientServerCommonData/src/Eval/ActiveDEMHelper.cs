@@ -382,7 +382,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Eval
         public static string GetLog(DEMSelectionParameters conditions, IScoreFileList files, ActiveDEMInfo ret, GetLogOptions options = GetLogOptions.None) {
             var swin = new StringWriter();
 
-            swin.WriteLine("========== DEM engine (v{0}) executed at {1} ==========", 14, DateTime.Now);
+            swin.WriteLine("========== DEM engine (v{0}) executed at {1} ==========", DEMEvaluationContext.EngineVersion, DateTime.Now);
             swin.WriteLine("Application: {0}", conditions.Application);
             swin.WriteLine("Product: {0}", conditions.Product);
             swin.WriteLine("HasRestrictions: {0}", conditions.HasRestrictions);

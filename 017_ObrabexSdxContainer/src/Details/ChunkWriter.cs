@@ -48,7 +48,7 @@ namespace Obrabex.Sdx.Container.Details
         public void WriteChunkHeader(ChunkType type, long size, bool mustUnderstand, AlgorithmId contentsAlgId)
         {
             DataChunkHeader header = new DataChunkHeader();
-            header.Magic = 17491;
+            header.Magic = DataChunkHeader.Default;
             header.MustUnderstand = (byte)(mustUnderstand ? 1 : 0);
             
             long margins = 0;

@@ -467,7 +467,7 @@ namespace Obrabex.Sdx.Container.Details
                                             {
                                                 bool processed = false;
                                                 DataChunkHeader ihth = inner.ChunkHeader;
-                                                if ((ushort)ihth.Type >= 256)
+                                                if (ihth.Type >= ChunkType.User)
                                                 {
                                                     if (_extensionHandler != null)
                                                     {
@@ -568,7 +568,7 @@ namespace Obrabex.Sdx.Container.Details
 
                                                 default:
                                                     {
-                                                        if ((ushort)th.Type >= 256 && _extensionHandler != null)
+                                                        if (th.Type >= ChunkType.User && _extensionHandler != null)
                                                         {
                                                             var ms = new MemoryStream();
                                                             InputDataProperties idp = ReadProcessedStream(decrypt, ms, null, th.Algorithm, null, null, _environment.MaxMemoryBuffer);
@@ -688,7 +688,7 @@ namespace Obrabex.Sdx.Container.Details
             {
                 extra = new byte[] { };
             }
-            plainTextWriter.WriteChunkHeader(ct, 256 + extra.Length, true, plainTextHeader);
+            plainTextWriter.WriteChunkHeader(ct, ContainerUnencryptedHeader.SerializedLength + extra.Length, true, plainTextHeader);
             header.Write(plainTextWriter);
             plainTextWriter.Write(extra, 0, extra.Length);
             return plainTextWriter.WriteChunkFooter(null);
