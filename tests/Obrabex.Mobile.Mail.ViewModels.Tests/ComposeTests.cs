@@ -1,9 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Models;
-using Obrabex.Mobile.Mail.Common.Contracts;
 using Obrabex.Mobile.Mail.Common.Hints;
 using Obrabex.Mobile.Mail.Common.Navigation;
 using Obrabex.Mobile.Mail.Services.TestServices;
@@ -69,7 +67,7 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             var file = Path.GetTempFileName();
             File.WriteAllText(file, "Quarterly figures");
             var compose = new ComposeViewModel(new TestEncryptionServices(_device), _events, _navigation, new TestLogger(), new TestLocalizer(),
-                _device, new NoMailboxProvider(), new TestAnalytics(), new MainThreadImplementation());
+                _device, new FixedMailboxProvider(null), new TestAnalytics(), new MainThreadImplementation());
 
             compose.Initialize(ObrabexViewModelBase.CreateNavigationParams(new ComposeNavigationInfo(new AttachFilesStartupHint(new[] { file }))));
             compose.OnNavigatedTo(new NavigationParameters());
@@ -78,14 +76,6 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             await TestWait.Until(() => compose.HasAttachments, 5);
             Assert.Equal(Path.GetFileName(file), compose.Attachments.Single().Filename);
             File.Delete(file);
-        }
-
-        /// <summary>No mailbox is set up yet (the compose page then offers to configure one).</summary>
-        private class NoMailboxProvider : IMailboxProvider
-        {
-            public IMailbox GetActiveMailbox() => null;
-
-            public IMailbox GetMailbox(MailboxType mailboxType) => null;
         }
     }
 }

@@ -59,7 +59,7 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             var opened = new MailMessage { Id = "media-1", Subject = "Figures" };
             var reader = new RecordingReaderMailbox();
             var content = new EmailContentViewModel(_navigation, _device, new TestLogger(), new TestLocalizer(),
-                new PackageEncryption(_device, () => opened), new ReaderProvider(reader), new BrowserImplementation());
+                new PackageEncryption(_device, () => opened), new FixedMailboxProvider(reader), new BrowserImplementation());
 
             await content.InitializeAsync(ObrabexViewModelBase.CreateNavigationParams(
                 new EncryptedEmailContentNavigationInfo(new OpenContainerStartupHint("/tmp/a.switch"))));
@@ -74,7 +74,7 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             var content = new EmailContentViewModel(_navigation, _device, new TestLogger(), new TestLocalizer(),
                 new PackageEncryption(_device, () => throw new AccessPackageException(null, false, "Failed to access secure message.",
                     new DownloadMessageException("Failed to download package from reader. StatusCode: NotFound"))),
-                new ReaderProvider(new RecordingReaderMailbox()), new BrowserImplementation());
+                new FixedMailboxProvider(new RecordingReaderMailbox()), new BrowserImplementation());
 
             await content.InitializeAsync(ObrabexViewModelBase.CreateNavigationParams(
                 new EncryptedEmailContentNavigationInfo(new OpenContainerStartupHint("https://localhost/gone.switch"))));
@@ -104,17 +104,6 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
                 MarkedRead.Add(message);
                 return Task.CompletedTask;
             }
-        }
-
-        private class ReaderProvider : IMailboxProvider
-        {
-            private readonly IMailbox _reader;
-
-            public ReaderProvider(IMailbox reader) => _reader = reader;
-
-            public IMailbox GetActiveMailbox() => _reader;
-
-            public IMailbox GetMailbox(MailboxType mailboxType) => _reader;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using Obrabex.Mobile.Common.Contracts;
 using Obrabex.Mobile.Common.Exceptions;
 using Obrabex.Mobile.Common.Models;
 using Obrabex.Mobile.Mail.Common.Contracts;
@@ -59,7 +58,7 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             var device = new TestDevice().SignedIn();
             device.Credentials.SetCredentials(CredentialType.ExchangeCredentials, new Credentials("user@sample.example", "old", "localhost"));
             var authenticate = new AuthenticateViewModel(_navigation, new TestEncryptionServices(device),
-                new MailboxProvider(new PasswordCheckingMailbox(device, "right")), new TestLocalizer(), new TestLogger(), device,
+                new FixedMailboxProvider(new PasswordCheckingMailbox(device, "right")), new TestLocalizer(), new TestLogger(), device,
                 new TestAccountServices(), new TestEsiTokenService(device));
             await authenticate.InitializeAsync(ObrabexViewModelBase.CreateNavigationParams(
                 new AuthenticateNavigationInfo(CredentialType.ExchangeCredentials)));
@@ -83,17 +82,6 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
             public new Task ValidateCredentials(Credentials credsToTest) => credsToTest?.Password == _password
                 ? Task.CompletedTask
                 : Task.FromException(new CredentialException(14, "Access to the mailbox is unauthorised."));
-        }
-
-        private class MailboxProvider : IMailboxProvider
-        {
-            private readonly IMailbox _mailbox;
-
-            public MailboxProvider(IMailbox mailbox) => _mailbox = mailbox;
-
-            public IMailbox GetActiveMailbox() => _mailbox;
-
-            public IMailbox GetMailbox(MailboxType mailboxType) => _mailbox;
         }
     }
 }

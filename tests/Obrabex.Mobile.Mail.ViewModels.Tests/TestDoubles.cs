@@ -178,4 +178,16 @@ namespace Obrabex.Mobile.Mail.ViewModels.Tests
     {
         public event EventHandler AppOpened;
     }
+
+    /// <summary>Hands out the one mailbox it is given (none where that is null).</summary>
+    internal class FixedMailboxProvider : IMailboxProvider
+    {
+        private readonly IMailbox _mailbox;
+
+        public FixedMailboxProvider(IMailbox mailbox) => _mailbox = mailbox;
+
+        public IMailbox GetActiveMailbox() => _mailbox;
+
+        public IMailbox GetMailbox(MailboxType mailboxType) => _mailbox;
+    }
 }
