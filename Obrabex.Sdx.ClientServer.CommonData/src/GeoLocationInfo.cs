@@ -38,7 +38,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
         public override string ToString()
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            // SPX-2909 - add 8 possible max cookie value needs to fit within 100 chars
+            // add 8 possible max cookie value needs to fit within 100 chars
             List<string> vals = new List<string>();
             vals.Add(conv(IPAddress));
             vals.Add(conv(CountryCode));
@@ -54,7 +54,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
 
             foreach (string snap in vals)
             {
-                if (sb.Length + (sb.Length > 0 ? 1 : 0) + snap.Length > 95) // SPX-2909, need to allow 5 chars padding for quotes and 'geo='
+                if (sb.Length + (sb.Length > 0 ? 1 : 0) + snap.Length > 95) // need to allow 5 chars padding for quotes and 'geo='
                 {
                     // we will just ignore the rest
                     break;
@@ -69,7 +69,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData
         private string conv(string code)
         {
             if (code == null) { return string.Empty; }
-            if (code.Length > 25) { code = code.Substring(0, 22) + "..."; } // SPX-2909
+            if (code.Length > 25) { code = code.Substring(0, 22) + "..."; }
             if (code.IndexOf('|') != -1) { return code.Replace('|', ' '); }
             return code;
         }
