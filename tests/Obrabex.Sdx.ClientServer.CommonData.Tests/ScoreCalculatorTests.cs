@@ -18,6 +18,13 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Tests
             }, CancellationToken.None);
         }
 
+        /// <summary>The score of a text under the one rule.</summary>
+        private static int scoreOf(ScoreRule rule, string body)
+        {
+            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
+            return calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None).Score;
+        }
+
         [Fact]
         public void KeywordAndRegexMatchSelectEncryptedDemAndSecretLabel()
         {
@@ -60,23 +67,14 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Tests
         public void DiscoveryRuleNeedsAllItsConditions(string body, int expected)
         {
             var rule = new ScoreRule { Engine = "discovery", OnMatch = "1", Value = "# confidential, but no card number\nBody/Regex : \"confidential\"\nnot Body/LuhnRegex : \"\\d{4}( ?\\d{4}){3}\"" };
-            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
-
-            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
-
-            Assert.Equal(expected, result.Score);
+            Assert.Equal(expected, scoreOf(rule, body));
         }
 
         [Fact]
         public void BlockRuleFindsTheValueNearAPrecursorInsideTheText()
         {
             var rule = new ScoreRule { Engine = "discovery", OnMatch = "1", Value = "Body/BlockRegex : \"card\", \"\\d{4}\"" };
-            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
-            var body = "Please note my card number 1234.";
-
-            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
-
-            Assert.Equal(1, result.Score);
+            Assert.Equal(1, scoreOf(rule, "Please note my card number 1234."));
         }
 
         [Theory]
@@ -85,11 +83,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Tests
         public void RegexRuleWithoutCategoryStillChecksTheContent(string body, int expected)
         {
             var rule = new ScoreRule { Engine = "textr", Hint = "check=Luhn", Value = @"\b\d{4}([ -]?\d{4}){3}\b", OnMatch = "1" };
-            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
-
-            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
-
-            Assert.Equal(expected, result.Score);
+            Assert.Equal(expected, scoreOf(rule, body));
         }
 
         [Theory]
@@ -98,11 +92,7 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Tests
         public void LuceneRuleWithAMinimumCountCountsEveryHit(string body, int expected)
         {
             var rule = new ScoreRule { Engine = "lucene", Hint = "min=2", Value = "secret", OnMatch = "1" };
-            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
-
-            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
-
-            Assert.Equal(expected, result.Score);
+            Assert.Equal(expected, scoreOf(rule, body));
         }
 
         [Theory]
@@ -111,12 +101,9 @@ namespace Obrabex.Sdx.ClientServer.CommonData.Tests
         public void UniqueFalseCountsRepeatedMatches(string unique, int expected)
         {
             var rule = new ScoreRule { Engine = "textr", Hint = "min=2|" + unique, Value = @"\bconfidential\b", OnMatch = "1" };
-            var calc = new ScoreCalculator(new[] { rule }, null, null, TimeSpan.FromSeconds(30), false);
             var body = "confidential draft, confidential notes";
 
-            var result = calc.GetScore(1, "body.txt", null, body.Length, () => new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(body)), ScoreCalculationOptions.None, CancellationToken.None);
-
-            Assert.Equal(expected, result.Score);
+            Assert.Equal(expected, scoreOf(rule, body));
         }
     }
 }
