@@ -884,7 +884,8 @@ namespace Obrabex.Common.Crypto
 
 		/// <summary>
 		/// Every write draws a new random IV. A final page is padded over its valid bytes only;
-		/// other pages are encrypted whole, in place, as they are already block-aligned.
+		/// other pages are encrypted whole, as they are already block-aligned, into a new buffer so
+		/// the loaded page stays plain.
 		/// </summary>
 		private void flushDirtyPage(bool final)
 		{
@@ -914,11 +915,11 @@ namespace Obrabex.Common.Crypto
 						{
 							int pos = 0;
 							int size;
-							while (pos < _page.Length && (size = encryptor.TransformBlock(_page, pos, _page.Length - pos, _page, pos)) != 0)
+							cipherText = new byte[_page.Length];
+							while (pos < _page.Length && (size = encryptor.TransformBlock(_page, pos, _page.Length - pos, cipherText, pos)) != 0)
 							{
 								pos += size;
 							}
-							cipherText = _page;
 						}
 					}
 

@@ -63,6 +63,12 @@ namespace Obrabex.Common.Crypto.Tests
                     Assert.Equal(10000, s.Length);
                     s.Seek(5000, SeekOrigin.Begin);
                     s.Write(new byte[] { 1, 2, 3 }, 0, 3);
+                    // a flushed page that is not the last one still reads back plain
+                    s.Flush();
+                    var read = new byte[5];
+                    s.Seek(5000, SeekOrigin.Begin);
+                    s.Read(read, 0, 5);
+                    Assert.Equal(new byte[] { 1, 2, 3, data[5003], data[5004] }, read);
                 }
                 data[5000] = 1; data[5001] = 2; data[5002] = 3;
                 ms.Position = 0;
