@@ -549,9 +549,9 @@ namespace Obrabex.Common.Crypto
 		}
 
 		/// <summary>
-		/// When not cached, divides the bytes after the header by the stored size of a full page to
-		/// pick a page, reads it to get its plaintext size, caches the total, then restores both
-		/// positions.
+		/// When not cached, divides the bytes after the header, less one, by the stored size of a
+		/// full page to pick the last page (whose padding can make it full size), reads it to get its
+		/// plaintext size, caches the total, then restores both positions.
 		/// </summary>
 		public override long Length
 		{
@@ -561,7 +561,7 @@ namespace Obrabex.Common.Crypto
 					return _lengthCache.Value;
 
 				Initialize(null, true);
-				long totalPageCount = (_baseStream.Length - _firstPageOffset) / (_config.PageOverheadBytes + _page.Length);
+				long totalPageCount = (_baseStream.Length - _firstPageOffset - 1) / (_config.PageOverheadBytes + _page.Length);
 				long pos = Position;
 				long basePos = _baseStreamOffset;
 				Position = totalPageCount * _page.Length;

@@ -36,6 +36,7 @@ namespace Obrabex.Common.Crypto.Tests
 
         [Theory]
         [InlineData(0)]
+        [InlineData(4090)]
         [InlineData(4096)]
         [InlineData(10000)]
         public void WrittenDataReadsBack(int length)
