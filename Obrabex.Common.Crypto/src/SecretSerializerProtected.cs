@@ -90,7 +90,8 @@ namespace Obrabex.Common.Crypto
 
 		/// <summary>
 		/// When the protection already matches, the held secret itself is returned. Otherwise a
-		/// copy is made and protected with the extra entropy, unless the required level is none.
+		/// copy is made and protected with the extra entropy, or unprotected when the required
+		/// level is none.
 		/// Setting s to null before returning means the finally disposes the copy only if Protect
 		/// throws.
 		/// </summary>
@@ -102,6 +103,7 @@ namespace Obrabex.Common.Crypto
 				try
 				{
 					if (this._requiredProtection != SecretProtection.none) s.Protect(this._requiredProtection, this._extraEntropy);
+					else s.Unprotect();
 					Secret result = s;
 					s = null;
 					return result;

@@ -1,5 +1,7 @@
 using System;
 using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
 using Obrabex.Common.Crypto;
 using Xunit;
 
@@ -29,6 +31,20 @@ namespace Obrabex.Common.Crypto.Tests
                     Assert.Equal(protection, read.Protection);
                     Assert.Equal(Data, read.Unprotect(entropy).ToArray());
                 }
+            }
+        }
+
+        [Fact]
+        public void SerializerWritesAProtectedSecretPlainWhenNoneIsRequired()
+        {
+            using (var secret = Secret.FromByteArray(Data).Protect())
+            {
+                var xml = new StringBuilder();
+                using (var writer = XmlWriter.Create(xml, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+                    new SecretSerializerProtected(secret, SecretProtection.none).WriteXml(writer);
+
+                Assert.Equal(Convert.ToBase64String(Data), xml.ToString());
+                Assert.True(secret.IsProtected);
             }
         }
 
