@@ -219,7 +219,8 @@ namespace Obrabex.Mobile.Mail.Storage
         private string ConstructAttachmentPath(string folder, string name)
         {
             var sanitisedFileName = name.ToSafeFileName();
-            sanitisedFileName = sanitisedFileName.Substring(Math.Max(0, sanitisedFileName.Length - 8));
+            // Kept whole up to the longest file name, so ids that end alike still name different files.
+            sanitisedFileName = sanitisedFileName.Substring(Math.Max(0, sanitisedFileName.Length - 255));
             return Path.Combine(folder, sanitisedFileName);
         }
     }

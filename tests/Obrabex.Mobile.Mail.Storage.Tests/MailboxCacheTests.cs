@@ -50,7 +50,8 @@ namespace Obrabex.Mobile.Mail.Storage.Tests
 
             var key = Encoding.ASCII.GetBytes("package-key-0123456789");
             var content = new MailMessage { Id = "out1", Subject = "Quarterly report", MessageBody = MessageBody.CreateFromPlainText("See attached") };
-            content.Attachments.Add(new ByteArrayAttachment("att1", "report.txt", 3, new byte[] { 7, 8, 9 }));
+            content.Attachments.Add(new ByteArrayAttachment("a-report-part", "report.txt", 3, new byte[] { 7, 8, 9 }));
+            content.Attachments.Add(new ByteArrayAttachment("b-report-part", "notes.txt", 2, new byte[] { 5, 6 }));
             await outbox.Save(new SentMailMessage(content) { RegistrationInfo = new RegistrationInfo { Key = key, EncodedPackageInfo = new byte[] { 1 } } });
 
             Assert.Equal(2, crypto.Calls);
@@ -61,7 +62,8 @@ namespace Obrabex.Mobile.Mail.Storage.Tests
             var saved = Assert.Single(outbox.GetAll());
             Assert.Equal(key, saved.RegistrationInfo.Key);
             Assert.Equal("Quarterly report", saved.Content.Subject);
-            Assert.Equal(new byte[] { 7, 8, 9 }, Assert.Single(saved.Content.Attachments).GetContent());
+            // ids that end alike keep their own files
+            Assert.Equal(new[] { new byte[] { 7, 8, 9 }, new byte[] { 5, 6 } }, saved.Content.Attachments.Select(a => a.GetContent()));
             Assert.Equal("out1", outbox.Get("out1").Content.Id);
 
             outbox.Remove("out1");
