@@ -129,6 +129,7 @@ namespace Obrabex.Sdx.Container.Tests
             received.Read(new MemoryStream(package.ToArray()));
             Assert.NotNull(hash);
             Assert.Equal(hash, received.CalculateDirectoryHash(HashAlgorithmId.SHA256));
+            Assert.Null(ContainerFactory.Create().CalculateDirectoryHash(HashAlgorithmId.SHA256));
 
             var list = ContainerFactory.Create();
             list.Read(new MemoryStream(fileList.ToArray()));

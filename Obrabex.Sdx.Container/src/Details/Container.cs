@@ -769,7 +769,7 @@ namespace Obrabex.Sdx.Container.Details
             {
                 using (var ms = new MemoryStream())
                 {
-                    if (_sdx.MediaId == Guid.Empty)
+                    if (_sdx == null || _sdx.MediaId == Guid.Empty)
                     {
                         throw new InvalidOperationException("Media ID is empty");
                     }
