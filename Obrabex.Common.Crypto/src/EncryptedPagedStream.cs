@@ -549,9 +549,9 @@ namespace Obrabex.Common.Crypto
 		}
 
 		/// <summary>
-		/// When not cached, divides the bytes after the header by the stored size of a full page to
-		/// pick a page, reads it to get its plaintext size, caches the total, then restores both
-		/// positions.
+		/// When not cached, divides the bytes after the header, less one, by the stored size of a
+		/// full page to pick the last page (whose padding can make it full size), reads it to get its
+		/// plaintext size, caches the total, then restores both positions.
 		/// </summary>
 		public override long Length
 		{
@@ -561,7 +561,7 @@ namespace Obrabex.Common.Crypto
 					return _lengthCache.Value;
 
 				Initialize(null, true);
-				long totalPageCount = (_baseStream.Length - _firstPageOffset) / (_config.PageOverheadBytes + _page.Length);
+				long totalPageCount = (_baseStream.Length - _firstPageOffset - 1) / (_config.PageOverheadBytes + _page.Length);
 				long pos = Position;
 				long basePos = _baseStreamOffset;
 				Position = totalPageCount * _page.Length;
@@ -884,7 +884,8 @@ namespace Obrabex.Common.Crypto
 
 		/// <summary>
 		/// Every write draws a new random IV. A final page is padded over its valid bytes only;
-		/// other pages are encrypted whole, in place, as they are already block-aligned.
+		/// other pages are encrypted whole, as they are already block-aligned, into a new buffer so
+		/// the loaded page stays plain.
 		/// </summary>
 		private void flushDirtyPage(bool final)
 		{
@@ -914,11 +915,11 @@ namespace Obrabex.Common.Crypto
 						{
 							int pos = 0;
 							int size;
-							while (pos < _page.Length && (size = encryptor.TransformBlock(_page, pos, _page.Length - pos, _page, pos)) != 0)
+							cipherText = new byte[_page.Length];
+							while (pos < _page.Length && (size = encryptor.TransformBlock(_page, pos, _page.Length - pos, cipherText, pos)) != 0)
 							{
 								pos += size;
 							}
-							cipherText = _page;
 						}
 					}
 
